@@ -1,0 +1,35 @@
+using Assemble.Wcf.Contracts;
+using System.Linq;
+
+namespace Assemble.Api.Publish
+{
+    /// <summary>
+    /// Reads type details back from the parameters of an ObjectDto.
+    /// </summary>
+    public static class DtoExtensions
+    {
+        public static string TypeName(this ObjectDto obj)
+        {
+            // Only type entries carry a type name; other entries give null.
+            if (!obj.IsType) return null;
+
+            return obj.ParameterDtos.Values
+                .FirstOrDefault(p => p.Name == "TypeName" && p.Type == Domain.Interfaces.ParameterType.String)?.Value as
+                string;
+        }
+
+        /// <summary>
+        /// Returns -1 for entries that are not types or have no integer SourceId. The cast only
+        /// works if the value is boxed as a long.
+        /// </summary>
+        public static long TypeId(this ObjectDto obj)
+        {
+            if (!obj.IsType) return -1;
+
+            var typeSourceId =
+                obj.ParameterDtos.Values.FirstOrDefault(p => p.Name == "SourceId" && p.Type == Domain.Interfaces.ParameterType.Integer);
+
+            return typeSourceId != null ? (long)typeSourceId.Value : -1;
+        }
+    }
+}

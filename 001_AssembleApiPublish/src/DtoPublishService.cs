@@ -1,0 +1,266 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using AutoMapper;
+using Assemble.Api.Auth;
+using Assemble.Api.Auth.SimpleBrowser;
+using Assemble.Common.Core;
+using Assemble.Domain.Entities;
+using Assemble.Public.Data.Projects;
+using Assemble.Wcf.Client;
+using Assemble.Wcf.Contracts;
+using Assemble.Wcf.Contracts.Core;
+using Assemble.Wcf.Contracts.EventArgs;
+using Model = Assemble.Public.Data.Projects.Model;
+using ModelVersion = Assemble.Public.Data.Projects.ModelVersion;
+using Project = Assemble.Public.Data.Projects.Project;
+using VersionCheck = Assemble.Wcf.Contracts.VersionCheck;
+
+namespace Assemble.Api.Publish
+{
+    /// <summary>
+    /// Wraps a project service client and re-raises its connection events as its own, so
+    /// subscribers see this instance as the sender.
+    /// </summary>
+    class DtoPublishService : IPublishService
+    {
+        private readonly IAuthenticatedProjectService _service;
+        private readonly Uri _siteUri;
+        private UserCredential _userCredential;
+
+        /// <summary>
+        /// Every other constructor chains here, so the client exists and the event forwarding is
+        /// wired before any URL or credential is set.
+        /// </summary>
+        public DtoPublishService()
+        {
+            _service = ProjectServiceClient<IProjectService>.CreateDefault();
+            _service.Unauthenticated += OnUnauthenticated;
+            _service.CannotConnect += OnCannotConnect;
+            _service.ServiceVersionMismatch += OnServiceVersionMismatch;
+        }
+
+        private void OnUnauthenticated(object sender, ConnectionEventArgs e)
+        {
+            Unauthenticated?.Invoke(this, e);
+        }
+
+        private void OnCannotConnect(object sender, ConnectionEventArgs e)
+        {
+            CannotConnect?.Invoke(this, e);
+        }
+
+        private void OnServiceVersionMismatch(object sender, ConnectionEventArgs e)
+        {
+            ServiceVersionMismatch?.Invoke(this, e);
+        }
+
+        /// <summary>
+        /// Both URLs are taken as given here, with no derivation of the service host from the site
+        /// host.
+        /// </summary>
+        public DtoPublishService(Uri siteUrl, Uri serviceUrl) : this()
+        {
+            _siteUri = siteUrl;
+            _service.URL = serviceUrl.ToString();
+        }
+
+        public DtoPublishService(Uri siteUrl) : this()
+        {
+            _siteUri = siteUrl;
+            var uriBuilder = new UriBuilder { Scheme = _siteUri.Scheme, Host = "api-" + _siteUri.Host };
+            _service.URL = uriBuilder.Uri.ToString();
+        }
+
+        /// <summary>
+        /// The site URI comes from the credential, and the API host is derived from it the same
+        /// way. Credentials are applied at once, so calls can be made without AuthorizeAsync.
+        /// </summary>
+        public DtoPublishService(UserCredential credential) : this()
+        {
+            _siteUri = credential.SiteUri;
+            var uriBuilder = new UriBuilder { Scheme = _siteUri.Scheme, Host = "api-" + _siteUri.Host };
+            _service.URL = uriBuilder.Uri.ToString();
+            _userCredential = credential;
+            _service.SetCredentials(credential.BearerToken, credential.Email);
+        }
+
+        public DtoPublishService(UserCredential credential, string serviceUrl) : this()
+        {
+            _siteUri = credential.SiteUri;
+            _service.URL = serviceUrl;
+            _userCredential = credential;
+            _service.SetCredentials(credential.BearerToken, credential.Email);
+        }
+
+        public event EventHandler<ConnectionEventArgs> CannotConnect;
+
+        public event EventHandler<ConnectionEventArgs> ServiceVersionMismatch;
+
+        public event EventHandler<ConnectionEventArgs> Unauthenticated;
+
+
+        /// <summary>
+        /// The result only reports whether the locator found an API URL for the site name.
+        /// </summary>
+        public bool LocatePublishService(string siteName)
+        {
+            var locator = new PublisherServiceLocator(this);
+            if (locator.GetApiUrl(siteName) == null)
+            {
+                return false;
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// This overwrites the service URL before validating, so the new URL stays in place even
+        /// when validation returns false.
+        /// </summary>
+        public bool IsValidUrl(Uri publishUrl)
+        {
+            _service.URL = publishUrl.ToString();
+            return _service.ValidateUrl();
+        }
+
+        public string GetIceLogonUrl()
+        {
+            return _service.GetIceLogonUrl();
+        }
+
+        public string GetWebApplicationUrl()
+        {
+            return _service.GetWebApplicationUrl();
+        }
+
+        public void SetAuthorization(UserCredential userCredential)
+        {
+            _userCredential = userCredential;
+            _service.SetCredentials(userCredential.BearerToken, userCredential.Email);
+        }
+
+        public bool Connect()
+        {
+            // The client always gets a DtoStream wrapping true. The returned value comes from the
+            // service.
+            return _service.Connect(new DtoStream<bool>(true));
+        }
+
+        public VersionCheck CheckVersion()
+        {
+            // The client version sent for the compatibility check is fixed in code. It has to
+            // change along with the client it describes.
+            return _service.CheckVersion("4.21.0");
+        }
+
+        public PublisherConfiguration GetConfiguration()
+        {
+            return _service.GetConfiguration();
+        }
+
+        public string URL
+        {
+            get => _service.URL;
+            set => _service.URL = value;
+        }
+
+        /// <summary>
+        /// The parameter order is the reverse of _service.SetCredentials, which takes the token
+        /// first. Unlike SetAuthorization, this does not set _userCredential, so
+        /// ThrowIfNotAuthorized still throws afterwards.
+        /// </summary>
+        public void SetCredentials(string email, string bearerToken)
+        {
+            _service.SetCredentials(bearerToken, email);
+        }
+
+        /// <summary>
+        /// This needs a site URI, so the constructor that takes only a service URL string with a
+        /// credential is the only path where _siteUri comes from elsewhere. The credential is
+        /// stored only after authorization succeeds. Cancellation or failure leaves the earlier
+        /// state unchanged.
+        /// </summary>
+        public async Task<UserCredential> AuthorizeAsync(string email, string password, CancellationToken cancellationToken = default)
+        {
+            var authenticator = new SimpleBrowserAuthenticator(_siteUri, email, password);
+            var userCredential = await authenticator.AuthorizeAsync(cancellationToken);
+            _service.SetCredentials(userCredential.BearerToken, email);
+            _userCredential = userCredential;
+            return userCredential;
+        }
+
+
+        public string UserEmail => _userCredential?.Email;
+
+        public IEnumerable<Project> GetActiveProjects()
+        {
+            ThrowIfNotAuthorized();
+            // The mapping is deferred. The project conversion runs when the caller enumerates the
+            // result, not inside this call.
+            return _service.GetActiveProjects(new DtoStream<string>(_userCredential.Email)).Select(Mapper.Map<Project>);
+        }
+
+        private void ThrowIfNotAuthorized()
+        {
+            if (_userCredential == null)
+            {
+                throw new Exception("Please authorize prior to executing service calls");
+            }
+        }
+
+        public int? CreateNewProject(Project project)
+        {
+            ThrowIfNotAuthorized();
+
+            return _service.CreateNewProject(new DtoStream<Domain.Entities.Project>(Mapper.Map<Domain.Entities.Project>(project)));
+        }
+
+        public IEnumerable<Model> GetModelsForProject(int projectId)
+        {
+            ThrowIfNotAuthorized();
+            return _service.GetModelsForProject(new DtoStream<int>(projectId)).Select(Mapper.Map<Model>);
+        }
+
+        public IEnumerable<Model> GetAllModelsForProject(int projectId)
+        {
+            ThrowIfNotAuthorized();
+            return _service.GetAllModelsForProject(new DtoStream<int>(projectId)).Select(Mapper.Map<Model>);
+        }
+
+        public int? CreateNewModel(Model model)
+        {
+            ThrowIfNotAuthorized();
+            return _service.CreateNewModel(new DtoStream<Domain.Entities.Model>(Mapper.Map<Domain.Entities.Model>(model)));
+        }
+
+        public IEnumerable<ModelVersion> GetVersionsForModel(int modelId)
+        {
+            ThrowIfNotAuthorized();
+
+            return _service.GetVersionsForModel(new DtoStream<int>(modelId)).Select(Mapper.Map<ModelVersion>);
+        }
+
+        public Guid UploadModel(Assemble.Wcf.Contracts.ModelVersionDto modelVersion)
+        {
+            ThrowIfNotAuthorized();
+            return _service.UploadModel(new DtoStream<Assemble.Wcf.Contracts.ModelVersionDto>(modelVersion));
+        }
+
+        public async Task<bool> UploadCategoryAsync(Assemble.Wcf.Contracts.CategoryDto category, int categorySequenceNum)
+        {
+            ThrowIfNotAuthorized();
+            return await _service.UploadCategoryAsync(new CategoryDtoStream(category), categorySequenceNum);
+        }
+
+        /// <summary>
+        /// This is the only upload call that does not check for authorization first.
+        /// </summary>
+        public Task<bool> CompleteModelProcessingAsync(Assemble.Wcf.Contracts.ModelVersionDto modelVersion)
+        {
+            return _service.CompleteModelProcessingAsync(new DtoStream<Assemble.Wcf.Contracts.ModelVersionDto>(modelVersion));
+        }
+
+    }
+}

@@ -1,0 +1,37 @@
+using Assemble.Domain.Interfaces;
+
+namespace Assemble.Publisher.Revit.Wrappers
+{
+    /// <summary>
+    /// Parameter that is not tied to a Revit Parameter object; every field is set directly by the
+    /// code that creates it.
+    /// </summary>
+    public class RevitLooseParameter : IParameter
+    {
+        public ParameterType Type { get; set; }
+
+        public string Name { get; set; }
+
+        public object Value { get; set; }
+
+        public string UnitType { get; set; }
+
+        /// <summary>
+        /// Nullable, so parameters with no enum definition carry no id.
+        /// </summary>
+        public int? EnumId { get; set; }
+
+        public bool IsReadOnly { get; set; }
+
+        public bool IsCustom { get; set; }
+
+        public bool IsAssemble { get; set; }
+
+        public bool InheritedFromType { get; set; }
+
+        public string SourceParameterType { get; set; }
+        public string SourceParameterGroup { get; set; }
+        public string SourceStorageType { get; set; }
+        public string ReferencedCategory { get; set; }
+    }
+}

@@ -1,0 +1,29 @@
+namespace Assemble.Common.Dto.Notifications
+{
+    /// <summary>
+    /// Members without explicit values are numbered 0 to 13 in declaration order. Inserting a
+    /// member before the end renumbers every member after it.
+    /// </summary>
+    public enum NotificationActionDtoEnum
+    {
+        AddProjectUser,
+        CreateModelVersion,
+        CreateUser,
+        AddProject,
+        InviteUser,
+        WelcomeUser,
+        AcceptInvitation,
+        ResetPassword,
+        VerifyEmail,
+        RequestInvitation,
+        WelcomeRegistration,
+        NotifyAssemble,
+        UpdateGlobalAssembleProperty,
+        UpdateProjectAssembleProperty,
+
+        /// <summary>
+        /// TestTls is fixed at 1000, so adding regular members does not move it.
+        /// </summary>
+        TestTls=1000
+    }
+}

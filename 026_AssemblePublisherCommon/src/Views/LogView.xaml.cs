@@ -1,0 +1,15 @@
+using System.Windows.Controls;
+
+namespace Assemble.Publisher.Common.Views
+{
+    public partial class LogView : UserControl
+    {
+        /// <summary>
+        /// Layout and bindings come from the XAML.
+        /// </summary>
+        public LogView()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,8 @@
+namespace Assemble.Common.Data.Core.MultiTenant {
+    /// <summary>
+    /// Decryption of a single string value.
+    /// </summary>
+    public interface IDecrypt {
+        string Decrypt(string input);
+    }
+}

@@ -1,0 +1,11 @@
+namespace Assemble.Domain.Core
+{
+    /// <summary>
+    /// Because the type parameter is declared with out, it is covariant: an IEntity&lt;string&gt;
+    /// can be used where an IEntity&lt;object&gt; is expected, for reference types only.
+    /// </summary>
+    public interface IEntity<out T>
+    {
+        T Id { get; }
+    }
+}

@@ -1,0 +1,12 @@
+namespace Assemble.Public.Data
+{
+    /// <summary>
+    /// Asc is the default value of this enum.
+    /// </summary>
+    public enum SortDirection
+    {
+        Asc,
+        Desc
+    }
+
+}
