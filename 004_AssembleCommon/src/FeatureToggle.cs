@@ -1,6 +1,7 @@
 using Assemble.Common.Core.Utility;
 using Assemble.Public.Logging;
 using Microsoft.Extensions.Logging;
+using ILogger = Microsoft.Extensions.Logging.ILogger;
 
 namespace Assemble.Common
 {

@@ -1,4 +1,3 @@
-using Assemble.Public.Data.Views;
 using System;
 using System.Xml.Serialization;
 using Assemble.Common.Dto.Auditing.ObjectResults;

@@ -12,6 +12,8 @@ using Newtonsoft.Json;
 
 namespace Assemble.Common.Services.Logging;
 
+using Environment = System.Environment;
+
 /// <summary>
 /// Write only queues events. A background loop sends them in batches, at most once every 5 seconds.
 /// </summary>

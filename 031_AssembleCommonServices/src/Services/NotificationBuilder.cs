@@ -79,7 +79,7 @@ namespace Assemble.Common.Services.Services
                         }
                         // Project.Id is read after the loop, so a payload without a Project entry
                         // fails here rather than yielding a link-less e-mail.
-                        response.ProjectLink = linkBuilder.BuildProjectLink(project.Id);
+                        response.ProjectLink = linkBuilder.BuildProjectLink((int)project.Id);
                         response.Layout.NeedsOrganizationContext = true;
                         response.Layout.HasAccount = true;
                         response.Layout.ShowSupportLink = true;
@@ -114,11 +114,11 @@ namespace Assemble.Common.Services.Services
                                 default: break;
                             }
                         }
-                        versionDto.ProjectLink = linkBuilder.BuildProjectLink(project.Id);
+                        versionDto.ProjectLink = linkBuilder.BuildProjectLink((int)project.Id);
                         // Needs the Project, Model and ModelVersion entries all present in the
                         // payload; a missing one leaves its variable null and the dynamic member
                         // access throws, which the outer catch wraps.
-                        versionDto.ModelVersionLink = linkBuilder.BuildModelVersionLink(project.Id, model.Id, modelVersion.VersionNumber);
+                        versionDto.ModelVersionLink = linkBuilder.BuildModelVersionLink((int)project.Id, (int)model.Id, (int)modelVersion.VersionNumber);
                         versionDto.Layout.NeedsOrganizationContext = true;
                         versionDto.Layout.HasAccount = true;
                         versionDto.Layout.ShowSupportLink = true;
@@ -142,7 +142,7 @@ namespace Assemble.Common.Services.Services
                                 default: break;
                             }
                         }
-                        addProject.ProjectLink = linkBuilder.BuildProjectLink(project.Id);
+                        addProject.ProjectLink = linkBuilder.BuildProjectLink((int)project.Id);
                         addProject.Layout.NeedsOrganizationContext = true;
                         addProject.Layout.HasAccount = true;
                         addProject.Layout.ShowSupportLink = true;
@@ -162,7 +162,7 @@ namespace Assemble.Common.Services.Services
                                     dynamic invitation = item.Object is string ? Newtonsoft.Json.JsonConvert.DeserializeObject(item.Object.ToString()) : item.Object;
                                     // The invitation link is set only when an Invitation entry
                                     // exists; otherwise it stays unset and no error is raised.
-                                    accept.AcceptInvitationLink = linkBuilder.BuildAcceptInvitationLink(invitation.Token);
+                                    accept.AcceptInvitationLink = linkBuilder.BuildAcceptInvitationLink((string)invitation.Token);
                                     break;
 
                                 default: break;
@@ -204,7 +204,7 @@ namespace Assemble.Common.Services.Services
 
                                 case "User":
                                     dynamic user = item.Object is string ? Newtonsoft.Json.JsonConvert.DeserializeObject(item.Object.ToString()) : item.Object;
-                                    confirm.User = new HubServiceNotificationUser(user.Name, user.Email);
+                                    confirm.User = new HubServiceNotificationUser((string)user.Name, (string)user.Email);
                                     break;
 
                                 default: break;

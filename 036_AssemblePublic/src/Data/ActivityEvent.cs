@@ -15,7 +15,7 @@ namespace Assemble.Public.Data
         public List<string> PropertyColumnNames => ActivityFunctions.GetPropertyColumnNames(this);
         
         [JsonIgnore]
-        public override object Target { get; set; }
+        public override string Target { get; set; }
 
         /// <summary>
         /// Built from the event on first read and cached, so later changes to the event do not

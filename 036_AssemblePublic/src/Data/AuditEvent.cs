@@ -149,7 +149,7 @@ namespace Assemble.Public.Data
         /// <value>
         /// The target.
         /// </value>
-        public virtual object Target { get; set; }
+        public virtual string Target { get; set; }
 
         /// <summary>
         /// Initializes a new instance of the <see cref="AuditEvent"/> class.

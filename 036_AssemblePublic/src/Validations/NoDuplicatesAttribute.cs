@@ -29,7 +29,7 @@ namespace Assemble.Public.Validations
                 return ValidationResult.Success;
             }
 
-            return new ValidationResult("Cannot have duplicate values.");
+            return new ValidationResult(ErrorMessage ?? "Cannot have duplicate values.");
         }
     }
 }

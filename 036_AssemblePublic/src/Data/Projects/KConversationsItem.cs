@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+
 namespace Assemble.Public.Data.Projects;
 
 public class KConversationsItem

@@ -1,4 +1,4 @@
-using Assemble.Public.Data.Details.DetailsProperty;
+using static Assemble.Public.Data.Details.DetailsProperty;
 
 namespace Assemble.Public.Data.Projects
 {

@@ -1,15 +1,15 @@
 namespace Assemble.Common.Dto.Notifications
 {
     /// <summary>
-    /// Members without explicit values are numbered 0 to 13 in declaration order. Inserting a
+    /// Members without explicit values are numbered 0 to 14 in declaration order. Inserting a
     /// member before the end renumbers every member after it.
     /// </summary>
     public enum NotificationActionDtoEnum
     {
         AddProjectUser,
-        CreateModelVersion,
+        CreateVersion,
         CreateUser,
-        AddProject,
+        CreateProject,
         InviteUser,
         WelcomeUser,
         AcceptInvitation,
@@ -20,6 +20,7 @@ namespace Assemble.Common.Dto.Notifications
         NotifyAssemble,
         UpdateGlobalAssembleProperty,
         UpdateProjectAssembleProperty,
+        ConfirmAccept,
 
         /// <summary>
         /// TestTls is fixed at 1000, so adding regular members does not move it.
