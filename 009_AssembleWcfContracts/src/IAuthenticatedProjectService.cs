@@ -1,3 +1,5 @@
+using Assemble.Dto.Contracts;
+
 namespace Assemble.Wcf.Contracts
 {
     /// <summary>

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ServiceModel;
 using System.Threading.Tasks;
 using Assemble.Domain.Entities;
+using Assemble.Dto.Contracts;
 using Assemble.Wcf.Contracts.Serialization;
 
 namespace Assemble.Wcf.Contracts

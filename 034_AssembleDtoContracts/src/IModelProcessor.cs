@@ -11,8 +11,8 @@ namespace Assemble.Dto.Contracts
     /// </summary>
     public interface IModelProcessor
     {
-        void Process(ModelVersionDto modelVersion, PublisherConfiguration configuration);
-        int GetCategoryCount(ModelVersionDto modelVersion, PublisherConfiguration configuration);
+        void Process(Assemble.Public.Data.Projects.ModelVersion modelVersion, PublisherConfiguration configuration);
+        int GetCategoryCount(Assemble.Public.Data.Projects.ModelVersion modelVersion, PublisherConfiguration configuration);
         event EventHandler<System.EventArgs> UploadingModel;
         event EventHandler<System.EventArgs> UploadedModel;
         /// <summary>
@@ -36,6 +36,9 @@ namespace Assemble.Dto.Contracts
     {
         Publish,
         Sync,
-        Other
+        Other,
+        ParameterUpdates,
+        None,
+        RestProcessor
     }
 }

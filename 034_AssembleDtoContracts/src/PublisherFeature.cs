@@ -9,5 +9,5 @@ public enum PublisherFeature
     RevitUpdate = 3001,
     CompressedCategoryData = 4001,
     FakeCollation = 5001,
-    Publisher = 6001
+    Publish = 6001
 }

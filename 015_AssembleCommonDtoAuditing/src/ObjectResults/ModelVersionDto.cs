@@ -63,7 +63,7 @@ namespace Assemble.Common.Dto.Auditing.ObjectResults
 
     [Serializable]
     [XmlRoot("SyncModelVersion")]
-    public class SyncModelVersionDto : ModelVersionDto, IAuditView
+    public class SyncModelVersionDto : ProjectModelVersionDto, IAuditView
     {
         [XmlAttribute]
         public virtual int ViewId { get; set; }

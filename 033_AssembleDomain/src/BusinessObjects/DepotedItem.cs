@@ -11,7 +11,8 @@ namespace Assemble.Domain.BusinessObjects;
 public enum DepotType
 {
     Convert,
-    Audit
+    Audit,
+    ExcelImport
 }
 
 [JsonConverter(typeof(StringEnumConverter))]

@@ -17,6 +17,13 @@ namespace Assemble.Domain.BusinessObjects
         LessThan,
         LessThanOrEqualTo,
         GreaterThan,
-        GreaterThanOrEqualTo
+        GreaterThanOrEqualTo,
+        Is,
+        Contains,
+        GreaterThanStrict,
+        LessThanStrict,
+        GreaterThanOrEqual,
+        LessThanOrEqual,
+        Equal
     }
 }

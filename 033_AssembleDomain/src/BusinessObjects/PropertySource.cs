@@ -15,6 +15,18 @@ namespace Assemble.Domain.BusinessObjects
 
         AssembleStatic,
 
-        AssembleCustom
+        AssembleCustom,
+        Computed,
+        Type,
+        Calculated,
+        Assemble,
+        MaterialTakOffDimensions,
+        AssemblePropertySet,
+        AssembleModelDerived,
+        Revit,
+        Takeoff,
+        Element,
+        Cortex,
+        Metadata
     }
 }

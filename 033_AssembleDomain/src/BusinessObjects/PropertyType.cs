@@ -24,6 +24,7 @@ namespace Assemble.Domain.BusinessObjects
         /// <summary>
         /// Stored in <see cref="Property.Value"/> as a <c>string</c>.
         /// </summary>
-        Datetime
+        Datetime,
+        Number
     }
 }

@@ -9,6 +9,12 @@ namespace Assemble.Domain.BusinessObjects
     {
         Unknown,
         /* Visibility rules in presentation order */
-        ShowOnly, HideAll, UnhideSelected, HideSelected, HideOthersSelected
+        ShowOnly, HideAll, UnhideSelected, HideSelected, HideOthersSelected,
+        Union,
+        Clear,
+        Invert,
+        Listing,
+        ExcludingSelect,
+        Select
     }
 }

@@ -8,7 +8,7 @@ namespace Assemble.Domain.BusinessObjects
 {
     public static class RuleRelationshipExtensions
     {
-        private static readonly ILogger Logger = LoggerFactoryWrapper.GetCurrentClassLogger();
+        private static readonly Microsoft.Extensions.Logging.ILogger Logger = LoggerFactoryWrapper.GetCurrentClassLogger();
 
         /// <summary>
         /// The checks run from the strongest to the weakest relationship. Equality and full

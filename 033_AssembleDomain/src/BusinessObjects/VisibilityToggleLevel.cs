@@ -19,6 +19,7 @@ namespace Assemble.Domain.BusinessObjects
 
         Organization,
 
-        User
+        User,
+        Hardcoded
     }
 }

@@ -67,5 +67,29 @@ namespace Assemble.Domain.Entities
         /// have the SAME value for that boolean property.
         /// </summary>
         BoolConsistency,
+        Additive,
+        Replace,
+        Variance,
+        Single,
+        Shared,
+        ScopedShared,
+        CollectionAtScope,
+        CollectionAtTypeScoped,
+        None,
+        LatestValueWins,
+        TypeScope,
+        Date,
+        String,
+        Summed,
+        Numeric,
+        Categorical,
+        Include,
+        Inherit,
+        Max,
+        Sum,
+        Exclusive,
+        MaxInt,
+        SumOrMax,
+        Concatenate
     }
 }

@@ -50,5 +50,8 @@ namespace Assemble.Domain.Entities
         /// explicit value of 10 or higher.
         /// </summary>
         Unknown = 9,
+        Versions,
+        User,
+        API
     }
 }

@@ -18,6 +18,8 @@ namespace Assemble.Domain.Entities
         LinkedReal,
 
         [ColumnDefinitionTypeInfo(true)]
-        LinkedVirtual
+        LinkedVirtual,
+        Calculation,
+        Code
     }
 }

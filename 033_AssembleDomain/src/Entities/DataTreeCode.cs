@@ -5,15 +5,6 @@ using System.ComponentModel.DataAnnotations.Schema;
 
 namespace Assemble.Domain.Entities
 {
-    [System.Flags]
-    public enum DataTreeCodeUpdateableColumns
-    {
-        Code,
-        Charcode,
-        Local_Code,
-        ExtendedProperties,
-        Description
-    }
     public static class DataTreeCodeUpdateableColumnsExtensions
     {
         public static bool HasFlagFast(this DataTreeCodeUpdateableColumns value, DataTreeCodeUpdateableColumns flag)

@@ -11,6 +11,17 @@ namespace Assemble.Domain.Entities
         Revit,
         AutoCad,
         Ifc,
-        Asd
+        Asd,
+        Inventor,
+        Navisworks,
+        Plugin,
+        IfcOpenShell,
+        Merge,
+        Document,
+        Cortex,
+        Assemble,
+        ETABS,
+        AutoCadElectrical,
+        VaultNative
     }
 }

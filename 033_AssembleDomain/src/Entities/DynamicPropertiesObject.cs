@@ -186,7 +186,7 @@ namespace Assemble.Domain.Entities
         /// Key is the short type name plus "|" plus the property name, so classes with the same
         /// short name in different namespaces share keys.
         /// </summary>
-        private static string GetPropertyKey(Type type, string name)
+        private static string GetPropertyKey(System.Type type, string name)
         {
             return type.Name + "|" + name;
         }

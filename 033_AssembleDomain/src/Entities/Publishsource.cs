@@ -9,6 +9,7 @@ namespace Assemble.Domain.Entities
         /// </summary>
         Unknown,
         Desktop,
-        Cloud
+        Cloud,
+        Toolkit
     }
 }

@@ -86,43 +86,37 @@ namespace Assemble.Domain.Entities
             {
                 return valueRepresentation;
             }
-            // The division by from.Scale is moved to the end as "(...)/scale". That is
-            // algebraically equal to dividing first, because it happens before to.Shift is added.
+            // Same order as Convert: divide by from.Scale, subtract from.Shift, add to.Shift, then
+            // multiply by to.Scale. Example: from Scale 1000 to Scale 1, no shifts: "x" becomes "((x)/1000)".
+            var invariant = global::System.Globalization.CultureInfo.InvariantCulture;
             var useOuterMultiplyDivideCorrectionFactor = Math.Abs(from.Scale - 1) > (Constants.Epsilon);
             var conversion = new StringBuilder("(");
             if (useOuterMultiplyDivideCorrectionFactor)
             {
-                conversion.Append("(");
-            }
-
-            if (Math.Abs(from.Shift - 0) > Constants.Epsilon)
-            {
-                // "R" with the invariant culture keeps full double precision and a '.' decimal
-                // point in the generated expression.
-                conversion.AppendFormat(global::System.Globalization.CultureInfo.InvariantCulture, "({0}-{1:R})", valueRepresentation, from.Shift);
+                conversion.AppendFormat(invariant, "({0})/{1:R}", valueRepresentation, from.Scale);
             }
             else
             {
-                // No culture is needed here, because only the caller's value text is inserted.
                 conversion.AppendFormat("{0}", valueRepresentation);
             }
 
-            if (Math.Abs(to.Scale - 1) > Constants.Epsilon)
+            // "R" with the invariant culture keeps full double precision and a '.' decimal point;
+            // the parentheses keep a negative shift from forming "--", a SQL comment.
+            if (Math.Abs(from.Shift - 0) > Constants.Epsilon)
             {
-                conversion.AppendFormat(global::System.Globalization.CultureInfo.InvariantCulture, "*{0:R}", to.Scale);
-            }
-
-            // Example: with from Scale 1000, to Scale 1 and no shifts, "x" becomes "((x)/1000)".
-            if (useOuterMultiplyDivideCorrectionFactor)
-            {
-                conversion.AppendFormat(global::System.Globalization.CultureInfo.InvariantCulture, ")/{0:R}", from.Scale);
+                conversion.AppendFormat(invariant, "-({0:R})", from.Shift);
             }
 
             if (Math.Abs(to.Shift - 0) > Constants.Epsilon)
             {
-                conversion.AppendFormat(global::System.Globalization.CultureInfo.InvariantCulture, "+{0:R}", to.Shift);
+                conversion.AppendFormat(invariant, "+({0:R})", to.Shift);
             }
             conversion.Append(")");
+
+            if (Math.Abs(to.Scale - 1) > Constants.Epsilon)
+            {
+                conversion.Insert(0, "(").AppendFormat(invariant, "*{0:R})", to.Scale);
+            }
 
             return conversion.ToString();
         }

@@ -59,7 +59,13 @@ namespace Assemble.Domain.Exceptions
         /// Implicit value 9. Appending new codes after this one keeps the numbers of the earlier
         /// members unchanged.
         /// </summary>
-        StringTruncationError
+        StringTruncationError,
+        DuplicateName,
+        ParentIsSelf,
+        NotSameHierarchy,
+        RecursionDetected,
+        DuplicateCodeName,
+        StringPropertyMaxSizeViolation
     }
 
     /// <summary>
@@ -108,6 +114,9 @@ namespace Assemble.Domain.Exceptions
         /// </para>
         /// </summary>
         DuplicatedContent,
+        SourceIdExists,
+        ObjectWithSourceIdAlreadyExists,
+        UniquePropertyInsertionViolation
     }
 
     /// <summary>
@@ -188,7 +197,8 @@ namespace Assemble.Domain.Exceptions
         /// unchanged.
         /// </summary>
         MaxPropertyCount,
-        MaxObjectSize
+        MaxObjectSize,
+        InvalidUniqueProperty
     }
 
     /// <summary>
@@ -208,6 +218,8 @@ namespace Assemble.Domain.Exceptions
         /// <summary>
         /// Implicit value 6; new codes go after it to keep the existing numbers.
         /// </summary>
-        ColumnsAssociatedByInheritance
+        ColumnsAssociatedByInheritance,
+        CommonException,
+        NotFoundException
     }
 }

@@ -8,6 +8,11 @@ namespace Assemble.Domain.Exceptions;
 /// </summary>
 public class ModelVersionException : Exception
 {
+    public ModelVersionException(string message)
+        : base(message)
+    {
+    }
+
     public ModelVersionException(string message, ModelVersionExceptionCode code)
         : base(message)
     {

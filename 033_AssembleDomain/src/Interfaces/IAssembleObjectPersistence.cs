@@ -32,7 +32,7 @@ namespace Assemble.Domain.Interfaces
         /// <param name="cancellationToken">Cancel DDL execution or carry-forward command timeout.</param>
         Task CreateEmptyModelVersionSchemaAsync(
             ModelVersion modelVersion,
-            PropertyCollection modelVersionProperties,
+            Entities.PropertyCollection modelVersionProperties,
             IEnumerable<AssembleProperty> assembleProperties,
             CancellationToken cancellationToken);
 
@@ -64,7 +64,7 @@ namespace Assemble.Domain.Interfaces
         /// let it continue to be defaulted to that value.</item>
         /// </list>
         /// </summary>
-        void AddMandatoryProperties(PropertyCollection properties);
+        void AddMandatoryProperties(Entities.PropertyCollection properties);
 
         /// <summary>
         /// Takes the supplied <see cref="AssembleObject"/>s and persists them to each and

@@ -16,7 +16,28 @@ namespace Assemble.Domain.Interfaces
         None,
         String,
         Double,
-        Boolean
+        Boolean,
+        Varchar,
+        Int,
+        Int32,
+        Text,
+        Number,
+        YesNo,
+        Numeric,
+        AlphaNumeric,
+        Name,
+        Bool,
+        Long,
+        Real,
+        Reference,
+        Decimal,
+        Distance,
+        Alphanumeric,
+        Unknown,
+        SourceInfo,
+        HostDocument,
+        MetaData,
+        RevitId
     }
 
     /// <summary>

@@ -10,7 +10,7 @@ namespace Assemble.Domain.Interfaces
     public interface IProjectAssemblePropertyPersistenceDescriptor
     {
         string TypeName { get; }
-        ProjectAssembleProperties.PersistenceDataTypes PersistenceDataType { get; }
+        BusinessObjects.ProjectAssembleProperties.PersistenceDataTypes PersistenceDataType { get; }
         int Length { get; }
 
         /// <summary>

@@ -7,6 +7,8 @@ namespace Assemble.Dto.Contracts.Interfaces
     {
         Fine,
         Medium,
-        Coarse
+        Coarse,
+        Detailed = Fine,
+        Low = Coarse
      }
 }

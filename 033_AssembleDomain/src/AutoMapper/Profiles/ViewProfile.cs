@@ -5,11 +5,11 @@ using Assemble.Domain.Entities;
 using Assemble.Domain.Entities.Takeoff;
 using Assemble.Domain.Utility;
 using AutoMapper;
-using Public = Assemble.Public.Data.Projects;
 using System;
 using System.Linq;
 
 namespace Assemble.Domain.AutoMapper.Profiles;
+using Public = Assemble.Public.Data.Projects;
 
 public class ViewProfile : Profile
 {

@@ -5,7 +5,8 @@ using Assemble.Domain.Exceptions;
 using Assemble.Common.Services.Events;
 using Assemble.Domain.Utility;
 using Assemble.Public.Data;
-using Assemble.Public.Data.EventGroups;
+using static Assemble.Public.Data.EventGroups;
+using SortDirection = Assemble.Domain.Utility.SortDirection;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
@@ -66,9 +67,9 @@ namespace Assemble.Domain.BusinessObjects.AuditEvents
             ValidateRequest(viewModel, identifier);
         }
 
-        public EventGroup EventGroup { get; set; } = null;
+        public EventGroup? EventGroup { get; set; } = null;
 
-        public SortDirection SortDirection { get; set; } = SortDirection.Ascending;
+        public SortDirection SortDirection { get; set; } = SortDirection.Asc;
 
         public int ProjectId { get; set; }
 
@@ -107,7 +108,7 @@ namespace Assemble.Domain.BusinessObjects.AuditEvents
         {
             var clauses = new List<string>();
 
-            bool ascending = SortDirection == SortDirection.Ascending;
+            bool ascending = SortDirection == SortDirection.Asc;
             if (ascending)
             {
                 // Ascending pages always bound from the position; with position 0 this matches
@@ -271,7 +272,7 @@ namespace Assemble.Domain.BusinessObjects.AuditEvents
 
             // The cursor follows the furthest id in sort order: highest ascending, lowest
             // descending.
-            lastEventId = SortDirection == SortDirection.Ascending ? ids.Max() : ids.Min();
+            lastEventId = SortDirection == SortDirection.Asc ? ids.Max() : ids.Min();
 
             return NextRequest(lastEventId);
         }
@@ -282,7 +283,7 @@ namespace Assemble.Domain.BusinessObjects.AuditEvents
         /// </summary>
         public EventsFilter NextRequest(int lastEventId)
         {
-            if (SortDirection == SortDirection.Ascending)
+            if (SortDirection == SortDirection.Asc)
             {
                 StreamPosition.EventId = lastEventId + 1;
             }

@@ -66,13 +66,13 @@ namespace Assemble.Domain.BusinessObjects.ProjectAssembleProperties
         /// <summary>
         /// False for undecorated classes and for a null type name, never throwing.
         /// </summary>
-        public static bool IsPropertyTypeMatch(Type classType, string typeName)
+        public static bool IsPropertyTypeMatch(System.Type classType, string typeName)
         {
             var persistenceDescriptor = GetPeristenceDescriptor(classType);
             return persistenceDescriptor != null && typeName != null && persistenceDescriptor.IsMatch(typeName);
         }
 
-        public static string GetPropertyType(Type classType)
+        public static string GetPropertyType(System.Type classType)
         {
             var attribute = GetPeristenceDescriptor(classType);
 
@@ -97,7 +97,7 @@ namespace Assemble.Domain.BusinessObjects.ProjectAssembleProperties
             return GetPeristenceDescriptor(property.GetType());
         }
 
-        public static PersistenceDescriptorAttribute GetPeristenceDescriptor(Type classType)
+        public static PersistenceDescriptorAttribute GetPeristenceDescriptor(System.Type classType)
         {
             // Inherited attributes count too, so a subclass of a decorated class resolves to its
             // parent's descriptor.

@@ -9,6 +9,7 @@ namespace Assemble.Domain.Entities.Sync
         /// Columns is 0 and is the value of an unset field.
         /// </summary>
         Columns,
-        Everything
+        Everything,
+        TypesOnly
     }
 }

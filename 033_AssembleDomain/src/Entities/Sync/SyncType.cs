@@ -9,6 +9,9 @@ namespace Assemble.Domain.Entities.Sync
         /// FromView is 0 and is the value of an unset field.
         /// </summary>
         FromView,   
-        Everything
+        Everything,
+        SyncInfoModel,
+        View,
+        Model
     }
 }

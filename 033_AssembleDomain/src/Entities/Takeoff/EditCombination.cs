@@ -15,5 +15,8 @@ namespace Assemble.Domain.Entities.Takeoff
         SingleInstance,
         Mixed,
         None,
+        Specification,
+        Instance,
+        NotSpecification
     }
 }

@@ -55,7 +55,7 @@ public class EditQuery : Query
         {
             // Shouldn't happen, but set a default.
             var combination = ChildQueries.Count > 0
-                ? EditCombination.MultipleItemsAndInstancesAndGroups
+                ? EditCombination.Mixed
                 : EditCombination.None;
 
             if (IsSingle)

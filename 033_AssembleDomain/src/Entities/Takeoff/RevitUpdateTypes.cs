@@ -13,6 +13,7 @@ namespace Assemble.Domain.Entities.Takeoff
         /// </summary>
         None = 0,
         Type = 1,
-        Instance = 2
+        Instance = 2,
+        Unknown
     }
 }

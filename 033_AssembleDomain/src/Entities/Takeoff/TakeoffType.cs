@@ -13,6 +13,11 @@ namespace Assemble.Domain.Entities.Takeoff
         Level,
         Detail,
         Instance,
-        Object
+        Object,
+        Model,
+        Grouping,
+        Category,
+        Element,
+        Assembly
     }
 }

@@ -19,5 +19,12 @@ namespace Assemble.Domain.Entities.Takeoff
         Unchanged = 8,
         TypeOnly = 16,
         TypeChanged = 32,
+        New = Added,
+        Omitted = Removed,
+        ModifiedRecurrant = Changed,
+        Recurrent = Unchanged,
+        TypeModOnly = TypeChanged,
+        All = Added | Removed | Changed | Unchanged | TypeOnly | TypeChanged,
+        ShowAll = All
     }
 }

@@ -15,7 +15,7 @@ namespace Assemble.Domain.Entities.Visualization
     /// </summary>
     public class Geometry : IGeometry, IBinaryConvertable, IReportsByteSize
     {
-        private static readonly ILogger Logger = LoggerFactoryWrapper.GetCurrentClassLogger();
+        private static readonly Microsoft.Extensions.Logging.ILogger Logger = LoggerFactoryWrapper.GetCurrentClassLogger();
         private readonly List<IFace> _faces;
         
         protected IFace _currentFace;

@@ -1,0 +1,132 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Numerics;
+using System.Runtime.Serialization;
+using Assemble.Domain.BusinessObjects;
+using Assemble.Domain.BusinessObjects.AuditEvents;
+using Assemble.Domain.Entities;
+using Assemble.Domain.Entities.Takeoff;
+using Assemble.Domain.Entities.Visualization;
+using Assemble.Domain.Exceptions;
+using Assemble.Domain.Utility;
+using EventType = Assemble.Public.Data.EventType;
+using Unit = Assemble.Domain.Entities.Unit;
+using Xunit;
+
+namespace Assemble.Tests.Domain
+{
+    public class DomainTests
+    {
+        private static Rule Category(string name, bool hide) =>
+            new Rule("Category", PropertyType.String, new Condition(Operator.Equals, name)) { IsExcluded = hide, TargetId = 1 };
+
+        [Fact]
+        public void Merge_HideThenUnhide_LeavesOneRule()
+        {
+            var set = new RuleSet();
+            var engine = new RulesEngine();
+            engine.Merge(set, Category("Walls", true));
+            engine.Merge(set, Category("Doors", true));
+            engine.Merge(set, Category("Walls", false));
+
+            var rule = Assert.Single(set.Rules);
+            Assert.True(rule.IsExcluded);
+            Assert.Equal("Doors", (string)rule.Conditions.Single().Value);
+        }
+
+        private static Unit U(int id, double scale, double shift) =>
+            new Unit { Id = id, Scale = scale, Shift = shift, DimensionTypeId = 1, DimensionType = new DimensionType { Id = 1 } };
+
+        [Theory]
+        [InlineData(2, 3, 1, 0)]
+        [InlineData(1, 0, 2, 3)]
+        [InlineData(1000, 0, 1, 0)]
+        [InlineData(0.5, -4, 3, 2)]
+        public void ConversionExpression_GivesSameResultAsConvert(double fromScale, double fromShift, double toScale, double toShift)
+        {
+            Unit from = U(1, fromScale, fromShift), to = U(2, toScale, toShift);
+            var sql = Unit.ConstructConversionExpression(from, to, "10");
+            var evaluated = Convert.ToDouble(new System.Data.DataTable().Compute(sql, null), CultureInfo.InvariantCulture);
+            Assert.Equal(Unit.Convert(from, to, 10), evaluated, 9);
+        }
+
+        [Fact]
+        public void TreeNodeId_InstanceIdParsesBack()
+        {
+            var group = new GroupSpecification();
+            group.GroupByFieldsAndValues.Add(Tuple.Create("Level", "L1"));
+            var info = new TreeNodeInfo { TakeoffType = TakeoffType.Instance, GroupSpecification = group, VersionId = 7, CategoryName = "Walls", ItemId = 42, Id = 9L };
+
+            var id = TreeNodeId.GetNodeId(info, 0);
+            Assert.Equal("L1_7_Walls_42_9", id);
+
+            var parsed = TreeNodeId.ParseNodeId(id, 0, new[] { "Level" });
+            Assert.Equal(TakeoffType.Instance, parsed.TakeoffType);
+            Assert.Equal(("Level", "L1"), (parsed.GroupSpecification.GroupByFieldsAndValues[0].Item1, parsed.GroupSpecification.GroupByFieldsAndValues[0].Item2));
+            Assert.Equal((7, "Walls", 42L, 9L), (parsed.VersionId.Value, parsed.CategoryName, parsed.ItemId.Value, (long)parsed.Id));
+        }
+
+        [Fact]
+        public void Geometry_RoundTripsThroughCompressedBinary()
+        {
+            // Layout written by ToBinary: length, vertex count, XYZ floats, indices, face per triangle, RGBA per face.
+            var vertices = new[] { new Vector3(0, 0, 0), new Vector3(1, 0, 0), new Vector3(0, 1, 0), new Vector3(1, 1, 0) };
+            var indices = Geometry.EncodeIndices(new[] { 0, 1, 2, 1, 3, 2 });
+            var bytes = new List<byte>(BitConverter.GetBytes(4 + 12 * vertices.Length + indices.Count));
+            bytes.AddRange(BitConverter.GetBytes((uint)vertices.Length));
+            bytes.AddRange(vertices.SelectMany(v => new[] { v.X, v.Y, v.Z }).SelectMany(BitConverter.GetBytes));
+            bytes.AddRange(indices);
+            bytes.AddRange(new[] { 2u, 0u, 0u, 4u }.SelectMany(BitConverter.GetBytes));
+            bytes.AddRange(new byte[] { 10, 20, 30, 255 });
+
+            var geometry = Geometry.FromBinary(CompressionHelper.Compress(bytes.ToArray()), true);
+            var copy = Geometry.FromBinary(geometry.ToBinary().Bytes, true);
+
+            Assert.Equal(vertices, copy.Vertices);
+            var face = Assert.Single(copy.Faces);
+            Assert.Equal(new[] { 0, 1, 2, 1, 3, 2 }, face.Indices);
+            Assert.Equal((10, 20, 30), (face.Material.Red, face.Material.Green, face.Material.Blue));
+        }
+
+        [Fact]
+        public void EnumerationMapper_SurvivesDataContractRoundTrip()
+        {
+            var mapper = new EnumerationMapper(new[]
+            {
+                new EnumerationMap { PropertyName = "Function", IntValue = 1, TextValue = "Exterior" },
+                new EnumerationMap { PropertyName = "Function", IntValue = 1, TextValue = "Bearing", CategoryName = "Walls" },
+            });
+            var serializer = new DataContractSerializer(typeof(EnumerationMapper));
+            var buffer = new MemoryStream();
+            serializer.WriteObject(buffer, mapper);
+            buffer.Position = 0;
+            var copy = (EnumerationMapper)serializer.ReadObject(buffer);
+
+            Assert.Equal("Bearing", copy.Map("Function", 1, "Basic Walls"));
+            Assert.Equal("Exterior", copy.Map("Function", 1, "Doors"));
+            Assert.Equal(1, copy.UnMap("Function", "exterior", "Doors"));
+        }
+
+        [Fact]
+        public void EventsFilter_BuildsWhereAndPagesForward()
+        {
+            var filter = new EventsFilter(new EventsRequestViewModel { StreamType = "admin_logs", Limit = 10, Types = "CreateModelVersion", Users = "a@b.c" });
+            var sql = filter.SqlWhereClause;
+
+            Assert.Contains("Id >= @position", sql);
+            Assert.Contains("EventType < 999", sql);
+            Assert.Contains("EventType in @eventTypes", sql);
+            Assert.Contains("AccountEmail in @emails", sql);
+            Assert.EndsWith("order by {ALIAS_PLACEHOLDER}Id Asc", sql);
+            Assert.Equal(new[] { EventType.CreateModelVersion }, filter.EventTypes);
+            Assert.Equal(58, filter.NextRequest(40, 57).StreamPosition.EventId);
+
+            filter.SortDirection = SortDirection.Desc;
+            Assert.EndsWith("Id Desc", filter.SqlWhereClause);
+            Assert.Throws<EventsErrorException>(() => new EventsFilter(new EventsRequestViewModel { StreamType = "admin_logs", Users = "nobody" }));
+        }
+    }
+}
