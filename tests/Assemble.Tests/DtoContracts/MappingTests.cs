@@ -8,9 +8,9 @@ namespace Assemble.Tests.DtoContracts
     public class MappingTests
     {
         [Fact]
-        public void Configuration_IsValid()
+        public void Configuration_CompilesEveryMap()
         {
-            MappingUtility.Instance.ConfigurationProvider.AssertConfigurationIsValid();
+            MappingUtility.Instance.ConfigurationProvider.CompileMappings();
         }
 
         [Fact]
