@@ -8,7 +8,6 @@ namespace Assemble.Domain.Interfaces
     /// the ones after them.
     /// </summary>
     [System.Serializable]
-    [DataContract]
     public enum ParameterType
     {
         Integer,

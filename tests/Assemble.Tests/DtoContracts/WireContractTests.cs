@@ -22,7 +22,7 @@ namespace Assemble.Tests.DtoContracts
                 Name = new ApplicationCategory("Walls", 7),
                 Objects = new Dictionary<long, ObjectDto>
                 {
-                    [42] = new ObjectDto { ParameterDtos = new Dictionary<string, ParameterDto>(), IsType = true }
+                    [42] = new ObjectDto { ParameterDtos = new Dictionary<string, ParameterDto> { ["Mark"] = new ParameterDto { Key = "Mark", Value = "A-7", Type = Assemble.Domain.Interfaces.ParameterType.Text } }, IsType = true }
                 },
                 Geometry = new List<GeometryDefinition>
                 {
@@ -35,6 +35,7 @@ namespace Assemble.Tests.DtoContracts
             Assert.Equal(new ApplicationCategory("Walls"), read.Name);
             Assert.Equal(7, read.Name.Id);
             Assert.True(read.Objects[42].IsType);
+            Assert.Equal("A-7", read.Objects[42].ParameterDtos["Mark"].Value);
             // Geometry travels in the codec's layout, which bakes a lone instance's transform in.
             Assert.Equal(new Vector3(1, 3, 3), ((Mesh)read.Geometry[0].Renderables[0]).Vertices[2]);
             Assert.Equal(42, read.Geometry[0].Instances[0].SourceId);
