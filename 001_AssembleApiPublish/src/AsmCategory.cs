@@ -1,7 +1,8 @@
 using System.Collections.Generic;
 using System.Linq;
 using Assemble.Wcf.Contracts;
-using Assemble.Wcf.Contracts.Interfaces;
+using Assemble.Dto.Contracts;
+using Assemble.Dto.Contracts.Interfaces;
 
 namespace Assemble.Api.Publish
 {

@@ -16,7 +16,7 @@ namespace Assemble.Api.Publish
         {
             Name = prop.Name;
             Value = prop.Value;
-            Type = prop.Type;
+            Type = (ParameterType)prop.Type;
             // Units become spaced words split at capitals; no unit gives an empty string, not
             // null.
             UnitType = prop.Unit == AssembleUnit.None ? "" : prop.Unit.ToString().SplitUpperCaseToString();

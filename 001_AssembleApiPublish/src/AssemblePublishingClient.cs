@@ -4,7 +4,7 @@ using Assemble.Public.Data.Geometry;
 using Assemble.Public.Data.Projects;
 using Assemble.Public.Publish;
 using Assemble.Wcf.Contracts;
-using Assemble.Wcf.Contracts.Core;
+using Assemble.Dto.Contracts;
 using AutoMapper;
 using NLog;
 using System;
@@ -31,6 +31,8 @@ namespace Assemble.Api.Publish
         /// </summary>
         public static bool AutoMapperInitialized { get; set; }
 
+        internal static IMapper Mapper { get; private set; }
+
         /// <summary>
         /// Do not call this version of the constructor, but rather pass an instance of IPublishService
         /// For testing or other purposes
@@ -42,7 +44,7 @@ namespace Assemble.Api.Publish
             // caller sets the flag.
             if (!AutoMapperInitialized)
             {
-                Mapper.Initialize(cfg => cfg.AddProfile<PublisherDomainMappingProfile>());
+                Mapper = new MapperConfiguration(cfg => cfg.AddProfile<PublisherDomainMappingProfile>()).CreateMapper();
             }
 
             PublishService = publishService;
@@ -65,6 +67,22 @@ namespace Assemble.Api.Publish
         public AssemblePublishingClient(Uri siteUrl)
             : this(new DtoPublishService(siteUrl))
         { }
+
+        /// <summary>
+        /// The publishers' constructor: the host the add-in runs in and the add-in's file version.
+        /// </summary>
+        public AssemblePublishingClient(Common.Publisher.AddInHostInfo hostInfo, string version)
+            : this(new DtoPublishService())
+        {
+            HostInfo = hostInfo;
+            Version = version;
+        }
+
+        public Common.Publisher.AddInHostInfo HostInfo { get; private set; }
+
+        public string Version { get; private set; }
+
+        public IPublishRestfulService PublishRestfulService => PublishService as IPublishRestfulService;
 
         /// <summary>
         /// Initializes the client with credential for Authorization
@@ -114,7 +132,22 @@ namespace Assemble.Api.Publish
             return await ThreadExtensions.RunAsThread(() => this.GetOrCreateProject(projectName));
         }
 
-        private IAssembleProject GetOrCreateProject(string projectName)
+        public async Task<IAssembleProject> GetOrCreateProjectAsync(string projectName, string projectJobCode, string projectDescription)
+        {
+            return await ThreadExtensions.RunAsThread(() => this.GetOrCreateProject(projectName, projectJobCode, projectDescription));
+        }
+
+        public Task<bool> GetIsAtOrOverLicenseAsync()
+        {
+            return ThreadExtensions.RunAsThread(() => PublishRestfulService.GetIsAtOrOverLicense());
+        }
+
+        public Task<IEnumerable<ModelView>> GetViewsForModelAsync(int modelId)
+        {
+            return ThreadExtensions.RunAsThread(() => PublishRestfulService.GetViewsForModel(modelId));
+        }
+
+        private IAssembleProject GetOrCreateProject(string projectName, string projectJobCode = null, string projectDescription = null)
         {
             // Matches on exact project name among active projects only, so a project that is not
             // active gets a new duplicate.
@@ -124,6 +157,8 @@ namespace Assemble.Api.Publish
                 project = new Project
                 {
                     ProjectName = projectName,
+                    JobCode = projectJobCode,
+                    Description = projectDescription,
                 };
 
                 var result = PublishService.CreateNewProject(project);
@@ -336,6 +371,13 @@ namespace Assemble.Api.Publish
             };
         }
 
+        public ModelVersion CreateModelVersion(IAssembleModel model, PublishVersion publishVersion)
+        {
+            var dto = CreateModelVersionDto(model, publishVersion);
+            return new ModelVersion { Guid = dto.Guid, IsMerged = dto.IsMerged, ModelVersionName = dto.Name, Comments = dto.Comments, CreatedDate = dto.CreatedDate,
+                CreatedBy = dto.CreatedBy, ModelId = dto.ParentModelId, Source = dto.Source };
+        }
+
         /// <summary>
         /// Blocking wrapper for the whole flow. Wait(cancel) throws OperationCanceledException on
         /// cancellation, and a fault comes out as an AggregateException.
@@ -543,8 +585,8 @@ namespace Assemble.Api.Publish
                     {
                         Name = prop.Name,
                         Value = prop.Value,
-                        Type = prop.Type,
-                        UnitType = prop.Unit.ToString().SplitCamelCase(),
+                        Type = (Domain.Interfaces.ParameterType)prop.Type,
+                        UnitType = prop.Unit.ToString().SplitUpperCaseToString(),
                         SourceParameterGroup = prop.Group
                     };
                 }

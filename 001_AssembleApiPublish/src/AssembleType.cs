@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using Assemble.Public.Publish;
-using Assemble.Wcf.Contracts.Interfaces;
+using Assemble.Dto.Contracts.Interfaces;
 
 namespace Assemble.Api.Publish
 {

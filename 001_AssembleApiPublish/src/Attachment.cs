@@ -1,5 +1,5 @@
 using System.IO;
-using Assemble.Wcf.Contracts.Interfaces;
+using Assemble.Dto.Contracts.Interfaces;
 
 namespace Assemble.Api.Publish
 {

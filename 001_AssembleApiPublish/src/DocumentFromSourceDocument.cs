@@ -7,7 +7,8 @@ using Assemble.Domain.Entities;
 using Assemble.Domain.Interfaces;
 using Assemble.Public.Publish;
 using Assemble.Wcf.Contracts;
-using Assemble.Wcf.Contracts.Interfaces;
+using Assemble.Dto.Contracts;
+using Assemble.Dto.Contracts.Interfaces;
 using NLog;
 
 namespace Assemble.Api.Publish

@@ -1,4 +1,5 @@
 using Assemble.Wcf.Contracts;
+using Assemble.Dto.Contracts;
 using System.Linq;
 
 namespace Assemble.Api.Publish

@@ -11,12 +11,12 @@ using Assemble.Domain.Entities;
 using Assemble.Public.Data.Projects;
 using Assemble.Wcf.Client;
 using Assemble.Wcf.Contracts;
-using Assemble.Wcf.Contracts.Core;
-using Assemble.Wcf.Contracts.EventArgs;
+using Assemble.Dto.Contracts;
+using Assemble.Dto.Contracts.EventArgs;
 using Model = Assemble.Public.Data.Projects.Model;
 using ModelVersion = Assemble.Public.Data.Projects.ModelVersion;
 using Project = Assemble.Public.Data.Projects.Project;
-using VersionCheck = Assemble.Wcf.Contracts.VersionCheck;
+using VersionCheck = Assemble.Dto.Contracts.VersionCheck;
 
 namespace Assemble.Api.Publish
 {
@@ -24,11 +24,13 @@ namespace Assemble.Api.Publish
     /// Wraps a project service client and re-raises its connection events as its own, so
     /// subscribers see this instance as the sender.
     /// </summary>
-    class DtoPublishService : IPublishService
+    class DtoPublishService : IPublishService, IPublishRestfulService, IAuthenticatedPublishService
     {
         private readonly IAuthenticatedProjectService _service;
         private readonly Uri _siteUri;
         private UserCredential _userCredential;
+        private static IMapper Mapper => AssemblePublishingClient.Mapper;
+        private Dictionary<string, string> _authCookies;
 
         /// <summary>
         /// Every other constructor chains here, so the client exists and the event forwarding is
@@ -242,13 +244,13 @@ namespace Assemble.Api.Publish
             return _service.GetVersionsForModel(new DtoStream<int>(modelId)).Select(Mapper.Map<ModelVersion>);
         }
 
-        public Guid UploadModel(Assemble.Wcf.Contracts.ModelVersionDto modelVersion)
+        public Guid UploadModel(Assemble.Dto.Contracts.ModelVersionDto modelVersion)
         {
             ThrowIfNotAuthorized();
-            return _service.UploadModel(new DtoStream<Assemble.Wcf.Contracts.ModelVersionDto>(modelVersion));
+            return _service.UploadModel(new DtoStream<Assemble.Dto.Contracts.ModelVersionDto>(modelVersion));
         }
 
-        public async Task<bool> UploadCategoryAsync(Assemble.Wcf.Contracts.CategoryDto category, int categorySequenceNum)
+        public async Task<bool> UploadCategoryAsync(Assemble.Dto.Contracts.CategoryDto category, int categorySequenceNum)
         {
             ThrowIfNotAuthorized();
             return await _service.UploadCategoryAsync(new CategoryDtoStream(category), categorySequenceNum);
@@ -257,10 +259,106 @@ namespace Assemble.Api.Publish
         /// <summary>
         /// This is the only upload call that does not check for authorization first.
         /// </summary>
-        public Task<bool> CompleteModelProcessingAsync(Assemble.Wcf.Contracts.ModelVersionDto modelVersion)
+        public Task<bool> CompleteModelProcessingAsync(Assemble.Dto.Contracts.ModelVersionDto modelVersion)
         {
-            return _service.CompleteModelProcessingAsync(new DtoStream<Assemble.Wcf.Contracts.ModelVersionDto>(modelVersion));
+            return _service.CompleteModelProcessingAsync(new DtoStream<Assemble.Dto.Contracts.ModelVersionDto>(modelVersion));
         }
 
-    }
+    
+        #region IPublishRestfulService and IAuthenticatedPublishService over the project service
+
+        public bool ValidateUrl() => _service.ValidateUrl();
+
+        public bool Connect(bool authenticate, string clientId) => _service.Connect(new DtoStream<bool>(authenticate));
+
+        public void AsyncConnect(Action<bool> callback, bool authenticate) => _service.AsyncConnect(callback, authenticate);
+
+        public bool UpdateRequired() => !CheckVersion().IsCurrent;
+
+        /// <summary>
+        /// The project service has no sign-out: the credentials and cookies held for it are dropped.
+        /// </summary>
+        public bool Logout()
+        {
+            _userCredential = null;
+            _authCookies = null;
+            _service.SetCredentials(null, null);
+            return true;
+        }
+
+        public bool GetIsAtOrOverLicense() => _service.GetIsAtOrOverLicense();
+
+        public IEnumerable<ModelView> GetViewsForModel(int modelId)
+        {
+            ThrowIfNotAuthorized();
+            return _service.GetViewsForModel(new DtoStream<int>(modelId)).Select(Mapper.Map<ModelView>);
+        }
+
+        public Guid UploadModel(ModelVersion modelVersion) => UploadModel(ToDto(modelVersion));
+
+        public Task<bool> UploadCategoryAsync(Assemble.Dto.Contracts.CategoryDto category, int modelVersionId, int categorySequenceNum)
+        {
+            category.ModelVersionId = modelVersionId;
+            return UploadCategoryAsync(category, categorySequenceNum);
+        }
+
+        public Task<string> UploadCategoryStreamAsync(string name, bool end, int numBytes, byte[] stream, int categorySequenceNum) =>
+            _service.UploadCategoryStreamAsync(name, end, numBytes, stream, categorySequenceNum);
+
+        /// <summary>
+        /// The project service takes whole categories: no chunk size.
+        /// </summary>
+        public Task<long> GetCategoryChunkSize() => Task.FromResult(0L);
+
+        public Task<bool> CompleteModelProcessingAsync(ModelVersion modelVersion) => CompleteModelProcessingAsync(ToDto(modelVersion));
+
+        public VersionCheck CheckVersion(string clientVersion) => _service.CheckVersion(clientVersion);
+
+        public Task<IEnumerable<UpdateQueryInfoItem>> GetSynchronizationBatchesAsync(UpdateQueryInfo queryInfo) =>
+            Task.FromResult(_service.GetSynchronizationBatches(new DtoStream<UpdateQueryInfo>(queryInfo)));
+
+        public Task<UpdateRestDto> GetSynchronizationDataAsync(UpdateQueryInfo queryInfo)
+        {
+            var data = _service.GetSynchronizationData(new DtoStream<UpdateQueryInfo>(queryInfo));
+            return Task.FromResult(data == null ? null : new UpdateRestDto
+            {
+                QueryInfo = data.QueryInfo,
+                DataItemLists = data.DataItemLists?.Select(list => new UpdateItemListRest(list.Select(item => new UpdateItemRest
+                    { UniqueId = item.UniqueId, SourceId = item.SourceId, Updates = item.Updates, TypeName = item.TypeName }))
+                    { CategoryId = list.CategoryId, CategoryName = list.CategoryName }).ToList()
+            });
+        }
+
+        public bool SetCredentials(UserCredential userCredential)
+        {
+            SetAuthorization(userCredential);
+            return true;
+        }
+
+        /// <summary>
+        /// Kept for the caller; the project service authenticates by the credentials header, not by these cookies.
+        /// </summary>
+        public bool SetAuthCookies(Dictionary<string, string> cookies)
+        {
+            _authCookies = cookies;
+            return true;
+        }
+
+        public Dictionary<string, string> GetAuthCookies() => _authCookies;
+
+        private Assemble.Dto.Contracts.ModelVersionDto ToDto(ModelVersion modelVersion) => new Assemble.Dto.Contracts.ModelVersionDto
+        {
+            Guid = modelVersion.Guid,
+            IsMerged = modelVersion.IsMerged,
+            Name = modelVersion.ModelVersionName,
+            Comments = modelVersion.Comments,
+            CreatedDate = modelVersion.CreatedDate,
+            CreatedBy = modelVersion.CreatedBy,
+            Version = "4.21.0",
+            ParentModelId = modelVersion.ModelId,
+            Source = modelVersion.Source
+        };
+
+        #endregion
+}
 }

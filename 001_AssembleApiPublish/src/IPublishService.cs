@@ -2,7 +2,8 @@ using Assemble.Api.Auth;
 
 using Assemble.Public.Data.Projects;
 using Assemble.Wcf.Contracts;
-using Assemble.Wcf.Contracts.EventArgs;
+using Assemble.Dto.Contracts;
+using Assemble.Dto.Contracts.EventArgs;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;

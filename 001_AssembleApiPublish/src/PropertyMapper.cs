@@ -6,6 +6,7 @@ using Assemble.Domain;
 using Assemble.Domain.Interfaces;
 using Assemble.Public.Publish;
 using Assemble.Wcf.Contracts;
+using Assemble.Dto.Contracts;
 
 namespace Assemble.Api.Publish
 {
@@ -132,9 +133,9 @@ namespace Assemble.Api.Publish
                     continue;
                 }
 
-                // String values are exported as Text whatever their declared type, and that choice
+                // String values are exported as String whatever their declared type, and that choice
                 // also sets the key suffix.
-                var type = param.Value is string ? PropertyType.Text : param.Type;
+                var type = param.Value is string ? PropertyType.String : param.Type;
                 var exportName = param.Name.AppendCustomSuffix(param.IsCustom).AppendTypeSuffix(type);
 
                 // On a key clash with a different SourceParameterType, the type name goes into the
@@ -163,7 +164,7 @@ namespace Assemble.Api.Publish
                         Value = param.Value,
                         UnitType = param.Unit.ToUnitString(),
                         IsCustom = param.IsCustom,
-                        Type = type,
+                        Type = (ParameterType)type,
                         SourceStorageType = param.SourceStorageType,
                         SourceParameterGroup = param.Group,
                         SourceParameterType = param.SourceParameterType,

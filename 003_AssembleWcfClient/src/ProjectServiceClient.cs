@@ -1,5 +1,6 @@
 using Assemble.Common.Publisher;
 using Assemble.Domain.Entities;
+using Assemble.Dto.Contracts;
 using Assemble.Wcf.Contracts;
 using NLog;
 using System;
@@ -290,8 +291,8 @@ namespace Assemble.Wcf.Client
         }
 
         #region Events
-        public event EventHandler<Contracts.EventArgs.ConnectionEventArgs> Unauthenticated;
-        protected virtual void OnUnauthenticated(object sender, Contracts.EventArgs.ConnectionEventArgs e)
+        public event EventHandler<Dto.Contracts.EventArgs.ConnectionEventArgs> Unauthenticated;
+        protected virtual void OnUnauthenticated(object sender, Dto.Contracts.EventArgs.ConnectionEventArgs e)
         {
             if (Unauthenticated != null)
             {
@@ -299,8 +300,8 @@ namespace Assemble.Wcf.Client
             }
         }
 
-        public event EventHandler<Contracts.EventArgs.ConnectionEventArgs> CannotConnect;
-        protected virtual void OnCannotConnect(object sender, Contracts.EventArgs.ConnectionEventArgs e)
+        public event EventHandler<Dto.Contracts.EventArgs.ConnectionEventArgs> CannotConnect;
+        protected virtual void OnCannotConnect(object sender, Dto.Contracts.EventArgs.ConnectionEventArgs e)
         {
             if (CannotConnect != null)
             {
@@ -308,8 +309,8 @@ namespace Assemble.Wcf.Client
             }
         }
 
-        public event EventHandler<Contracts.EventArgs.ConnectionEventArgs> ServiceVersionMismatch;
-        protected virtual void OnServiceVersionMismatch(object sender, Contracts.EventArgs.ConnectionEventArgs e)
+        public event EventHandler<Dto.Contracts.EventArgs.ConnectionEventArgs> ServiceVersionMismatch;
+        protected virtual void OnServiceVersionMismatch(object sender, Dto.Contracts.EventArgs.ConnectionEventArgs e)
         {
             if (ServiceVersionMismatch != null)
             {

@@ -8,7 +8,7 @@ using System.ServiceModel.Channels;
 using System.ServiceModel.Configuration;
 using System.ServiceModel.Description;
 using System.Threading.Tasks;
-using Assemble.Wcf.Contracts.EventArgs;
+using Assemble.Dto.Contracts.EventArgs;
 using NLog;
 using CommunicationException = System.ServiceModel.CommunicationException;
 
@@ -266,17 +266,35 @@ namespace Assemble.Wcf.Client
 		public void CallUnsafe(ServiceDelegate<T> function, string endpointConfigurationName, string uri = null)
 		{
 			CreateProxy(endpointConfigurationName, uri);
-			_proxy.Open();
-			function((T)_proxy);
-			_proxy.Close();
+			try
+			{
+				_proxy.Open();
+				function((T)_proxy);
+				_proxy.Close();
+			}
+			catch (Exception e) when (!(e is FaultException))
+			{
+				// The service never answered: the pooled factory may be broken (Mono disposes its inner factory
+				// when the channel is aborted), so the next call builds a new one.
+				ClearChannelPool(endpointConfigurationName, string.IsNullOrWhiteSpace(uri) ? null : uri);
+				throw;
+			}
 		}
 
 		public async Task CallUnsafeAsync(ServiceDelegateAsync<T> function, string endpointConfigurationName, string uri = null)
 		{
 			CreateProxy(endpointConfigurationName, uri);
-			_proxy.Open();
-			await function((T)_proxy);
-			_proxy.Close();
+			try
+			{
+				_proxy.Open();
+				await function((T)_proxy);
+				_proxy.Close();
+			}
+			catch (Exception e) when (!(e is FaultException))
+			{
+				ClearChannelPool(endpointConfigurationName, string.IsNullOrWhiteSpace(uri) ? null : uri);
+				throw;
+			}
 		}
 
 		/// <summary>
@@ -395,13 +413,13 @@ namespace Assemble.Wcf.Client
 				{
 					_proxy =
 
-						GetChannelFactory(endpointConfigurationName, () => new ConfigurationChannelFactory<T>(endpointConfigurationName, config, null)).CreateChannel()
+						GetChannelFactory(endpointConfigurationName, () => CreateConfigurationChannelFactory(endpointConfigurationName, config, null)).CreateChannel()
 							as IClientChannel;
 				}
 				else
 				{
 					_proxy =
-						GetChannelFactory(endpointConfigurationName, () => new ConfigurationChannelFactory<T>(endpointConfigurationName, config,
+						GetChannelFactory(endpointConfigurationName, () => CreateConfigurationChannelFactory(endpointConfigurationName, config,
 							new EndpointAddress(new Uri(new Uri(uri), "/" + GetSvcName()).ToString())), uri).CreateChannel() as IClientChannel;
 				}
 			}
@@ -434,6 +452,30 @@ namespace Assemble.Wcf.Client
 			}
 		}
 
+		private static ChannelFactory<T> CreateConfigurationChannelFactory(string endpointConfigurationName, System.Configuration.Configuration config, EndpointAddress address)
+		{
+			try
+			{
+				return NewConfigurationChannelFactory(endpointConfigurationName, config, address);
+			}
+			catch (TypeLoadException)
+			{
+				// Mono's WCF has no ConfigurationChannelFactory: the endpoint and its binding are read from the same file.
+				var serviceModel = ServiceModelSectionGroup.GetSectionGroup(config);
+				var endpoint = serviceModel.Client.Endpoints.Cast<ChannelEndpointElement>().First(e => e.Name == endpointConfigurationName);
+				var bindings = serviceModel.Bindings[endpoint.Binding];
+				var binding = (Binding)Activator.CreateInstance(bindings.BindingType);
+				bindings.ConfiguredBindings.First(b => b.Name == endpoint.BindingConfiguration).ApplyConfiguration(binding);
+				return new ChannelFactory<T>(binding, address ?? new EndpointAddress(endpoint.Address));
+			}
+		}
+
+		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+		private static ChannelFactory<T> NewConfigurationChannelFactory(string endpointConfigurationName, System.Configuration.Configuration config, EndpointAddress address)
+		{
+			return new ConfigurationChannelFactory<T>(endpointConfigurationName, config, address);
+		}
+
 		/// <summary>
 		/// The delegate is invoked only on a pool miss, so endpoint address and timeouts are fixed
 		/// by the first call for each key.
@@ -444,7 +486,8 @@ namespace Assemble.Wcf.Client
 
 			var key = endpointConfigurationName + (String.IsNullOrWhiteSpace(uri) ? string.Empty : uri);
 
-			if (!_channelPool.TryGetValue(key, out factory))
+			// A pooled factory whose opening failed is replaced, not reused.
+			if (!_channelPool.TryGetValue(key, out factory) || factory.State != CommunicationState.Created && factory.State != CommunicationState.Opened)
 			{
 				factory = factoryCreationMethod();
 				// All four binding timeouts are forced to 24 hours, overriding whatever the

@@ -11,5 +11,6 @@ namespace Assemble.Api.Publish
         Revit = 1,
         AutoCad,
         Navisworks,
+        Rhino7,
     }
 }

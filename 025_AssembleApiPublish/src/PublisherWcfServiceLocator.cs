@@ -12,9 +12,9 @@ internal class PublisherWcfServiceLocator
 {
     private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
     private static readonly string[] AsmDomains = [".trial.example", ".stg.corp.example", ".corp.example"];
-    private readonly IPublishWcfService _publishService;
+    private readonly IPublishService _publishService;
 
-    public PublisherWcfServiceLocator([NotNull] IPublishWcfService publishService)
+    public PublisherWcfServiceLocator([NotNull] IPublishService publishService)
     {
         _publishService = publishService;
     }

@@ -44,7 +44,7 @@ namespace Assemble.Api.Forms.WebView
         private async Task SetWebView2PropertiesAndEvents(Form form, WebView2 webView, BrowserOptions options, BrowserResult browserResult)
         {
             form.SuspendLayout();
-            webView.BeginInit();
+            ((System.ComponentModel.ISupportInitialize)webView).BeginInit();
 
             webView.Dock = DockStyle.Fill;
             string webView2Folder = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\Assemble_WebView2";
@@ -123,7 +123,7 @@ namespace Assemble.Api.Forms.WebView
                 Application.ExitThread();
             };
 
-            webView.EndInit();
+            ((System.ComponentModel.ISupportInitialize)webView).EndInit();
             form.ResumeLayout(false);
             form.PerformLayout();
 

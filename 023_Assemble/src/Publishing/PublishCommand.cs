@@ -9,7 +9,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Assemble.Api;
-using Assemble.Api.Clients.OxygenAuthorizer;
 using Assemble.Api.Logging;
 using Assemble.Api.Projects;
 using Assemble.Api.Publishing;
@@ -218,7 +217,7 @@ namespace Assemble.Publishing
         var revitYearKey = !batchgroups.Key.HasValue ? "unknown" : batchgroups.Key.ToString();
         // The batch file is written into the scanned root folder and named by year, for example
         // "2017-batch.json". It stays on disk in debug mode or when the application is not found.
-        var batchFile = new FileInfo(directory.FullName + "\\" + revitYearKey + "-batch.json");
+        var batchFile = new FileInfo(System.IO.Path.Combine(directory.FullName, revitYearKey + "-batch.json"));
         File.WriteAllText(batchFile.FullName, JsonConvert.SerializeObject(batchgroups.Value, Formatting.Indented));
         var revitPath = PublishCommand.GetRevitPath(batchgroups.Key);
         if (revitPath == null)

@@ -1,4 +1,4 @@
-using System.IO.Packaging;
+using CfbStorage = OpenMcdf.Storage;
 
 namespace Assemble.Revit.StructuredStorage
 {
@@ -7,12 +7,12 @@ namespace Assemble.Revit.StructuredStorage
         /// <summary>
         /// Keeps the open storage so subclasses can enumerate its streams.
         /// </summary>
-        protected StorageStreamBase(string fileName, StorageInfo storage) : base(fileName)
+        protected StorageStreamBase(string fileName, CfbStorage storage) : base(fileName)
         {
             FileName = fileName;
             Storage = storage;
         }
 
-        public StorageInfo Storage { get; set; }
+        public CfbStorage Storage { get; set; }
     }
 }

@@ -1,7 +1,8 @@
 using System;
 using System.Linq;
 using System.Xml.Linq;
-using System.IO.Packaging;
+using OpenMcdf;
+using CfbStorage = OpenMcdf.Storage;
 using NLog;
 
 namespace Assemble.Revit.StructuredStorage
@@ -16,7 +17,7 @@ namespace Assemble.Revit.StructuredStorage
         private string _revitBuild = string.Empty;
         private string _lastSavedpath = string.Empty;
 
-        public TransmissionDataInfo(string fileName, StorageInfo storage) : base(fileName, storage)
+        public TransmissionDataInfo(string fileName, CfbStorage storage) : base(fileName, storage)
         {
             ReadStructuredStorageFile();
         }
@@ -39,12 +40,12 @@ namespace Assemble.Revit.StructuredStorage
 
             try
             {
-                var streams = Storage.GetStreams();
-                foreach (StreamInfo stream in streams)
+                var streams = Storage.EnumerateEntries().Where(e => e.Type == EntryType.Stream);
+                foreach (EntryInfo stream in streams)
                 {
                     if (stream.Name.Equals("TransmissionData", StringComparison.InvariantCultureIgnoreCase))
                     {
-                        string totalContent = StringUtility.ConvertStreamBytesToUnicode(stream);
+                        string totalContent = StringUtility.ConvertStreamBytesToUnicode(Storage.OpenStream(stream.Name));
                         // The content is split on NUL and 0x01 characters. Exactly two pieces are
                         // required, and the XML is taken from the second.
                         string[] lines = totalContent.Split(new[] { '\0', (char)1 });

@@ -1,0 +1,21 @@
+using System.Text.RegularExpressions;
+using Assemble.Public.Publish;
+
+namespace Assemble.Api.Publish
+{
+    /// <summary>
+    /// Parameter key and unit texts as the server reads them back (suffix format of 037's PersistenceExtensions).
+    /// </summary>
+    internal static class ParameterNameExtensions
+    {
+        public static string AppendCustomSuffix(this string name, bool isCustom) => isCustom ? name + "_custom" : name;
+
+        public static string AppendTypeSuffix(this string name, PropertyType type) => name + "_" + type.ToString().ToLowerInvariant();
+
+        /// <summary>"Foot" for a unit; empty for none.</summary>
+        public static string ToUnitString(this AssembleUnit unit) => unit == AssembleUnit.None ? string.Empty : unit.ToString();
+
+        /// <summary>"CubicFoot" gives "Cubic Foot".</summary>
+        public static string SplitUpperCaseToString(this string value) => Regex.Replace(value, "(?<=[a-z0-9])(?=[A-Z])", " ");
+    }
+}
