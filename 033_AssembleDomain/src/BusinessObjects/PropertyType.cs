@@ -25,6 +25,7 @@ namespace Assemble.Domain.BusinessObjects
         /// Stored in <see cref="Property.Value"/> as a <c>string</c>.
         /// </summary>
         Datetime,
-        Number
+        Number,
+        Property
     }
 }

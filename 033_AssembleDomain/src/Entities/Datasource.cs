@@ -22,6 +22,7 @@ namespace Assemble.Domain.Entities
         Assemble,
         ETABS,
         AutoCadElectrical,
-        VaultNative
+        VaultNative,
+        CitectActiveReport
     }
 }

@@ -11,6 +11,7 @@ namespace Assemble.Hub.Dto
         public int? AccountId { get; set; }
         public string Email { get; set; }
         public string Name { get; set; }
+        public bool IsOrphaned { get; set; }
         public bool HasExternalIdp { get; set; }
         public bool IsCloudAdministrator { get; set; }
         public DateTime? LastLogonDate { get; set; }

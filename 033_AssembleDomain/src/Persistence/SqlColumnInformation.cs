@@ -37,7 +37,7 @@ namespace Assemble.Domain.Persistence
         public string DataType => IsQuantity ? "quantity"
             : SqlDataType != null && SqlDataType.ToLowerInvariant().Contains("char") ? "string" : SqlDataType;
 
-        public string DataTypeDefinition => SqlDataType;
+        public string DataTypeDefinition { get; set; }
 
         /// <summary>
         /// True for SQL number types ("float", "int", "decimal(18,2)", ...), not for bit or text.

@@ -337,6 +337,10 @@ namespace Assemble.Public.Data
         [Description("Restore 3D Snapshot")]
         Restore3DSnapshot = 3211,
 
-        Bim360ImportCompleted = 3300
+        Bim360ImportCompleted = 3300,
+        ApprovedProject,
+        ModelVersionImported,
+        ModelVersionsExcelImported,
+        ModelVersionsExcelImportRequested
     }
 }

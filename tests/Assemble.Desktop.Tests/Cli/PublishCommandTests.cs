@@ -14,6 +14,7 @@ using Xunit;
 
 namespace Assemble.Desktop.Tests.Cli
 {
+    [Collection("SignInWindow")]
     public class PublishCommandTests : IDisposable
     {
         private readonly SignInSite.Server _site = new SignInSite.Server();

@@ -8,6 +8,7 @@ using Xunit;
 
 namespace Assemble.Desktop.Tests.Client
 {
+    [Collection("SignInWindow")]
     public class SignInTests : IDisposable
     {
         private readonly SignInSite.Server _site = new SignInSite.Server();
