@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Runtime.Serialization;
 using Assemble.Public.Data.Geometry;
 
@@ -68,6 +69,11 @@ namespace Assemble.Dto.Contracts
 
         [DataMember]
         public bool IsNullType { get; set; }
+
+        /// <summary>
+        /// Approximate size of the parameters in bytes, used to split a category into upload chunks.
+        /// </summary>
+        public long ByteSize => ParameterDtos?.Sum(p => 2L * (p.Key.Length + (p.Value?.Name?.Length ?? 0) + (p.Value?.Value?.ToString().Length ?? 0))) ?? 0;
     }
 
     [Serializable]

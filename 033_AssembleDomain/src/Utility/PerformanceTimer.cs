@@ -28,6 +28,7 @@ namespace Assemble.Domain.Utility
         public string Name { get; }
         public long Count { get; private set; }
         public TimeSpan Elapsed => _stopwatch.Elapsed;
+        public long TotalCount => Count + _children.Sum(c => c.TotalCount);
 
         public PerformanceTimer Time(string name)
         {
@@ -39,6 +40,12 @@ namespace Assemble.Domain.Utility
         public void IncrementCount(long count)
         {
             Count += count;
+        }
+
+        public void Remove(Func<PerformanceTimer, bool> predicate)
+        {
+            lock (_children) _children.RemoveAll(c => predicate(c));
+            foreach (var child in _children) child.Remove(predicate);
         }
 
         public void Dispose()
