@@ -4,14 +4,14 @@ using System.Text.RegularExpressions;
 
 namespace Assemble.Common.Data;
 
-public class SqlHelper
+public static class SqlHelper
 {
     /// <summary>
     /// Runs a script that uses GO separators as separate batches on one command. A failing batch
     /// throws, and the batches already run stay applied unless a transaction is passed.
     /// </summary>
     public static void ExecuteSqlQueries(
-        string sqlWithGo, 
+        this string sqlWithGo, 
         IDbConnection connection, 
         int commandTimeout = 600, 
         IDbTransaction transaction = null)
@@ -43,7 +43,7 @@ public class SqlHelper
     /// Async version with the same batch splitting. The token cancels both the open and each batch.
     /// </summary>
     public static async Task ExecuteSqlQueriesAsync(
-        string sqlWithGo,
+        this string sqlWithGo,
         DbConnection connection,
         int commandTimeout = 600,
         DbTransaction transaction = null,

@@ -7,7 +7,7 @@ namespace Assemble.Common.Data.Environment;
 /// Reads plain configuration values. A section such as "Db" becomes the prefix "Db:", and the cache
 /// time is ignored.
 /// </summary>
-public class NetCoreConfigurationProvider(IConfiguration configuration, string section = null) : IConfigurationProvider
+public class NetCoreConfigurationProvider(IConfiguration configuration, string section = null) : Assemble.Common.Environment.IConfigurationProvider
 {
     private readonly IConfiguration _configuration = configuration;
     private readonly string _sectionPrefix = string.IsNullOrWhiteSpace(section) ? string.Empty : (section.EndsWith(":") ? section : section + ":");

@@ -7,6 +7,7 @@ using Amazon.S3.Model;
 using Amazon.S3.Transfer;
 using Assemble.Public.Logging;
 using Microsoft.Extensions.Logging;
+using ILogger = Microsoft.Extensions.Logging.ILogger;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -75,7 +76,7 @@ namespace Assemble.Common.Data.Core.Blobs {
                 GetObjectRequest request = new GetObjectRequest {
                     BucketName = _bucketName,
                     Key = path,
-                    ResponseExpiresUtc = DateTime.UtcNow.AddHours(1)
+                    ResponseExpires = DateTime.UtcNow.AddHours(1)
                 };
 
 
@@ -359,7 +360,7 @@ namespace Assemble.Common.Data.Core.Blobs {
                 do {
                     response = await _client.ListObjectsAsync(request, cancellation);
 
-                    foreach (var obj in response.S3Objects) {
+                    foreach (var obj in response.S3Objects ?? []) {
                         if (String.IsNullOrEmpty(containsPattern) || obj.Key.Contains(containsPattern)) {
                             fileMatches.Add(obj.Key);
                         }
@@ -368,7 +369,7 @@ namespace Assemble.Common.Data.Core.Blobs {
                     // In V1 listing, NextMarker is only returned when a delimiter is set, so
                     // paging here relies on what the SDK supplies when the response is truncated.
                     request.Marker = response.NextMarker;
-                } while (response.IsTruncated);
+                } while (response.IsTruncated == true);
 
                 return fileMatches;
             }
@@ -399,9 +400,6 @@ namespace Assemble.Common.Data.Core.Blobs {
         }
 
         private AmazonS3Client CreateClient() {
-            // Sets a process-wide SDK flag, so it affects every S3 client in the process, not just
-            // this one.
-            AWSConfigsS3.UseSignatureVersion4 = true;
             AmazonS3Config amazonConfig = new AmazonS3Config {
                 RegionEndpoint = Region
             };
