@@ -1,5 +1,6 @@
 using System;
 using System.Threading.Tasks;
+using Assemble.Publisher.Common.Threading;
 
 namespace Assemble.Publisher.Common
 {

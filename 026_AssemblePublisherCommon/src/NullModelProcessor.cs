@@ -7,6 +7,7 @@ using Assemble.Public.Data.Projects;
 using Assemble.Publisher.Common.Models;
 using Assemble.Publisher.Common.Service;
 using Assemble.Dto.Contracts;
+using IModelProcessor = Assemble.Publisher.Common.Service.IModelProcessor;
 
 namespace Assemble.Publisher.Common
 {

@@ -19,6 +19,10 @@ namespace Assemble.Publisher.Common
 
         public string URL { get; set; }
 
+        public event EventHandler<ConnectionEventArgs> Unauthenticated;
+        public event EventHandler<ConnectionEventArgs> CannotConnect;
+        public event EventHandler<ConnectionEventArgs> ServiceVersionMismatch;
+
         public NullProjectService()
         {
         }

@@ -82,7 +82,7 @@ namespace Assemble.Publisher.Common
                 ConnectionInfo connectionInfo = _repository.GetConnectionInfo();
                 IAuthenticatedPublishService service = _repository.RuntimeModel.PublishRestfulService;
                 service.URL = connectionInfo.Server;
-                return func(service);
+                return func(service as IPublishRestfulService);
             }
             catch(Exception)
             {
@@ -111,7 +111,7 @@ namespace Assemble.Publisher.Common
             {
                 if(service.Connect(true, "Insight"))
                 {
-                    CheckVersionResult checkVersion = service.CheckVersion("5.1.1");
+                    var checkVersion = service.CheckVersion("5.1.1");
                     if(!checkVersion.IsCurrent)
                     {
                         // NotSupportedException is caught below and becomes a VersionMismatch
@@ -165,7 +165,7 @@ namespace Assemble.Publisher.Common
                         }
                     }
 
-                    T results = func(service);
+                    T results = func(service as IPublishRestfulService);
                     // The status is set to Connected only after func returns. If func throws, the
                     // catch blocks below set the status instead.
                     _repository.UpdateConnectionStatus(RepositoryConnectionStatus.Connected);

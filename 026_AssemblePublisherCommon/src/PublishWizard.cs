@@ -13,7 +13,7 @@ namespace Assemble.Publisher.Common
             }
 
             viewModel.InitSequence();
-            viewModel.WindowManager.ShowDialog(viewModel);
+            viewModel.WindowManager.ShowDialogAsync(viewModel);
         }
     }
 }

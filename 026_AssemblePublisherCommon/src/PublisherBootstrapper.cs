@@ -11,7 +11,6 @@ using ViewLocator = Caliburn.Micro.ViewLocator;
 using Assemble.Publisher.Common.Commands;
 using Assemble.Publisher.Common.Models.Publish;
 using Assemble.Publisher.Common.Threading;
-using Assemble.Publisher.Common.ViewModels.Root;
 using Assemble.Publisher.Common.ViewModels.Transfer.Publish;
 using Assemble.Publisher.Common.ViewModels.Transfer.Update;
 

@@ -202,12 +202,12 @@ namespace Assemble.Publisher.Common
 		}
 
 		/// <summary>
-		/// Encrypts the cookies and token in place on the caller's ConnectionInfo objects. The list
-		/// copy holds the same instances, so callers see the encrypted values afterward.
+		/// Encrypts the cookies and token on copies, so the caller's ConnectionInfo objects keep
+		/// their plain values and a later save does not encrypt them twice.
 		/// </summary>
 		public bool SaveServerConnections(IEnumerable<ConnectionInfo> connections)
 		{
-			var connectionList = new List<ConnectionInfo>(connections.ToList());
+			var connectionList = connections.Select(c => new ConnectionInfo(c)).ToList();
 			foreach (var connectionInfo in connectionList)
 			{
 				var encryptedAuthCookies = new Dictionary<string, string>();

@@ -2,7 +2,6 @@ using Assemble.Api.Publish;
 using Assemble.Public.Data.Projects;
 using Assemble.Domain.Utility;
 using Assemble.Dto.Contracts;
-using Assemble.Dto.Contracts.Enumerations;
 using Assemble.Dto.Contracts.Interfaces;
 using Assemble.Public.Publish;
 using Assemble.Publisher.Common.Models.Publish;
@@ -42,6 +41,7 @@ namespace Assemble.Publisher.Common.Models
 
             AssembleProjectModels = new List<Model>();
             AssemblePublisher = assembleClient;
+            ProjectService = assembleClient?.PublishRestfulService as IAuthenticatedPublishService;
             ConfigurationProvider = new XmlConfigurationProvider();
             Connection = new ConnectionModel(assembleClient, ConfigurationProvider, batchPublish);
             FineMesh = true;

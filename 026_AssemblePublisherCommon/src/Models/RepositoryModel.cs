@@ -6,7 +6,6 @@ using System.Threading;
 using System.Threading.Tasks;
 
 using Assemble.Api.Publish;
-using Assemble.Clients.Api.Publish;
 using Assemble.Common.Extensions;
 using Assemble.Domain.Entities;
 

@@ -6,9 +6,7 @@ using System.Threading;
 using System.Windows.Threading;
 
 using Assemble.Api.Publish;
-using Assemble.Clients.Api.Publish;
 using Assemble.Dto.Contracts;
-using Assemble.Dto.Contracts.Exceptions;
 using Assemble.Dto.Contracts.Interfaces;
 using Assemble.Public.Data.Projects;
 

@@ -30,6 +30,10 @@ namespace Assemble.Publisher.Common.Publishing
             this.SourceParameterGroup = sourceGroup;
         }
 
+        public EditableParameter(string name, object value) : this(name, value, value is string ? ParameterType.Text : ParameterType.Number)
+        {
+        }
+
         public bool IsCustom { get; set; }
 
         public string Name

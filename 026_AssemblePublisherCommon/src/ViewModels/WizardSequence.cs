@@ -1,6 +1,7 @@
 using Assemble.Publisher.Common.Events;
 using Caliburn.Micro;
 using NLog;
+using LogManager = NLog.LogManager;
 using System;
 using System.Collections.Generic;
 

@@ -26,7 +26,7 @@ namespace Assemble.Publisher.Common.ViewModels
         /// </summary>
         private readonly TaskCompletionSource<bool?> _taskCompletion;
         protected readonly IEventAggregator EventAggregator;
-        protected readonly IWindowManager WindowManager;
+        public readonly IWindowManager WindowManager;
         private readonly Stack<WizardSequence> _sequences = new Stack<WizardSequence>();
         private readonly CancellationTokenSource _cancellationSource = new CancellationTokenSource();
         private DialogViewModel _overlay;

@@ -2,14 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Assemble.Domain.Utility;
-using Assemble.Clients.Core;
 using Assemble.Dto.Contracts.Interfaces;
 using Assemble.Publisher.Common.Mappers;
 using Assemble.Publisher.Common.Service;
-using Project = Assemble.Clients.Core.Project;
 using System.Threading;
 using Assemble.Api.Publish;
-using Assemble.Public.Contracts;
 
 namespace Assemble.Publisher.Common.Models.Publish;
 
@@ -22,7 +19,7 @@ public class ModelAssociation(IDocument document)
 
 public class PublishModel : AssembleProcessModel, IRevisionModel, IHaveProject, IHaveModels
 {
-    public PublishModel(string applicationName, IEnumerable<IDocument> modelDocuments, AssemblePublishingClient assembleClient, bool batchPublish) : base(applicationName, modelDocuments, assembleClient, batchPublish){}
+    public PublishModel(string applicationName, IEnumerable<IDocument> modelDocuments, AssemblePublishingClient assembleClient, bool batchPublish = false) : base(applicationName, modelDocuments, assembleClient, batchPublish){}
 
     public string RevisionName { get; set; }
     public string RevisionComment { get; set; }

@@ -35,8 +35,8 @@ namespace Assemble.Publisher.Common.Models.Update
             : base(
                   applicationName,
                   new[] {document}, 
-                  publishingClient: publishingClient,
-                  mechanicalEnabled: false)
+                  assembleClient: publishingClient,
+                  batchPublish: false)
         {
             _processor = processor;
         }

@@ -7,6 +7,7 @@ using Assemble.Publisher.Common.Validations;
 using Assemble.Public.Data.Projects;
 using Caliburn.Micro;
 using NLog;
+using LogManager = NLog.LogManager;
 
 namespace Assemble.Publisher.Common.ViewModels.Transfer
 {

@@ -1,8 +1,9 @@
 using Assemble.Common.Core.Utility;
 using Assemble.Domain.Entities;
-using Assemble.Domain.Entities.Extensions;
 using Assemble.Publisher.Common.Models.Publish;
 using Assemble.Public.Data.Projects;
+using Model = Assemble.Public.Data.Projects.Model;
+using Datasource = Assemble.Domain.Entities.Datasource;
 using Caliburn.Micro;
 using System.Collections.Generic;
 using System.Linq;

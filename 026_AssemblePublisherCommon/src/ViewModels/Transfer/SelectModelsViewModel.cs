@@ -3,16 +3,11 @@ using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Assemble.Clients.Api.Publish.Models;
-using Assemble.Dto.Contracts.Core.Enums;
 using Assemble.Public.Data.Projects;
-using Assemble.Public.Data.Projects.Datasources;
-using Assemble.Public.Data.Projects.Properties;
-using Assemble.Public.Data.UserPreferences;
 using Assemble.Publisher.Common.Models.Publish;
-using Assemble.Publisher.Common.Services;
 using Caliburn.Micro;
 using NLog;
+using LogManager = NLog.LogManager;
 
 namespace Assemble.Publisher.Common.ViewModels.Transfer;
 
@@ -166,7 +161,7 @@ public class SelectModelsViewModel : TransferStepViewModel<IModelsModel>, IHandl
     {
         get
         {
-            return Wizard is Publish.PublishWizardViewModel ? Resources.Strings.Publish_Model_Guidance : Resources.Strings.Update_Model_Guidance;
+            return Wizard is Publish.PublishWizardViewModel ? Strings.Publish_Model_Guidance : Strings.Update_Model_Guidance;
         }
     }
 

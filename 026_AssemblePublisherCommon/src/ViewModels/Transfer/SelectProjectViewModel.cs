@@ -4,13 +4,11 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using Assemble.Dto.Contracts.Core.Enums;
-using Assemble.Public.Data.UserPreferences;
 using Assemble.Publisher.Common.Events;
 using Assemble.Publisher.Common.Models.Publish;
-using Assemble.Publisher.Common.Services;
 using Caliburn.Micro;
 using NLog;
+using LogManager = NLog.LogManager;
 
 namespace Assemble.Publisher.Common.ViewModels.Transfer;
 

@@ -9,12 +9,13 @@ namespace Assemble.Publisher.Common.ViewModels.Transfer
     using System.Windows.Threading;
     using Assemble.Publisher.Common;
     using Assemble.Publisher.Common.Events;
-    using Assemble.Publisher.Common.Extensions;
+    using static Assemble.Publisher.Common.Extensions;
     using Assemble.Publisher.Common.Models;
     using Assemble.Publisher.Common.Models.Publish;
     using Caliburn.Micro;
     using NLog;
-    using XmlConfigurationProvider;
+    using LogManager = NLog.LogManager;
+    using static Assemble.Publisher.Common.XmlConfigurationProvider;
 
     /// <summary>
     /// Wizard step that picks or types a project server and connects to it, adding a sign-in step

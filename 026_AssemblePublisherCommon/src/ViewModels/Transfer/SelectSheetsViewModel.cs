@@ -12,6 +12,7 @@ namespace Assemble.Publisher.Common.ViewModels.Transfer
     using Assemble.Publisher.Common.Models.Publish;
     using Caliburn.Micro;
     using NLog;
+    using LogManager = NLog.LogManager;
 
     /// <summary>
     /// Wizard step that chooses to publish no sheets, all sheets, or one named sheet set. The

@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using Assemble.Public.Contracts.Projects;
 using Assemble.Publisher.Common.ViewModels.Transfer;
 
 namespace Assemble.Publisher.Common.Views.Transfer

@@ -25,8 +25,12 @@ namespace Assemble.Publisher.Common.ViewModels.Transfer.Publish
         }
     }
 
-    public abstract class BaseWizardViewModel : TransferWizardViewModel<PublishModel>
+    public abstract class BaseWizardViewModel : TransferWizardViewModel<PublishModel>, ICanSkipDetailItems, ICanEvaluateBlockInserts, ICanIgnoreElementTransform
     {
+        public bool SkipDetailItems { get; set; }
+        public bool EvaluateBlockInserts { get; set; }
+        public bool IgnoreElementTransform { get; set; }
+
         /// <summary>
         /// Defaults to a new event aggregator and the publisher window manager so dialogs are owned
         /// by the host window.

@@ -1,5 +1,4 @@
 using Assemble.Api.Publish;
-using Assemble.Clients.Api.Publish;
 using Assemble.Domain.Entities;
 using Assemble.Domain.Utility;
 using Assemble.Dto.Contracts.EventArgs;
@@ -9,9 +8,10 @@ using Assemble.Publisher.Common.Models;
 using Assemble.Publisher.Common.Models.Publish;
 using Assemble.Publisher.Common.Service;
 using Caliburn.Micro;
-using Extensions = Assemble.Domain.Entities.Extensions;
 using Assemble.Public.Data.Projects;
+using ModelVersion = Assemble.Public.Data.Projects.ModelVersion;
 using NLog;
+using LogManager = NLog.LogManager;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -22,8 +22,12 @@ using System.Windows.Input;
 
 namespace Assemble.Publisher.Common.ViewModels.Transfer.Publish
 {
-    public class ModelPublishViewModel : ModelProcessViewModel
+    public class ModelPublishViewModel : ModelProcessViewModel, ICanSkipDetailItems, ICanEvaluateBlockInserts, ICanIgnoreElementTransform
     {
+        public bool SkipDetailItems { get; set; }
+        public bool EvaluateBlockInserts { get; set; }
+        public bool IgnoreElementTransform { get; set; }
+
         private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
 
         public ModelPublishViewModel(IGrouping<Assemble.Public.Data.Projects.Model, ModelAssociation> model, IEventAggregator eventAggregator)

@@ -19,7 +19,7 @@ namespace Assemble.Publisher.Common.ViewModels.Transfer.Publish
         protected override IEnumerable<IWizardStepViewModel> BuildSteps()
         {
             yield return new SelectServerViewModel(this.Model, this, this.EventAggregator);
-            yield return new SelectProjectViewModel(this.Model, this, this.EventAggregator, shouldExcludeRoot: true);
+            yield return new SelectProjectViewModel(this.Model, this, this.EventAggregator, true);
 
             // if we have any ISheetsProvider then add the sheet selection step
             var document = this.Model.ModelAssociations.FirstOrDefault(m => m.Document is ISheetsProvider);
