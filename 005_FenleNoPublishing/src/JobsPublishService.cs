@@ -457,7 +457,7 @@ namespace FenleNo.Publishing
         {
             // The backslash in the relative path ties this layout to Windows path separators; the
             // folder is created on demand, so callers always get an existing directory.
-            var jobsFolder = Path.Combine(workingFolder, @"tmp\jobs");
+            var jobsFolder = Path.Combine(workingFolder, "tmp", "jobs");
             var dirInfo = new DirectoryInfo(jobsFolder);
             if (!dirInfo.Exists)
             {
@@ -595,13 +595,13 @@ namespace FenleNo.Publishing
 
             var jobsDirectory = GetJobsDirectory(workingFolder);
             using (var input = await _graphicsStorageService.DownloadBinaryResourceAsync(s3BasePath + "source/" + idmapName, cancellation))
-            using (var output = new FileStream(jobsDirectory.FullName + "\\" + idmapName, System.IO.FileMode.Create, System.IO.FileAccess.Write))
+            using (var output = new FileStream(Path.Combine(jobsDirectory.FullName, idmapName), System.IO.FileMode.Create, System.IO.FileAccess.Write))
             {
                 await input.CopyToAsync(output, 16536, cancellation);
             }
                 
             using (var input = await _graphicsStorageService.DownloadBinaryResourceAsync(s3BasePath + "source/" + sheetName, cancellation))
-            using (var output = new FileStream(jobsDirectory.FullName + "\\" + sheetName, System.IO.FileMode.Create, System.IO.FileAccess.Write))
+            using (var output = new FileStream(Path.Combine(jobsDirectory.FullName, sheetName), System.IO.FileMode.Create, System.IO.FileAccess.Write))
             {
                 await input.CopyToAsync(output, 16536, cancellation);
             }

@@ -138,7 +138,7 @@ namespace FenleNo
             var customTypeDict = new Dictionary<string, string>();
             if (definitions.Count > 0)
                 customTypeDict = definitions
-                    .Select(item => new
+                    .Where(item => item.Item2.Any()).Select(item => new
                     {
                         key = item.Item2.First(),
                         value = item.Item1.DataType

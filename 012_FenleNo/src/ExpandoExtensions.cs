@@ -44,12 +44,12 @@ namespace FenleNo
 
                 switch (sortDirection)
                 {
-                    case SortDirection.Ascending:
+                    case SortDirection.Asc:
                         takeoffs = isSortByName
                             ? takeoffs.OrderBy(x => x.AssembleName, new NullValueStringComparer())
                             : takeoffs.OrderBy(x => x[sortFederatedColumnId].Value);
                         break;
-                    case SortDirection.Descending:
+                    case SortDirection.Desc:
                         takeoffs = isSortByName
                             ? takeoffs.OrderByDescending(x => x.AssembleName, new NullValueStringComparer())
                             : takeoffs.OrderByDescending(x => x[sortFederatedColumnId].Value);
@@ -354,7 +354,7 @@ namespace FenleNo
         {
             // Any direction other than Ascending sorts descending. ToList fixes the order so later
             // enumeration does not re-sort or rebuild the rows.
-            return sortDirection != SortDirection.Ascending ? enumerable.OrderByDescending(x => x.GetValue(sortFederatedColumnId)).ToList() : enumerable.OrderBy(x => x.GetValue(sortFederatedColumnId)).ToList();
+            return sortDirection != SortDirection.Asc ? enumerable.OrderByDescending(x => x.GetValue(sortFederatedColumnId)).ToList() : enumerable.OrderBy(x => x.GetValue(sortFederatedColumnId)).ToList();
         }
 
         public static object GetValue(this ExpandoObject expando, string propertyName)

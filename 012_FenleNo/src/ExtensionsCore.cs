@@ -356,10 +356,10 @@ namespace FenleNo
 
                 switch (sortDirection)
                 {
-                    case SortDirection.Ascending:
+                    case SortDirection.Asc:
                         takeoffs = sortingByName ? takeoffs.OrderBy(x => x.AssembleName, new NullValueStringComparer()) : takeoffs.OrderBy(x => x[sortColumn].Value);
                         break;
-                    case SortDirection.Descending:
+                    case SortDirection.Desc:
                         takeoffs = sortingByName ? takeoffs.OrderByDescending(x => x.AssembleName, new NullValueStringComparer()) : takeoffs.OrderByDescending(x => x[sortColumn].Value);
                         break;
                 }
@@ -416,7 +416,7 @@ namespace FenleNo
         {   
             if (!string.IsNullOrWhiteSpace(sortColumn) && table.Columns[sortColumn] != null)
             {         
-                using (var sourceTable = results.CopyToDataTable())
+                using (var sourceTable = System.Data.DataTableExtensions.CopyToDataTable(results))
                 {
                     return sourceTable.Select("", $"{sortColumn} {sortDirection}");
                 }

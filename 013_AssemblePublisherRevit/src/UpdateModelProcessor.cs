@@ -1,12 +1,11 @@
 using System.IO;
 using Assemble.Api.Publish;
-using Assemble.Clients.Api.Publish;
 using Assemble.Common.Extensions;
 using Assemble.Domain.Entities.Sync;
 using Assemble.Domain.Interfaces;
 using Assemble.Dto.Contracts;
 using Assemble.Dto.Contracts.EventArgs;
-using Assemble.Publisher.Common.Extensions;
+using static Assemble.Publisher.Common.Extensions;
 using Assemble.Publisher.Common.Service;
 using Assemble.Publisher.Revit.Wrappers;
 using Autodesk.Revit.DB;
@@ -25,6 +24,7 @@ using System.Windows;
 using System.Windows.Threading;
 using Parameter = Autodesk.Revit.DB.Parameter;
 using ErrorEventArgs = System.IO.ErrorEventArgs;
+using IModelProcessor = Assemble.Publisher.Common.Service.IModelProcessor;
 
 namespace Assemble.Publisher.Revit
 {
@@ -225,7 +225,7 @@ namespace Assemble.Publisher.Revit
             {
               // Lets queued UI work run before sleeping, because the loop blocks the dispatcher
               // thread while it waits for the next fetched batch.
-              Application.Current.Dispatcher.Invoke(DispatcherPriority.Background, new Action(() => { })); //make sure this doesn't freeze the UX thread
+              System.Windows.Application.Current.Dispatcher.Invoke(DispatcherPriority.Background, new Action(() => { })); //make sure this doesn't freeze the UX thread
               Thread.Sleep(100);
             }
             else
@@ -350,7 +350,7 @@ namespace Assemble.Publisher.Revit
           return true;
         }
 
-        Application.Current.Dispatcher.Invoke(DispatcherPriority.Background, new Action(() => { })); //make sure this doesn't freeze the UX thread
+        System.Windows.Application.Current.Dispatcher.Invoke(DispatcherPriority.Background, new Action(() => { })); //make sure this doesn't freeze the UX thread
 
         Element element = null;
         if (!elements.TryGetValue((int)u.SourceId, out element))
@@ -396,7 +396,7 @@ namespace Assemble.Publisher.Revit
             }
           }
           
-          var revitUpdateObject = new RevitObject(_document, element, category.BuiltInParameters, null, forceShowHidden: false);
+          var revitUpdateObject = new RevitObject(_document, element, category.BuiltInParameters, null, extractGeometry: false);
           var allParameters = revitUpdateObject.Parameters.Union(revitUpdateObject.AdditionalParameters).ToList();
 
           foreach (KeyValuePair<string, List<UpdateValue>> update in u.Updates)

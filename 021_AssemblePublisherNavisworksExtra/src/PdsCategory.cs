@@ -9,6 +9,7 @@ using Assemble.Publisher.Navisworks.Document;
 using Assemble.Publisher.Common.Publishing;
 using Assemble.Public.Data.Geometry;
 using Autodesk.Navisworks.Api;
+using Vector3D = System.Windows.Media.Media3D.Vector3D;
 using NLog;
 
 namespace Assemble.Publisher.Navisworks.Extractors

@@ -10,6 +10,7 @@ using Assemble.Publisher.Navisworks.Document;
 using Assemble.Dto.Contracts.Interfaces;
 using Assemble.Domain.Interfaces;
 using Autodesk.Navisworks.Api;
+using Vector3D = System.Windows.Media.Media3D.Vector3D;
 using NLog;
 
 namespace Assemble.Publisher.Navisworks.Extractors

@@ -511,7 +511,7 @@ public class RevitGeometryExtractor
                 SpecificCategoryColor = new Assemble.Public.Data.Geometry.Color(
                     overrideGraphicsSettings.ProjectionLineColor.Red,
                     overrideGraphicsSettings.ProjectionLineColor.Green,
-                    overrideGraphicsSettings.ProjectionLineColor.Blue
+                    overrideGraphicsSettings.ProjectionLineColor.Blue, 255
                 );
             }
 

@@ -17,12 +17,6 @@ namespace Assemble.Domain
         public static string ToJson(this object value) => JsonConvert.SerializeObject(value);
 
         /// <summary>
-        /// "BaseOffset" gives "Base Offset", "HVACZone" gives "HVAC Zone".
-        /// </summary>
-        public static string SplitCamelCase(this string value) =>
-            value == null ? null : Regex.Replace(value, "(?<=[a-z0-9])(?=[A-Z])|(?<=[A-Z])(?=[A-Z][a-z])", " ");
-
-        /// <summary>
         /// Turns typographic quotes into plain ones.
         /// </summary>
         public static string ReplaceQuotes(this string value) =>

@@ -1,4 +1,5 @@
 using Assemble.Domain.Entities;
+using Type = System.Type;
 using Assemble.Public.Logging;
 using Microsoft.Extensions.Logging;
 using System;

@@ -539,7 +539,7 @@ namespace FenleNo.Persistence
                                 var maximizeRowSizeSetting = _projectRepository.GetConfigSettingByType(
                                     projectId: version.ProjectId,
                                     modelId: version.ModelId,
-                                    settingType: "MaximizeRowSize"
+                                    type: "MaximizeRowSize"
                                 );
                                 // Only created when absent; an existing setting is left as it is,
                                 // even one holding false.

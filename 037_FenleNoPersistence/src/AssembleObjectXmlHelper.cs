@@ -25,7 +25,8 @@ namespace FenleNo.Persistence
 
     using Microsoft.Extensions.Logging;
 
-    using Extensions = Assemble.Domain.Utility.Extensions;
+    using ILogger = Microsoft.Extensions.Logging.ILogger;
+    using Type = System.Type;
 
     // ReSharper disable once InconsistentNaming
     /// <summary>
@@ -594,8 +595,8 @@ namespace FenleNo.Persistence
 
                         assembleObject.GeometryStream = GeometryCompressionByteStream.FromBinary(
                             Convert.FromBase64String(rd.Value),
-                            fromFile: true,
-                            isRawData: raw);
+                            isCompressed: true,
+                            isNewFormat: raw);
 
                         if (symbolId != null)
                         {

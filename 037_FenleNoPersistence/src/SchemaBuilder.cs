@@ -1285,7 +1285,7 @@ END";
 
 		public string GetDropStatements(string schemaName)
 		{
-			var builder = SqlSchemaBuilder.Create(DatabaseType.MSSql);
+			var builder = SqlSchemaBuilder.Create(DatabaseType.SqlServer);
 			return builder.DropSchema(schemaName);
 		}
 		public string GetRebuildIndexesScript(string schemaName)

@@ -32,6 +32,7 @@ namespace FenleNo.Persistence
     using Microsoft.Extensions.Logging;
     using Newtonsoft.Json;
     using SourceColumnInformation = Domain.Persistence.SourceColumnInformation;
+    using ILogger = Microsoft.Extensions.Logging.ILogger;
 
     public class SqlDataLoader
     {
@@ -228,7 +229,7 @@ namespace FenleNo.Persistence
                     and b.Id = {1}
                     and a.Id < {2}
                     and a.PublishStatus = '{3}'
-                order by a.Id desc".Formatter(modelVersion.ProjectId, modelVersion.ModelId, modelVersion.Id, PublishStatus.Completed);
+                order by a.Id desc".Formatter(modelVersion.ProjectId, modelVersion.ModelId, modelVersion.Id, ModelVersion.Completed);
 		    var prevModelVersionId = connection.ExecuteScalar<int?>(prevModelVersion);
 
 		    if (prevModelVersionId != null)

@@ -30,7 +30,7 @@ namespace FenleNo.Persistence
             return OriginalPropertyName(property).AppendCustomSuffix(property.IsCustom);
         }
 
-        public static string FriendlyName(this SqlProperty property, bool withCustomSuffix, IEnumerable<string> parenthesesWhiteList = null)
+        public static string FriendlyName(this SqlProperty property, bool withCustomSuffix = false, IEnumerable<string> parenthesesWhiteList = null)
         {
             var name = property.OriginalPropertyName();
 

@@ -15,12 +15,16 @@ namespace Microsoft.Web.WebView2.Core
 
 	public enum CoreWebView2WebErrorStatus { Unknown, CertificateCommonNameIsIncorrect, CertificateExpired, ClientCertificateContainsErrors, CertificateRevoked, CertificateIsInvalid, ServerUnreachable, Timeout, ErrorHttpInvalidServerResponse, ConnectionAborted, ConnectionReset, Disconnected, CannotConnect, HostNameNotResolved, OperationCanceled, RedirectFailed, UnexpectedError }
 
+	public class CoreWebView2EnvironmentOptions
+	{
+	}
+
 	public class CoreWebView2Environment
 	{
 		public string BrowserExecutableFolder { get; private set; }
 		public string UserDataFolder { get; private set; }
 
-		public static Task<CoreWebView2Environment> CreateAsync(string browserExecutableFolder = null, string userDataFolder = null) =>
+		public static Task<CoreWebView2Environment> CreateAsync(string browserExecutableFolder = null, string userDataFolder = null, CoreWebView2EnvironmentOptions options = null) =>
 			Task.FromResult(new CoreWebView2Environment { BrowserExecutableFolder = browserExecutableFolder, UserDataFolder = userDataFolder });
 	}
 
@@ -42,6 +46,10 @@ namespace Microsoft.Web.WebView2.Core
 		public bool IsSuccess { get; internal set; }
 		public CoreWebView2WebErrorStatus WebErrorStatus { get; internal set; }
 		public int HttpStatusCode { get; internal set; }
+	}
+
+	public class CoreWebView2DOMContentLoadedEventArgs : EventArgs
+	{
 	}
 
 	public class CoreWebView2ProcessFailedEventArgs : EventArgs
@@ -84,6 +92,12 @@ namespace Microsoft.Web.WebView2.Core
 		public event EventHandler<CoreWebView2WebResourceRequestedEventArgs> WebResourceRequested;
 		public event EventHandler<CoreWebView2NavigationCompletedEventArgs> NavigationCompleted;
 		public event EventHandler<CoreWebView2ProcessFailedEventArgs> ProcessFailed;
+		public event EventHandler<CoreWebView2DOMContentLoadedEventArgs> DOMContentLoaded;
+
+		/// <summary>There is no script engine here, so the object is never called.</summary>
+		public void AddHostObjectToScript(string name, object rawObject)
+		{
+		}
 
 		/// <summary>'*' matches any run of characters; the match is case-sensitive.</summary>
 		public void AddWebResourceRequestedFilter(string uri, CoreWebView2WebResourceContext resourceContext) =>
@@ -136,6 +150,7 @@ namespace Microsoft.Web.WebView2.Core
 					: ex.Status == WebExceptionStatus.ProtocolError ? CoreWebView2WebErrorStatus.Unknown
 					: CoreWebView2WebErrorStatus.ConnectionAborted;
 			}
+			if (args.IsSuccess) _context.Post(_ => { if (navigation == _navigation) DOMContentLoaded?.Invoke(this, new CoreWebView2DOMContentLoadedEventArgs()); }, null);
 			_context.Post(_ => { if (navigation == _navigation) NavigationCompleted?.Invoke(this, args); }, null);
 		}
 	}

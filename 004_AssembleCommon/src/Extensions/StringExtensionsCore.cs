@@ -9,6 +9,12 @@ namespace Assemble.Common.Extensions
 {
     public static class StringExtensionsCore
     {
+        /// <summary>
+        /// "BaseOffset" gives "Base Offset", "HVACZone" gives "HVAC Zone".
+        /// </summary>
+        public static string SplitCamelCase(this string value) =>
+            value == null ? null : Regex.Replace(value, "(?<=[a-z0-9])(?=[A-Z])|(?<=[A-Z])(?=[A-Z][a-z])", " ");
+
         public static string StringJoin(this IEnumerable<string> values, string separator)
         {
             return string.Join(separator, values);

@@ -9,6 +9,7 @@ using FenleNo.Parsing;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
+using Sheet = DocumentFormat.OpenXml.Spreadsheet.Sheet;
 using Workbook = DocumentFormat.OpenXml.Spreadsheet.Workbook;
 
 namespace FenleNo.Core

@@ -9,6 +9,7 @@ namespace FenleNo.Core
     using DocumentFormat.OpenXml;
     using DocumentFormat.OpenXml.Packaging;
     using DocumentFormat.OpenXml.Spreadsheet;
+    using Sheet = DocumentFormat.OpenXml.Spreadsheet.Sheet;
     using System;
     using System.Collections.Generic;
     using System.IO;
@@ -16,6 +17,7 @@ namespace FenleNo.Core
     using System.Text.RegularExpressions;
     using Microsoft.Extensions.Logging;
     using SpreadsheetDocument = DocumentFormat.OpenXml.Packaging.SpreadsheetDocument;
+    using ILogger = Microsoft.Extensions.Logging.ILogger;
 
     /// <summary>
     /// Reads and writes data tree codes as a single-sheet Excel workbook; the column layout matches

@@ -347,7 +347,7 @@ namespace FenleNo.Core
             _dataTreeRepository.BulkMerge(dataTreeId, importableList);
         }
 
-        public Task<(IEnumerable<DataTreeCode> dataTreeCodes, IEnumerable<TreeCodeColumnBase> treeCodeColumns, IEnumerable<LightweightPropertyMetadata> propertiesMetadata)> GetDataTreeCodesAndTreeCodeColumnsAndPropertiesAsync(int dataTreeId, ModelVersion modelVersion, CancellationToken cancellationToken = default)
+        public Task<(IEnumerable<DataTreeCode> DataTreeCodes, IEnumerable<TreeCodeColumnBase> TreeCodeColumns, IEnumerable<LightweightPropertyMetadata> Properties)> GetDataTreeCodesAndTreeCodeColumnsAndPropertiesAsync(int dataTreeId, ModelVersion modelVersion, CancellationToken cancellationToken = default)
         {
             return _dataTreeRepository.GetDataTreeCodesAndTreeCodeColumnsAndPropertiesAsync(dataTreeId, modelVersion, cancellationToken);
         }

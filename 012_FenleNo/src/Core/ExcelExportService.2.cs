@@ -18,8 +18,11 @@ using Assemble.Domain.Entities.Visualization;
 using Assemble.Public.Data.Queries;
 using Assemble.Public.Data.Projects;
 using Assemble.Public.Data.Visualization;
-using ExcelColumnComparer = Assemble.Domain.BusinessObjects.ExcelColumnComparer;
 using Version = System.Version;
+using Sheet = DocumentFormat.OpenXml.Spreadsheet.Sheet;
+using FilterRule = Assemble.Domain.Entities.Takeoff.FilterRule;
+using ModelVersion = Assemble.Domain.Entities.ModelVersion;
+using RuleSet = Assemble.Domain.BusinessObjects.RuleSet;
 
 namespace FenleNo.Core;
 public partial class ExcelExportService : IExcelExportService
@@ -335,7 +338,7 @@ public partial class ExcelExportService : IExcelExportService
                 // headers land on row 5, the last frozen row.
                 rowIndex += 2;
 
-                writer.WriteElement(GetColumnHeadersRow(query.GroupSpecification.OrderedSelectList, rowIndex, metadataColumns, primaryModelVersion, includeInstances: true, primaryModelingObjectTypeColumnLetter: "B", primaryModelingObjectInstancesColumnLetter: "A"));
+                writer.WriteElement(GetColumnHeadersRow(query.GroupSpecification.OrderedSelectList, rowIndex, metadataColumns, primaryModelVersion, isCompare: true));
                 rowIndex++;
 
                 // Both sides of every pair are passed, so elements from primary and secondary
@@ -345,7 +348,7 @@ public partial class ExcelExportService : IExcelExportService
                     .ToList();
                 floatingElementVersion.AddRange(versionPairs.Select(pair => pair.SecondaryModelVersion));
 
-                AppendGridRowsToSpreadsheet(query.GroupSpecification.OrderedSelectList, takeoffs, writer, ref rowIndex, new List<string>(), metadataColumns, includeInstances: true, sortColumn, sortDirection, valueDictionary, dataValidations, columnImportLookup: new Dictionary<long, Dictionary<string, ModelVersionImportColumnInfo>>(), unstructuredModelVersions: floatingElementVersion, colorsEnabled, "");
+                AppendGridRowsToSpreadsheet(query.GroupSpecification.OrderedSelectList, takeoffs, writer, ref rowIndex, new List<string>(), metadataColumns, isCompare: true, sortColumn, sortDirection, valueDictionary, dataValidations, masterInfoDictionary: new Dictionary<long, Dictionary<string, ModelVersionImportColumnInfo>>(), modelVersions: floatingElementVersion, colorsEnabled, "");
 
                 writer.WriteEndElement();
                 // An empty dataValidations element is not written, because writing it with no

@@ -9,6 +9,7 @@ using FenleNo.Interfaces;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
+using Font = System.Drawing.Font;
 
 // ReSharper disable once CheckNamespace
 namespace FenleNo.Core

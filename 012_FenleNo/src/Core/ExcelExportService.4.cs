@@ -14,7 +14,6 @@ using Assemble.Domain.Entities.Takeoff;
 using Assemble.Domain.Extensions;
 using Assemble.Domain.Utility;
 using Assemble.Domain.Entities.Drawing;
-using Assemble.Domain.Entities.Model;
 using Assemble.Domain.EventArgs;
 using Assemble.Dto.Contracts.Core.Entities.Datasource.Job;
 using Assemble.Dto.Contracts.Core.Entities.Datasource.Project;
@@ -23,19 +22,15 @@ using Assemble.Dto.Contracts.Core.Entities.Properties;
 using Assemble.Dto.Contracts.Core.Entities.Tenants;
 using Assemble.Dto.Contracts.Core.Entities.Types;
 using Assemble.Dto.Contracts.Core.Entities.User;
-using FenleNo.Core.Contracts;
 using FenleNo.Interfaces;
 using FenleNo.Parsing;
 using Microsoft.AspNetCore.Http;
 
-using IProjectBase = Assemble.Domain.Entities.IProjectBase;
 using CellStyle = FenleNo.Parsing.ExcelParser.CellStyle;
 using Assemble.Common.Extensions.Encryption;
-using FenleNo.FileServices;
 using Assemble.Common.Extensions.Collections;
 using System.Text.Json;
 using Assemble.Domain.Entities.Drawing.Components;
-using FenleNo.Core.BusinessController;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
@@ -44,20 +39,11 @@ using Assemble.Common.Enums;
 using DocumentFormat.OpenXml.CustomProperties;
 using Assemble.Common.Core.Utils;
 using Polly;
-using FenleNo.Controllers;
-using FenleNo.Sse;
-using FenleNo.Hubs;
-using FenleNo.Hubs.Contracts.Requests;
-using FenleNo.Core.ExcelGeneration;
 using Newtonsoft.Json;
 using NHibernate.Criterion;
 using NHibernate.Util;
-using MicroOrm.Dapper.Repositories.Builder;
-using FenleNo.Core.ExcelGeneration.Bim360;
-using FenleNo.Core.ExcelGeneration.BetterBim360;
 using Assemble.Domain.Entities.CostMatching;
 using Assemble.Domain.Mapping;
-using FenleNo.Core.API;
 using Assemble.Domain.Entities.Quickstart;
 using Assemble.Domain.Entities.CompanyTypes;
 
@@ -93,7 +79,7 @@ namespace FenleNo.Core
             // own children again. TakeoffQuantity sorts by its numeric value, with null treated as
             // 0. Every other sort column is read through the indexer, so each takeoff must have
             // that property.
-            if (sortDirection == SortDirection.Ascending)
+            if (sortDirection == SortDirection.Asc)
             {
                 takeoffs = takeoffs.OrderBy(t => sortColumn == "TakeoffQuantity" ? t.TakeoffQuantity ?? 0 : t[sortColumn].Value);
             }
@@ -111,7 +97,7 @@ namespace FenleNo.Core
                     // does an Id that is missing from masterInfoDictionary. In all of these cases
                     // an empty dictionary is used, so every later "not read-only" check fails and
                     // the cell falls through to the locked or formula styles.
-                    if ((takeoff.Id == null && !takeoff.IsGroup) || takeoff.IsGroup || !masterInfoDictionary.TryGetValue(takeoff.Id, out additionalColumnsMetadataDictionary))
+                    if ((takeoff.Id == null && !takeoff.IsGroup) || takeoff.IsGroup || !masterInfoDictionary.TryGetValue(Convert.ToInt64(takeoff.Id), out additionalColumnsMetadataDictionary))
                     {
                         additionalColumnsMetadataDictionary = new Dictionary<string, ModelVersionImportColumnInfo>();
                     }

@@ -27,12 +27,12 @@ using Assemble.Public.Interfaces.Visualization.Queries;
 using FenleNo.Core.Interfaces;
 using FenleNo.Interfaces;
 using FenleNo.Parsing;
-using FenleNo.Queries;
 using FenleNo.Visualization;
 using Cell = DocumentFormat.OpenXml.Spreadsheet.Cell;
 using CellValue = DocumentFormat.OpenXml.Spreadsheet.CellValue;
 using Row = DocumentFormat.OpenXml.Spreadsheet.Row;
 using CellStyle = FenleNo.Parsing.ExcelParser.CellStyle;
+using Constants = Assemble.Domain.Constants;
 
 namespace FenleNo.Core
 {

@@ -14,18 +14,13 @@ using FenleNo.Parsing;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
+using Sheet = DocumentFormat.OpenXml.Spreadsheet.Sheet;
 using Assemble.Utility.Extensions;
-using FenleNo.Core.TakeoffReportGeneration;
 using Assemble.Domain.BusinessObjects.Filter;
 using Assemble.Domain.Entities.Visualization;
-using SharedTakeoffQueryService = FenleNo.Core.SharedTakeoffQueryService;
-using ColumnType = FenleNo.Core.SharedTakeoffQueryService.ColumnType;
 using Assemble.OpenAPI.Support.Filter.Rule;
 using Assemble.Domain.Metadata;
 using Assemble.Common.Core.Security;
-using FenleNo.Support.Export;
-using FenleNo.Support;
-using FenleNo.Support.Filter;
 
 namespace FenleNo.Core
 {
@@ -315,7 +310,7 @@ namespace FenleNo.Core
 				currentRow += 2;
 				writer.WriteElement(
 					GetColumnHeadersRow(groupAndSelectColumns, currentRow, taskLevelMetadata, modelVersions.First(),
-						forceEditable: false, colorsList: colorsList, enableColors: colorsEnabled));
+						colorOverrides: colorsList, colorsEnabled: colorsEnabled));
 				currentRow++;
 				IEnumerable<ModelVersionImportColumnInfo> columnInfos = new List<ModelVersionImportColumnInfo>();
 				columnInfos = modelVersions.Aggregate(columnInfos,

@@ -84,7 +84,7 @@ namespace FenleNo.Core
 
         public async Task UpdateViewRulesToDisplayUnits(FederatedView view)
         {
-            await _projectService.UpdateVisibilityRulesUnitsAsync(view, dryRun: false);
+            await _projectService.UpdateVisibilityRulesUnitsAsync(view, toReferenceUnits: false);
         }
     }
 }

@@ -72,18 +72,7 @@ using Assemble.PublicInterfaces.Gis;
 using Assemble.PublicInterfaces.Project;
 using Assemble.PublicInterfaces.Session;
 using Assemble.PublicInterfaces.User;
-using FenleNo.DataHandling;
-using FenleNo.ExportMaps;
 using FenleNo.Interfaces;
-using FenleNo.Parsing.BuilderParser;
-using FenleNo.Parsing.ConditionParser;
-using FenleNo.Parsing.DependencyQuantityParser;
-using FenleNo.Parsing.DependencyValidationParser;
-using FenleNo.Parsing.TagParser;
-using FenleNo.Parsing.VariableGatherer;
-using FenleNo.Parsing.VariableParser;
-using FenleNo.Parsing.VariableResolver;
-using FenleNo.Parsing.ViewClass;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Spreadsheet;
 using Microsoft.AspNetCore.Http;
@@ -271,13 +260,13 @@ public partial class ExcelExportService : IExcelExportService
 		{
 			if (!isTypeProperty)
 			{
-				return _cellStyleIndex[islocked ? CellStyle.IntegerLocked : CellStyle.Integer];
+				return _cellStyleIndex[islocked ? CellStyle.IntegerLocked : CellStyle.IntegerUnlocked];
 			}
-			return _cellStyleIndex[islocked ? CellStyle.GreyForegroundLocked : CellStyle.GreyForeground];
+			return _cellStyleIndex[islocked ? CellStyle.GreyForeground : CellStyle.GreyForeground];
 		}
 		if (!isTypeProperty)
 		{
-			return _cellStyleIndex[islocked ? CellStyle.GreyForegroundLocked : CellStyle.GreyForeground];
+			return _cellStyleIndex[islocked ? CellStyle.GreyForeground : CellStyle.GreyForeground];
 		}
 		// Type-property text on an instance row always uses the plain grey foreground, whatever
 		// the lock state.
@@ -301,9 +290,9 @@ public partial class ExcelExportService : IExcelExportService
 		{
 			if (!isTypeProperty)
 			{
-				return _cellStyleIndex[islocked ? CellStyle.GreyDateLocked : CellStyle.DateUnlocked];
+				return _cellStyleIndex[islocked ? CellStyle.GreyForegroundDate : CellStyle.DateUnlocked];
 			}
-			return _cellStyleIndex[islocked ? CellStyle.DateLocked : CellStyle.Date];
+			return _cellStyleIndex[islocked ? CellStyle.BorderOnlyLockedDate : CellStyle.DateUnlocked];
 		}
 		// Every instance row, type property or not, gets the editable date style.
 		return _cellStyleIndex[CellStyle.DateUnlocked];

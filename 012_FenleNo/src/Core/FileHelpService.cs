@@ -30,8 +30,8 @@ namespace FenleNo.Core
                                  BaseApplicationUrl = baseApplicationUrl,
                                  BaseHelpUrl = rootElement.Element("BaseHelpUrl").Value,
                                  DefaultHelpUrl = rootElement.Element("DefaultHelpUrl").Value,
-                                 JALRANIXKnowledgeUrl = rootElement.Element("JALRANIXKnowledgeUrl").Value,
-                                 JALRANIXKnowledgeForumUrl = rootElement.Element("JALRANIXKnowledgeForumUrl").Value,
+                                 ADSKKnowledgeUrl = rootElement.Element("JALRANIXKnowledgeUrl").Value,
+                                 ADSKKnowledgeForumUrl = rootElement.Element("JALRANIXKnowledgeForumUrl").Value,
 
                                  HelpItems = rootElement.Element("HelpItems").Elements("HelpItem")
                                  .Select(

@@ -24,6 +24,8 @@ using FenleNo.Interfaces;
 using AutoMapper;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
+using Unit = Assemble.Domain.Entities.Unit;
+using EnumerationMap = Assemble.Domain.Entities.EnumerationMap;
 
 namespace FenleNo.Core
 {
@@ -479,7 +481,7 @@ namespace FenleNo.Core
 
             // AutoCAD models cannot take Revit-sourced properties, so those columns are removed
             // before anything else reads the list.
-            if (modelVersion.ModelDatasource == Datasource.AutoCAD)
+            if (modelVersion.ModelDatasource == Datasource.AutoCad)
             {
                 columns.RemoveAll(col => col.Source == PropertySource.Revit);
             }
@@ -502,7 +504,7 @@ namespace FenleNo.Core
             IEnumerable<string> allProperties =
                 columns.Where(c => c.PropertyName != "ColorOverrides").Select(c => c.PropertyName);
 
-            if (modelVersion.ModelDatasource == Datasource.AutoCAD)
+            if (modelVersion.ModelDatasource == Datasource.AutoCad)
             {
                 errorDoc.Messages.Add(
                     "NOTE: AutoCAD does not support importing properties for Types.");
@@ -543,7 +545,7 @@ namespace FenleNo.Core
                     if (!info.Metadata.TryGetValue(row.MergedKey, out List<ModelVersionImportColumnInfo> metadataItem) ||
                         !info.Data.TryGetValue(row.MergedKey, out IDictionary<string, object> datum))
                     {
-                        if (modelVersion.ModelDatasource != Datasource.AutoCAD || row.MergedKey.SourceId != 0)
+                        if (modelVersion.ModelDatasource != Datasource.AutoCad || row.MergedKey.SourceId != 0)
                         {
                             errorDoc.Errors.Add(new ModelVersionErrorImportInfo
                             {
@@ -671,7 +673,7 @@ namespace FenleNo.Core
                             continue;
 
                         // AutoCAD type properties are reported and never staged.
-                        if (columnInfo.IsType && modelVersion.ModelDatasource == Datasource.AutoCAD)
+                        if (columnInfo.IsType && modelVersion.ModelDatasource == Datasource.AutoCad)
                         {
                             errorDoc.Errors.Add(new ModelVersionErrorImportInfo
                             {
@@ -935,7 +937,7 @@ namespace FenleNo.Core
         {
             var foundSourceIds = new Dictionary<long, HashSet<long>>();
 
-            IModelVersionColumnCatalog columnCatalog = await _takeoffRepository.GetColumnCatalogAsync(modelVersion, true);
+            IModelVersionColumnCatalog columnCatalog = await _takeoffRepository.GetColumnCatalogAsync(modelVersion, true, default);
             modelVersion.ColumnCatalog = columnCatalog;
             List<EnumerationMap> enumMaps = await _enumerationMapService.GetByDataSourceAsync(modelVersion.ModelDatasource);
             var enumerationMapper = new EnumerationMapper(enumMaps);
@@ -1018,7 +1020,7 @@ namespace FenleNo.Core
                 .Select(a => new { ExcelColumnName = a.c, a.d.PropertyName, a.d.Display, a.d.IsCustom, a.d.Source })
                 .ToList();
 
-            if (modelVersion.ModelDatasource == Datasource.AutoCAD)
+            if (modelVersion.ModelDatasource == Datasource.AutoCad)
             {
                 columns.RemoveAll(col => col.Source == PropertySource.Revit);
             }
@@ -1038,7 +1040,7 @@ namespace FenleNo.Core
             IEnumerable<string> allProperties =
                 columns.Where(c => c.PropertyName != "ColorOverrides").Select(c => c.PropertyName);
 
-            if (modelVersion.ModelDatasource == Datasource.AutoCAD)
+            if (modelVersion.ModelDatasource == Datasource.AutoCad)
             {
                 errorDoc.Messages.Add(
                     "NOTE: AutoCAD does not support importing properties for Types.");
@@ -1076,7 +1078,7 @@ namespace FenleNo.Core
                     if (!info.Metadata.TryGetValue(row.MergedKey, out List<ModelVersionImportColumnInfo> metadataItem) ||
                         !info.Data.TryGetValue(row.MergedKey, out IDictionary<string, object> datum))
                     {
-                        if (modelVersion.ModelDatasource != Datasource.AutoCAD || row.MergedKey.SourceId != 0)
+                        if (modelVersion.ModelDatasource != Datasource.AutoCad || row.MergedKey.SourceId != 0)
                         {
                             errorDoc.Errors.Add(new ModelVersionErrorImportInfo
                             {
@@ -1190,7 +1192,7 @@ namespace FenleNo.Core
                         if (newValue == null && existingValue == null)
                             continue;
 
-                        if (columnInfo.IsType && modelVersion.ModelDatasource == Datasource.AutoCAD)
+                        if (columnInfo.IsType && modelVersion.ModelDatasource == Datasource.AutoCad)
                         {
                             errorDoc.Errors.Add(new ModelVersionErrorImportInfo
                             {

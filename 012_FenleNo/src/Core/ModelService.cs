@@ -16,6 +16,7 @@ using Assemble.Public.Data;
 using Assemble.Public.Logging;
 using FenleNo.Interfaces;
 using Microsoft.Extensions.Logging;
+using EventResult = Assemble.Domain.Entities.EventResult;
 
 namespace FenleNo.Core;
 

@@ -20,6 +20,7 @@ using FenleNo.Interfaces;
 using Microsoft.Extensions.Logging;
 using Assemble.Domain.Entities.Takeoff;
 using Assemble.Common.Dto.Auditing;
+using EventResult = Assemble.Domain.Entities.EventResult;
 namespace FenleNo.Core;
 
 public class ModelVersionService : IModelVersionService

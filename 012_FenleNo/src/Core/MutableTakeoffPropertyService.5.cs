@@ -209,11 +209,11 @@ namespace FenleNo.Core
                 if (columnCatalog.QuantityMetadataWithCurrency.TryGetValue(mutablePropertyValue.Name, out var quantity))
                 {
                     var updatedValue = mutablePropertyValue.Value != null
-                        ? Convert.ToDouble(mutablePropertyValue.Value)
+                        ? (double?)Convert.ToDouble(mutablePropertyValue.Value)
                         : null;
                     if (updatedValue != null)
                     {
-                        mutablePropertyValue.Value = Unit.Convert(quantity.Unit, quantity.SourceUnit, updatedValue);
+                        mutablePropertyValue.Value = Unit.Convert(quantity.Unit, quantity.SourceUnit, updatedValue.Value);
                     }
                 }
             }

@@ -28,7 +28,7 @@ namespace FenleNo.Core
         /// queries must not be null; it must also be non-empty, since First() is used for the
         /// project id and "CategoryName" is read from the edit info.
         /// </summary>
-        public async Task<TakeoffEdit> GetOutboundColumnsAsync(Dictionary<ModelVersion, EditQuery> queries, FederatedColumnCatalog columnCatalog, CancellationToken cancellation)
+        public async Task<TakeoffEdit> GetMutablePropertiesAsync(Dictionary<ModelVersion, EditQuery> queries, FederatedColumnCatalog columnCatalog, CancellationToken cancellation)
         {
             if (queries == null)
                 throw new ArgumentNullException("queries");
@@ -49,18 +49,7 @@ namespace FenleNo.Core
 
             var mutableProperties = expanded.ToList();
 
-            mutableProperties.AddRange(columnCatalog.AssembleMetadata.Values.Select(x => new ExpandedMutableProperty
-            {
-                DataType = x.DataType,
-                EditType = x.EditType,
-                IsAssemble = true,
-                IsReadOnly = false,
-                Name = x.Name,
-                ReferencedCategory = x.ReferencedCategory,
-                SourceStorageType = x.StorageType,
-                SourceTable = x.SourceTable,
-                TakeoffStorageType = x.StorageType
-            }));
+            mutableProperties.AddRange(columnCatalog.AssembleMetadata.Values.Select(x => _projectAssemblyPropertyFactory.GetMutableProperty(x.Property)));
 
             var names = mutableProperties.Select(x => x.Name).Union(new[] { "CategoryName", "FamilyName", "TypeName", "FileName", "AssembleHasChildren", "HostSourceId", Constants.AssembleModelNameProperty }).ToList();
 
@@ -152,7 +141,7 @@ namespace FenleNo.Core
                 {
                     // Each OrderBy replaces the previous ordering, so the final order is by name
                     // only; the priority and Model-group sorts have no lasting effect.
-                    element.AvailableValues = editInformation.AvailableTakeoffQuantities.Select(x => new { name = x.display, group = x.source, max = x.max, min = x.min, isPriority = x.isPriority, unit = x.unit }).OrderByDescending(x => (bool)x.isPriority).OrderBy(x => (string)x.group == "Model").OrderBy(x => x.name);
+                    element.AvailableValues = editInformation.AvailableTakeoffQuantities.Select(x => new { name = x.Metadata.Source == PropertySource.Model ? x.Metadata.DisplayWithUnit : x.Metadata.Display, group = x.Metadata.Source == PropertySource.Model ? "Model" : "Assemble", units = x.Units, totalCost = x.TotalCost, isPriority = IsPriority(projectId, x) }).OrderByDescending(x => (bool)x.isPriority).OrderBy(x => (string)x.group == "Model").OrderBy(x => x.name);
                 }
                 else if (column.Name == "AssemblyCode")
                 {

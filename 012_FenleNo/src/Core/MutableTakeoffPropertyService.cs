@@ -8,13 +8,11 @@ using Assemble.Common.Utility;
 using Assemble.Data.Interfaces;
 using Assemble.Data.Repositories;
 using Assemble.Domain.BusinessObjects;
-using Assemble.Domain.Constants;
 using Assemble.Domain.Entities;
 using Assemble.Domain.Entities.Takeoff;
 using Assemble.Domain.Interfaces;
 using Assemble.Domain.Models.ColumnCatalog;
 using Assemble.Domain.Models.GeometryLimits;
-using FenleNo.DTOs;
 using FenleNo.Interfaces;
 
 namespace FenleNo.Core

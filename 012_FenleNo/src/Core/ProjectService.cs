@@ -22,6 +22,18 @@ using Newtonsoft.Json;
 using FederatedColumnCatalog = Assemble.Data.Readers.FederatedColumnCatalog;
 using ProjectAssembleProperties = Assemble.Domain.BusinessObjects.ProjectAssembleProperties;
 using ProjectConfigSetting = Assemble.Domain.Entities.ProjectConfigSetting;
+using Project = Assemble.Domain.Entities.Project;
+using Model = Assemble.Domain.Entities.Model;
+using ModelVersion = Assemble.Domain.Entities.ModelVersion;
+using FederatedView = Assemble.Domain.BusinessObjects.FederatedView;
+using SharedView = Assemble.Domain.BusinessObjects.SharedView;
+using SharedViewsProject = Assemble.Domain.Entities.SharedViewsProject;
+using RuleSet = Assemble.Domain.BusinessObjects.RuleSet;
+using Category = Assemble.Domain.Entities.Category;
+using ConfigurationSetting = Assemble.Domain.Entities.ConfigurationSetting;
+using AuditEvent = Assemble.Domain.Entities.AuditEvent;
+using Unit = Assemble.Domain.Entities.Unit;
+using PropertyType = Assemble.Domain.BusinessObjects.PropertyType;
 
 namespace FenleNo.Core;
 
@@ -941,7 +953,7 @@ public class ProjectService : DataService<Project>, IProjectService
                 {
                     if (!catalogDict.TryGetValue(version.Id, out var catalog))
                     {
-                        catalog = await _takeoffRepository.GetColumnCatalogAsync(version, includeInvalid);
+                        catalog = await _takeoffRepository.GetColumnCatalogAsync(version, includeInvalid, default);
                         catalogDict[version.Id] = catalog;
                     }
 
@@ -958,7 +970,7 @@ public class ProjectService : DataService<Project>, IProjectService
                 {
                     if (!catalogDict.TryGetValue(version.Id, out var catalog))
                     {
-                        catalog = await _takeoffRepository.GetColumnCatalogAsync(version, includeInvalid);
+                        catalog = await _takeoffRepository.GetColumnCatalogAsync(version, includeInvalid, default);
                         catalogDict[version.Id] = catalog;
                     }
 

@@ -21,7 +21,6 @@ using Assemble.Domain.Extensions;
 using Assemble.Domain.Extensions.Takeoff.SqlExpression;
 using Assemble.Domain.Interfaces;
 using Assemble.Dto.Contracts.Takeoff;
-using FenleNo.Extensions;
 using FenleNo.Interfaces;
 using Constants = Assemble.Domain.Constants;
 
@@ -444,7 +443,7 @@ namespace FenleNo.Core
 
             query.TurnOffCurtainWallGhostFilter = _environmentService.GetSettingBool("turn-off-curtain-wall-ghost-filter");
 
-            var result = await _repository.GetTakeoffHierarchyAsync(query, expandLevel, versionPairs);
+            var result = _repository.GetTakeoffHierarchy(query, expandLevel, versionPairs);
             return result ?? new List<DynamicPropertiesObject>();
         }
 
@@ -548,6 +547,18 @@ namespace FenleNo.Core
                     SecondaryModelVersion = secondaryModelVersion
                 }
             });
+
+        public IEnumerable<PropertyMetadata> GetAdditionalComparisonProperties(params ModelVersionPair[] pairs) =>
+            pairs.SelectMany(x => x.Versions).SelectMany(GetColumnProperties)
+                .GroupBy(x => x.PropertyName).Select(x => x.First()).ToList();
+
+        public async Task<IEnumerable<PropertyMetadata>> GetAdditionalComparisonPropertiesAsync(params ModelVersionPair[] pairs)
+        {
+            var properties = new List<PropertyMetadata>();
+            foreach (var version in pairs.SelectMany(x => x.Versions))
+                properties.AddRange(await GetColumnPropertiesAsync(version));
+            return properties.GroupBy(x => x.PropertyName).Select(x => x.First()).ToList();
+        }
 
         public IEnumerable<PropertyMetadata> GetComparisonMetadata(ModelVersion primaryModelVersion,
             ModelVersion secondaryModelVersion, IEnumerable<string> columnNames) =>
@@ -752,7 +763,7 @@ namespace FenleNo.Core
         public async Task<IModelVersionColumnCatalog> GetColumnCatalogAsync(ModelVersion modelVersion, CancellationToken cancellation = default)
         {
             // The catalog is always requested with ignoreName set to true.
-            var result = await _repository.GetColumnCatalogAsync(modelVersion, ignoreName: true, cancellation);
+            var result = await _repository.GetColumnCatalogAsync(modelVersion, true, cancellation);
             return result;
         }
 

@@ -10,7 +10,6 @@ using FenleNo.Interfaces;
 
 using Microsoft.Extensions.Logging;
 
-using MicroOrm.Dapper.Repositories.SqlGenerator.Filters;
 
 using System;
 using System.Collections.Generic;

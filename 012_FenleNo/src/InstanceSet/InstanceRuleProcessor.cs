@@ -975,7 +975,7 @@ namespace FenleNo.InstanceSet
                 var model = modelsDict[rules.Key];
                 var version = model.LatestVersion;
 
-                var instanceRules = _takeoffRepository.MergeInstanceRules(version, new List<InstanceRule>(), rules.ToList(), _unitConverter);
+                var instanceRules = _takeoffRepository.MergeInstanceRules(version, new List<InstanceRule>(), rules.ToList(), _unitConverter, RuleAction.Union);
 
                 updatedRuleSet.Rules.AddRange(instanceRules);
             }
@@ -995,7 +995,7 @@ namespace FenleNo.InstanceSet
                 var model = modelsDict[rules.Key];
                 var version = model.LatestVersion;
 
-                var instanceRules = await _takeoffRepository.MergeInstanceRulesAsync(version, new List<InstanceRule>(), rules.ToList(), _unitConverter);
+                var instanceRules = await _takeoffRepository.MergeInstanceRulesAsync(version, new List<InstanceRule>(), rules.ToList(), _unitConverter, RuleAction.Union);
 
                 updatedRuleSet.Rules.AddRange(instanceRules);
             }

@@ -27,4 +27,6 @@ namespace FenleNo.Interfaces
         bool Delete(T item);
         Task<bool> DeleteAsync(T item, CancellationToken cancellationToken = default);
     }
+
+    public interface IDataService<T> : IDataService<T, int> { }
 }

@@ -3,6 +3,9 @@ using System.Threading;
 using System.Threading.Tasks;
 using Assemble.Domain.Entities;
 using Assemble.Public.Data.Projects;
+using DataTree = Assemble.Domain.Entities.DataTree;
+using DataTreeCode = Assemble.Domain.Entities.DataTreeCode;
+using ModelVersion = Assemble.Domain.Entities.ModelVersion;
 
 namespace FenleNo.Interfaces
 {

@@ -8,6 +8,7 @@ using Assemble.Domain.Entities.Takeoff;
 using Assemble.Domain.Interfaces;
 using System.Collections.Generic;
 using Assemble.Public.Data;
+using EventResult = Assemble.Domain.Entities.EventResult;
 
 namespace FenleNo.Interfaces
 {

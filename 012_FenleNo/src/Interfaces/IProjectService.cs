@@ -7,6 +7,17 @@ using Assemble.Domain.Persistence;
 using Assemble.Domain.BusinessObjects.ProjectAssembleProperties;
 using FenleNo.Core;
 using ProjectConfigSetting = Assemble.Domain.Entities.ProjectConfigSetting;
+using Project = Assemble.Domain.Entities.Project;
+using Model = Assemble.Domain.Entities.Model;
+using ModelVersion = Assemble.Domain.Entities.ModelVersion;
+using FederatedView = Assemble.Domain.BusinessObjects.FederatedView;
+using SharedView = Assemble.Domain.BusinessObjects.SharedView;
+using SharedViewsProject = Assemble.Domain.Entities.SharedViewsProject;
+using RuleSet = Assemble.Domain.BusinessObjects.RuleSet;
+using Category = Assemble.Domain.Entities.Category;
+using ConfigurationSetting = Assemble.Domain.Entities.ConfigurationSetting;
+using AuditEvent = Assemble.Domain.Entities.AuditEvent;
+using Unit = Assemble.Domain.Entities.Unit;
 
 namespace FenleNo.Interfaces;
 

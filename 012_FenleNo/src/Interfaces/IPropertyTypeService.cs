@@ -1,5 +1,6 @@
 using Assemble.Domain.Entities;
 using Assemble.Public.Data;
+using AssemblePropertyType = Assemble.Public.Data.AssemblePropertyType;
 
 namespace FenleNo.Interfaces;
 

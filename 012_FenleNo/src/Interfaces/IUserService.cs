@@ -6,6 +6,7 @@ using Assemble.Domain.Entities.Coordination;
 using Assemble.Public.Data;
 using Assemble.Public.SystemInterfaces;
 using Assemble.Common.Dto.Auditing;
+using EventResult = Assemble.Domain.Entities.EventResult;
 
 namespace FenleNo.Interfaces
 {

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using Assemble.Domain.Entities;
+using Type = System.Type;
 using NHibernate.Util;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;

@@ -7,7 +7,6 @@ using Assemble.Dto.Contracts;
 using Assemble.Dto.Contracts.Interfaces;
 using Assemble.Publisher.Common.ViewModels.Transfer.Publish;
 using Assemble.Publisher.Navisworks.Extractors;
-using Assemble.Public.Services;
 using System.Windows.Media.Media3D;
 
 namespace Assemble.Publisher.Navisworks.Document {
@@ -26,7 +25,7 @@ namespace Assemble.Publisher.Navisworks.Document {
       FileName = System.IO.Path.GetFileName(FilePath);
       Name = System.IO.Path.GetFileNameWithoutExtension(FilePath);
       SourceDocumentId = sourceFile.SourceDocumentId;
-      Datasource = sourceFile.Datasource;
+      Datasource = Enum.TryParse(sourceFile.Datasource.ToString(), true, out Domain.Entities.Datasource datasource) ? datasource : Domain.Entities.Datasource.Navisworks;
       // Only the translation part of the drawing transform becomes the origin, narrowed to float,
       // and rotation is always zero. An offset of (1000.5, 2000.25, 0) gives an origin of (1000.5,
       // 2000.25, 0).

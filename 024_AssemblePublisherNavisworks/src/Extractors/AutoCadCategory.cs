@@ -4,7 +4,6 @@ using System.Linq;
 using Assemble.Dto.Contracts.Interfaces;
 using Assemble.Domain.Interfaces;
 using Assemble.Publisher.Navisworks.Document;
-using Assemble.Publisher.Navisworks.Entities;
 using Assemble.Public.Data.Geometry;
 using Autodesk.Navisworks.Api;
 using NLog;

@@ -4,10 +4,9 @@ using System.Numerics;
 using System.Windows.Media.Media3D;
 using Assemble.Dto.Contracts.Interfaces;
 using Assemble.Publisher.Common.ViewModels.Transfer.Publish;
-using Assemble.Publisher.Navisworks.Entities;
 using Assemble.Public.Data.Projects;
 using Autodesk.Navisworks.Api;
-using Assemble.Public.Messaging;
+using Model = Autodesk.Navisworks.Api.Model;
 using Category = Autodesk.Navisworks.Api.Category;
 using Document = Autodesk.Navisworks.Api.Document;
 
@@ -56,7 +55,7 @@ namespace Assemble.Publisher.Navisworks.Extractors
         };
 
         public AutoCadSourceFile(ModelItem rootNode, Units units, string filename, string name, double offsetX, double offsetY, double offsetZ)
-            : base(rootNode, units, filename, name, offsetX, offsetY, offsetZ, Datasource.Autocad)
+            : base(rootNode, units, filename, name, offsetX, offsetY, offsetZ, Datasource.AutoCad)
         {
             _nameMapper = new AutocadNames();
         }

@@ -8,6 +8,7 @@ using Assemble.Publisher.Common.Publishing;
 using Assemble.Publisher.Navisworks.Document;
 using Autodesk.Navisworks.Api;
 using NavisworksApi = Autodesk.Navisworks.Api;
+using Matrix3D = System.Windows.Media.Media3D.Matrix3D;
 
 namespace Assemble.Publisher.Navisworks.Extractors
 {

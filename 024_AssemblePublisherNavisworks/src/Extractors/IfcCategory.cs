@@ -8,6 +8,7 @@ using Assemble.Public.Data.Geometry;
 using Assemble.Publisher.Common.Publishing;
 using Assemble.Publisher.Navisworks.Document;
 using Autodesk.Navisworks.Api;
+using Vector3D = System.Windows.Media.Media3D.Vector3D;
 using NLog;
 
 namespace Assemble.Publisher.Navisworks.Extractors

@@ -1,6 +1,6 @@
 using Assemble.Dto.Contracts.Interfaces;
 using Assemble.Domain.Interfaces;
-using Assemble.Publisher.Common.Extensions;
+using Assemble.Publisher.Common;
 using Assemble.Publisher.Common.Publishing;
 using System;
 using System.Collections.Generic;

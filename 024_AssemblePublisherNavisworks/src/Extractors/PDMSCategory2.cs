@@ -1,10 +1,8 @@
 using Assemble.Dto.Contracts.Interfaces;
-using Assemble.Public.Data.Extensions;
 using Assemble.Public.Data.Geometry;
 using Assemble.Public.Data.Projects;
 using Assemble.Publisher.Common.Publishing;
 using Assemble.Publisher.Common.ViewModels;
-using Assemble.Publisher.Navisworks.Common;
 using Autodesk.Navisworks.Api;
 using System;
 using System.Collections.Generic;

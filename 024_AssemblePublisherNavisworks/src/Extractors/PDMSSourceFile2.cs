@@ -1,8 +1,8 @@
 using Assemble.Dto.Contracts.Interfaces;
-using Assemble.Public.Data.Extensions;
 using Assemble.Public.Data.Projects;
 using Assemble.Publisher.Common.ViewModels;
 using Autodesk.Navisworks.Api;
+using Model = Autodesk.Navisworks.Api.Model;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -3,20 +3,13 @@ using System.Linq;
 using Assemble.Public.Data;
 using System;
 using System.Windows.Media.Media3D;
-using Assemble.Publisher.Exceptions;
 using Assemble.Public.Data.Geometry;
-using Assemble.Common.Dto.Publisher.Navisworks;
 using Assemble.Publisher.Navisworks.Document;
-using Assemble.Common.Publisher.Publishing;
-using Assemble.Publisher.Common.Types;
 using Assemble.Dto.Contracts.Interfaces;
 using Assemble.Domain.Interfaces;
 using Assemble.Common.Extensions;
 using Assemble.Publisher.Common;
 using Assemble.Publisher.Common.Publishing;
-using AssemblePublisher.Navisworks.DataExtractors.Geometry;
-using AssemblePublisher.Navisworks.DataExtractors.Properties;
-using AssemblePublisher.Navisworks.DataExtractors.Geometry.Navisworks;
 using Assemble.Publisher.Navisworks.Extractors;
 
 namespace Assemble.Publisher.Navisworks.Extractors
@@ -669,11 +662,11 @@ namespace Assemble.Publisher.Navisworks.Extractors
         {
             var familyName = instance.GetPropertyValueString("LcRevitData_Element", "LcRevitPropertyElementFamily");
             var typeName = instance.GetPropertyValueString("LcRevitData_Element", "LcRevitPropertyElementType");
-            if (familyName.IsNullOrEmpty() && typeName.IsNullOrEmpty())
+            if (string.IsNullOrEmpty(familyName) && string.IsNullOrEmpty(typeName))
             {
                 familyName = instance.GetPropertyValueString("Element", "LcRevitPropertyElementFamily");
                 typeName = instance.GetPropertyValueString("Element", "LcRevitPropertyElementType");
-                if (familyName.IsNullOrEmpty() && typeName.IsNullOrEmpty())
+                if (string.IsNullOrEmpty(familyName) && string.IsNullOrEmpty(typeName))
                 {
                     // A null parent throws here.
                     familyName = instance.Parent.GetPropertyValueString("Element", "LcRevitPropertyElementFamily");

@@ -1,5 +1,4 @@
 using Assemble.Dto.Contracts.Interfaces;
-using Assemble.Public.Data.Extensions;
 using Assemble.Public.Data.Geometry;
 using Assemble.Publisher.Common.Publishing;
 using Autodesk.Navisworks.Api;

@@ -3,10 +3,9 @@ using System.IO;
 using System.Linq;
 using Assemble.Dto.Contracts.Interfaces;
 using Assemble.Public.Data.Projects;
-using Assemble.Publisher.Common.Entities;
 using Assemble.Publisher.Common.ViewModels.Transfer.Publish;
-using Assemble.Publisher.Navisworks.Converters;
 using Autodesk.Navisworks.Api;
+using Model = Autodesk.Navisworks.Api.Model;
 
 
 namespace Assemble.Publisher.Navisworks.Extractors

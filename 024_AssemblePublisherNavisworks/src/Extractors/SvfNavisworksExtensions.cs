@@ -2,8 +2,6 @@ namespace Assemble.Publisher.Navisworks.Extractors
 {
     using System;
     using System.Windows;
-    using Assemble.Extract.Clients;
-    using Assemble.Extract.Models;
     using Api = Autodesk.Navisworks.Api;
 
     public static class SvfNavisworksExtensions

@@ -5,17 +5,11 @@ using System.IO;
 using System.Linq;
 using Assemble.Common.Core;
 using Assemble.Dto.Contracts.Interfaces;
-using Assemble.Dto.Contracts.IIfcProperties;
-using Assemble.Place.Dto;
 using Assemble.Public.Data.Projects;
-using Assemble.Public.Helpers;
-using Assemble.Public.Namespace;
-using Assemble.Publisher.Common.IfcProperties.Sets;
-using Assemble.Publisher.Common.ViewModels.Apis;
 using Assemble.Publisher.Common.ViewModels.Transfer.Publish;
-using Assemble.Publisher.IfcExporter.Extractors;
 
 using Autodesk.Navisworks.Api;
+using Model = Autodesk.Navisworks.Api.Model;
 
 
 namespace Assemble.Publisher.Navisworks.Extractors

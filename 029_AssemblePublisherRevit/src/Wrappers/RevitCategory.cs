@@ -25,6 +25,16 @@ namespace Assemble.Publisher.Revit.Wrappers
         private readonly BuiltInParameter[] _forcedParameters;
         private Lazy<bool> _isHidden;
 
+        public RevitCategory(RevitDocument document, Category category, PublisherConfiguration configuration, RevitGeometryExtractor geometryExtractor)
+        {
+            _document = document;
+            _category = category;
+            _geometryExtractor = geometryExtractor;
+            _forcedParameters = new BuiltInParameter[0];
+            _builtInParameters = GetBuiltInParameters();
+            Configuration = configuration;
+        }
+
         public int Id => _category.Id.IntegerValue;
 
         public string Name => _category.Name;

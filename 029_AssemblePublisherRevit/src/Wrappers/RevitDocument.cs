@@ -14,6 +14,7 @@ using System.IO;
 using System.Linq;
 using System.Numerics;
 using System.Threading;
+using Category = Autodesk.Revit.DB.Category;
 
 namespace Assemble.Publisher.Revit.Wrappers
 {

@@ -45,5 +45,5 @@ public abstract class BulkObjectInserter : IDisposable
     /// <summary>
     /// The returned ids are of type long.
     /// </summary>
-    public abstract Task<List<long>> InsertAsync(DbConnection connection, ModelVersion modelVersion, IList<IList<(LightweightPropertyMetadata,object)>> objectsToInsert, bool isSequencing = false, DbTransaction transaction = null, CancellationToken cancellationToken = default);
+    public abstract Task<List<long>> InsertAsync(DbConnection connection, ModelVersion modelVersion, IList<IList<(LightweightPropertyMetadata property, object value)>> objectsToInsert, bool isSequencing = false, DbTransaction transaction = null, CancellationToken cancellationToken = default);
 }

@@ -4,6 +4,7 @@ using Dapper;
 using System;
 using System.Linq;
 using System.Reflection;
+using Type = System.Type;
 
 namespace Assemble.Data.Dapper;
 

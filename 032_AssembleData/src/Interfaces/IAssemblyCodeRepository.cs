@@ -1,5 +1,4 @@
 using Assemble.Data.Core;
-using Assemble.Domain.BusinessObjects.Exceptions;
 using Assemble.Domain.Entities;
 using MicroOrm.Dapper.Repositories;
 using System.Collections.Generic;

@@ -7,6 +7,8 @@ using MicroOrm.Dapper.Repositories;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using AuditEvent = Assemble.Domain.Entities.AuditEvent;
+using EventResult = Assemble.Domain.Entities.EventResult;
 
 namespace Assemble.Data.Interfaces
 {

@@ -1,6 +1,5 @@
 using System.Threading.Tasks;
 using Assemble.Domain.Entities;
-using Assemble.Domain.Entities.Integration.Aps;
 
 namespace Assemble.Data.Interfaces
 {

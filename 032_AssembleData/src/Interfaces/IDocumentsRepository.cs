@@ -1,4 +1,3 @@
-using Dapper.Contrib.Extensions;
 using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Threading.Tasks;
@@ -7,7 +6,6 @@ using Assemble.Data.Repositories;
 using Assemble.Domain.Entities;
 using Assemble.Domain.BusinessObjects;
 using Assemble.Common;
-using Assemble.Data.Misc;
 
 namespace Assemble.Data.Interfaces;
 

@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using Assemble.Data.Repositories;
 using Assemble.Domain.Entities;
 using Assemble.Domain.BusinessObjects;
+using Rule = Assemble.Domain.BusinessObjects.Rule;
 
 namespace Assemble.Data.Interfaces;
 

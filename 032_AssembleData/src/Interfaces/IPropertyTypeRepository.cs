@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using Assemble.Public.Data;
 using Assemble.Domain.Entities;
+using AssemblePropertyType = Assemble.Domain.Entities.AssemblePropertyType;
 
 /// <summary>
 /// Interface for <see cref="PropertyTypeRepository"/>.

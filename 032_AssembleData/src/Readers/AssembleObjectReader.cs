@@ -7,7 +7,7 @@ namespace Assemble.Data.Readers;
 /// <summary>
 /// Reads the AssembleObjectVw from a data reader.
 /// </summary>
-internal class AssembleObjectReader : IReader
+public partial class AssembleObjectReader : IReader
 {
     /// <summary>
     /// Reads the AssembleObjectVw from the data reader.

@@ -12,6 +12,8 @@ using Assemble.Domain;
 using Assemble.Domain.Entities;
 using Assemble.Domain.Entities.Takeoff;
 using Microsoft.Extensions.Logging;
+using ILogger = Microsoft.Extensions.Logging.ILogger;
+using PropertyCollection = Assemble.Domain.Entities.PropertyCollection;
 
 namespace Assemble.Data.Readers
 {

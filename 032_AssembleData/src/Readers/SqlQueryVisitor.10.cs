@@ -7,13 +7,8 @@ using Assemble.Domain.BusinessObjects;
 using Assemble.Domain.Entities;
 using Assemble.Domain.Interfaces;
 using System.Collections;
-using Assemble.Data.Helpers;
-using ExpressionHelper = Assemble.Common.Helper.ExpressionHelper;
 using Assemble.Domain;
 using Assemble.Domain.Entities.Takeoff;
-using Assemble.Domain.Interfaces.Readers;
-using Assemble.Domain.Interfaces.Query;
-using Assemble.Domain.Entities.Takeoff.OperationResults;
 using System.Collections.Generic;
 
 namespace Assemble.Data.Readers

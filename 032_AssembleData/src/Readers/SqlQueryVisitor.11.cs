@@ -7,9 +7,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System;
 using Assemble.Domain;
-using Assemble.Domain.Visitors;
 using System.Data;
 using static Assemble.Domain.Constants;
+using Assemble.Common.Extensions;
 
 namespace Assemble.Data.Readers
 {
@@ -109,7 +109,7 @@ namespace Assemble.Data.Readers
         /// <summary>
         /// Helper method to add a newline for readability
         /// </summary>
-        private void AppendNewLine(Indentation style)
+        private void AppendNewLine(Indentation style = Indentation.Same)
         {
             AppendNewLine(style, _stringBuilder, ref _depth, _indent);
         }
@@ -446,7 +446,7 @@ namespace Assemble.Data.Readers
             _stringBuilder.AppendFormat("CASE WHEN Max(ModelVersionId) = Min(ModelVersionId) THEN Max(ModelVersionId) ELSE {0} END as [ModelVersionId],", int.MinValue);
             AppendNewLine(Indentation.Same);
             VisitConsistencyValueDefinition(query, AssembleModelNameProperty);
-            VisitConsistencyValueDefinition(query, nameof(Assemble.Public.DTO.ModelVersionOutput.ModelVersionDataSource));
+            VisitConsistencyValueDefinition(query, "ModelVersionDataSource");
             AppendNewLine(Indentation.Same);
             if (query.WithInstances)
             {
@@ -454,7 +454,7 @@ namespace Assemble.Data.Readers
                 AppendNewLine(Indentation.Same);
                 // The int.MinValue passed here serves as the consistency value for SourceId on
                 // group rows.
-                VisitConsistencyValueDefinition(query, nameof(Assemble.Public.DTO.ModelVersionOutput.SourceId), true, true, "", int.MinValue);
+                VisitConsistencyValueDefinition(query, "SourceId", true, true, "", int.MinValue);
                 AppendNewLine(Indentation.Same);
                 // Group rows select from typesAndInstances, whose columns carry no table alias,
                 // hence the empty alias.
@@ -480,9 +480,9 @@ namespace Assemble.Data.Readers
             // Data-tree levels come from the first federated catalog only, so every federated
             // catalog is assumed to share the same levels.
             VisitDataTreeCodeAggregateSelect(query, _federatedColumnCatalogs.First().DataTreeLevelDictionary, "", false, false);
-            if (query.AdditionalColumns.Any(x => x == nameof(Assemble.Public.DTO.Instance.ColorOverrides)))
+            if (query.AdditionalColumns.Any(x => x == "ColorOverrides"))
             {
-                VisitConsistencyValueDefinition(query, nameof(Assemble.Public.DTO.Instance.ColorOverrides));
+                VisitConsistencyValueDefinition(query, "ColorOverrides");
             }
             AppendNewLine(Indentation.Same);
             if (!query.ExcludeQuantities)
@@ -576,7 +576,7 @@ namespace Assemble.Data.Readers
             {
                 _stringBuilder.AppendFormat($"D.{AssembleIdPropertyName} as {AssembleIdPropertyName},");
                 AppendNewLine(Indentation.Same);
-                VisitConsistencyValueDefinition(query, nameof(Assemble.Public.DTO.ModelVersionOutput.SourceId), true, true, "D.", int.MinValue);
+                VisitConsistencyValueDefinition(query, "SourceId", true, true, "D.", int.MinValue);
                 AppendNewLine(Indentation.Same);
                 AddIdentityProviderExtras(query, alias: "D.", columnCatalog: columnCatalog);
             }
@@ -600,7 +600,7 @@ namespace Assemble.Data.Readers
             VisitConsistencyValueDefinition(query, "TypeName", true, true, "D.");
             VisitAssemblyCodeAggregateSelect(query, "D.", false, true);
             VisitDataTreeCodeAggregateSelect(query, _federatedColumnCatalogs.First().DataTreeLevelDictionary, "", false, true);
-            if (query.AdditionalColumns.Any(x => x == nameof(Assemble.Public.DTO.Instance.ColorOverrides)))
+            if (query.AdditionalColumns.Any(x => x == "ColorOverrides"))
             {
                 VisitColorOverridesAggregateSelect(query, columnCatalog);
             }

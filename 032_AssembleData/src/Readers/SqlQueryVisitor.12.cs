@@ -2,8 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Assemble.Common.Core.Extensions;
 using Assemble.Domain;
-using Assemble.Domain.BaseEntity.Assemblies;
-using Assemble.Domain.Entities.DataVisualization;
 using Assemble.Domain.Entities.Takeoff;
 using Assemble.Domain.Interfaces;
 
@@ -375,7 +373,7 @@ WHERE GroupingLevelInterim != {1}", numPropsInSelect - 1, numPropsInSelect);
         _stringBuilder.Append("WHERE D.IsType = 0 ");
         AppendNewLine();
 
-        VisitGhostFilters(secondaryColumnCatalog, query.TurnOffCurtainWallGhostFilter, false, addAnd: true);
+        VisitGhostFilters(secondaryColumnCatalog, query.TurnOffCurtainWallGhostFilter, false, includeLeadingAnd: true);
 
         ExitComment();
 

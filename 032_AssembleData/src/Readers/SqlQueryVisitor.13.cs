@@ -7,9 +7,7 @@ using Assemble.Domain;
 using Assemble.Domain.BusinessObjects;
 using Assemble.Domain.Entities;
 using Assemble.Domain.Entities.Takeoff;
-using Assemble.Domain.Extensions;
 using Assemble.Domain.Interfaces;
-using Assemble.Domain.Interfaces.Takeoff;
 
 namespace Assemble.Data.Readers
 {
@@ -183,10 +181,10 @@ namespace Assemble.Data.Readers
 
             // Select for the optional grouping columns (for advanced filters)
             VisitAssemblyCodeAggregateSelect(query, "D.", false, true);
-            VisitHierarchyGroupBySelect(query, "D.", withStar: false);
+            VisitHierarchyGroupBySelect(query, "D.");
 
             AppendNewLine();
-            VisitHierarchyGroupingDescription(query, percentSymbol: false, aggregateGroupingName: true);
+            VisitHierarchyGroupingDescription(query);
             AppendNewLine(Indentation.Outer);
             AppendNewLine();
 
@@ -250,7 +248,7 @@ namespace Assemble.Data.Readers
         {
             EnterComment();
 
-            VisitDataTreeCte(query, new List<IModelVersionColumnCatalog> { columnCatalog }, isInstances: true);
+            VisitDataTreeCte(query, new List<IModelVersionColumnCatalog> { columnCatalog });
 
             _stringBuilder.AppendLine("SELECT * FROM  (");
             AppendNewLine(Indentation.Inner);
@@ -265,7 +263,7 @@ namespace Assemble.Data.Readers
                 columnCatalog.ModelName.EscapeApostropheForSql(),
                 Constants.AssembleModelNameProperty,
                 columnCatalog.ModelVersionId,
-                columnCatalog.Datasource?.EscapeApostropheForSql());
+                columnCatalog.Datasource.ToString().EscapeApostropheForSql());
                 AppendNewLine();
 
             // UniqueId, ExternalId and SourceDocumentId are selected only when the version's data
@@ -309,7 +307,7 @@ namespace Assemble.Data.Readers
             // This comma separates the takeoff quantity CASE from the selects that follow, so that
             // CASE must always emit a column.
             _stringBuilder.Append(",");
-            VisitAssemblyCodeSelect(query, columnCatalog, "D.", skipNulls: true);
+            VisitAssemblyCodeSelect(query, columnCatalog, "D.");
 
             VisitDataTreeCodeSelect(query, columnCatalog, "D.", true);
 

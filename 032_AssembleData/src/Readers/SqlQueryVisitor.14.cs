@@ -1,18 +1,10 @@
 using Assemble.Common.Data;
-using Assemble.Common.Domain;
 using Assemble.Common.Extensions;
 using Assemble.Domain;
 using Assemble.Domain.BusinessObjects;
-using Assemble.Domain.BusinessObjects.Query;
-using Assemble.Domain.BusinessObjects.Query.Windows;
 using Assemble.Domain.Entities;
 using Assemble.Domain.Entities.Takeoff;
-using Assemble.Domain.Enums;
-using Assemble.Domain.Factories;
-using Assemble.Domain.Helpers;
 using Assemble.Domain.Interfaces;
-using Assemble.Domain.Interfaces.Common.Takeoff;
-using Assemble.Domain.Interfaces.Takeoff;
 using Dapper;
 using static Assemble.Common.Extensions.StringExtensionsCore;
 using System;

@@ -2,16 +2,12 @@ using System.Globalization;
 using System.Text;
 
 using Assemble.Common.Extensions;
-using Assemble.Data.Constants;
 using Assemble.Domain;
 using Assemble.Domain.BusinessObjects;
 using Assemble.Domain.Entities;
 using Assemble.Domain.Entities.Takeoff;
-using Assemble.Domain.Entities.Takeoff.Auxiliary;
 using Assemble.Domain.Exceptions;
-using Assemble.Domain.Extensions;
 using Assemble.Domain.Interfaces;
-using Assemble.Public.Data.Readers;
 
 using static Assemble.Domain.Constants;
 
@@ -442,7 +438,7 @@ SELECT @setGuid as [Guid], @instanceCount as Count, @deleteRule as DeleteRule
             if (columns.Any())
             {
                 var additionalColumns = string.Join(", ", columns.Where(x => !alreadyIncluded.Contains(x.ToLowerInvariant()))
-                                                                 .SelectMany(x => GetGroupAdditionalColumn(x, columnCatalog)));
+                                                                 .SelectMany(x => GetGroupAdditionalColumn(x, columnCatalog, string.Empty)));
                 if (!string.IsNullOrWhiteSpace(additionalColumns))
                     sb.AppendFormat(",{0}", additionalColumns);
             }

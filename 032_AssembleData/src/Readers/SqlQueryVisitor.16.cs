@@ -6,10 +6,7 @@ using System.Linq.Expressions;
 using System.Text;
 using Assemble.Common.Extensions;
 using Assemble.Domain.Entities.Takeoff;
-using Assemble.Domain.Enumerations;
-using Assemble.Domain.Infrastructure;
 using Assemble.Domain.Interfaces;
-using Assemble.Domain.SystemGroups;
 
 namespace Assemble.Data.Readers
 {

@@ -3,23 +3,16 @@ using System.Collections.Generic;
 using System.Data.Common;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using Assemble.Common.Core.NHibernate;
 using Assemble.Common.Core.Utility;
-using Assemble.Common.Data.Expressions;
 using Assemble.Common.Extensions;
-using Assemble.Data.CodeGen;
-using Assemble.Data.EntityBuilder;
 using Assemble.Domain;
 using Assemble.Domain.Entities;
-using Assemble.Domain.Entities.Match;
-using Assemble.Domain.Entities.Merge;
-using Assemble.Domain.Entities.Projects.Reports;
-using Assemble.Domain.Entities.Search;
 using Assemble.Domain.Entities.Takeoff;
-using Assemble.Public.Exceptions;
 using Assemble.Public.Logging;
 using Microsoft.Extensions.Logging;
 using NewRelic.Api.Agent;
+using ILogger = Microsoft.Extensions.Logging.ILogger;
+using Constants = Assemble.Domain.Constants;
 
 // ReSharper disable AssignNullToNotNullAttribute
 

@@ -3,14 +3,10 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using Assemble.Domain;
-using Assemble.Common.Constants;
 using Assemble.Common.Extensions;
-using Assemble.Domain.Entities.Take2;
-using Assemble.Domain.Input.Models;
 using Assemble.Domain.Interfaces;
 using Assemble.Domain.Entities.Takeoff;
 using Assemble.Domain.Exceptions;
-using Assemble.Domain.Extensions;
 
 namespace Assemble.Data.Readers
 {

@@ -3,18 +3,14 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Text;
-using Assemble.Data.Takeoff;
 using Assemble.Domain;
 using Assemble.Domain.BusinessObjects;
 using Assemble.Domain.Entities;
-using Assemble.Domain.Entities.Common;
-using Assemble.Domain.Entities.Costing;
-using Assemble.Domain.Entities.Revisions;
 using Assemble.Domain.Entities.Schema;
 using Assemble.Domain.Entities.Takeoff;
 using Assemble.Domain.Interfaces;
-using Assemble.Models;
 using DateTime = System.DateTime;
+using Assemble.Common.Extensions;
 
 
 namespace Assemble.Data.Readers

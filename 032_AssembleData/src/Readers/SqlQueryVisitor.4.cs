@@ -12,7 +12,6 @@ using Assemble.Domain.Entities;
 using Assemble.Domain.Entities.Schema;
 using Assemble.Domain.Interfaces;
 
-using BaseQuery = Assemble.Domain.Entities.Takeoff.BaseQuery;
 using Query = Assemble.Domain.Entities.Takeoff.Query;
 
 namespace Assemble.Data.Readers
@@ -95,19 +94,18 @@ namespace Assemble.Data.Readers
 			// (1.2) Need to capture the TotalCost and UnitCost from the query, since they are defined in the Takeoff 
 			// Library QueryView (and not the Model Data Mart) in order to ensure consistency of values displayed 
 			// in the Take-off UI. Users might change which columns are selected in the Take-off UI in the future
-			VisitUnitCostAggregated(query, useDataAlias: true, dataAlias: "D.");
+			VisitUnitCostAggregated(query, alias: "D.");
 			VisitTotalCostAggregated(query, string.Empty, "D");
 
 			// These names are excluded because they are already produced above, by the count, cost
 			// and quantity steps and by the group select list. Selecting them again would
 			// duplicate column names.
 			VisitAdditionalColumns(query, _primaryModelVersionColumnCatalog,
-				new[] { "count", "typeid", "unitcost", "takeoffquantity", Constants.TotalCostPropertyName.ToLowerInvariant() }.Concat(query.GroupSpecification.SelectList.Select(x => x.ToLowerInvariant())),
-				wrapInGroupAggregated: true);
+				new[] { "count", "typeid", "unitcost", "takeoffquantity", Constants.TotalCostPropertyName.ToLowerInvariant() }.Concat(query.GroupSpecification.SelectList.Select(x => x.ToLowerInvariant())));
 			AppendNewLine(Indentation.Same);
 
 
-			VisitTakeoffQuantity(query, null, groupByClause:true, dataAlias: "D.");
+			VisitTakeoffQuantity(query, null, withLeadingComma: true, alias: "D.");
 			AppendNewLine(Indentation.Same);
 
 			// FROM
@@ -154,7 +152,7 @@ namespace Assemble.Data.Readers
 			AppendNewLine(Indentation.Same);
 
 			//select from denormalized instance data
-			VisitDenormalizedInstances(query, _primaryModelVersionColumnCatalog, isDetails:false, withAggregate:true);
+			VisitDenormalizedInstances(query, _primaryModelVersionColumnCatalog);
 			AppendNewLine(Indentation.Outer);
 
 			// WHERE
@@ -226,7 +224,7 @@ namespace Assemble.Data.Readers
 				// exist.
 				if (query.SecondaryQuantityMap.TryGetValue(quantityMetadata.Value.PropertyName, out string match))
 				{
-					columns.Add(new SecondaryQuantitySelect(match.Bracketize(), PrimaryAlias + quantityMetadata.Value.PropertyName, quantityMetadata.Value.TableAlias));
+					columns.Add(new SecondaryQuantitySelect(match.Bracketize(), PrimaryAlias + quantityMetadata.Value.PropertyName, quantityMetadata.Value.TableAlias, true));
 				}
 				else
 				{
@@ -237,10 +235,10 @@ namespace Assemble.Data.Readers
 			var secondaryQuantityMetadata = secondaryColumnCatalog.ScopedQuantityData(query.AdditionalColumns);
 			foreach (var quantityMetadata in secondaryQuantityMetadata.Where(x => x.Key != "Count"))
 			{
-				columns.Add(new SecondaryQuantitySelect(quantityMetadata.Value.PropertyName.Bracketize(), SecondaryAlias + quantityMetadata.Value.PropertyName, quantityMetadata.Value.TableAlias));
+				columns.Add(new SecondaryQuantitySelect(quantityMetadata.Value.PropertyName.Bracketize(), SecondaryAlias + quantityMetadata.Value.PropertyName, quantityMetadata.Value.TableAlias, true));
 			}
 
-			columns.Add(new SecondaryQuantitySelect("UnitCost", "UnitCost", "Q"));
+			columns.Add(new SecondaryQuantitySelect("UnitCost", "UnitCost", "Q", true));
 
 			return columns.Select(GetSecondaryQuantitiesMatchingPrimaryDisplayFormatter);
 		}

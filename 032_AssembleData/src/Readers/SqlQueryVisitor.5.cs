@@ -4,14 +4,11 @@ using System.Linq;
 using System.Text;
 using Assemble.Common.Extensions;
 using Assemble.Domain;
-using Assemble.Domain.GroupingAndSorting;
 using Assemble.Domain.Entities;
 using Assemble.Domain.Entities.Schema;
 using Assemble.Domain.Entities.Takeoff;
-using Assemble.Domain.Extensions;
 using Assemble.Domain.Interfaces;
 
-using Column = Assemble.Domain.Entities.Takeoff.Column;
 
 namespace Assemble.Data.Readers
 {
@@ -28,7 +25,7 @@ namespace Assemble.Data.Readers
                 var propName = Constants.AssemblyCodeLevelPropertyNamePrefix + i;
                 if (query.ContainsExtraColumns(propName, includeGroupColumns))
                 {
-                    VisitConsistencyValueDefinition(query, propName, includeAlias: true, useAlias: true, alias: useAssemblyCodeAlias ?
+                    VisitConsistencyValueDefinition(query, propName, alias: useAssemblyCodeAlias ?
                         "AC." : "");
                     this.AppendNewLine();
                     written = true;
@@ -44,7 +41,7 @@ namespace Assemble.Data.Readers
                     || query.GetWhereClauseGenerator(_primaryModelVersionColumnCatalog).ColumnNames.Any(columnName => columnName == column.Name)
                         && !query.GroupSpecification.SelectList.Contains(column.Name))
                 {
-                    VisitConsistencyValueDefinition(query, column.Name, includeAlias: true, useAlias: true, alias: useAssemblyCodeAlias ?
+                    VisitConsistencyValueDefinition(query, column.Name, alias: useAssemblyCodeAlias ?
                         "AC." : "");
                     this.AppendNewLine();
                     written = true;
@@ -56,7 +53,7 @@ namespace Assemble.Data.Readers
             {
                 if (query.GetWhereClauseGenerator(_primaryModelVersionColumnCatalog).ColumnNames.Any(columnName => columnName != "AssemblyCode"))
                 {
-                    VisitConsistencyValueDefinition(query, "AssemblyCode", includeAlias: true, useAlias: true, alias: dataAlias);
+                    VisitConsistencyValueDefinition(query, "AssemblyCode", alias: dataAlias);
                     this.AppendNewLine();
                 }
             }
@@ -73,7 +70,7 @@ namespace Assemble.Data.Readers
                 // of unknown trees are skipped.
                 if (query.ContainsExtraColumns(col, includeGroupColumns) && dataTreeLevelDict.TryGetValue(col, out var level))
                 {
-                    VisitConsistencyValueDefinition(query, col, includeAlias: true, useAlias: true, alias: useDataTreeCodeAlias ?
+                    VisitConsistencyValueDefinition(query, col, alias: useDataTreeCodeAlias ?
                         dataAlias : "");
                     this.AppendNewLine();
                 }

@@ -1,23 +1,13 @@
-using Assemble.Common.Core.Helpers;
 using Assemble.Common.Dto;
-using Assemble.Common.Dto.Extensions;
 using Assemble.Domain;
 using Assemble.Domain.Entities;
-using Assemble.Domain.Entities.Common;
 using Assemble.Domain.Entities.Takeoff;
 using Assemble.Domain.Exceptions;
-using Assemble.Domain.Extensions;
-using Assemble.Domain.Helpers;
 using Assemble.Domain.Interfaces;
-using Assemble.Domain.Queries;
-using Assemble.Domain.ValueObject;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
-using static Assemble.Common.Dto.Helpers.DtoHelper;
-using static Assemble.Data.Queries.SqlStateMachine_ItemById;
-using static Assemble.Domain.Helpers.ErrorHelper;
 
 namespace Assemble.Data.Readers
 {
@@ -423,7 +413,7 @@ namespace Assemble.Data.Readers
         {
             EnterComment();
 
-            VisitDenormalizedInstances(query, columnCatalog, includeTakeoffQuantities: true);
+            VisitDenormalizedInstances(query, columnCatalog, withOuterJoins: true);
 
             AppendNewLine(Indentation.Same);
 
@@ -461,7 +451,7 @@ namespace Assemble.Data.Readers
 
             AppendNewLine(Indentation.Same);
 
-            VisitDenormalizedInstances(query, columnCatalog, includeTakeoffQuantities: true);
+            VisitDenormalizedInstances(query, columnCatalog, withOuterJoins: true);
 
             AppendNewLine(Indentation.Same);
 

@@ -10,6 +10,7 @@ using Assemble.Domain.Entities.Schema;
 using Assemble.Domain.Entities.Takeoff;
 using Assemble.Domain.Interfaces;
 using Newtonsoft.Json;
+using Assemble.Common.Extensions;
 
 namespace Assemble.Data.Readers
 {
@@ -247,7 +248,7 @@ namespace Assemble.Data.Readers
             _stringBuilder.AppendFormat("{0} as [ModelVersionId],", columnCatalog.ModelVersionId);
             // Single quotes are doubled so the datasource text stays inside its SQL literal; a
             // null datasource gives an empty literal.
-            _stringBuilder.AppendFormat("'{0}' as [ModelVersionDataSource],", columnCatalog.Datasource?.Replace("'", "''"));
+            _stringBuilder.AppendFormat("'{0}' as [ModelVersionDataSource],", columnCatalog.Datasource.ToString().Replace("'", "''"));
             // TypeIsNull marks instances without a type, which the TypeId columns below replace
             // with the negated category id.
             _stringBuilder.Append("D.PK, CASE WHEN D.TypeId is NULL THEN 1 ELSE 0 END as TypeIsNull,");

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Assemble.Common.Extensions;
-using Assemble.Data.Derivatives.CategorySchema;
 using Assemble.Domain;
 using Assemble.Domain.Core;
 using Assemble.Domain.Entities;
@@ -10,7 +9,6 @@ using Assemble.Domain.Entities.Takeoff;
 using Assemble.Domain.Interfaces;
 using MicroOrm.Dapper.Repositories.SqlGenerator;
 using System.Text;
-using Assemble.Domain.Entities.ArchiveSnapshot;
 
 namespace Assemble.Data.Readers
 {
@@ -159,7 +157,7 @@ namespace Assemble.Data.Readers
             var whereClauseGenerator = query.GetWhereClauseGenerator(columnCatalog);
             // Passes a null query with the generator, so only column filters are written here.
             // Nothing is appended when the clause is empty.
-            string whereClause = this.GetWhereClause(null, whereClauseGenerator, true);
+            string whereClause = GetWhereClause(null, whereClauseGenerator, true);
             if (!string.IsNullOrWhiteSpace(whereClause))
             {
                 _stringBuilder.AppendFormat("WHERE {0}", whereClause);
@@ -241,7 +239,7 @@ namespace Assemble.Data.Readers
                     return VisitInstancesWhereClause(query, columnCatalog);
                 default:
                 {
-                    var whereClause = this.GetWhereClause(query, columnCatalog);
+                    var whereClause = GetWhereClause(query, columnCatalog);
                     if (!string.IsNullOrWhiteSpace(whereClause)) {
                         _stringBuilder.AppendFormat("WHERE {0}", whereClause);
                     }
@@ -269,7 +267,7 @@ namespace Assemble.Data.Readers
 
             AppendNewLine();
             
-            var whereClause = this.GetWhereClause(query, columnCatalog);
+            var whereClause = GetWhereClause(query, columnCatalog);
             if (!String.IsNullOrWhiteSpace(whereClause)) {
                 // The column filters are always joined with AND because a WHERE was written
                 // unconditionally just above.

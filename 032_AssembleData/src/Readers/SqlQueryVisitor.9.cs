@@ -1,15 +1,9 @@
 using Assemble.Domain.BusinessObjects;
-using Assemble.Domain.Dto.Takeoff;
 using Assemble.Domain.Entities;
-using Assemble.Domain.Entities.DataTrees;
 using Assemble.Domain.Entities.Takeoff;
 using Assemble.Domain.Interfaces;
-using Assemble.Hub.Dtos;
 using Assemble.Common.Extensions;
-using Assemble.Data.Sources;
-using Assemble.Data.Sources.Projects;
 using Assemble.Domain;
-using Assemble.Public.Interfaces;
 
 namespace Assemble.Data.Readers;
 

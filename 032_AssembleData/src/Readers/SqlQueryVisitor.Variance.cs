@@ -215,7 +215,7 @@ namespace Assemble.Data.Readers
 
 
 
-		var secondaryQuantityMap = this.GetSecondaryQuantityMap(versionPair.PrimaryVersionColumnCatalog, versionPair.SecondaryVersionColumnCatalog, query.AdditionalColumns);
+		var secondaryQuantityMap = GetSecondaryQuantityMap(versionPair.PrimaryVersionColumnCatalog, versionPair.SecondaryVersionColumnCatalog, query.AdditionalColumns);
 		_stringBuilder.Append($",Joined_Instances_{versionPair.CteSuffix}");
 		AppendNewLine();
 		_stringBuilder.Append($"AS (");

@@ -9,7 +9,6 @@ using System.Text.RegularExpressions;
 using Microsoft.Extensions.Primitives;
 using Assemble.Data.Readers;
 using System.Diagnostics;
-using UpdateType = Assemble.Domain.Entities.Takeoff.PropertyData.UpdateType;
 using ConstraintCondition = Assemble.Domain.BusinessObjects.Condition;
 using ConstraintOperator = Assemble.Domain.BusinessObjects.Operator;
 using ConstraintGroup = Assemble.Domain.BusinessObjects.Constraint;
@@ -17,9 +16,7 @@ using ConstraintRule = Assemble.Domain.BusinessObjects.Rule;
 using System.Runtime.CompilerServices;
 using Assemble.Domain.Entities;
 using Assemble.Domain.Exceptions;
-using Assemble.Domain.Exceptions.Takeoff;
 using System.Reflection;
-using Assemble.Domain.Common;
 
 namespace Assemble.Data.Readers;
 
@@ -184,8 +181,10 @@ SELECT @newInstanceSetGuid as [Guid], @instanceCount as [Count]";
             case QueryType.DetailsWithSchlush:
             case QueryType.ElementDetails:
                 return this.VisitDetails(query);
+            case QueryType.Hierarchy:
             case QueryType.ComponentHierarchy:
                 return this.VisitHierarchy(query);
+            case QueryType.TreeHierarchy:
             case QueryType.GroupHierarchy:
                 return this.VisitTreeHierarchy(query);
             case QueryType.SourceIds:

@@ -6,9 +6,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Assemble.Common.Core.Utility;
 using Assemble.Domain.Entities;
-using Assemble.Domain.Entities.Match;
 using Assemble.Domain.Entities.Takeoff;
-using Assemble.Public.Exceptions;
 using Assemble.Public.Logging;
 using NewRelic.Api.Agent;
 

@@ -4,6 +4,7 @@ using Assemble.Domain.Entities.Takeoff;
 using NewRelic.Api.Agent;
 using System.Data;
 using System.Data.Common;
+using Constants = Assemble.Domain.Constants;
 
 namespace Assemble.Data.Readers
 {

@@ -10,6 +10,7 @@ using Assemble.Public.Logging;
 using Dapper;
 
 using Microsoft.Extensions.Logging;
+using ILogger = Microsoft.Extensions.Logging.ILogger;
 
 namespace Assemble.Data.Repositories
 {

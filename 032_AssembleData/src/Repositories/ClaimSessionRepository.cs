@@ -1,5 +1,4 @@
 using Assemble.Common.Caching;
-using Assemble.Common.Data.Core.Interfaces;
 using Assemble.Data.Interfaces;
 using Assemble.Domain.Entities;
 using Assemble.Public.Logging;
@@ -8,6 +7,7 @@ using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using System.Data;
 using System.Security.Claims;
+using ILogger = Microsoft.Extensions.Logging.ILogger;
 
 namespace Assemble.Data.Repositories;
 

@@ -3,18 +3,13 @@ using System.Data.Common;
 using System.Data.SqlClient;
 using System.Text;
 using Assemble.Common.Core.Security;
-using Assemble.Common.Data.Core.Diagnostics;
-using Assemble.Common.Dto.Responses;
 using Assemble.Common.Extensions;
 using Assemble.Data.Core;
 using Assemble.Data.Dapper;
-using Assemble.Data.Services;
 using Assemble.Data.SqlBuilder;
-using Assemble.Data.Templating;
 using Assemble.Domain.BusinessObjects;
 using Assemble.Domain.Entities;
 using Assemble.Domain.Exceptions;
-using Assemble.Domain.Extensions;
 using Dapper;
 
 namespace Assemble.Data.Repositories;

@@ -7,6 +7,7 @@ using Assemble.Data.Interfaces;
 using Assemble.Public.Logging;
 using Dapper;
 using Microsoft.Extensions.Logging;
+using ILogger = Microsoft.Extensions.Logging.ILogger;
 
 namespace Assemble.Data.Repositories
 {

@@ -1,3 +1,4 @@
+using Assemble.Data.Interfaces;
 using Assemble.Domain.Interfaces;
 using Assemble.Public.Data;
 

@@ -12,6 +12,8 @@ using Assemble.Domain.Entities.Takeoff;
 using Dapper;
 using Microsoft.Extensions.Logging;
 using static Assemble.Common.Extensions.StringExtensionsCore;
+using Rule = Assemble.Domain.BusinessObjects.Rule;
+using Constraint = Assemble.Domain.BusinessObjects.Constraint;
 
 namespace Assemble.Data.Repositories
 {
@@ -377,7 +379,7 @@ where sv.ShareToken = @token";
             // become "(5),(7)". The list is built from ints, so it holds only digits, minus signs
             // and commas.
             var idTable = string.Join(",", viewIds.Select(x => $"({x})"));
-            var query = Formatter(CreateSharedViewsSql, idTable);
+            var query = StringExtensionsCore.Formatter(CreateSharedViewsSql, idTable);
 
             // The first result set is the MERGE OUTPUT, one row per id in the list, whether it was
             // inserted or updated. The second result set is the views themselves, found through
@@ -406,7 +408,7 @@ where sv.ShareToken = @token";
             // Same VALUES-row expansion as the synchronous overload, for example ids 5 and 7 give
             // "(5),(7)".
             var idTable = string.Join(",", viewIds.Select(x => $"({x})"));
-            var query = Formatter(CreateSharedViewsSql, idTable);
+            var query = StringExtensionsCore.Formatter(CreateSharedViewsSql, idTable);
 
             using (var multi = await _connection.QueryMultipleAsync(query, new { clientId, userName = user.Name, userId = user.Id, viewIds }))
             {
@@ -824,7 +826,7 @@ where sv.ShareToken = @token";
                 if (removeModels.Length > 0)
                 {
                     var modelIdsString = string.Join(",", removeModels);
-                    _connection.Execute(Formatter(DeleteModelSql, modelIdsString), new { federatedViewId = view.Id });
+                    _connection.Execute(StringExtensionsCore.Formatter(DeleteModelSql, modelIdsString), new { federatedViewId = view.Id });
                 }
 
                 UpdateInstanceSets(view);
@@ -860,7 +862,7 @@ where sv.ShareToken = @token";
                 if (removeModels.Length > 0)
                 {
                     var modelIdsString = string.Join(",", removeModels);
-                    await _connection.ExecuteAsync(Formatter(DeleteModelSql, modelIdsString), new { federatedViewId = view.Id });
+                    await _connection.ExecuteAsync(StringExtensionsCore.Formatter(DeleteModelSql, modelIdsString), new { federatedViewId = view.Id });
                 }
 
                 await UpdateInstanceSetsAsync(view);

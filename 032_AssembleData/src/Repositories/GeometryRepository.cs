@@ -1,4 +1,3 @@
-using Assemble.Data.DataConnections;
 using Assemble.Data.Interfaces;
 using Assemble.Data.Repositories;
 using Assemble.Domain;
@@ -6,7 +5,6 @@ using Assemble.Domain.BusinessObjects;
 using Assemble.Domain.Entities;
 using Assemble.Domain.Entities.Takeoff;
 using Assemble.Domain.Entities.Visualization;
-using Assemble.Domain.Extensions;
 using Assemble.Domain.Interfaces;
 using Microsoft.Extensions.Logging;
 using Assemble.Public.Logging;
@@ -14,12 +12,12 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
-using Assemble.Data.Saga.AssembleDataConsumers.Vault;
 using System.Linq;
 using System.Text;
 using Dapper;
-using Assemble.Data.Entities;
-using Assemble.Data.Mappers;
+using ILogger = Microsoft.Extensions.Logging.ILogger;
+using Rule = Assemble.Domain.BusinessObjects.Rule;
+using Assemble.Common.Extensions;
 
 
 namespace Assemble.Data.Repositories

@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using Dapper;
 using Assemble.Domain.BusinessObjects;
 using Assemble.Data.Interfaces;
+using Rule = Assemble.Domain.BusinessObjects.Rule;
 
 namespace Assemble.Data.Repositories
 {

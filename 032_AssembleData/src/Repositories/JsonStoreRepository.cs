@@ -7,6 +7,7 @@ using System.Linq;
 using System.Text;
 using Assemble.Public.Logging;
 using Assemble.Data.Interfaces;
+using ILogger = Microsoft.Extensions.Logging.ILogger;
 
 namespace Assemble.Data.Repositories
 {

@@ -7,6 +7,7 @@ using Assemble.Domain.Entities;
 using Assemble.Domain.Entities.Visualization;
 using Assemble.Public.Logging;
 using Assemble.Data.Interfaces;
+using ILogger = Microsoft.Extensions.Logging.ILogger;
 
 namespace Assemble.Data.Repositories
 {

@@ -3,6 +3,7 @@ using System;
 using System.Text.RegularExpressions;
 using Assemble.Public.Logging;
 using Assemble.Data.Interfaces;
+using ILogger = Microsoft.Extensions.Logging.ILogger;
 
 namespace Assemble.Data.Repositories
 {

@@ -4,7 +4,6 @@ using System.Data;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Assemble.Data.Context;
 using Assemble.Data.Interfaces;
 using Assemble.Data.SqlBuilder;
 using Assemble.Domain.Entities;

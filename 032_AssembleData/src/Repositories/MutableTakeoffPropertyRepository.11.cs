@@ -1,23 +1,13 @@
 using Assemble.Common.Data.Core;
 using Dapper;
-using Assemble.Common.Core.Data.Constants;
-using Assemble.Common.Data.Core.Constants;
 using Assemble.Common.Dto;
 using Assemble.Common.Extensions;
-using Assemble.Data.Entity;
 using Assemble.Data.Interfaces;
 using Assemble.Domain;
 using Assemble.Domain.BusinessObjects;
 using Assemble.Domain.BusinessObjects.ProjectAssembleProperties;
-using Assemble.Domain.Category;
-using Assemble.Domain.Columns;
-using Assemble.Domain.ColumnVersioning;
 using Assemble.Domain.Entities;
-using Assemble.Domain.Entities.Model;
-using Assemble.Domain.Entities.Project;
 using Assemble.Domain.Entities.Takeoff;
-using Assemble.Domain.ModelVersions;
-using Assemble.Domain.ProjectSetup;
 using Assemble.Public;
 using Assemble.Public.Logging;
 using MicroOrm.Dapper.Repositories;
@@ -46,6 +36,20 @@ namespace Assemble.Data.Repositories
         {
             public int ModelVersionId { get; set; }
         }
+
+        /// <summary>
+        /// The row a project Assemble property adds to a version: numeric for the numeric and
+        /// currency kinds, date for the date kind.
+        /// </summary>
+        private static PropertyVersionRow GetPropertyVersionRowFromAssembleProperty(ProjectAssemblePropertyDataObject property, int modelVersionId) =>
+            string.IsNullOrEmpty(property?.ColumnName) ? null : new PropertyVersionRow
+            {
+                ColumnName = property.ColumnName,
+                ModelVersionId = modelVersionId,
+                IsNumeric = property.Type == "numeric" || property.Type == "currency",
+                IsDate = property.Type == "date",
+                Source = property.Source
+            };
 
         private class ConfigFilter
         {

@@ -1,5 +1,4 @@
 using Dapper;
-using Assemble.Data.Contexts;
 using Assemble.Data.Interfaces;
 using Assemble.Domain.BusinessObjects;
 using Assemble.Domain.Entities.Takeoff;

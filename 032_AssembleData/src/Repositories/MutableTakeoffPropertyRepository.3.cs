@@ -1,7 +1,5 @@
-using Assemble.Common.Enums;
 using Assemble.Common.Extensions;
 using Assemble.Domain.BusinessObjects;
-using Assemble.Domain.Entities.Filtering;
 using Assemble.Domain.Entities.Takeoff;
 using Dapper;
 using System;

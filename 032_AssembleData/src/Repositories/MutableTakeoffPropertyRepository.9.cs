@@ -2,8 +2,6 @@ using System;
 using System.Data;
 using System.Linq;
 using Assemble.Common.Data.Core;
-using Assemble.Common.Data.Core.Dialects.Sql;
-using Assemble.Common.Data.Core.Dialects.Sql.Server;
 using Assemble.Data.Interfaces;
 using Assemble.Domain.Entities.Takeoff;
 using Dapper;

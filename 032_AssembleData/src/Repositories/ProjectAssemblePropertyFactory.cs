@@ -11,7 +11,8 @@ using Assemble.Domain.Entities;
 using Assemble.Domain.Entities.Takeoff;
 using Assemble.Domain.Interfaces;
 using Assemble.Domain.Persistence;
-using Assemble.Public.BusinessObjects;
+using Type = System.Type;
+using DataTree = Assemble.Domain.BusinessObjects.ProjectAssembleProperties.DataTree;
 
 namespace Assemble.Data.Repositories
 {

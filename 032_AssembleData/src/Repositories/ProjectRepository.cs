@@ -8,14 +8,17 @@ using Assemble.Data.Interfaces;
 using Assemble.Domain;
 using Assemble.Domain.Entities;
 using Assemble.Domain.Interfaces;
-using Assemble.Public.Interfaces;
 using Assemble.Public.Data.Projects;
 using Dapper;
 using MicroOrm.Dapper.Repositories;
-using MicroOrm.Dapper.Repositories.Config;
 using MicroOrm.Dapper.Repositories.SqlGenerator;
 using Newtonsoft.Json;
 using Assemble.Domain.Core;
+using Category = Assemble.Domain.Entities.Category;
+using Model = Assemble.Domain.Entities.Model;
+using Project = Assemble.Domain.Entities.Project;
+using ProjectConfigSetting = Assemble.Domain.Entities.ProjectConfigSetting;
+using SharedViewsProject = Assemble.Domain.Entities.SharedViewsProject;
 
 namespace Assemble.Data.Repositories
 {

@@ -1,8 +1,5 @@
-using Assemble.Common.Core.Interfaces;
-using Assemble.Common.Data.Interfaces;
 using Assemble.Data.Interfaces;
 using Assemble.Domain.Entities;
-using Assemble.Public.Dto;
 using Dapper;
 using System;
 using System.Collections.Generic;
@@ -12,6 +9,7 @@ using System.Text;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using Assemble.Public.Logging;
+using ILogger = Microsoft.Extensions.Logging.ILogger;
 
 namespace Assemble.Data.Repositories
 {

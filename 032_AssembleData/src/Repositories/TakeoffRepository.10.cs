@@ -7,24 +7,13 @@ using System.Threading;
 using System.Threading.Tasks;
 using Assemble.Common.Core.Extensions;
 using Assemble.Data.Interfaces;
-using Assemble.Domain.Common.Extensions;
 using Assemble.Domain.Entities;
-using Assemble.Domain.Entities.PropertyExtractionProfiler;
 using Assemble.Domain.BusinessObjects;
-using Assemble.Domain.BusinessObjects.FilterRules;
-using Assemble.Domain.BusinessObjects.PropertyExtractionProfiler;
 using Assemble.Domain.Entities.Takeoff;
-using Assemble.Domain.Enumerations;
-using Assemble.Domain.Enumerations.FilterRules;
-using Assemble.Domain.Enumerations.PropertyExtractionProfiler;
-using Assemble.Domain.Enumerations.Takeoff;
 using Assemble.Domain.Interfaces;
-using Assemble.Response;
 using Dapper;
 using Newtonsoft.Json;
 using dto = Assemble.Common.Dto;
-using AssembleSqlConnection = System.Data.SqlClient.SqlConnection;
-using AssembleSqlConnectionStringBuilder = System.Data.SqlClient.SqlConnectionStringBuilder;
 using Assemble.Data.Readers;
 
 namespace Assemble.Data.Repositories
@@ -129,7 +118,7 @@ namespace Assemble.Data.Repositories
             // column definitions.
             Dictionary<int,IList<DynamicPropertiesObject>> dictionary = this.GetRollupDictionary(sql, columnCatalog.MetadataDictionary);
 
-            return ReplaceUnits(HydrateTakeoffHierarchy(query, dictionary, query.GroupSpecification));
+            return ReplaceUnits(HydrateTakeoffHierarchy(query, dictionary, query.GroupSpecification, 0, null));
         }
 
         public async Task<IEnumerable<DynamicPropertiesObject>> GetTreeHierarchyAsync(Query query, ModelVersion modelVersion)
@@ -140,7 +129,7 @@ namespace Assemble.Data.Repositories
             string sql = SqlQueryVisitor.Write(query, columnCatalog);
             Dictionary<int, IList<DynamicPropertiesObject>> dictionary = await this.GetRollupDictionaryAsync(sql, columnCatalog.MetadataDictionary);
 
-            return ReplaceUnits(HydrateTakeoffHierarchy(query, dictionary, query.GroupSpecification));
+            return ReplaceUnits(HydrateTakeoffHierarchy(query, dictionary, query.GroupSpecification, 0, null));
         }
 
         public InstanceRule MergeInstanceRule(InstanceRule rule)
@@ -232,7 +221,7 @@ namespace Assemble.Data.Repositories
             // Example: values 12, "x", 40 give "where SourceId in (12,40)".
             string conditionClause = "\nwhere SourceId in (" + string.Join(",", conditions
                 .Select(x => Convert.ToString(x.Value, CultureInfo.InvariantCulture))
-                .Where(v => long.TryParse(v, NumberStyles.Integer, CultureInfo.InvariantCulture, out _))) + ")";
+                .Where(v => long.TryParse(v, NumberStyles.Integer, CultureInfo.InvariantCulture, out long _))) + ")";
 
             // Generate the SQL
             string sql = SqlQueryVisitor.MergeInstanceRuleSql(rule, conditionClause, add);

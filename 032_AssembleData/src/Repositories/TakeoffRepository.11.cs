@@ -5,7 +5,6 @@ using Assemble.Domain;
 using Assemble.Domain.BusinessObjects;
 using Assemble.Domain.Entities;
 using Assemble.Domain.Entities.Takeoff;
-using Assemble.Domain.Enums;
 using Assemble.Domain.Exceptions;
 using Assemble.Domain.Interfaces;
 using Assemble.Data.Readers;

@@ -3,9 +3,7 @@ using Assemble.Common.Environment;
 using Assemble.Data.Readers;
 using Assemble.Domain.BusinessObjects;
 using Assemble.Domain.Entities;
-using Assemble.Domain.Entities.System;
 using Assemble.Domain.Entities.Takeoff;
-using Assemble.Domain.Entities.Datasource;
 using Assemble.Domain.Interfaces;
 
 namespace Assemble.Data.Repositories

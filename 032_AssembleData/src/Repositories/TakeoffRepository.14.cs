@@ -2,9 +2,7 @@ using Assemble.Data.Interfaces;
 using Assemble.Domain.BusinessObjects;
 using Assemble.Domain.Core;
 using Assemble.Domain.Entities;
-using Assemble.Domain.Entities.Aggregator;
 using Assemble.Domain.Entities.Takeoff;
-using Assemble.Domain.Extensions;
 using Assemble.Domain.Interfaces;
 using Assemble.Public.Logging;
 using Dapper;
@@ -20,13 +18,10 @@ using MicroOrm.Dapper.Repositories;
 using System.Collections;
 using System.ComponentModel;
 using NHibernate.Hql.Ast.ANTLR;
-using Assemble.Domain.Statements;
 using Microsoft.AspNetCore.Http;
-using Assemble.Data.QueryResult;
-using Assemble.Domain.Translators;
 using NewRelic.Api.Agent;
 using Assemble.Common.Data.Core;
-using Assemble.Domain.Services;
+using ILogger = Microsoft.Extensions.Logging.ILogger;
 
 namespace Assemble.Data.Repositories
 {

@@ -6,8 +6,6 @@ using System.Linq;
 using Assemble.Common.Data;
 using Assemble.Common.Extensions;
 using Assemble.Data.Interfaces;
-using Assemble.Data.Models;
-using Assemble.Domain.Constants;
 using Assemble.Domain.Entities;
 using Assemble.Domain.Interfaces;
 using MicroOrm.Dapper.Repositories.SqlGenerator.Interfaces;
@@ -18,6 +16,13 @@ namespace Assemble.Data.Repositories
     {
         private sealed partial class ChildRollupScope
         {
+            internal bool hasInstances;
+            internal Dictionary<long?, List<DynamicPropertiesObject>> childrollups;
+            internal string typeIdProp;
+            internal Func<DynamicPropertiesObject, DynamicPropertiesObject, bool> validVersion;
+            internal string parentPath;
+            internal Func<DynamicPropertiesObject, IEnumerable<DynamicPropertiesObject>> getChildrenFunc;
+
             internal IEnumerable<DynamicPropertiesObject> GetChildren(DynamicPropertiesObject typeRow)
             {
                 if (!hasInstances || childrollups == null)

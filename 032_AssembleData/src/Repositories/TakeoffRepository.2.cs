@@ -17,7 +17,6 @@ using Assemble.Domain.Entities;
 using Assemble.Domain.Entities.Takeoff;
 using Assemble.Domain.Exceptions;
 using Assemble.Domain.Interfaces;
-using Assemble.Hub.Dto.Takeoff.Dto;
 
 namespace Assemble.Data.Repositories
 {

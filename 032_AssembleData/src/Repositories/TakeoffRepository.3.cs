@@ -15,7 +15,6 @@ using Assemble.Domain.Interfaces;
 using Assemble.Domain.Utility;
 using Assemble.Common.Extensions;
 using Microsoft.Extensions.Logging;
-using MicroOrm.Dapper.Repositories.DbContext;
 using System.Data.Common;
 
 namespace Assemble.Data.Repositories

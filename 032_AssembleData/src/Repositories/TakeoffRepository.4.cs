@@ -2,7 +2,6 @@ using Assemble.Data.Interfaces;
 using Assemble.Data.Readers;
 using Assemble.Domain;
 using Assemble.Domain.Entities;
-using Assemble.Domain.Entities.Report;
 using Assemble.Domain.Entities.Takeoff;
 using Assemble.Domain.Interfaces;
 using Microsoft.Extensions.Logging;

@@ -3,11 +3,9 @@ using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
 using Assemble.Domain;
 using Assemble.Data.Readers;
-using Assemble.Data.Models;
 using Assemble.Data.Interfaces;
 using Assemble.Domain.Entities;
 using Assemble.Domain.Entities.Takeoff;
-using Assemble.Domain.Entities.Takeoff.CandidateExpressions;
 using Assemble.Common.Caching;
 using Assemble.Common.Core;
 using Assemble.Common.Extensions;
@@ -117,7 +115,7 @@ namespace Assemble.Data.Repositories
 					return new TakeoffItem
 					{
 						Type = row,
-						Children = x.children,
+						Children = x.children.Select(c => new TakeoffInstance { Id = c[idProp].Value, Properties = c.Properties, TakeoffProperty = c[TakeoffPropertyName].Value }),
 						ActualChildren = getChildrenFunc(row),
 						Category = x.type.type.type.categoryName,
 						ModelVersionId = Convert.ToInt64(row["ModelVersionId"].Value),
@@ -126,7 +124,6 @@ namespace Assemble.Data.Repositories
 						ShouldRemove = x.type.type.isExpanded ? hasInstances && x.children.Any(y => validVersion(row, y)) : false,
 						ActualParent = row,
 						GroupName = x.type.group,
-						IsInstance = Convert.ToString(row["IsADType"].Value) == "0",
 						ExpandingType = row["EqualToType"].Value is int ? false : x.type.type.isExpanded
 					};
 				});
@@ -211,7 +208,7 @@ namespace Assemble.Data.Repositories
 		/// <param name="modelVersion">The version.</param>
 		/// <param name="ensureMetadataLoaded">Whether the catalog metadata must be loaded.</param>
 		/// <param name="cancellationToken">The cancellation token.</param>
-		private async Task CheckColumnCatalogAsync(ModelVersion modelVersion, bool ensureMetadataLoaded, CancellationToken cancellationToken)
+		private async Task CheckColumnCatalogAsync(ModelVersion modelVersion, bool ensureMetadataLoaded = true, CancellationToken cancellationToken = default)
 		{
 			if (modelVersion.ColumnCatalog == null)
 			{

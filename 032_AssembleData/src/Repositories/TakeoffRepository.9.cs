@@ -107,7 +107,7 @@ namespace Assemble.Data.Repositories
 
 
 
-            var returnList = GetPropertyMetadata(modelVersion, query, includeScopedProperties: true).ToList();
+            var returnList = GetPropertyMetadata(modelVersion, query).ToList();
 
             query.QueryType = query_type;
             // This stores the list for the shortcut at the top, so GetColumnCatalog and later

@@ -21,8 +21,6 @@ using Assemble.Data.SqlBuilder;
 using Assemble.Data.SqlBuilder.Condition;
 using Assemble.Data.SqlBuilder.Order;
 using Assemble.Data.SqlBuilder.Expression;
-using Assemble.Data.SqlBuilder.Column;
-using DataModel = Assemble.Common.Dto.DataModel;
 using System.Text;
 using System.Diagnostics;
 using NewRelic.Api.Agent;
@@ -111,11 +109,6 @@ namespace Assemble.Data.Repositories
             where {1}
 	            and D.IsType = 0 ";
 
-        /// <summary>
-        /// Twenty minutes, expressed in seconds as CommandTimeout expects (1200).
-        /// </summary>
-        private static readonly int CommandTimeout = (int)TimeSpan.FromMinutes(20).TotalSeconds;
-
         [Trace]
         public IEnumerable<TakeoffInstance> GetInstances(IEnumerable<ModelVersion> versions, Domain.Entities.Takeoff.Query query, FederatedColumnCatalog federatedColumnCatalog)
         {
@@ -124,7 +117,7 @@ namespace Assemble.Data.Repositories
             var sql = SqlQueryVisitor.Write(query, catalogs);
 
             //Remove unnecessary last level object table, as we are grouping by properties to the very last level.
-            sql = sql.Replace("select * from groups\r\nUNION ALL", string.Empty);
+            sql = sql.Replace(UtilityDataQueryVisitor.GroupSingleInstancesSql, string.Empty);
 
             //We need only the values at the lowest grouping level, so we can skip the other values.
             sql = sql.Replace("select * from typesAndInstances", $"select * from typesAndInstances \nWhere GroupingLevel = {query.GroupSpecification.GroupByFieldsAndValues.Count + 1}");
@@ -418,8 +411,8 @@ namespace Assemble.Data.Repositories
             // relies on this.
             Array.Sort(propertiesToSelect, (x, y) => x.Id - y.Id);
 
-            var takeoffInSelection = propertiesToSelect.Any(IsTakeoffProperty);
-            var instancesInSelection = propertiesToSelect.Any(IsInstanceProperty);
+            var takeoffInSelection = propertiesToSelect.Any(IsNonQuantityProperty);
+            var instancesInSelection = propertiesToSelect.Any(IsQuantityProperty);
 
             var namesInWhereClauses = new HashSet<string>();
 
@@ -436,8 +429,8 @@ namespace Assemble.Data.Repositories
             // catalog; lookup goes through the same helper as the select list.
             var propertiesInWhereClauses = namesInWhereClauses.Select(name => GetColumnMetadata(columnMap, name, "condition")).ToArray();
 
-            takeoffInSelection = takeoffInSelection || propertiesInWhereClauses.Any(IsTakeoffProperty);
-            instancesInSelection = instancesInSelection || propertiesInWhereClauses.Any(IsInstanceProperty);
+            takeoffInSelection = takeoffInSelection || propertiesInWhereClauses.Any(IsNonQuantityProperty);
+            instancesInSelection = instancesInSelection || propertiesInWhereClauses.Any(IsQuantityProperty);
 
             // A join is needed only when quantity columns and instance columns are both involved,
             // whether they appear in the select list, the where condition or the order by;
@@ -561,7 +554,7 @@ namespace Assemble.Data.Repositories
                 // On SQL Server the session deadlock priority is raised for this read, and the
                 // finally block sets it back to normal even when the query, the reader or the
                 // callback throws.
-                if (databaseType == DatabaseType.MsSql)
+                if (databaseType == DatabaseType.SqlServer)
                 {
                     cleanupCommand = "SET DEADLOCK_PRIORITY NORMAL";
                     await Connection.ExecuteAsync("SET DEADLOCK_PRIORITY HIGH").ConfigureAwait(false);
@@ -661,7 +654,7 @@ namespace Assemble.Data.Repositories
 
             var insertSql = sqlBuilder
                 .BuildInsertCommand(modelVersion, 
-                    propertiesWithValue.Select(x => x.PropertyMetadata),
+                    propertiesWithValue.Select(x => x.Item1),
                     out var parameterMappings,
                     isSequencing);
 

@@ -1,11 +1,11 @@
 using System.Data;
 using Assemble.Domain.BusinessObjects;
-using Assemble.Data.Exceptions;
 using Assemble.Data.Interfaces;
 using Assemble.Public.Logging;
 using Dapper;
 using Microsoft.Extensions.Logging;
 using MicroOrm.Dapper.Repositories.Extensions;
+using ILogger = Microsoft.Extensions.Logging.ILogger;
 
 namespace Assemble.Data.Repositories;
 

@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using Assemble.Common.Extensions;
 using Assemble.Data.Core;
 using Assemble.Data.Interfaces;
-using Assemble.Data.Interfaces.Sql;
 using Assemble.Domain.Entities;
 using System.Data.SqlClient;
 

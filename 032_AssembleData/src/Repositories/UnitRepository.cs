@@ -5,6 +5,7 @@ using Dapper;
 using MicroOrm.Dapper.Repositories;
 using Microsoft.Extensions.Logging;
 using System.Data;
+using ILogger = Microsoft.Extensions.Logging.ILogger;
 namespace Assemble.Data.Repositories;
 
 public class UnitRepository : DapperRepository<Unit>, IUnitRepository

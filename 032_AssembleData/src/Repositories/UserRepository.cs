@@ -271,7 +271,7 @@ namespace Assemble.Data.Repositories
             await _connection.ExecuteAsync(UserTempTableSQL, null, null, null, null);
             // Bulk copy needs the concrete SQL connection, so this cast only works when the
             // injected connection is an AssembleSqlConnection.
-            await _inserter.InsertAsync(((AssembleSqlConnection)_connection).Underlying, "dbo", "#tempUser", _dataTableReader);
+            await _inserter.InsertAsync(((AssembleSqlConnection)_connection).Underlying, "dbo", "#tempUser", _dataTableReader, null, default);
 
             return true;
         }
@@ -280,7 +280,7 @@ namespace Assemble.Data.Repositories
         {
             _dataTableReader = CreateLocalTable(users).CreateDataReader();
             _connection.Execute(UserTempTableSQL, null, null, null, null);
-            _inserter.InsertAsync(((AssembleSqlConnection)_connection).Underlying, "dbo", "#tempUser", _dataTableReader).GetAwaiter().GetResult();
+            _inserter.InsertAsync(((AssembleSqlConnection)_connection).Underlying, "dbo", "#tempUser", _dataTableReader, null, default).GetAwaiter().GetResult();
         }
 
         private DataTable CreateLocalTable(List<User> users)

@@ -60,6 +60,13 @@ public class VisibilityToggleRepository(IDbConnection connection) : IVisibilityT
         return _cached;
     }
 
+    /// <summary>
+    /// Every definition, with the hardcoded level as its default strategy and its own visibility as seed.
+    /// </summary>
+    public IEnumerable<(string flag, string defaultStrategy, object seeds)> GetAllFlags() =>
+        connection.Query<VisibilityToggleDefinition>("select Id, Name, IsVisible from VisibilityToggleDefinition")
+            .Select(definition => (definition.Name, nameof(VisibilityToggleLevel.Hardcoded), (object)definition.IsVisible));
+
     private IEnumerable<IToggle> GetEffective(int userId)
     {
         using var multi = connection.QueryMultiple(ReadAllSql, new { userId });

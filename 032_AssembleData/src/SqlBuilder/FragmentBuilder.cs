@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using Assemble.Data.SqlBuilder.SqlServer;
-using Assemble.Domain.Constants;
 using Assemble.Domain.Entities;
 
 namespace Assemble.Data.SqlBuilder;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Assemble.Data.SqlBuilder.SqlServer;
-using Assemble.Domain.Constants;
 using Assemble.Domain.Entities;
 
 namespace Assemble.Data.SqlBuilder;

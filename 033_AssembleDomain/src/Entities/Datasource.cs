@@ -23,6 +23,7 @@ namespace Assemble.Domain.Entities
         ETABS,
         AutoCadElectrical,
         VaultNative,
-        CitectActiveReport
+        CitectActiveReport,
+        Autodesk_Revit
     }
 }

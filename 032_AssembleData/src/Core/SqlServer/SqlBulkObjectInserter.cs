@@ -154,7 +154,7 @@ public class SqlBulkObjectInserter : BulkObjectInserter
                 .ConfigureAwait(false);
             // This decides whether every later join also matches on SourceDocumentId, keeping
             // source ids separate for each document.
-            hasSourceDocumentId = reader.Properties.Contains(nameof(Quantity.SourceDocumentId));
+            hasSourceDocumentId = reader.Properties.Contains("SourceDocumentId");
         }
         finally
         {
@@ -173,7 +173,7 @@ public class SqlBulkObjectInserter : BulkObjectInserter
                 .ConfigureAwait(false);
             // SourceDocumentId is only used for the join, so it is kept out of the list of columns
             // copied into the quantity table.
-            quantityColumns = reader.Properties.Where(p => p != nameof(Quantity.SourceDocumentId)).ToList();
+            quantityColumns = reader.Properties.Where(p => p != "SourceDocumentId").ToList();
         }
         finally
         {
@@ -244,10 +244,10 @@ public class SqlBulkObjectInserter : BulkObjectInserter
                                 SET IDENTITY_INSERT {{quantityTableName}} ON;
                                 BEGIN TRY
                                     INSERT INTO {{quantityTableName}} (PK, TypePK, {{string.Join(", ",
-                                    quantityColumns.Where(c => c != nameof(Quantity.TypePK))
+                                    quantityColumns.Where(c => c != "TypePK")
                                     )}}) 
                                     SELECT i.PK, i.TypePK, {{string.Join(", ",
-                                    quantityColumns.Where(c => c != nameof(Quantity.TypePK)).Select(c => "q." + c)
+                                    quantityColumns.Where(c => c != "TypePK").Select(c => "q." + c)
                                     )}} 
                                     FROM #NewQuantity q
                                     INNER JOIN #InsertedIds i ON {{(hasSourceDocumentId ? "q.SourceDocumentId = i.SourceDocumentId AND " : "")}}q.SourceId = i.SourceId;

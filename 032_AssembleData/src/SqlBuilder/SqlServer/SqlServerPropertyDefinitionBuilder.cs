@@ -183,7 +183,7 @@ END");
             return buffer.ToString();
         }
 
-        public override (string Sql, string Key, string ConstraintName) BuildUpdateDataTypeCommand(ModelVersion modelVersion, UpdatePropertyData propertyData)
+        public override (string AlterTableExpression, string DataTypeDefinitionCommand, string EnumSequenceGenerationCommand) BuildUpdateDataTypeCommand(ModelVersion modelVersion, UpdatePropertyData propertyData)
         {
             if (propertyData is null)
             {

@@ -9,6 +9,10 @@ namespace Assemble.Public.Data.Projects
         Revit,
         AutoCad,
         Ifc,
-        Asd
+        Asd,
+        Navisworks,
+        Microstation,
+        SmartPlant,
+        RevitNative
     }
 }

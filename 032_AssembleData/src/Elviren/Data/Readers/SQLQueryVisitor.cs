@@ -1,17 +1,14 @@
-using Elviren.Domain;
-using Elviren.Domain.BusinessObjects;
-using Elviren.Domain.Entities;
-using Elviren.Domain.Entities.BIP;
-using Elviren.Domain.Entities.Results;
-using Elviren.Domain.Entities.Takeoff;
-using Elviren.Domain.Interfaces;
-using Elviren.Domain.Utilities;
+using Assemble.Domain;
+using Assemble.Domain.BusinessObjects;
+using Assemble.Domain.Entities;
+using Assemble.Domain.Entities.Takeoff;
+using Assemble.Domain.Interfaces;
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 
-namespace Elviren.Data.Readers
+namespace Assemble.Data.Readers
 {
     public partial class SqlQueryVisitor
     {
@@ -45,7 +42,7 @@ namespace Elviren.Data.Readers
                 case AggregationRule.Sum:
                     return new[]
                     {
-                        $"[{prefix ?? string.Empty}{columnName}] = CASE WHEN {instanceTableAlias}.{Constants.ElvirenTypeIdPropertyName} IS NULL THEN NULL ELSE Sum({instanceTableAlias}.[{pm.PropertyName}]) END",
+                        $"[{prefix ?? string.Empty}{columnName}] = CASE WHEN {instanceTableAlias}.{Constants.AssembleTypeIdPropertyName} IS NULL THEN NULL ELSE Sum({instanceTableAlias}.[{pm.PropertyName}]) END",
                         $"[{prefix ?? string.Empty}{ columnName}{"_TypeScope"}] = 0"
                     };
 
@@ -54,7 +51,7 @@ namespace Elviren.Data.Readers
                 // instances are compared.
                 case AggregationRule.Exclusive:
                     var exclusiveColumns = new List<string>();
-                    exclusiveColumns.Add($"[{prefix ?? string.Empty}{columnName}] = CASE WHEN {instanceTableAlias}.{Constants.ElvirenTypeIdPropertyName} IS NULL THEN NULL WHEN Min(ISNULL({instanceTableAlias}.[{pm.PropertyName}], 0)) = Max(ISNULL({instanceTableAlias}.[{pm.PropertyName}], 0)) THEN Max({instanceTableAlias}.[{pm.PropertyName}]) ELSE {int.MinValue} END");
+                    exclusiveColumns.Add($"[{prefix ?? string.Empty}{columnName}] = CASE WHEN {instanceTableAlias}.{Constants.AssembleTypeIdPropertyName} IS NULL THEN NULL WHEN Min(ISNULL({instanceTableAlias}.[{pm.PropertyName}], 0)) = Max(ISNULL({instanceTableAlias}.[{pm.PropertyName}], 0)) THEN Max({instanceTableAlias}.[{pm.PropertyName}]) ELSE {int.MinValue} END");
 
                     // The property name is lowercased before the lookup, so IdsNotToAggregate must
                     // hold lowercase names. For those ids, type scope depends only on the element
@@ -64,11 +61,11 @@ namespace Elviren.Data.Readers
                         // Type scope needs three things: a positive type id, all instances equal,
                         // and that shared value equal to the type's own value. The type's value is
                         // read from alias T for quantities and TD for data.
-                        exclusiveColumns.Add($"[{prefix ?? string.Empty}{columnName}{"_TypeScope"}] = CASE WHEN {instanceTableAlias}.{Constants.ElvirenTypeIdPropertyName} > 0 AND Max({instanceTableAlias}.[{pm.PropertyName}]) = Min({instanceTableAlias}.[{pm.PropertyName}]) AND Min({instanceTableAlias}.[{pm.PropertyName}]) = Max({(pm.IsQuantity ? "T" : "TD")}.[{pm.PropertyName}]) THEN 1 ELSE 0 END");
+                        exclusiveColumns.Add($"[{prefix ?? string.Empty}{columnName}{"_TypeScope"}] = CASE WHEN {instanceTableAlias}.{Constants.AssembleTypeIdPropertyName} > 0 AND Max({instanceTableAlias}.[{pm.PropertyName}]) = Min({instanceTableAlias}.[{pm.PropertyName}]) AND Min({instanceTableAlias}.[{pm.PropertyName}]) = Max({(pm.IsQuantity ? "T" : "TD")}.[{pm.PropertyName}]) THEN 1 ELSE 0 END");
                     }
                     else
                     {
-                        exclusiveColumns.Add($"[{prefix ?? string.Empty}{columnName}{"_TypeScope"}] = CASE WHEN {instanceTableAlias}.{Constants.ElvirenTypeIdPropertyName} > 0 THEN 1 ELSE 0 END");
+                        exclusiveColumns.Add($"[{prefix ?? string.Empty}{columnName}{"_TypeScope"}] = CASE WHEN {instanceTableAlias}.{Constants.AssembleTypeIdPropertyName} > 0 THEN 1 ELSE 0 END");
                     }
 
                     return exclusiveColumns;
@@ -78,18 +75,18 @@ namespace Elviren.Data.Readers
                     // Same as Exclusive, but values are cast to int before comparing. Text such as
                     // '1' and '01' therefore counts as equal. A value that does not convert makes
                     // the query fail.
-                    maxIntColumns.Add($"[{prefix ?? string.Empty}{columnName}] = CASE WHEN {instanceTableAlias}.{Constants.ElvirenTypeIdPropertyName} IS NULL THEN NULL WHEN Min(ISNULL(CAST({instanceTableAlias}.[{pm.PropertyName}] as int), 0)) = Max(ISNULL(CAST({instanceTableAlias}.[{pm.PropertyName}] as int), 0)) THEN Max(CAST({instanceTableAlias}.[{pm.PropertyName}] as int)) ELSE {int.MinValue} END");
+                    maxIntColumns.Add($"[{prefix ?? string.Empty}{columnName}] = CASE WHEN {instanceTableAlias}.{Constants.AssembleTypeIdPropertyName} IS NULL THEN NULL WHEN Min(ISNULL(CAST({instanceTableAlias}.[{pm.PropertyName}] as int), 0)) = Max(ISNULL(CAST({instanceTableAlias}.[{pm.PropertyName}] as int), 0)) THEN Max(CAST({instanceTableAlias}.[{pm.PropertyName}] as int)) ELSE {int.MinValue} END");
 
                     // CategoryId is compared only by name, case-sensitively. It gets type scope
                     // whenever a type exists, without checking values.
                     if (pm.PropertyName != "CategoryId")
                     {
-                        maxIntColumns.Add($"[{prefix ?? string.Empty}{columnName}{"_TypeScope"}] = CASE WHEN {instanceTableAlias}.{Constants.ElvirenTypeIdPropertyName} > 0 AND Max(CAST({instanceTableAlias}.[{pm.PropertyName}] as int)) = Min(CAST({instanceTableAlias}.[{pm.PropertyName}] as int)) AND Min(CAST({instanceTableAlias}.[{pm.PropertyName}] as int)) = Max(CAST({(pm.IsQuantity ? "T" : "TD")}.[{pm.PropertyName}] as int)) THEN 1 ELSE 0 END");
+                        maxIntColumns.Add($"[{prefix ?? string.Empty}{columnName}{"_TypeScope"}] = CASE WHEN {instanceTableAlias}.{Constants.AssembleTypeIdPropertyName} > 0 AND Max(CAST({instanceTableAlias}.[{pm.PropertyName}] as int)) = Min(CAST({instanceTableAlias}.[{pm.PropertyName}] as int)) AND Min(CAST({instanceTableAlias}.[{pm.PropertyName}] as int)) = Max(CAST({(pm.IsQuantity ? "T" : "TD")}.[{pm.PropertyName}] as int)) THEN 1 ELSE 0 END");
 
                     }
                     else
                     {
-                        maxIntColumns.Add($"[{prefix ?? string.Empty}{columnName}{"_TypeScope"}] = CASE WHEN {instanceTableAlias}.{Constants.ElvirenTypeIdPropertyName} > 0 THEN 1 ELSE 0 END");
+                        maxIntColumns.Add($"[{prefix ?? string.Empty}{columnName}{"_TypeScope"}] = CASE WHEN {instanceTableAlias}.{Constants.AssembleTypeIdPropertyName} > 0 THEN 1 ELSE 0 END");
                     }
 
                     return maxIntColumns;
@@ -109,11 +106,11 @@ namespace Elviren.Data.Readers
                         {
                             return new[]
                             {
-                                $@"[{prefix ?? string.Empty}{columnName}] = CASE WHEN {instanceTableAlias}.{Constants.ElvirenTypeIdPropertyName} IS NULL THEN NULL
-                                               WHEN {instanceTableAlias}.{Constants.ElvirenTypeIdPropertyName} > 0 AND Max({instanceTableAlias}.[{pm.PropertyName}]) = Min({instanceTableAlias}.[{pm.PropertyName}]) AND Min({instanceTableAlias}.[{pm.PropertyName}]) = Max({(pm.IsQuantity ? "T" : "TD")}.[{pm.PropertyName}]) THEN Max({(pm.IsQuantity ? "T" : "TD")}.[{pm.PropertyName}])
+                                $@"[{prefix ?? string.Empty}{columnName}] = CASE WHEN {instanceTableAlias}.{Constants.AssembleTypeIdPropertyName} IS NULL THEN NULL
+                                               WHEN {instanceTableAlias}.{Constants.AssembleTypeIdPropertyName} > 0 AND Max({instanceTableAlias}.[{pm.PropertyName}]) = Min({instanceTableAlias}.[{pm.PropertyName}]) AND Min({instanceTableAlias}.[{pm.PropertyName}]) = Max({(pm.IsQuantity ? "T" : "TD")}.[{pm.PropertyName}]) THEN Max({(pm.IsQuantity ? "T" : "TD")}.[{pm.PropertyName}])
                                                WHEN Max(ISNULL({instanceTableAlias}.[{pm.PropertyName}],0)) = Min(ISNULL({instanceTableAlias}.[{pm.PropertyName}],0)) THEN Max({instanceTableAlias}.[{pm.PropertyName}]) 
                                                ELSE {int.MinValue} END",
-                                $@"[{prefix ?? string.Empty}{columnName}{"_TypeScope"}] = CASE WHEN {instanceTableAlias}.{Constants.ElvirenTypeIdPropertyName} > 0 AND Max({instanceTableAlias}.[{pm.PropertyName}]) = Min({instanceTableAlias}.[{pm.PropertyName}]) AND Min({instanceTableAlias}.[{pm.PropertyName}]) = Max({(pm.IsQuantity ? "T" : "TD")}.[{pm.PropertyName}]) THEN 1
+                                $@"[{prefix ?? string.Empty}{columnName}{"_TypeScope"}] = CASE WHEN {instanceTableAlias}.{Constants.AssembleTypeIdPropertyName} > 0 AND Max({instanceTableAlias}.[{pm.PropertyName}]) = Min({instanceTableAlias}.[{pm.PropertyName}]) AND Min({instanceTableAlias}.[{pm.PropertyName}]) = Max({(pm.IsQuantity ? "T" : "TD")}.[{pm.PropertyName}]) THEN 1
                                             WHEN Max(CONVERT(DECIMAL(18,2), ISNULL({instanceTableAlias}.[{pm.PropertyName}], 0),0)) = Min(CONVERT(DECIMAL(18,2), ISNULL({instanceTableAlias}.[{pm.PropertyName}], 0),0)) THEN 1 ELSE 0 END"
                             };
                         }
@@ -128,11 +125,11 @@ namespace Elviren.Data.Readers
                         // to Sum.
                         return new[]
                         {
-                            $@"[{prefix ?? string.Empty}{columnName}] = CASE WHEN {instanceTableAlias}.{Constants.ElvirenTypeIdPropertyName} IS NULL THEN NULL
-                                               WHEN {instanceTableAlias}.{Constants.ElvirenTypeIdPropertyName} > 0 AND Max({instanceTableAlias}.[{pm.PropertyName}]) = Min({instanceTableAlias}.[{pm.PropertyName}]) AND Min({instanceTableAlias}.[{pm.PropertyName}]) = Max({(pm.IsQuantity ? "T" : "TD")}.[{pm.PropertyName}]) THEN Max({(pm.IsQuantity ? "T" : "TD")}.[{pm.PropertyName}])
+                            $@"[{prefix ?? string.Empty}{columnName}] = CASE WHEN {instanceTableAlias}.{Constants.AssembleTypeIdPropertyName} IS NULL THEN NULL
+                                               WHEN {instanceTableAlias}.{Constants.AssembleTypeIdPropertyName} > 0 AND Max({instanceTableAlias}.[{pm.PropertyName}]) = Min({instanceTableAlias}.[{pm.PropertyName}]) AND Min({instanceTableAlias}.[{pm.PropertyName}]) = Max({(pm.IsQuantity ? "T" : "TD")}.[{pm.PropertyName}]) THEN Max({(pm.IsQuantity ? "T" : "TD")}.[{pm.PropertyName}])
                                                WHEN Max({instanceTableAlias}.CategoryName) = Min({instanceTableAlias}.CategoryName) AND Max({instanceTableAlias}.CategoryName) in ({categories}) AND Max(CONVERT(DECIMAL(18,2), ISNULL({instanceTableAlias}.[{pm.PropertyName}], 0),0)) = Min(CONVERT(DECIMAL(18,2), ISNULL({instanceTableAlias}.[{pm.PropertyName}], 0),0)) THEN Max({instanceTableAlias}.[{pm.PropertyName}]) 
                                                WHEN Max({instanceTableAlias}.CategoryName) = Min({instanceTableAlias}.CategoryName) AND Max({instanceTableAlias}.CategoryName) in ({categories}) THEN {int.MinValue} ELSE Sum({instanceTableAlias}.[{pm.PropertyName}]) END",
-                            $@"[{prefix ?? string.Empty}{columnName}{"_TypeScope"}] = CASE WHEN {instanceTableAlias}.{Constants.ElvirenTypeIdPropertyName} > 0 AND Max({instanceTableAlias}.[{pm.PropertyName}]) = Min({instanceTableAlias}.[{pm.PropertyName}]) AND Min({instanceTableAlias}.[{pm.PropertyName}]) = Max({(pm.IsQuantity ? "T" : "TD")}.[{pm.PropertyName}]) THEN 1
+                            $@"[{prefix ?? string.Empty}{columnName}{"_TypeScope"}] = CASE WHEN {instanceTableAlias}.{Constants.AssembleTypeIdPropertyName} > 0 AND Max({instanceTableAlias}.[{pm.PropertyName}]) = Min({instanceTableAlias}.[{pm.PropertyName}]) AND Min({instanceTableAlias}.[{pm.PropertyName}]) = Max({(pm.IsQuantity ? "T" : "TD")}.[{pm.PropertyName}]) THEN 1
                                                  WHEN Max({instanceTableAlias}.CategoryName) = Min({instanceTableAlias}.CategoryName) AND Max({instanceTableAlias}.CategoryName) in ({categories}) AND Max(CONVERT(DECIMAL(18,2), ISNULL({instanceTableAlias}.[{pm.PropertyName}], 0),0)) = Min(CONVERT(DECIMAL(18,2), ISNULL({instanceTableAlias}.[{pm.PropertyName}], 0),0)) THEN 1 ELSE 0 END"
 
 
@@ -145,9 +142,9 @@ namespace Elviren.Data.Readers
                     // ints, such as 3 × 2,000,000,000, do not overflow int.
                     return new[]
                     {
-                        $@"[{prefix ?? string.Empty}{columnName}] = CASE WHEN {instanceTableAlias}.{Constants.ElvirenTypeIdPropertyName} IS NULL THEN NULL 
-                                        WHEN {instanceTableAlias}.{Constants.ElvirenTypeIdPropertyName} > 0 AND Max({instanceTableAlias}.[{pm.PropertyName}]) = Min({instanceTableAlias}.[{pm.PropertyName}]) AND Min({instanceTableAlias}.[{pm.PropertyName}]) = Max({(pm.IsQuantity ? "T" : "TD")}.[{pm.PropertyName}]) THEN Max({(pm.IsQuantity ? "T" : "TD")}.[{pm.PropertyName}]) ELSE Sum({(pm.DataType == "int" ? "CAST(" : string.Empty)}{instanceTableAlias}.[{pm.PropertyName}]{(pm.DataType == "int" ? " as BigInt)" : string.Empty)}) END",
-                        $"[{prefix ?? string.Empty}{columnName}{"_TypeScope"}] = CASE WHEN {instanceTableAlias}.{Constants.ElvirenTypeIdPropertyName} > 0 AND Max({instanceTableAlias}.[{pm.PropertyName}]) = Min({instanceTableAlias}.[{pm.PropertyName}]) AND Min({instanceTableAlias}.[{pm.PropertyName}]) = Max({(pm.IsQuantity ? "T" : "TD")}.[{pm.PropertyName}]) THEN 1 ELSE 0 END"
+                        $@"[{prefix ?? string.Empty}{columnName}] = CASE WHEN {instanceTableAlias}.{Constants.AssembleTypeIdPropertyName} IS NULL THEN NULL 
+                                        WHEN {instanceTableAlias}.{Constants.AssembleTypeIdPropertyName} > 0 AND Max({instanceTableAlias}.[{pm.PropertyName}]) = Min({instanceTableAlias}.[{pm.PropertyName}]) AND Min({instanceTableAlias}.[{pm.PropertyName}]) = Max({(pm.IsQuantity ? "T" : "TD")}.[{pm.PropertyName}]) THEN Max({(pm.IsQuantity ? "T" : "TD")}.[{pm.PropertyName}]) ELSE Sum({(pm.DataType == "int" ? "CAST(" : string.Empty)}{instanceTableAlias}.[{pm.PropertyName}]{(pm.DataType == "int" ? " as BigInt)" : string.Empty)}) END",
+                        $"[{prefix ?? string.Empty}{columnName}{"_TypeScope"}] = CASE WHEN {instanceTableAlias}.{Constants.AssembleTypeIdPropertyName} > 0 AND Max({instanceTableAlias}.[{pm.PropertyName}]) = Min({instanceTableAlias}.[{pm.PropertyName}]) AND Min({instanceTableAlias}.[{pm.PropertyName}]) = Max({(pm.IsQuantity ? "T" : "TD")}.[{pm.PropertyName}]) THEN 1 ELSE 0 END"
 
                     };
 
@@ -157,7 +154,7 @@ namespace Elviren.Data.Readers
                 case AggregationRule.Concatenate:
                     var concatenateColumns = new List<string>();
                     concatenateColumns.Add($"[{prefix ?? string.Empty}{columnName}] = " +
-                                           $@"CASE WHEN {instanceTableAlias}.{Constants.ElvirenTypeIdPropertyName} IS NULL THEN NULL WHEN {(pm.DataType == "date" ? $@" Min(ISNULL({instanceTableAlias}.[{pm.PropertyName}], '')) = Max(ISNULL({instanceTableAlias}.[{pm.PropertyName}], '')) 
+                                           $@"CASE WHEN {instanceTableAlias}.{Constants.AssembleTypeIdPropertyName} IS NULL THEN NULL WHEN {(pm.DataType == "date" ? $@" Min(ISNULL({instanceTableAlias}.[{pm.PropertyName}], '')) = Max(ISNULL({instanceTableAlias}.[{pm.PropertyName}], '')) 
                                                     THEN Cast(Max({instanceTableAlias}.[{pm.PropertyName}]) as nvarchar(50)) ELSE '<MultipleValues>' END" : $@" Min(ISNULL({instanceTableAlias}.[{pm.PropertyName}], '')) = Max(ISNULL({instanceTableAlias}.[{pm.PropertyName}], '')) 
                                                     THEN Max({instanceTableAlias}.[{pm.PropertyName}]) ELSE '<MultipleValues>' END")}");
                     //This is for conflict detection properties, as long as the conflict property is not CategoryName Type Scope is totally discarded
@@ -166,7 +163,7 @@ namespace Elviren.Data.Readers
                     {
                         // Any property other than CategoryName is type-scoped whenever the element
                         // has a type, without comparing values.
-                        concatenateColumns.Add($"[{prefix ?? string.Empty}{columnName}{"_TypeScope"}] = CASE WHEN {instanceTableAlias}.{Constants.ElvirenTypeIdPropertyName} > 0 THEN 1 ELSE 0 END");
+                        concatenateColumns.Add($"[{prefix ?? string.Empty}{columnName}{"_TypeScope"}] = CASE WHEN {instanceTableAlias}.{Constants.AssembleTypeIdPropertyName} > 0 THEN 1 ELSE 0 END");
                     }
                     else if (pm.Source == PropertySource.Metadata)
                     {
@@ -177,7 +174,7 @@ namespace Elviren.Data.Readers
                     {
                         // Otherwise CategoryName is type-scoped only when it matches the type's
                         // value, always read from TD.
-                        concatenateColumns.Add($"[{prefix ?? string.Empty}{columnName}{"_TypeScope"}] = CASE WHEN {instanceTableAlias}.{Constants.ElvirenTypeIdPropertyName} > 0 AND Max({instanceTableAlias}.[{pm.PropertyName}]) = Min({instanceTableAlias}.[{pm.PropertyName}]) AND Min({instanceTableAlias}.[{pm.PropertyName}]) = Max(TD.[{pm.PropertyName}]) THEN 1 ELSE 0 END");
+                        concatenateColumns.Add($"[{prefix ?? string.Empty}{columnName}{"_TypeScope"}] = CASE WHEN {instanceTableAlias}.{Constants.AssembleTypeIdPropertyName} > 0 AND Max({instanceTableAlias}.[{pm.PropertyName}]) = Min({instanceTableAlias}.[{pm.PropertyName}]) AND Min({instanceTableAlias}.[{pm.PropertyName}]) = Max(TD.[{pm.PropertyName}]) THEN 1 ELSE 0 END");
                     }
 
                     return concatenateColumns;
@@ -206,7 +203,7 @@ namespace Elviren.Data.Readers
             // TypeId, the model name and ColorOverrides are never selected here; the first two are
             // matched ignoring case.
             var requestedColumnsExceptBaseColumns = new[] { "CategoryName", "TypeName", "FamilyName", "IsType", "SourceDocumentId", "handle" }
-                .Union(query.GroupSpecification.GroupByFieldsAndValues.Select(x => x.Item1)).Union(query.AdditionalColumns.Select(x => x)).Union(query.GetWhereClauseGenerator(columnCatalog).ColumnNames).Where(x => !baseColumns.Contains(x) && !x.Equals("TypeId", StringComparison.InvariantCultureIgnoreCase) && !x.Equals(Constants.ElvirenModelNameProperty, StringComparison.InvariantCultureIgnoreCase) && !x.Equals("ColorOverrides")).ToList();
+                .Union(query.GroupSpecification.GroupByFieldsAndValues.Select(x => x.Item1)).Union(query.AdditionalColumns.Select(x => x)).Union(query.GetWhereClauseGenerator(columnCatalog).ColumnNames).Where(x => !baseColumns.Contains(x) && !x.Equals("TypeId", StringComparison.InvariantCultureIgnoreCase) && !x.Equals(Constants.AssembleModelNameProperty, StringComparison.InvariantCultureIgnoreCase) && !x.Equals("ColorOverrides")).ToList();
 
             // A name present in both data and quantity metadata is taken only from the quantity
             // side, using that entry's table alias. This prevents the same column being emitted
@@ -232,7 +229,7 @@ namespace Elviren.Data.Readers
             var propsToInclude = new[] { "sourceid", "categoryname", "takeoffquantity", "typename", "familyname", "istype", "categoryid", "uniqueid", "sourcedocumentid", "typepk", "handle", "externalid" }
                                 .Concat(query.GroupSpecification.GroupByFieldsAndValues.Where(p => stringData.Contains(p.Item1, StringComparer.InvariantCultureIgnoreCase)).Select(x => x.Item1.ToLowerInvariant()))
                                 .Concat(query.AdditionalColumns.Select(x => x.ToLowerInvariant()))
-                                .Concat(query.GetWhereClauseGenerator(columnCatalog).ColumnNames.Select(columnName => columnName.ToLowerInvariant())).Where(x => x != "typeid" && x != Constants.ElvirenModelNameProperty.ToLowerInvariant()).ToList();
+                                .Concat(query.GetWhereClauseGenerator(columnCatalog).ColumnNames.Select(columnName => columnName.ToLowerInvariant())).Where(x => x != "typeid" && x != Constants.AssembleModelNameProperty.ToLowerInvariant()).ToList();
 
             // Fields already added by the caller are removed, so the outer query never receives a
             // duplicate column name.
@@ -279,7 +276,7 @@ namespace Elviren.Data.Readers
             var propsToInclude = new[] { "sourceid", "categoryname", "takeoffquantity", "typename", "familyname", "istype", "categoryid", "uniqueid", "sourcedocumentid", "typepk", "handle", "externalid" }
                                 .Concat(query.GroupSpecification.GroupByFieldsAndValues.Select(x => x.Item1.ToLowerInvariant()))
                                 .Concat(query.AdditionalColumns.Select(x => x.ToLowerInvariant()))
-                                .Concat(query.GetWhereClauseGenerator(columnCatalog).ColumnNames.Select(columnName => columnName.ToLowerInvariant())).Where(x => x != "typeid" && x != Constants.ElvirenModelNameProperty.ToLowerInvariant()).ToList();
+                                .Concat(query.GetWhereClauseGenerator(columnCatalog).ColumnNames.Select(columnName => columnName.ToLowerInvariant())).Where(x => x != "typeid" && x != Constants.AssembleModelNameProperty.ToLowerInvariant()).ToList();
 
             propsToInclude = propsToInclude.Except(query.AlreadyAddedFields.Select(x => x.ToLowerInvariant())).ToList();
 

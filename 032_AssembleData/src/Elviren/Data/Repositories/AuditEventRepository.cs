@@ -4,23 +4,26 @@ using System.Data;
 using System.Linq;
 using System.Security.Principal;
 using System.Threading.Tasks;
-using Elviren.Common.Articles;
-using Elviren.Common.Auditing;
-using Elviren.Common.Core.Security;
-using Elviren.Common.Dto.Auditing;
-using Elviren.Common.Dto.Auditing.Interfaces;
-using Elviren.Common.Extensions;
-using Elviren.Data.Interfaces;
-using Elviren.Domain.BusinessObjects.AuditEvents;
-using Elviren.Domain.Entities;
-using Elviren.Domain.Utility;
-using Elviren.Public.Data;
-using Elviren.Public.Logging;
+using Assemble.Common.Articles;
+using Assemble.Common.Auditing;
+using Assemble.Common.Core.Security;
+using Assemble.Common.Dto.Auditing;
+using Assemble.Common.Dto.Auditing.Interfaces;
+using Assemble.Common.Extensions;
+using Assemble.Common.Security;
+using Assemble.Data.Interfaces;
+using Assemble.Domain.BusinessObjects.AuditEvents;
+using Assemble.Domain.Entities;
+using Assemble.Domain.Utility;
+using Assemble.Public.Data;
+using Assemble.Public.Logging;
 using Dapper;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
+using AuditEvent = Assemble.Domain.Entities.AuditEvent;
+using EventResult = Assemble.Domain.Entities.EventResult;
 
-namespace Elviren.Data.Repositories
+namespace Assemble.Data.Repositories
 {
     public class AuditEventRepository : IAuditEventRepository
     {
@@ -63,7 +66,7 @@ namespace Elviren.Data.Repositories
                 if (string.IsNullOrWhiteSpace(source))
                 {
                     //Get AppName from claim...
-                    source = principal.GetClaim(ElvirenClaimTypes.AppName);
+                    source = principal.GetClaim(AssembleClaimTypes.Oauth.AppName);
                 }
 
                 //try to get Project Info from target for certain non-project-specific requests
@@ -131,7 +134,7 @@ namespace Elviren.Data.Repositories
                 if (string.IsNullOrWhiteSpace(source))
                 {
                     //Get AppName from claim...
-                    source = principal.GetClaim(ElvirenClaimTypes.AppName);
+                    source = principal.GetClaim(AssembleClaimTypes.Oauth.AppName);
                 }
 
                 //try to get Project Info from target for certain non-project-specific requests

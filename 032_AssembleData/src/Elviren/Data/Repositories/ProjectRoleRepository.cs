@@ -1,9 +1,9 @@
-using Elviren.Data.Interfaces;
+using Assemble.Data.Interfaces;
 using Dapper;
 using System.Data;
-using Elviren.Public.Data;
+using Assemble.Public.Data;
 
-namespace Elviren.Data.Repositories;
+namespace Assemble.Data.Repositories;
 
 public class ProjectRoleRepository : IProjectRoleRepository
 {

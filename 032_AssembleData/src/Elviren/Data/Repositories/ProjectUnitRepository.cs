@@ -1,11 +1,10 @@
 using System.Data;
-using Elviren.Data.Interfaces;
-using Elviren.Public.Dto;
+using Assemble.Data.Interfaces;
 using Dapper;
-using Elviren.Domain.Entities;
+using Assemble.Domain.Entities;
 using MicroOrm.Dapper.Repositories;
 
-namespace Elviren.Data.Repositories;
+namespace Assemble.Data.Repositories;
 
 public class ProjectUnitRepository : DapperRepository<ProjectUnit>, IProjectUnitRepository
 {

@@ -2,16 +2,18 @@ using Dapper;
 using NHibernate.Linq;
 using NHibernate.Util;
 using System.Data;
-using Elviren.Common.Helpers;
-using Elviren.Data.Core;
-using Elviren.Data.Interfaces;
-using Elviren.Domain.Core;
-using Elviren.Domain.Entities;
-using Elviren.Public.Logging;
-using Elviren.Public.Data;
+using Assemble.Data.Core;
+using Assemble.Data.Interfaces;
+using Assemble.Domain.Core;
+using Assemble.Domain.Entities;
+using Assemble.Public.Logging;
+using Assemble.Public.Data;
 using Microsoft.Extensions.Logging;
+using AssemblePropertyType = Assemble.Domain.Entities.AssemblePropertyType;
+using AssemblePropertyTypeMetadata = Assemble.Domain.Entities.AssemblePropertyTypeMetadata;
+using ILogger = Microsoft.Extensions.Logging.ILogger;
 
-namespace Elviren.Data.Repositories;
+namespace Assemble.Data.Repositories;
 
 public class PropertyTypeRepository : DatabaseRepository, IPropertyTypeRepository
 {
@@ -27,13 +29,13 @@ public class PropertyTypeRepository : DatabaseRepository, IPropertyTypeRepositor
     /// Dapper calls this once per joined row; the dictionary keeps one instance per type id so
     /// every metadata row is added to the same object.
     /// </summary>
-    private ElvirenPropertyType QueryMapElvirenPropertyType(Dictionary<int, ElvirenPropertyType> entities, ElvirenPropertyType type, ElvirenPropertyTypeMetadata meta)
+    private AssemblePropertyType QueryMapAssemblePropertyType(Dictionary<int, AssemblePropertyType> entities, AssemblePropertyType type, AssemblePropertyTypeMetadata meta)
     {
-        if (!entities.TryGetValue(type.Id, out ElvirenPropertyType e))
+        if (!entities.TryGetValue(type.Id, out AssemblePropertyType e))
         {
 
             e = type;
-            e.Metadata = new List<ElvirenPropertyTypeMetadata>();
+            e.Metadata = new List<AssemblePropertyTypeMetadata>();
             entities.Add(type.Id, e);
         }
 
@@ -44,18 +46,18 @@ public class PropertyTypeRepository : DatabaseRepository, IPropertyTypeRepositor
 
     }
 
-    public IEnumerable<ElvirenPropertyType> FindAllWithMetadata()
+    public IEnumerable<AssemblePropertyType> FindAllWithMetadata()
     {
-        var entities = new Dictionary<int, ElvirenPropertyType>();
+        var entities = new Dictionary<int, AssemblePropertyType>();
         // The mapper returns the shared instance for every row, so a type with three metadata rows
         // appears three times; Distinct collapses these by reference.
-        return Connection.Query<ElvirenPropertyType, ElvirenPropertyTypeMetadata, ElvirenPropertyType>(GetFindAllWithMetadataSql, (type, meta) => QueryMapElvirenPropertyType(entities, type, meta)).Distinct();
+        return Connection.Query<AssemblePropertyType, AssemblePropertyTypeMetadata, AssemblePropertyType>(GetFindAllWithMetadataSql, (type, meta) => QueryMapAssemblePropertyType(entities, type, meta)).Distinct();
     }
 
-    public async Task<IEnumerable<ElvirenPropertyType>> FindAllWithMetadataAsync()
+    public async Task<IEnumerable<AssemblePropertyType>> FindAllWithMetadataAsync()
     {
-        var entities = new Dictionary<int, ElvirenPropertyType>();
-        return (await Connection.QueryAsync<ElvirenPropertyType, ElvirenPropertyTypeMetadata, ElvirenPropertyType>(GetFindAllWithMetadataSql, (type, meta) => QueryMapElvirenPropertyType(entities, type, meta)))?
+        var entities = new Dictionary<int, AssemblePropertyType>();
+        return (await Connection.QueryAsync<AssemblePropertyType, AssemblePropertyTypeMetadata, AssemblePropertyType>(GetFindAllWithMetadataSql, (type, meta) => QueryMapAssemblePropertyType(entities, type, meta)))?
             .Distinct();
     }
     
@@ -63,19 +65,19 @@ public class PropertyTypeRepository : DatabaseRepository, IPropertyTypeRepositor
     /// Union also removes duplicate rows; numeric dimension types are offered as 'Numeric' with
     /// their DimensionTypeId, while plain property types carry a null id.
     /// </summary>
-    private string GetElvirenPropertyTypeOptionsSql => @"
+    private string GetAssemblePropertyTypeOptionsSql => @"
                 select DisplayName, Name as Type, null as DimensionTypeId from PropertyType
                 union
                 select Description, 'Numeric' as Type, Id as DimensionTypeId from DimensionType";
 
-    public IEnumerable<PropertyTypeOption> GetElvirenPropertyTypeOptions()
+    public IEnumerable<PropertyTypeOption> GetAssemblePropertyTypeOptions()
     {
-        return Connection.Query<PropertyTypeOption>(GetElvirenPropertyTypeOptionsSql);
+        return Connection.Query<PropertyTypeOption>(GetAssemblePropertyTypeOptionsSql);
     }
 
-    public async Task<IEnumerable<PropertyTypeOption>> GetElvirenPropertyTypeOptionsAsync()
+    public async Task<IEnumerable<PropertyTypeOption>> GetAssemblePropertyTypeOptionsAsync()
     {
-        return await Connection.QueryAsync<PropertyTypeOption>(GetElvirenPropertyTypeOptionsSql);
+        return await Connection.QueryAsync<PropertyTypeOption>(GetAssemblePropertyTypeOptionsSql);
     }
 
 }

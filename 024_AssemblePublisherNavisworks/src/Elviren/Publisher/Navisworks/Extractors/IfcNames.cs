@@ -1,9 +1,8 @@
 using Autodesk.Navisworks.Api;
 using System;
 using System.Linq;
-using Elviren.Publisher.Common.Attachments;
 
-namespace Elviren.Publisher.Navisworks.Extractors
+namespace Assemble.Publisher.Navisworks.Extractors
 {
     /// <summary>
     /// Maps Navisworks IFC model items to the category, family, type and instance names used when

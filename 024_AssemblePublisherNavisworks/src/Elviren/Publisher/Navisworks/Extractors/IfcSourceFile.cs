@@ -1,16 +1,15 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using Elviren.Domain;
-using Elviren.Dto.Contracts.Interfaces;
-using Elviren.Public.Data.Projects;
-using Elviren.Publisher.Common.ViewModels.Transfer.Publish;
-using Elviren.Publisher.Navisworks.Attachments;
-using Elviren.Publisher.Submission;
+using Assemble.Domain;
+using Assemble.Dto.Contracts.Interfaces;
+using Assemble.Public.Data.Projects;
+using Assemble.Publisher.Common.ViewModels.Transfer.Publish;
 using Autodesk.Navisworks.Api;
+using Model = Autodesk.Navisworks.Api.Model;
 using Units = Autodesk.Navisworks.Api.Units;
 
-namespace Elviren.Publisher.Navisworks.Extractors
+namespace Assemble.Publisher.Navisworks.Extractors
 {
     /// <summary>
     /// Groups the visible geometry of an IFC model into categories. It also detects Revit-authored

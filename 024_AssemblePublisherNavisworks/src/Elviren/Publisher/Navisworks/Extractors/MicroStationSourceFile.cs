@@ -2,15 +2,15 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using Elviren.Domain;
-using Elviren.Dto.Contracts.Interfaces;
-using Elviren.Public.Data.Projects;
-using Elviren.Publisher.Common.ViewModels.Transfer.Publish;
-using Elviren.Publisher.Navisworks.Attachments;
+using Assemble.Domain;
+using Assemble.Dto.Contracts.Interfaces;
+using Assemble.Public.Data.Projects;
+using Assemble.Publisher.Common.ViewModels.Transfer.Publish;
 using Autodesk.Navisworks.Api;
+using Model = Autodesk.Navisworks.Api.Model;
 using Units = Autodesk.Navisworks.Api.Units;
 
-namespace Elviren.Publisher.Navisworks.Extractors
+namespace Assemble.Publisher.Navisworks.Extractors
 {
     /// <summary>
     /// Groups the visible geometry of a MicroStation model into categories. PDS component data is

@@ -5,7 +5,7 @@ using Autodesk.Navisworks.Api;
 using Matrix3D = System.Windows.Media.Media3D.Matrix3D;
 using Vector3D = System.Windows.Media.Media3D.Vector3D;
 
-namespace Elviren.Publisher.Navisworks.Extractors
+namespace Assemble.Publisher.Navisworks.Extractors
 {
     internal class SvfCategory : NavisworksCategory
     {
@@ -20,12 +20,12 @@ namespace Elviren.Publisher.Navisworks.Extractors
         private static readonly NLog.Logger Logger = NLog.LogManager.GetCurrentClassLogger();
 
         private double _propertyScale = 1.0;
-        private Dictionary<string, Elviren.Dto.Contracts.Interfaces.IObject> _elvirenTypeNames;
+        private Dictionary<string, Assemble.Dto.Contracts.Interfaces.IObject> _elvirenTypeNames;
 
         public SvfCategory(string name, IEnumerable<ModelItem> categoryModelItems,
             NavisworksPropertyFactory propertyFactory, SvfSourceFile sourceFile, IdGenerator instanceIdGenerator,
             IdGenerator geometryIdGenerator, double propertyScale,
-            Dictionary<string, Elviren.Dto.Contracts.Interfaces.IObject> elvirenTypeNames)
+            Dictionary<string, Assemble.Dto.Contracts.Interfaces.IObject> elvirenTypeNames)
         {
             Name = name;
             PropertyFactory = propertyFactory;
@@ -69,12 +69,12 @@ namespace Elviren.Publisher.Navisworks.Extractors
             return _sourceFile.numInstances[Name];
         }
 
-        public override IEnumerable<Elviren.Dto.Contracts.Interfaces.IObject> Objects
+        public override IEnumerable<Assemble.Dto.Contracts.Interfaces.IObject> Objects
         {
             get
             {
-                Dictionary<long, Elviren.Dto.Contracts.Interfaces.IObject> elvirenTypes =
-                    new Dictionary<long, Elviren.Dto.Contracts.Interfaces.IObject>();
+                Dictionary<long, Assemble.Dto.Contracts.Interfaces.IObject> elvirenTypes =
+                    new Dictionary<long, Assemble.Dto.Contracts.Interfaces.IObject>();
                 // Shares the instance list with GetObjectCount through the source file, so the
                 // tree is walked at most once per category name.
                 if (!_sourceFile.categoryModelItems.ContainsKey(Name))
@@ -84,7 +84,7 @@ namespace Elviren.Publisher.Navisworks.Extractors
 
                 foreach (var instance in _sourceFile.categoryModelItems[Name])
                 {
-                    Elviren.Dto.Contracts.Interfaces.IObject elvirenType = null;
+                    Assemble.Dto.Contracts.Interfaces.IObject elvirenType = null;
                     var typeObject = instance;
                     // For Revit files the type data lives on the parent node, so the type id and
                     // type properties are read from there rather than from the instance itself.
@@ -136,8 +136,8 @@ namespace Elviren.Publisher.Navisworks.Extractors
             }
         }
 
-        private Elviren.Dto.Contracts.Interfaces.IObject CreateElvirenInstance(ModelItem instanceObject,
-            Elviren.Dto.Contracts.Interfaces.IObject elvirenType)
+        private Assemble.Dto.Contracts.Interfaces.IObject CreateElvirenInstance(ModelItem instanceObject,
+            Assemble.Dto.Contracts.Interfaces.IObject elvirenType)
         {
             string svfInstanceId = instanceObject.SvfInstanceId(_sourceFile);
             if (svfInstanceId == null)
@@ -193,7 +193,7 @@ namespace Elviren.Publisher.Navisworks.Extractors
                     SourceDocumentId = SourceDocumentId,
                     GeometryId = geometryHandle,
                     GeometryTransform = instanceScale,
-                    Geometry = new Lazy<Elviren.Public.Data.Geometry.Mesh>(() =>
+                    Geometry = new Lazy<Assemble.Public.Data.Geometry.Mesh>(() =>
                         GeometryExtractor?.GetGeometry(geometryItems, instanceObject.Transform.ToMatrix3D(), false,
                             OffsetX, OffsetY, OffsetZ, true))
                 };
@@ -272,7 +272,7 @@ namespace Elviren.Publisher.Navisworks.Extractors
 
             var filteredProps = new List<Domain.Interfaces.IParameter>();
 
-            foreach (Elviren.Publisher.Common.Publishing.EditableParameter parameter in properties)
+            foreach (Assemble.Publisher.Common.Publishing.EditableParameter parameter in properties)
             {
                 //need to remove missing parameters where we have not given a name
 
@@ -373,9 +373,9 @@ namespace Elviren.Publisher.Navisworks.Extractors
             }
 
 
-            properties.Add(new Elviren.Publisher.Common.Publishing.EditableParameter("Source Document Id",
+            properties.Add(new Assemble.Publisher.Common.Publishing.EditableParameter("Source Document Id",
                 SourceDocumentId, Domain.Interfaces.ParameterType.Integer));
-            properties.Add(new Elviren.Publisher.Common.Publishing.EditableParameter("Unique Type Id",
+            properties.Add(new Assemble.Publisher.Common.Publishing.EditableParameter("Unique Type Id",
                 typeId.ToString(), Domain.Interfaces.ParameterType.String));
 
             // Default naming for kinds not handled below: the parent's name is the family, the
@@ -478,7 +478,7 @@ namespace Elviren.Publisher.Navisworks.Extractors
                 // second one is added.
                 if (properties.Where(c => c.Name.Equals("Type Name")).ToList().Count == 0)
                 {
-                    properties.Add(new Elviren.Publisher.Common.Publishing.EditableParameter("Type Name",
+                    properties.Add(new Assemble.Publisher.Common.Publishing.EditableParameter("Type Name",
                         typeName, Domain.Interfaces.ParameterType.String));
                 }
             }
@@ -488,7 +488,7 @@ namespace Elviren.Publisher.Navisworks.Extractors
             {
                 if (properties.Where(c => c.Name.Equals("Family Name")).ToList().Count == 0)
                 {
-                    properties.Add(new Elviren.Publisher.Common.Publishing.EditableParameter("Family Name",
+                    properties.Add(new Assemble.Publisher.Common.Publishing.EditableParameter("Family Name",
                         familyName, Domain.Interfaces.ParameterType.String));
                 }
             }

@@ -1,0 +1,1 @@
+global using ILogger = Microsoft.Extensions.Logging.ILogger;

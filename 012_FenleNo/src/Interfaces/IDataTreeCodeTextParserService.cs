@@ -1,0 +1,6 @@
+namespace FenleNo.Interfaces
+{
+    public interface IDataTreeCodeTextParserService : IDataTreeCodeParser
+    {
+    }
+}

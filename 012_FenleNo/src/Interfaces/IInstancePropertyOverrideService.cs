@@ -1,0 +1,8 @@
+using Assemble.Domain.BusinessObjects;
+
+namespace FenleNo.Interfaces
+{
+    public interface IInstancePropertyOverrideService : IDataService<InstancePropertyOverride>
+    {
+    }
+}

@@ -1,0 +1,8 @@
+using Assemble.Domain.Entities;
+using MicroOrm.Dapper.Repositories;
+
+namespace Assemble.Data.Interfaces;
+
+public interface ICategoryRepository : IDapperRepository<Category>
+{
+}

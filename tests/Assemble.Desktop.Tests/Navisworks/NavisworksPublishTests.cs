@@ -1,0 +1,162 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Xml.Linq;
+using Autodesk.Navisworks.Api.Plugins;
+using Assemble.Publisher.Navisworks;
+using Assemble.Publisher.Navisworks.Document;
+using Autodesk.Navisworks.Api;
+using Autodesk.Navisworks.Api.ComApi;
+using Autodesk.Navisworks.Api.Interop.ComApi;
+using Xunit;
+using static Assemble.Desktop.Tests.Navisworks.Tree;
+
+namespace Assemble.Desktop.Tests.Navisworks
+{
+    static class Tree
+    {
+        // A model tree as Navisworks shows it: one "File" node per appended source file.
+        internal static ModelItem Node(string name, string className, string classDisplayName, params ModelItem[] children) =>
+            new ModelItem(children) { DisplayName = name, ClassName = className, ClassDisplayName = classDisplayName };
+
+        internal static ModelItem With(this ModelItem item, string category, params (string Name, object Value)[] properties)
+        {
+            var pc = new PropertyCategory(category);
+            foreach (var (name, value) in properties)
+                pc.Properties.Add(new DataProperty(name, value is string s ? new VariantData(VariantDataType.DisplayString, s)
+                    : value is double d ? new VariantData(VariantDataType.DoubleLength, d) : new VariantData(VariantDataType.Int32, value)));
+            item.PropertyCategories.Add(pc);
+            return item;
+        }
+
+        // A solid with one triangle, reached through the COM bridge as the geometry extractor reads it.
+        internal static ModelItem Solid(this ModelItem item)
+        {
+            new ModelGeometry(item) { PrimitiveTypes = PrimitiveTypes.Triangles, PrimitiveCount = 1,
+                BoundingBox = new BoundingBox3D(new Point3D(10, 20, 0), new Point3D(11, 21, 1)) };
+            ComApiBridge.Paths[item] = new Path();
+            return item;
+        }
+
+        internal static ModelItem File(string name, params ModelItem[] children)
+        {
+            var file = Node(name, "LcOaPartition", "File", children);
+            new Model(file) { SourceFileName = name, FileName = name, Units = Units.Feet };
+            return file;
+        }
+
+        class Path : InwOaPath { public InwFragments3Coll Fragments() => new InwFragments3Coll { new Fragment() }; }
+        class Vertex : InwSimpleVertex { public object coord { get; set; } }
+        class Transform : InwLTransform3f3 { public object Matrix => OneBased(1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1); }
+        class Fragment : InwOaFragment3
+        {
+            public object Geometry => 42UL;
+            public object GetLocalToWorldMatrix() => new Transform();
+            public void GenerateSimplePrimitives(nwEVertexProperty p, InwSimplePrimitivesCB cb) =>
+                cb.Triangle(V(10, 20, 0), V(11, 20, 0), V(10, 21, 1));
+            static Vertex V(double x, double y, double z) => new Vertex { coord = OneBased(x, y, z) };
+        }
+        static Array OneBased(params double[] values)
+        {
+            var array = Array.CreateInstance(typeof(double), new[] { values.Length }, new[] { 1 });
+            for (var i = 0; i < values.Length; i++) array.SetValue(values[i], i + 1);
+            return array;
+        }
+    }
+
+    public class NavisworksPublishTests
+    {
+        // What the publish command hands to the wizard: GetModelsToPublish, then GetDocuments
+        // (the names taken are cleared after each command, as ExecuteCommand does).
+        static List<NavisworksDocument> Publish(params ModelItem[] files)
+        {
+            ((List<string>)typeof(CustomRibbonCommandHandler).GetField("Filenames", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
+            var root = Node("Project.nwf", "LcOaPartition", "File", files);
+            var document = new Document();
+            document.Models.Add(new Model(root) { SourceFileName = "Project.nwf", FileName = "Project.nwf" });
+            Autodesk.Navisworks.Api.Application.ActiveDocument = document;
+            T Call<T>(string name, object arg) => (T)typeof(CustomRibbonCommandHandler)
+                .GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static, null, new[] { arg is Document ? typeof(Document) : typeof(IEnumerable<ModelItem>) }, null)
+                .Invoke(null, new[] { arg });
+            var items = Call<IEnumerable<ModelItem>>("GetModelsToPublish", document).ToList();
+            return Call<IEnumerable<NavisworksDocument>>("GetDocuments", items).ToList();
+        }
+
+        static ModelItem RevitFile() => File("Tower.rvt",
+            Node("Level 1", "LcRevitLayer", "Layer",
+                Node("Walls", "LcRevitPropertyElementCategory", "Category",
+                    Node("Basic Wall", "LcRevitFamily", "Family",
+                        Node("Generic 200mm", "LcRevitType", "Type",
+                            Node("Basic Wall", "LcRevitInstance", "Basic Wall").Solid()
+                                .With("LcRevitData_Element", ("LcRevitPropertyElementId", 1234), ("Width", 0.5)))
+                        .With("LcRevitData_Type", ("LcRevitPropertyElementId", 500), ("LcRevitPropertyElementName", "Generic 200mm"))))));
+
+        [Fact]
+        public void Publish_detects_each_source_file_and_reads_categories_objects_parameters_and_geometry()
+        {
+            var documents = Publish(
+                RevitFile(),
+                File("Site.ifc", Node("Project", "LcIfcProject", "IfcProject",
+                    Node("Walls", "LcIfcProduct", "IfcWall",
+                        Node("Wall-1", "LcIfcProduct", "IfcWall").Solid().With("Item", ("Name", "Wall-1"))))),
+                File("Plant.vue", Node("Area", "", "Area", Node("P-101", "", "Pump", Node("Geometry", "", "Geometry").Solid())
+                    .With("SP3D", ("System Path", @"Mechanical\Pumps")))),
+                File("Pipes.dgn", Node("Level 3", "LcDgnLevel", "Level",
+                    Node("Pipe 1", "LcDgnCell", "Cell").Solid().With("PDS Component Data", ("3D-OE", "yes")))),
+                File("Survey.xyz", Node("Site", "", "Group", Node("Layer A", "", "Layer", Node("Part", "", "Shape").Solid()))));
+
+            Assert.Equal(new[] { "RevitSourceFile", "IfcSourceFile", "SmartPlantSourceFile", "MicroStationSourceFile", "GenericSourceFile" },
+                documents.Select(d => d.SourceFile.GetType().Name));
+            // The first triangle item's box minimum is every file's offset.
+            Assert.All(documents, d => Assert.Equal(10, d.SourceFile.OffsetX));
+
+            var revit = documents[0];
+            Assert.Equal(Assemble.Domain.Entities.Datasource.Revit, revit.Datasource);
+            Assert.Equal(new[] { "Walls" }, revit.Categories.Select(c => c.Name));
+            var wall = revit.Instances.Single();
+            Assert.Equal(1234, wall.Id);
+            Assert.Equal(500 + revit.SourceDocumentId, wall.TypeId);
+            Assert.Contains(wall.Parameters, p => p.Name == "Width");
+            var mesh = wall.Geometry.Value;
+            Assert.Equal(3, mesh.Vertices.Count);
+
+            foreach (var document in documents.Skip(1))
+                Assert.NotEmpty(document.Instances);
+            Assert.Equal("Piping", documents[3].Categories.Single().Name);
+        }
+
+        [Fact]
+        public void Duplicate_file_names_are_numbered_within_one_publish()
+        {
+            var documents = Publish(RevitFile(), RevitFile(), RevitFile());
+            Assert.Equal(new[] { "Tower.rvt", "Tower_1.rvt", "Tower_2.rvt" }, documents.Select(d => d.SourceFile.Name));
+        }
+
+        [Fact]
+        public void Skipping_detail_items_drops_names_from_the_ignore_strings()
+        {
+            ModelItem Steel() => File("Steel.dgn", Node("Level 1", "LcDgnLevel", "Level",
+                Node("Beam 1", "LcDgnCell", "Cell").Solid(),
+                Node("Anchor Bolt 3", "LcDgnCell", "Cell").Solid()));
+            var documents = Publish(Steel(), Steel());
+            documents[1].SkipDetailItems = true;
+
+            Assert.Equal(2, documents[0].Instances.Count);
+            Assert.Single(documents[1].Instances);
+        }
+
+        [Fact]
+        public void Ribbon_layout_buttons_are_the_handlers_commands()
+        {
+            var buttons = XDocument.Load("en-US/AssemblePublisher.xaml").Descendants()
+                .Where(e => e.Name.LocalName == "NWRibbonButton").Select(e => (string)e.Attribute("Id"));
+            var handler = new CustomRibbonCommandHandler();
+            Autodesk.Navisworks.Api.Application.ActiveDocument = null;
+
+            Assert.Equal(typeof(CustomRibbonCommandHandler).GetCustomAttributes<CommandAttribute>().Select(c => c.Id), buttons);
+            Assert.Equal(new[] { false, true, true }, new[] { ConstantParameters.PublishCommand, ConstantParameters.HelpCommand,
+                ConstantParameters.AboutCommand }.Select(id => handler.CanExecuteCommand(id).IsEnabled));
+        }
+    }
+}

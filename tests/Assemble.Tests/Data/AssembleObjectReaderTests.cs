@@ -1,0 +1,40 @@
+using Assemble.Data.Readers;
+using Assemble.Domain.Entities;
+using Assemble.Domain.Persistence;
+using Xunit;
+
+namespace Assemble.Tests.Data;
+
+public class AssembleObjectReaderTests
+{
+    private static AssembleObject Item(long id, params (string Name, object Value)[] values)
+    {
+        var properties = new PropertyCollection();
+        foreach (var (name, value) in values)
+            properties.Add(new Property(name) { Value = value });
+        return new AssembleObject { Id = id, Properties = properties };
+    }
+
+    [Fact]
+    public void Rows_carry_ordinary_columns_and_the_sparse_column_set()
+    {
+        var columns = new[]
+        {
+            new SqlColumnInformation { Name = "SourceId", PropertyName = "SourceId" },
+            new SqlColumnInformation { Name = "Name", PropertyName = "Name" },
+            new SqlColumnInformation { Name = "Note", PropertyName = "Note", IsSparse = true },
+            new SqlColumnInformation { Name = "Memo", PropertyName = "Memo", IsSparse = true }
+        };
+        var inventory = new[] { Item(4, ("Name", "Wall"), ("Note", "a<b"), ("Memo", new string('x', 40))), Item(5) };
+
+        using var reader = new AssembleObjectReader(columns, inventory, AssembleObjectReader.SparseColumnsName, 30, true, new ModelVersion());
+
+        Assert.Equal(new[] { "SourceId", "Name", AssembleObjectReader.SparseColumnsName }, Enumerable.Range(0, reader.FieldCount).Select(reader.GetName));
+        Assert.True(reader.Read());
+        Assert.Equal(new object[] { 4L, "Wall", "<Note>a&lt;b</Note>" }, new[] { reader[0], reader["Name"], reader[2] });
+        Assert.True(reader.Read());
+        Assert.Equal(new object[] { 5L, DBNull.Value, DBNull.Value }, new[] { reader[0], reader[1], reader[2] });
+        Assert.False(reader.Read());
+        Assert.Equal(new[] { "Memo" }, reader.SparseColumnsSkipped);
+    }
+}

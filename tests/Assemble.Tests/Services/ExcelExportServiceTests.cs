@@ -1,0 +1,56 @@
+using System.Security.Claims;
+using Assemble.Common.Core.Security;
+using Assemble.Common.Environment;
+using Assemble.Data.Interfaces;
+using Assemble.Data.Readers;
+using Assemble.Domain.Entities;
+using Assemble.Domain.Entities.Takeoff;
+using Assemble.Domain.Interfaces;
+using Assemble.Domain.Utility;
+using DocumentFormat.OpenXml.Packaging;
+using DocumentFormat.OpenXml.Spreadsheet;
+using FenleNo.Core;
+using FenleNo.Interfaces;
+using Moq;
+using Query = Assemble.Domain.Entities.Takeoff.Query;
+using FederatedColumn = Assemble.Domain.BusinessObjects.FederatedColumn;
+using Xunit;
+
+namespace Assemble.Tests.Services;
+
+public class ExcelExportServiceTests
+{
+    private static T Loose<T>() where T : class => new Mock<T> { DefaultValue = DefaultValue.Mock }.Object;
+
+    [Fact]
+    public void TakeoffExportsToAnXlsxThatReadsBack()
+    {
+        var version = new ModelVersion { Id = 3, ProjectId = 1, Name = "V1", ModelDatasource = Datasource.Revit };
+        var query = new Mock<ITakeoffQueryService> { DefaultValue = DefaultValue.Mock };
+        query.Setup(q => q.GetFederatedColumnCatalog(It.IsAny<IEnumerable<ModelVersion>>()))
+            .Returns(new FederatedColumnCatalog(new[] { Loose<IModelVersionColumnCatalog>() }));
+        var group = new TakeoffGroup { AssembleName = "Walls", Children = new List<TakeoffBase>() };
+        query.Setup(q => q.GetTakeoffHierarchy(It.IsAny<Query>(), It.IsAny<ModelVersion[]>())).Returns(new DynamicPropertiesObject[] { group });
+        var user = new Mock<IUserRequestContext>();
+        user.Setup(u => u.User).Returns(new ClaimsPrincipal(new ClaimsIdentity()));
+        var env = Loose<IEnvironmentService>();
+
+        var projects = new Mock<IProjectService> { DefaultValue = DefaultValue.Mock };
+        projects.Setup(p => p.GetProjectColorMap(1, "")).Returns(new ProjectColorMap(new Assemble.Public.Data.Projects.ColorMap { ValuesMap = new Dictionary<string, Assemble.Public.Data.Projects.RgbColor>() }));
+
+        var service = new ExcelExportService(Loose<ITakeoffGroupingService>(), query.Object, Loose<IAssemblyCodeService>(), Loose<IUnitService>(),
+            Loose<IMutableTakeoffPropertyRepository>(), projects.Object, new ExcelFormulaSanitizerService(env), env, user.Object);
+        var stream = new MemoryStream();
+        service.Generate(stream, new[] { version }, "My View", null, "Name", SortDirection.Asc);
+
+        stream.Position = 0;
+        using var doc = SpreadsheetDocument.Open(stream, false);
+        var part = doc.WorkbookPart;
+        var texts = part.WorksheetParts.SelectMany(w => w.Worksheet.Descendants<Cell>())
+            .Select(c => c.DataType?.Value == CellValues.SharedString ? part.SharedStringTablePart.SharedStringTable.ElementAt(int.Parse(c.InnerText)).InnerText : c.InnerText).ToList();
+        Assert.Contains(texts, t => t.EndsWith("My View"));
+        Assert.True(texts.IndexOf("Item") < texts.IndexOf("Walls"));
+        Assert.Contains("Quantity", texts);
+        Assert.Equal(2, part.Workbook.Sheets.Count());
+    }
+}

@@ -1,0 +1,78 @@
+using System.Configuration;
+using System.Linq.Expressions;
+using System.Numerics;
+using Assemble.Common.Environment;
+using Assemble.Data.Interfaces;
+using Assemble.Domain.Entities;
+using Assemble.Domain.Interfaces;
+using Assemble.Public.Data.Geometry;
+using FenleNo.Persistence;
+using Moq;
+using Xunit;
+
+namespace Assemble.Tests.Services;
+
+public class PersistenceTests
+{
+    static PersistenceTests()
+    {
+        // AssembleObjectXmlHelper reads its root once, when the type initializes.
+        var config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+        config.AppSettings.Settings.Remove("TransformedDataDirectory");
+        config.AppSettings.Settings.Add("TransformedDataDirectory", Path.Combine(Path.GetTempPath(), "assemble-tests"));
+        config.Save();
+        ConfigurationManager.RefreshSection("appSettings");
+    }
+
+    private static SqlProperty Prop(string name, object value, ParameterType type, string dataType = null) =>
+        new SqlProperty(name, value) { ParameterType = type, DataType = dataType };
+
+    [Fact]
+    public void InventoryAndGeometryStagedOnDiskReadBack()
+    {
+        var id = Guid.NewGuid();
+        var ao = new AssembleObject();
+        ao.Properties.Add(Prop("SourceId", 42L, ParameterType.ElementId, "bigint"));
+        ao.Properties.Add(Prop("Type Name_string", "Wall 200", ParameterType.String, "nvarchar(256)"));
+        var geometry = new GeometryDefinition();
+        geometry.Renderables.Add(new Mesh { Vertices = { Vector3.Zero, Vector3.UnitX, Vector3.UnitY }, Faces = { new Face { Indices = { 0, 1, 2 }, Material = new Material { Color = new Color(255, 0, 0, 255) } } } });
+        geometry.Instances.Add(new GeometryInstance { SourceId = 42, SourceDocumentId = 1, Transform = Matrix4x4.Identity });
+
+        AssembleObjectXmlHelper.SaveInventory(id, new[] { ao }, "Inventory");
+        AssembleObjectXmlHelper.SaveGeometry(id, new List<GeometryDefinition> { geometry }, "Geometry");
+        try
+        {
+            Assert.StartsWith(Path.Combine(Path.GetTempPath(), "assemble-tests"), AssembleObjectXmlHelper.GetWorkingDirectory(id));
+            var back = Assert.Single(AssembleObjectXmlHelper.LoadInventory(id));
+            Assert.Equal(42L, (long)back.Properties["SourceId"].Value);
+            Assert.Equal("Wall 200", (string)back.Properties["Type Name_string"].Value);
+            Assert.Equal(42, Assert.Single(Assert.Single(AssembleObjectXmlHelper.LoadGeometry(id)).Instances).SourceId);
+            Assert.True(AssembleObjectXmlHelper.GetMergedGeometryFile(id).Exists);
+        }
+        finally
+        {
+            AssembleObjectXmlHelper.DeleteAssembleObjects(id);
+        }
+        Assert.Empty(AssembleObjectXmlHelper.LoadInventory(id));
+    }
+
+    [Fact]
+    public void SchemaDdlForModelVersion()
+    {
+        var settings = new Mock<IConfigurationSettingRepository>();
+        var builder = new SchemaBuilder(settings.Object, new Mock<IEnvironmentService>().Object);
+        builder.AddModelColumns(new[]
+        {
+            Prop("SourceId", 1L, ParameterType.ElementId, "bigint"),
+            Prop("SourceDocumentId", 1L, ParameterType.ElementId, "bigint"),
+            Prop("Width_double", 2.5, ParameterType.Double, "float"),
+            Prop("Comments_string", "x", ParameterType.String, "nvarchar(max)"),
+        });
+        builder.AnaylizeSparsity(new SparseColumnSetter(null, 0.5), 10, new List<string> { "SourceId" }, new List<string>(), false, "mv_7");
+
+        var ddl = builder.BuildSchema("mv_7", "m_3", "Data", new List<string>());
+        Assert.Contains("CREATE TABLE [mv_7].[Data] ([PK] int IDENTITY(1, 1) NOT NULL,[SourceId] bigint NOT NULL ,[SourceDocumentId] bigint NOT NULL ,[Width] float SPARSE ,[Comments] nvarchar(max) SPARSE ,[SparseColumns] XML column_set FOR ALL_SPARSE_COLUMNS", ddl);
+        Assert.Contains("CREATE TABLE [mv_7].[Quantity]", ddl);
+        Assert.Contains("CREATE TABLE [m_3].[SourceColumnCatalog]", ddl);
+    }
+}
