@@ -586,7 +586,7 @@ namespace Assemble.Api.Publish
                         Name = prop.Name,
                         Value = prop.Value,
                         Type = (Domain.Interfaces.ParameterType)prop.Type,
-                        UnitType = prop.Unit.ToString().SplitUpperCaseToString(),
+                        UnitType = prop.Unit.ToString().SplitCamelCase(),
                         SourceParameterGroup = prop.Group
                     };
                 }

@@ -1,4 +1,3 @@
-using System.Text.RegularExpressions;
 using Assemble.Public.Publish;
 
 namespace Assemble.Api.Publish
@@ -14,8 +13,5 @@ namespace Assemble.Api.Publish
 
         /// <summary>"Foot" for a unit; empty for none.</summary>
         public static string ToUnitString(this AssembleUnit unit) => unit == AssembleUnit.None ? string.Empty : unit.ToString();
-
-        /// <summary>"CubicFoot" gives "Cubic Foot".</summary>
-        public static string SplitUpperCaseToString(this string value) => Regex.Replace(value, "(?<=[a-z0-9])(?=[A-Z])", " ");
     }
 }

@@ -95,7 +95,7 @@ namespace Assemble.Publisher.AutoCAD
 
                 // Host info is set before the logger starts, so the trace line below can log it.
                 AddInHostInfo.Initialize(
-                    AddInHostInfo.ProductNames.AutodeskAutoCADProduct,
+                    AddInHostInfo.ProductNames.AutoCAD,
                     hostInfo.AutoCadFlavor,
                     hostInfo.AutoCadVersion
                 );

@@ -1,7 +1,7 @@
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.Windows;
 using Document = Autodesk.AutoCAD.ApplicationServices.Document;
-using Application = Assemble.Publisher.AutoCAD.Publishing.Application;
+using Application = Assemble.Publisher.AutoCAD.Application;
 using Assemble.Publisher.AutoCAD.Wrappers;
 using Assemble.Publisher.Common.Commands;
 using System.Windows;
@@ -24,7 +24,7 @@ public class CreateModelInventoryCommand : BaseCommand
   public override void Execute(object? parameter)
   {
     // Only one publish wizard is allowed at a time, so a repeat invocation is silently ignored.
-    if (Publishing.Application.Bootstrapper.IsDialogOpen)
+    if (Application.Bootstrapper.IsDialogOpen)
     {
       return;
     }

@@ -1,4 +1,3 @@
-using Assemble.Publisher.AutoCAD.Wrappers.PropertyValueCreation;
 using Assemble.Publisher.Common.Publishing;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;

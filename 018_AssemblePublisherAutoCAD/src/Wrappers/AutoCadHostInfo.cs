@@ -11,7 +11,7 @@ namespace Assemble.Publisher.AutoCAD.Wrappers
             {
                 AutoCadFlavor = "Unknown";
                 AutoCadVersion = "Unknown";
-                dynamic acadCore = Application.AcadApplication;
+                dynamic acadCore = Autodesk.AutoCAD.ApplicationServices.Application.AcadApplication;
                 string caption = acadCore.Caption;
 
                 // Fallback: takes the second word of the caption, for example "Civil" from

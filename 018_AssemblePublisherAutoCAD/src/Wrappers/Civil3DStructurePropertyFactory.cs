@@ -1,5 +1,4 @@
 using System.ComponentModel;
-using Assemble.CADWorx.Wrappers;
 using Assemble.Publisher.AutoCAD.Wrappers.UnitCreation;
 using Assemble.Publisher.Common.Publishing;
 using NLog;

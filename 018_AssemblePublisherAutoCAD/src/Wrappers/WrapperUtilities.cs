@@ -75,7 +75,7 @@ public static class WrapperUtilities
         }
     }
 
-    public static Type GetObjectType(object obj, PropertyDescriptor propertyDescriptor = null)
+    public static Type GetObjectType(this object obj, PropertyDescriptor propertyDescriptor = null)
     {
         if (propertyDescriptor != null && propertyDescriptor.PropertyType != null)
         {
@@ -102,6 +102,12 @@ public static class WrapperUtilities
         return objType != null && objType == type;
     }
 
+    public static bool IsObjectOrPropertyOfType(this object obj, string name, PropertyDescriptor propertyDescriptor = null)
+        => IsObjectOrPropertyOfType(name, obj, propertyDescriptor);
+
+    public static bool IsObjectOrPropertyOfType(this object obj, Type type, PropertyDescriptor propertyDescriptor = null)
+        => IsObjectOrPropertyOfType(type, obj, propertyDescriptor);
+
     public static bool IsObjectOrProeprtyAssignableFromType(Type type, object obj, PropertyDescriptor propertyDescriptor = null)
     {
         var objType = GetObjectType(obj, propertyDescriptor);
@@ -109,7 +115,7 @@ public static class WrapperUtilities
         return objType != null && objType.IsAssignableFrom(type);
     }
 
-    public static string GetPropertyName(PropertyDescriptor propertyDescriptor = null, string propertyName = null)
+    public static string GetPropertyName(this PropertyDescriptor propertyDescriptor, string propertyName = null)
     {
         // An explicit name wins over the descriptor's name; with neither, the result is empty.
         if (propertyName != null)
@@ -148,7 +154,7 @@ public static class WrapperUtilities
     }
 
     public static IEnumerable<IParameter> GetParameters(
-        DBObject dbObject,
+        this DBObject dbObject,
         Wrappers.ParameterCreation.IParameterCreator parameterBuilder,
         UnitCreation.IUnitCreator unitBuilder,
         string prefixName = null)

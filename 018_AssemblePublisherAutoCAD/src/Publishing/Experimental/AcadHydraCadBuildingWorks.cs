@@ -11,10 +11,10 @@ namespace Assemble.Publisher.AutoCAD.Publishing.Experimental;
 public class AcadHydraCadBuildingWorks : BuildingWorks
 {
     public AcadHydraCadBuildingWorks(Database database, IDrawingUnits drawingUnits) : base(
-        parameterCreator: SetupParameterBuilder(database), 
-        categoryCreator: SetupCategoryBuilder(),
-        typeCreator: SetupTypeBuilder(), 
-        unitCreator: SetupUnitBuilder(drawingUnits, AngleUnits.Radians))
+        parameterBuilder: SetupParameterBuilder(database), 
+        categoryBuilder: SetupCategoryBuilder(),
+        typeBuilder: SetupTypeBuilder(), 
+        unitBuilder: SetupUnitBuilder(drawingUnits, AngleUnits.Radians))
     {
     }
     

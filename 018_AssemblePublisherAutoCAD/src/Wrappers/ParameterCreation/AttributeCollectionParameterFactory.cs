@@ -5,6 +5,7 @@ using Assemble.Domain.Interfaces;
 using Assemble.Publisher.AutoCAD.Wrappers.UnitCreation;
 using Assemble.Publisher.Common.Publishing;
 using Autodesk.AutoCAD.DatabaseServices;
+using AttributeCollection = Autodesk.AutoCAD.DatabaseServices.AttributeCollection;
 
 namespace Assemble.Publisher.AutoCAD.Wrappers.ParameterCreation
 {
