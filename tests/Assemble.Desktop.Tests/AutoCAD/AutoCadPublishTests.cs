@@ -12,23 +12,17 @@ using AcadApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace Assemble.Desktop.Tests.AutoCAD
 {
-    public class AutoCadPublishTests
+    [Collection("LocalAppData")]
+    public class AutoCadPublishTests : IDisposable
     {
         // The plug-in's executors post to a WPF dispatcher; here host work runs inline.
-        private class InlineExecutor : IExecutor
-        {
-            public Task Enqueue(Action action) { action(); return Task.CompletedTask; }
-            public Task<T> Enqueue<T>(Func<T> func) => Task.FromResult(func());
-            public void Yield() { }
-        }
-
         public AutoCadPublishTests()
         {
-            if (!HostExecute.IsInitialized)
-            {
-                HostExecute.Initialize(new InlineExecutor());
-            }
+            PublisherCommon.TestHost.Ensure();
+            PublisherCommon.TestHost.Executor.RunInline = true;
         }
+
+        public void Dispose() => PublisherCommon.TestHost.Executor.RunInline = false;
 
         private static Solid3d Box(double size, TypedValue[] xData = null)
         {

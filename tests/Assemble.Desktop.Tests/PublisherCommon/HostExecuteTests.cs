@@ -11,7 +11,7 @@ namespace Assemble.Desktop.Tests.PublisherCommon
     // queued to it runs when the host thread yields, as a host add-in's executor drains it.
     public static class TestHost
     {
-        public static readonly QueuedExecutor Executor = new QueuedExecutor(CancellationToken.None);
+        public static readonly TestExecutor Executor = new TestExecutor();
 
         static TestHost()
         {
@@ -23,6 +23,20 @@ namespace Assemble.Desktop.Tests.PublisherCommon
         }
     }
 
+    /// <summary>Queues host work; with RunInline set, work runs at once on the calling thread.</summary>
+    public class TestExecutor : QueuedExecutor
+    {
+        public TestExecutor() : base(CancellationToken.None) { }
+
+        public bool RunInline { get; set; }
+
+        protected override void OnWorkPending()
+        {
+            if (RunInline) Yield();
+        }
+    }
+
+    [Collection("LocalAppData")]
     public class HostExecuteTests
     {
         [Fact]
