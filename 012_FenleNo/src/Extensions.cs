@@ -14,18 +14,6 @@ namespace FenleNo
     /// </summary>
     internal static class Extensions
     {
-        private const string CustomSuffix = "_custom";
-
-        public static string AppendTypeSuffix(this string name, ParameterType type) => name + "_" + type.ToString().ToLowerInvariant();
-
-        public static string RemoveTypeSuffix(this string name, ParameterType type)
-        {
-            var suffix = "_" + type.ToString().ToLowerInvariant();
-            return name != null && name.EndsWith(suffix, StringComparison.OrdinalIgnoreCase) ? name.Substring(0, name.Length - suffix.Length) : name;
-        }
-
-        public static string RemoveCustomSuffix(this string name, bool isCustom) => isCustom && name != null ? name.Replace(CustomSuffix, string.Empty) : name;
-
         /// <summary>
         /// "float" gives "_double", "int"/"integer" "_integer", "bool"/"boolean" "_boolean", anything else "_string".
         /// </summary>

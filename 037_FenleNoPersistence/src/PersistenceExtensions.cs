@@ -11,20 +11,6 @@ namespace FenleNo.Persistence
     /// </summary>
     internal static class PersistenceExtensions
     {
-        private const string CustomSuffix = "_custom";
-
-        public static string AppendTypeSuffix(this string name, ParameterType type) => name + "_" + type.ToString().ToLowerInvariant();
-
-        public static string RemoveTypeSuffix(this string name, ParameterType type)
-        {
-            var suffix = "_" + type.ToString().ToLowerInvariant();
-            return name != null && name.EndsWith(suffix, System.StringComparison.OrdinalIgnoreCase) ? name.Substring(0, name.Length - suffix.Length) : name;
-        }
-
-        public static string AppendCustomSuffix(this string name, bool isCustom) => isCustom ? name + CustomSuffix : name;
-
-        public static string RemoveCustomSuffix(this string name, bool isCustom) => isCustom && name != null ? name.Replace(CustomSuffix, string.Empty) : name;
-
         /// <summary>
         /// Drops parenthesised parts such as " (Type)" unless their text is white-listed.
         /// </summary>
