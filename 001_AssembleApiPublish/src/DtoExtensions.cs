@@ -15,12 +15,12 @@ namespace Assemble.Api.Publish
             if (!obj.IsType) return null;
 
             return obj.ParameterDtos.Values
-                .FirstOrDefault(p => p.Name == "TypeName" && p.Type == Domain.Interfaces.ParameterType.String)?.Value as
+                .FirstOrDefault(p => p.Name == "Name" && p.Type == Domain.Interfaces.ParameterType.Text)?.Value as
                 string;
         }
 
         /// <summary>
-        /// Returns -1 for entries that are not types or have no integer SourceId. The cast only
+        /// Returns -1 for entries that are not types or have no RevitId SourceId. The cast only
         /// works if the value is boxed as a long.
         /// </summary>
         public static long TypeId(this ObjectDto obj)
@@ -28,7 +28,7 @@ namespace Assemble.Api.Publish
             if (!obj.IsType) return -1;
 
             var typeSourceId =
-                obj.ParameterDtos.Values.FirstOrDefault(p => p.Name == "SourceId" && p.Type == Domain.Interfaces.ParameterType.Integer);
+                obj.ParameterDtos.Values.FirstOrDefault(p => p.Name == "SourceId" && p.Type == Domain.Interfaces.ParameterType.RevitId);
 
             return typeSourceId != null ? (long)typeSourceId.Value : -1;
         }

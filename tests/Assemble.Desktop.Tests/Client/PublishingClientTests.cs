@@ -79,6 +79,22 @@ namespace Assemble.Desktop.Tests.Client
         }
 
         [Fact]
+        public void PublishToAssemble_MergesNullTypesOfOneNameIntoOneTypeObject()
+        {
+            var service = new FakePublishService();
+            var document = new AssembleDocument { Name = "Tower.rvt" };
+            var none = new AssembleProperty[0];
+            document.AddObject(new AssembleObject { Id = 1, Name = "Door 1", CategoryName = "Doors", Type = new AssembleType { Id = 0, Name = "Generic", Properties = none }, Properties = none });
+            document.AddObject(new AssembleObject { Id = 2, Name = "Door 2", CategoryName = "Doors", Type = new AssembleType { Id = 0, Name = "Generic", Properties = none }, Properties = none });
+
+            new TestClient(service).PublishToAssemble("Tower", "Arch", new PublishVersion { Name = "v1", SourceDocuments = new[] { document } }, Datasource.Revit);
+
+            var doors = service.Categories.Single(c => c.Name.Name == "Doors").Objects;
+            var typeId = doors.Single(o => o.Value.IsType).Key;
+            Assert.All(new[] { doors[1], doors[2] }, o => Assert.Equal(typeId, o.ParameterDtos["TypeId"].Value));
+        }
+
+        [Fact]
         public void Locators_TryCandidatesInOrderAndStopAtTheFirstAccepted()
         {
             var service = new FakePublishService();

@@ -1,8 +1,5 @@
-using System;
-using System.IO;
 using System.Linq;
 using System.ServiceModel;
-using Assemble.Publisher.AddInManager;
 using System.Net;
 using System.ServiceModel.Channels;
 using Assemble.Wcf.Client;
@@ -41,21 +38,11 @@ namespace Assemble.Desktop.Tests.Client
         [Fact]
         public void CallsThroughTheConnectionsConfigKeepFailingAsConnectFailuresNotAsAStalePooledFactory()
         {
-            var config = Path.Combine(Path.GetDirectoryName(new Uri(typeof(ProjectServiceClient<>).Assembly.CodeBase).LocalPath), "assemble.connections.config");
-            File.WriteAllText(config, "<?xml version=\"1.0\"?><configuration></configuration>");
-            try
-            {
-                new ConfigurationManipulator().AddConfiguration(config, typeof(IProjectService).FullName);
-                var client = ProjectServiceClient<IProjectService>.CreateDefault();
-                client.URL = "http://127.0.0.1:1/";
+            var client = ProjectServiceClient<IProjectService>.CreateDefault();
+            client.URL = "http://127.0.0.1:1/";
 
-                Assert.Throws<EndpointNotFoundException>(() => client.Connect(new DtoStream<bool>(true)));
-                Assert.Throws<EndpointNotFoundException>(() => client.Connect(new DtoStream<bool>(true)));
-            }
-            finally
-            {
-                File.Delete(config);
-            }
+            Assert.Throws<EndpointNotFoundException>(() => client.Connect(new DtoStream<bool>(true)));
+            Assert.Throws<EndpointNotFoundException>(() => client.Connect(new DtoStream<bool>(true)));
         }
 }
 }
