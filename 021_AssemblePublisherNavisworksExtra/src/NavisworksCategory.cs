@@ -16,7 +16,7 @@ namespace Assemble.Publisher.Navisworks.Extractors
         public string Name { get; set; }
         public bool IsHidden { get; set; }
         public bool NestedInstances { get; set; }
-        public IEnumerable<Attach> Attachments { get; }
+        public IEnumerable<Attach> Attachments => new Attach[] { };
         public abstract int GetObjectCount(bool excludeHidden);
 
         public PublisherConfiguration Configuration { get; set; }

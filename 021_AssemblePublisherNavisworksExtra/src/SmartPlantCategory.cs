@@ -242,13 +242,10 @@ namespace Assemble.Publisher.Navisworks.Extractors
             // Only geometry accepted by the filter is turned into instances; an item with none
             // yields nothing.
             var allGeometryItems = modelItem.GetGeometry3D().Where(m => filter.Accept(m)).ToList();
-            bool includeMaterials = true; // set materials from primary geometry item - element materials not set by implicit geometries
             foreach (var geometryItem in allGeometryItems)
             {
                 // implicit geometry extraction - NOTE: failure to extract geometry will cause fragments to be created previously, but now we just bypass
-                var fragGeometries = GeometryExtractor.GetImplicitGeometry(geometryItem, includeMaterials);
-                // Materials are taken from the first geometry item only.
-                includeMaterials = false; // only do this once
+                var fragGeometries = GeometryExtractor.GetImplicitGeometry(geometryItem, false);
                 
                 // convert these into separate instances - each geometry gets a separate id
                 foreach (var fragIndex in fragGeometries.Keys)
@@ -286,16 +283,6 @@ namespace Assemble.Publisher.Navisworks.Extractors
                         // apply scale
                         var scaleMatrix = fragTransform;
                         scaleMatrix.Scale(new Vector3D(Scale, Scale, Scale)); // apply scale
-
-                        // don't repeat params for each geom
-                        if (allImplicitGeometries.Count > 0) //dont need to do the below for first fragment
-                        {
-                            // Only the first fragment carries parameters and type; later fragments
-                            // share the instance id without them. This persists across geometry
-                            // items.
-                            instanceParameters = null;
-                            assembleType = null;
-                        }
 
                         allImplicitGeometries.Add(new NavisworksObject
                         {

@@ -2,14 +2,24 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Xml.Linq;
+using Assemble.Api.Publish;
+using Assemble.Desktop.Tests.PublisherCommon;
+using Assemble.Domain.Utility;
+using Assemble.Dto.Contracts;
+using Assemble.Publisher.Common.Models;
+using Assemble.Publisher.Common.Models.Publish;
+using Assemble.Publisher.Common.ViewModels.Transfer.Publish;
 using Autodesk.Navisworks.Api.Plugins;
 using Assemble.Publisher.Navisworks;
 using Assemble.Publisher.Navisworks.Document;
 using Autodesk.Navisworks.Api;
 using Autodesk.Navisworks.Api.ComApi;
 using Autodesk.Navisworks.Api.Interop.ComApi;
+using Moq;
 using Xunit;
+using Projects = Assemble.Public.Data.Projects;
 using static Assemble.Desktop.Tests.Navisworks.Tree;
 
 namespace Assemble.Desktop.Tests.Navisworks
@@ -30,12 +40,12 @@ namespace Assemble.Desktop.Tests.Navisworks
             return item;
         }
 
-        // A solid with one triangle, reached through the COM bridge as the geometry extractor reads it.
-        internal static ModelItem Solid(this ModelItem item)
+        // A solid of one-triangle fragments, reached through the COM bridge as the geometry extractor reads it.
+        internal static ModelItem Solid(this ModelItem item, int fragments = 1)
         {
-            new ModelGeometry(item) { PrimitiveTypes = PrimitiveTypes.Triangles, PrimitiveCount = 1,
+            new ModelGeometry(item) { PrimitiveTypes = PrimitiveTypes.Triangles, PrimitiveCount = fragments, FragmentCount = fragments,
                 BoundingBox = new BoundingBox3D(new Point3D(10, 20, 0), new Point3D(11, 21, 1)) };
-            ComApiBridge.Paths[item] = new Path();
+            ComApiBridge.Paths[item] = new Path(fragments);
             return item;
         }
 
@@ -46,7 +56,15 @@ namespace Assemble.Desktop.Tests.Navisworks
             return file;
         }
 
-        class Path : InwOaPath { public InwFragments3Coll Fragments() => new InwFragments3Coll { new Fragment() }; }
+        class Path(int count) : InwOaPath
+        {
+            public InwFragments3Coll Fragments()
+            {
+                var fragments = new InwFragments3Coll();
+                fragments.AddRange(Enumerable.Range(0, count).Select(_ => new Fragment()));
+                return fragments;
+            }
+        }
         class Vertex : InwSimpleVertex { public object coord { get; set; } }
         class Transform : InwLTransform3f3 { public object Matrix => OneBased(1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1); }
         class Fragment : InwOaFragment3
@@ -65,8 +83,25 @@ namespace Assemble.Desktop.Tests.Navisworks
         }
     }
 
-    public class NavisworksPublishTests
+    // The wizard's publish saves model cookies under XDG_DATA_HOME: each test points it at a folder of its own.
+    [Collection("LocalAppData")]
+    public class NavisworksPublishTests : IDisposable
     {
+        private readonly string _dataHome = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "h-" + Guid.NewGuid().ToString("N"));
+        private readonly string _previous = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+
+        public NavisworksPublishTests()
+        {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dataHome);
+            TestHost.Ensure();
+        }
+
+        public void Dispose()
+        {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", _previous);
+            if (System.IO.Directory.Exists(_dataHome)) System.IO.Directory.Delete(_dataHome, true);
+        }
+
         // What the publish command hands to the wizard: GetModelsToPublish, then GetDocuments
         // (the names taken are cleared after each command, as ExecuteCommand does).
         static List<NavisworksDocument> Publish(params ModelItem[] files)
@@ -100,6 +135,7 @@ namespace Assemble.Desktop.Tests.Navisworks
                 File("Site.ifc", Node("Project", "LcIfcProject", "IfcProject",
                     Node("Walls", "LcIfcProduct", "IfcWall",
                         Node("Wall-1", "LcIfcProduct", "IfcWall").Solid().With("Item", ("Name", "Wall-1"))))),
+                // Line-12's geometry is two fragments.
                 File("Plant.vue", Node("Area", "", "Area", Node("P-101", "", "Pump", Node("Geometry", "", "Geometry").Solid())
                     .With("SP3D", ("System Path", @"Mechanical\Pumps")))),
                 File("Pipes.dgn", Node("Level 3", "LcDgnLevel", "Level",
@@ -124,6 +160,49 @@ namespace Assemble.Desktop.Tests.Navisworks
             foreach (var document in documents.Skip(1))
                 Assert.NotEmpty(document.Instances);
             Assert.Equal("Piping", documents[3].Categories.Single().Name);
+        }
+
+        [Fact]
+        public void Wizard_uploads_every_category_and_each_SmartPlant_item_with_its_geometry_and_parameters()
+        {
+            ModelItem Item(string name, string systemPath, int fragments = 1) => Node(name, "", "Item",
+                Node("Geometry", "", "Geometry").Solid(fragments)).With("SP3D", ("System Path", systemPath), ("SP3d Moniker", name));
+            var documents = Publish(
+                RevitFile(),
+                // Line-12's geometry is two fragments.
+                File("Plant.vue", Node("Area", "", "Area",
+                    Item("P-101", @"Mechanical\Pumps"), Item("P-102", @"Mechanical\Pumps"), Item("Line-12", @"Utilities\Lines", 2))),
+                File("Pipes.dgn", Node("Level 3", "LcDgnLevel", "Level",
+                    Node("Pipe 1", "LcDgnCell", "Cell").Solid().With("PDS Component Data", ("3D-OE", "yes")))),
+                File("Survey.xyz", Node("Site", "", "Group", Node("Layer A", "", "Layer", Node("Part", "", "Shape").Solid()))));
+            var uploads = new List<CategoryDto>();
+            var service = new Mock<IPublishRestfulService>();
+            service.Setup(s => s.GetCategoryChunkSize()).ReturnsAsync(256L);
+            service.Setup(s => s.UploadModel(It.IsAny<Projects.ModelVersion>())).Returns(Guid.NewGuid());
+            service.Setup(s => s.UploadCategoryAsync(It.IsAny<CategoryDto>(), It.IsAny<int>(), It.IsAny<int>()))
+                .Callback((CategoryDto dto, int versionId, int sequence) => uploads.Add(dto)).ReturnsAsync(true);
+            service.Setup(s => s.CompleteModelProcessingAsync(It.IsAny<Projects.ModelVersion>())).ReturnsAsync(true);
+            var publish = new PublishModel("Navisworks", documents, new TestClient(service)) { RevisionName = "v1" };
+            publish.Connection.SelectedConnection = new ConnectionInfo { Guid = Guid.NewGuid(), Server = "https://acme.example.com", Email = "ann@acme.example" };
+            publish.Connection.PublisherConfiguration = new PublisherConfiguration();
+            publish.SelectedAssembleProject = new Projects.Project { ProjectId = 7 };
+            var model = new Projects.Model { Id = 42, ProjectId = 7, ModelName = "Project" };
+            publish.ModelAssociations.ForEach(a => a.AssembleModel = model);
+            var viewModel = new ModelPublishViewModel(publish.ModelAssociations.GroupBy(a => a.AssembleModel).Single(), new Caliburn.Micro.EventAggregator());
+
+            viewModel.Initialize(publish, CancellationToken.None);
+            viewModel.Process(publish, new PerformanceTimer("publish"), new CancellationTokenSource());
+
+            Assert.Equal(ProcessStatus.Success, viewModel.ProcessStatus);
+            var categories = uploads.ToDictionary(c => c.Name.Name);
+            Assert.Equal(new[] { "Layer A", "Mechanical", "Piping", "Utilities", "Walls" }, categories.Keys.OrderBy(n => n));
+            // Each SmartPlant item is placed by an instance of its geometry.
+            foreach (var plant in new[] { categories["Mechanical"], categories["Utilities"] })
+                Assert.Equal(plant.Objects.Where(o => !o.Value.IsType).Select(o => o.Key).OrderBy(id => id),
+                    plant.Geometry.SelectMany(d => d.Instances).Select(i => i.SourceId).Distinct().OrderBy(id => id));
+            var line = categories["Utilities"].Objects.Values.Single(o => !o.IsType);
+            Assert.Equal(@"Utilities\Lines", line.ParameterDtos["System Path"].Value);
+            Assert.Equal("Line-12", line.ParameterDtos["Name"].Value);
         }
 
         [Fact]
