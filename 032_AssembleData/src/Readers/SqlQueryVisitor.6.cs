@@ -85,7 +85,7 @@ namespace Assemble.Data.Readers
                 VisitGroupByVariance(query);
             } else
             {
-                _stringBuilder.Append("With");
+                _stringBuilder.Append("With ");
 
                 // The data-tree CTE is optional; a comma separates it from Detail_CTE only when it
                 // was written, which keeps the WITH list valid.

@@ -115,6 +115,7 @@ namespace Assemble.Data.Repositories
 					return new TakeoffItem
 					{
 						Type = row,
+						Id = row[typeIdProp].Value,
 						Children = x.children.Select(c => new TakeoffInstance { Id = c[idProp].Value, Properties = c.Properties, TakeoffProperty = c[TakeoffPropertyName].Value }),
 						ActualChildren = getChildrenFunc(row),
 						Category = x.type.type.type.categoryName,

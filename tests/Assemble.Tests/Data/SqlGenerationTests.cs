@@ -146,4 +146,13 @@ public class SqlAggregationTests
         Assert.Contains("Min(ISNULL([Mark], '')) as [MinMark], Max(ISNULL([Mark], '')) as [MaxMark], Sum(D.[Area]) as [Area]", sql);
         Assert.Contains("[Mark] = CASE WHEN Min([MinMark]) = Max([MaxMark]) THEN Max([MaxMark]) ELSE '<MultipleValues>' END, Sum([Area]) as [Area]", sql);
     }
+
+    [Fact]
+    public void Group_by_without_a_data_tree_opens_its_with_list_at_detail_cte()
+    {
+        var sql = SqlQueryVisitor.Write(QueryOf(QueryType.GroupBy), Create(7, Text("Level"), Quantity("Area")));
+
+        Assert.Contains("With Detail_CTE AS", sql);
+        Assert.DoesNotContain("WithDetail_CTE", sql);
+    }
 }
