@@ -79,7 +79,7 @@ namespace FenleNo
                     return takeoffBases.Cast<TakeoffGroup>().ToExpando(additionalColumns, level, parentId, sortFederatedColumnId, sortDirection, columnTypeFunc, expandLevel, takeoffColors);
                 case TakeoffType.Item:
                     return takeoffBases.Cast<TakeoffItem>().ToExpando(additionalColumns, level, parentId, sortFederatedColumnId, sortDirection, columnTypeFunc, expandLevel, takeoffColors);
-                case TakeoffType.Model:
+                case TakeoffType.Instance:
                     // Instances are leaves, so expandLevel is not passed on. The instance overload
                     // sorts again on the built rows by the same column id, after the sort on the
                     // source objects above.

@@ -455,10 +455,10 @@ namespace FenleNo
 
 			foreach (var treeNodeInfo in editGroup)
 			{
-				// Any takeoff type other than Grouping or Category is treated as an instance.
-				var queryType = treeNodeInfo.TakeoffType == TakeoffType.Grouping
+				// Any takeoff type other than Group or Item is treated as an instance.
+				var queryType = treeNodeInfo.TakeoffType == TakeoffType.Group
 					? QueryType.FeatureGrouping
-					: treeNodeInfo.TakeoffType == TakeoffType.Category
+					: treeNodeInfo.TakeoffType == TakeoffType.Item
 						? QueryType.CategoryGrouping
 						: QueryType.InstanceGrouping;
 
@@ -504,9 +504,9 @@ namespace FenleNo
 
 			foreach (var treeNodeInfo in editGroup)
 			{
-				var queryType = treeNodeInfo.TakeoffType == TakeoffType.Grouping
+				var queryType = treeNodeInfo.TakeoffType == TakeoffType.Group
 					? QueryType.FeatureGrouping
-					: treeNodeInfo.TakeoffType == TakeoffType.Category
+					: treeNodeInfo.TakeoffType == TakeoffType.Item
 						? QueryType.CategoryGrouping
 						: QueryType.InstanceGrouping;
 

@@ -191,9 +191,7 @@ namespace FenleNo.Core
                             var unitCost = assemblyCode.GetExtendedPropertySafely("UnitCost", null);
                             var comments = assemblyCode.GetExtendedPropertySafely("Comments", null);
                             row.AppendChild(ExcelParser.CreateTextCell("TakeoffQuantity", i, (string)takeoffQuantity ?? string.Empty, null));
-                            // UnitCost is read as a boxed double and then converted to decimal, so
-                            // a value stored as any other type throws an InvalidCastException.
-                            row.AppendChild(ExcelParser.CreateNumericCell("UnitCost", i, unitCost == null ? default(decimal?) : (decimal)(double)unitCost, ExcelParser.CellStyleIndex[ExcelParser.CellStyle.DecimalUnlocked]));
+                            row.AppendChild(ExcelParser.CreateNumericCell("UnitCost", i, unitCost == null ? default(decimal?) : Convert.ToDecimal(unitCost), ExcelParser.CellStyleIndex[ExcelParser.CellStyle.DecimalUnlocked]));
                             row.AppendChild(ExcelParser.CreateTextCell("Comments", i, (string)comments ?? string.Empty, null));
 
                             takeoffQuantityColumnWidth = ExcelParser.CalculateMaxWidthOfString(takeoffQuantity, takeoffQuantityColumnWidth);

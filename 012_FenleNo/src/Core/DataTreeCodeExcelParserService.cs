@@ -238,9 +238,7 @@ namespace FenleNo.Core
                             var comments = code.GetExtendedPropertySafely(nameof(QuantityTakeoff.Comments));
 
                             row.AppendChild(ExcelParser.CreateTextCell("TakeoffQuantity", index, (string)quantity ?? string.Empty));
-                            // UnitCost is unboxed as double before being converted to decimal, so
-                            // the stored value has to be a boxed double or the cast throws.
-                            row.AppendChild(ExcelParser.CreateNumericCell("UnitCost", index, unitCost == null ? default(decimal?) : (decimal)(double)unitCost, ExcelParser.CellStyleIndex[ExcelParser.CellStyle.DecimalUnlocked]));
+                            row.AppendChild(ExcelParser.CreateNumericCell("UnitCost", index, unitCost == null ? default(decimal?) : Convert.ToDecimal(unitCost), ExcelParser.CellStyleIndex[ExcelParser.CellStyle.DecimalUnlocked]));
                             row.AppendChild(ExcelParser.CreateTextCell("TakeoffQuantity", index, (string)comments ?? string.Empty));
 
                             quantityWidth = ExcelParser.CalculateMaxWidthOfString(quantity, quantityWidth);

@@ -112,13 +112,13 @@ namespace FenleNo.Core
                 xmlWriter.WriteAttributeString("disjoint", "0");
                 xmlWriter.WriteStartElement("conditions");
 
-                // A non-element item that is not an assembly with children gets an empty
+                // A takeoff that is neither an instance nor an item with children gets an empty
                 // conditions block, so its set has no conditions.
-                if (to.TakeoffType == TakeoffType.Element)
+                if (to.TakeoffType == TakeoffType.Instance)
                 {
                     WriteConditionElement(xmlWriter, dataSource, to);
                 }
-                else if (!includeInstances && to.TakeoffType == TakeoffType.Assembly && to.HasChildren)
+                else if (!includeInstances && to.TakeoffType == TakeoffType.Item && to.HasChildren)
                 {
                     //add condition of all children elements
                     foreach (TakeoffBase element in to.Children)

@@ -68,6 +68,20 @@ public class ClassificationCodeParserTests
     }
 
     [Fact]
+    public void ParsedUnitCostsExportToXlsx()
+    {
+        var codes = new AssemblyCodeTextParserService(Categories()).ParseAssemblyCodes(Text("B2010\tExterior Walls\t3\t\tArea\t12.5\n"));
+        var excel = new AssemblyCodeExcelParserService(Categories());
+        var code = Assert.Single(excel.ParseAssemblyCodes(new MemoryStream(excel.Generate(codes, true))).ToList());
+        Assert.Equal(12.5f, code.ExtendedProperties["UnitCost"]);
+
+        var trees = new DataTreeCodeTextParserService(Categories()).ParseDataTreeCodes(Text("01\tSite\t1\t\t\t12.5\n"));
+        var treeExcel = new DataTreeCodeExcelParserService(Categories());
+        var tree = Assert.Single(treeExcel.ParseDataTreeCodes(new MemoryStream(treeExcel.Generate(trees, true))).ToList());
+        Assert.Equal(12.5f, tree.ExtendedProperties["UnitCost"]);
+    }
+
+    [Fact]
     public void BadLinesFailWithTheLineInTheMessage()
     {
         var parser = new AssemblyCodeTextParserService(Categories());

@@ -12,11 +12,6 @@ namespace Assemble.Tests.Services;
 
 public class SearchSetServiceTests
 {
-    private class Element : TakeoffBase
-    {
-        public override TakeoffType TakeoffType => TakeoffType.Element;
-    }
-
     [Fact]
     public void NavisworksSelectionSetsFollowTheHierarchy()
     {
@@ -24,20 +19,24 @@ public class SearchSetServiceTests
         var query = new Mock<ITakeoffQueryService> { DefaultValue = DefaultValue.Mock };
         var catalog = new Mock<IModelVersionColumnCatalog> { DefaultValue = DefaultValue.Mock };
         query.Setup(q => q.GetFederatedColumnCatalog(It.IsAny<IEnumerable<ModelVersion>>())).Returns(new FederatedColumnCatalog(new[] { catalog.Object }));
-        var element = new Element();
-        element.Properties.Add(new Property("Name") { Value = "123456" });
-        var group = new TakeoffGroup { AssembleName = "Walls", Children = new List<TakeoffBase> { element } };
+        var item = new TakeoffItem { Children = new[] { new TakeoffInstance { Id = 123456L } } };
+        item.Properties.Add(new Property("TypeName") { Value = "Generic" });
+        var group = new TakeoffGroup { AssembleName = "Walls", Children = new List<TakeoffBase> { item } };
         query.Setup(q => q.GetTakeoffHierarchy(It.IsAny<Query>(), It.IsAny<ModelVersion[]>())).Returns(new DynamicPropertiesObject[] { group });
+        var service = new SearchSetService(query.Object, new Mock<IAssemblyCodeService> { DefaultValue = DefaultValue.Mock }.Object,
+            new Mock<IUnitService> { DefaultValue = DefaultValue.Mock }.Object);
+        XElement Walls(bool instances) => XDocument.Parse(service.Generate(new[] { version }, new TakeoffGrouping(), instances).TrimStart('\uFEFF'))
+            .Root.Element("selectionsets").Element("viewfolder");
 
-        var xml = new SearchSetService(query.Object, new Mock<IAssemblyCodeService> { DefaultValue = DefaultValue.Mock }.Object,
-            new Mock<IUnitService> { DefaultValue = DefaultValue.Mock }.Object).Generate(new[] { version }, new TakeoffGrouping());
-
-        var doc = XDocument.Parse(xml.TrimStart('\uFEFF'));
-        var folder = doc.Root.Element("selectionsets").Element("viewfolder");
+        var folder = Walls(true);
         Assert.Equal("Walls", (string)folder.Attribute("name"));
-        var set = folder.Element("selectionset");
+        var set = folder.Element("viewfolder").Element("selectionset");
         Assert.Equal("123456", (string)set.Attribute("name"));
         Assert.Equal("Element ID", set.Descendants("category").Single().Value);
+        Assert.Equal("123456", set.Descendants("data").Single().Value);
+        // Without instances the type is the set, matching each of its instances.
+        set = Walls(false).Element("selectionset");
+        Assert.Equal("Generic", (string)set.Attribute("name"));
         Assert.Equal("123456", set.Descendants("data").Single().Value);
     }
 }

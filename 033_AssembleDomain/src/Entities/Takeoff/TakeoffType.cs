@@ -13,11 +13,6 @@ namespace Assemble.Domain.Entities.Takeoff
         Level,
         Detail,
         Instance,
-        Object,
-        Model,
-        Grouping,
-        Category,
-        Element,
-        Assembly
+        Object
     }
 }
