@@ -135,7 +135,6 @@ namespace Assemble.Desktop.Tests.Navisworks
                 File("Site.ifc", Node("Project", "LcIfcProject", "IfcProject",
                     Node("Walls", "LcIfcProduct", "IfcWall",
                         Node("Wall-1", "LcIfcProduct", "IfcWall").Solid().With("Item", ("Name", "Wall-1"))))),
-                // Line-12's geometry is two fragments.
                 File("Plant.vue", Node("Area", "", "Area", Node("P-101", "", "Pump", Node("Geometry", "", "Geometry").Solid())
                     .With("SP3D", ("System Path", @"Mechanical\Pumps")))),
                 File("Pipes.dgn", Node("Level 3", "LcDgnLevel", "Level",
