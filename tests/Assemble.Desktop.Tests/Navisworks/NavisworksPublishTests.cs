@@ -83,23 +83,12 @@ namespace Assemble.Desktop.Tests.Navisworks
         }
     }
 
-    // The wizard's publish saves model cookies under XDG_DATA_HOME: each test points it at a folder of its own.
     [Collection("LocalAppData")]
-    public class NavisworksPublishTests : IDisposable
+    public class NavisworksPublishTests : LocalAppData
     {
-        private readonly string _dataHome = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "h-" + Guid.NewGuid().ToString("N"));
-        private readonly string _previous = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-
         public NavisworksPublishTests()
         {
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dataHome);
             TestHost.Ensure();
-        }
-
-        public void Dispose()
-        {
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", _previous);
-            if (System.IO.Directory.Exists(_dataHome)) System.IO.Directory.Delete(_dataHome, true);
         }
 
         // What the publish command hands to the wizard: GetModelsToPublish, then GetDocuments

@@ -8,25 +8,9 @@ using Xunit;
 
 namespace Assemble.Desktop.Tests.PublisherCommon
 {
-    // XmlConfigurationProvider writes under the local application data folder, which Mono takes
-    // from XDG_DATA_HOME: each test points it at a folder of its own.
     [Collection("LocalAppData")]
-    public class ConfigurationTests : IDisposable
+    public class ConfigurationTests : LocalAppData
     {
-        private readonly string _dataHome = Path.Combine(Path.GetTempPath(), "h-" + Guid.NewGuid().ToString("N"));
-        private readonly string _previous = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-
-        public ConfigurationTests()
-        {
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dataHome);
-        }
-
-        public void Dispose()
-        {
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", _previous);
-            if (Directory.Exists(_dataHome)) Directory.Delete(_dataHome, true);
-        }
-
         [Fact]
         public void Connections_RoundTripWithCookiesEncryptedOnDisk_AndSavingTwiceKeepsThem()
         {
@@ -42,7 +26,7 @@ namespace Assemble.Desktop.Tests.PublisherCommon
             Assert.Equal("cookie-secret", connection.AuthCookies["asm.is.svc"]);
             Assert.True(provider.SaveServerConnections(new[] { connection }));
 
-            var file = File.ReadAllText(Path.Combine(_dataHome, "Assemble", "Connections.xml"));
+            var file = File.ReadAllText(Path.Combine(DataHome, "Assemble", "Connections.xml"));
             Assert.DoesNotContain("cookie-secret", file);
             Assert.DoesNotContain("token-123", file);
 

@@ -29,21 +29,11 @@ namespace Assemble.Desktop.Tests.PublisherCommon
     }
 
     [Collection("LocalAppData")]
-    public class PublishTests : IDisposable
+    public class PublishTests : LocalAppData
     {
-        private readonly string _dataHome = Path.Combine(Path.GetTempPath(), "h-" + Guid.NewGuid().ToString("N"));
-        private readonly string _previous = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-
         public PublishTests()
         {
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dataHome);
             TestHost.Ensure();
-        }
-
-        public void Dispose()
-        {
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", _previous);
-            if (Directory.Exists(_dataHome)) Directory.Delete(_dataHome, true);
         }
 
         // A document with one category holding a wall type and a wall that carries a comment.

@@ -19,21 +19,11 @@ using IModelProcessor = Assemble.Publisher.Common.Service.IModelProcessor;
 namespace Assemble.Desktop.Tests.PublisherCommon
 {
     [Collection("LocalAppData")]
-    public class SyncTests : IDisposable
+    public class SyncTests : LocalAppData
     {
-        private readonly string _dataHome = Path.Combine(Path.GetTempPath(), "h-" + Guid.NewGuid().ToString("N"));
-        private readonly string _previous = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-
         public SyncTests()
         {
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dataHome);
             TestHost.Ensure();
-        }
-
-        public void Dispose()
-        {
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", _previous);
-            if (Directory.Exists(_dataHome)) Directory.Delete(_dataHome, true);
         }
 
         [Fact]

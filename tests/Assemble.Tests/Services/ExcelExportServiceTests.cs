@@ -15,13 +15,12 @@ using Moq;
 using Query = Assemble.Domain.Entities.Takeoff.Query;
 using FederatedColumn = Assemble.Domain.BusinessObjects.FederatedColumn;
 using Xunit;
+using static Assemble.Tests.Services.Mocks;
 
 namespace Assemble.Tests.Services;
 
 public class ExcelExportServiceTests
 {
-    private static T Loose<T>() where T : class => new Mock<T> { DefaultValue = DefaultValue.Mock }.Object;
-
     [Fact]
     public void TakeoffExportsToAnXlsxThatReadsBack()
     {

@@ -6,13 +6,12 @@ using FenleNo;
 using FenleNo.Interfaces;
 using Moq;
 using Xunit;
+using static Assemble.Tests.Services.Mocks;
 
 namespace Assemble.Tests.Services;
 
 public class GridDataServiceTests
 {
-    private static T Loose<T>() where T : class => new Mock<T> { DefaultValue = DefaultValue.Mock }.Object;
-
     [Fact]
     public void ExpandedTypeNodeListsItsInstanceRows()
     {

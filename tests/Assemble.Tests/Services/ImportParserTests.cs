@@ -5,6 +5,7 @@ using DocumentFormat.OpenXml.Spreadsheet;
 using FenleNo.Core;
 using FenleNo.Parsing;
 using Xunit;
+using static Assemble.Tests.Services.Mocks;
 using Assemble.Data.Interfaces;
 using Assemble.Domain.BusinessObjects;
 using Assemble.Domain.Interfaces;
@@ -84,7 +85,7 @@ public class ImportParserTests
         maps.Setup(m => m.GetByDataSourceAsync(It.IsAny<Datasource>(), default)).ReturnsAsync(new List<EnumerationMap>());
         var http = new Mock<IHttpContextAccessor>();
         http.Setup(h => h.HttpContext).Returns(new DefaultHttpContext());
-        var service = new ImportService(null, depot.Object, new Mock<IMutableTakeoffPropertyRepository> { DefaultValue = DefaultValue.Mock }.Object, versions.Object,
+        var service = new ImportService(null, depot.Object, Loose<IMutableTakeoffPropertyRepository>(), versions.Object,
             null, maps.Object, new Mock<IAuditEventRepository>().Object, null, takeoffs.Object, null, null, http.Object, null);
 
         var result = Assert.Single(await service.StageJsonAsync(new[] { 3 }, new ImportRow[] { new JsonRow() }));

@@ -7,13 +7,12 @@ using FenleNo;
 using FenleNo.Interfaces;
 using Moq;
 using Xunit;
+using static Assemble.Tests.Services.Mocks;
 
 namespace Assemble.Tests.Services;
 
 public class QueryHelperTests
 {
-    private static T Loose<T>() where T : class => new Mock<T> { DefaultValue = DefaultValue.Mock }.Object;
-
     [Fact]
     public async Task EditQueriesFollowTheSelectedGroupTypeAndInstanceRows()
     {

@@ -7,6 +7,7 @@ using FenleNo.Core;
 using FenleNo.Interfaces;
 using Moq;
 using Xunit;
+using static Assemble.Tests.Services.Mocks;
 
 namespace Assemble.Tests.Services;
 
@@ -23,8 +24,8 @@ public class SearchSetServiceTests
         item.Properties.Add(new Property("TypeName") { Value = "Generic" });
         var group = new TakeoffGroup { AssembleName = "Walls", Children = new List<TakeoffBase> { item } };
         query.Setup(q => q.GetTakeoffHierarchy(It.IsAny<Query>(), It.IsAny<ModelVersion[]>())).Returns(new DynamicPropertiesObject[] { group });
-        var service = new SearchSetService(query.Object, new Mock<IAssemblyCodeService> { DefaultValue = DefaultValue.Mock }.Object,
-            new Mock<IUnitService> { DefaultValue = DefaultValue.Mock }.Object);
+        var service = new SearchSetService(query.Object, Loose<IAssemblyCodeService>(),
+            Loose<IUnitService>());
         XElement Walls(bool instances) => XDocument.Parse(service.Generate(new[] { version }, new TakeoffGrouping(), instances).TrimStart('\uFEFF'))
             .Root.Element("selectionsets").Element("viewfolder");
 
