@@ -112,6 +112,7 @@ namespace Assemble.Data.Repositories
 				var list2 = list.Select(x =>
 				{
 					var row = x.type.type.type.type.type.row;
+					var typeId = row[typeIdProp].Value == null ? (long?)null : Convert.ToInt64(row[typeIdProp].Value);
 					return new TakeoffItem
 					{
 						Type = row,
@@ -125,7 +126,9 @@ namespace Assemble.Data.Repositories
 						ShouldRemove = x.type.type.isExpanded ? hasInstances && x.children.Any(y => validVersion(row, y)) : false,
 						ActualParent = row,
 						GroupName = x.type.group,
-						ExpandingType = row["EqualToType"].Value is int ? false : x.type.type.isExpanded
+						ExpandingType = row["EqualToType"].Value is int ? false : x.type.type.isExpanded,
+						// A negative type id means the row has no type, matching a null type id on the path.
+						IsExpanded = subTree != false && expandingTypes && expandedTypes.Any(t => t.Item1 == Convert.ToInt64(row["ModelVersionId"].Value) && t.Item2 == x.type.type.type.categoryName && t.Item3 == (typeId < 0 ? null : typeId))
 					};
 				});
 
