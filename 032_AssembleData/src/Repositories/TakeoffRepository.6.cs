@@ -112,6 +112,7 @@ namespace Assemble.Data.Repositories
 				var list2 = list.Select(x =>
 				{
 					var row = x.type.type.type.type.type.row;
+					var modelVersionId = Convert.ToInt64(row["ModelVersionId"].Value);
 					var typeId = row[typeIdProp].Value == null ? (long?)null : Convert.ToInt64(row[typeIdProp].Value);
 					return new TakeoffItem
 					{
@@ -120,7 +121,7 @@ namespace Assemble.Data.Repositories
 						Children = x.children.Select(c => new TakeoffInstance { Id = c[idProp].Value, Properties = c.Properties, TakeoffProperty = c[TakeoffPropertyName].Value }),
 						ActualChildren = getChildrenFunc(row),
 						Category = x.type.type.type.categoryName,
-						ModelVersionId = Convert.ToInt64(row["ModelVersionId"].Value),
+						ModelVersionId = modelVersionId,
 						PathStringList = new PathStringList(row[Constants.ItemPaths].Value as PathStringList),
 						Query = query,
 						ShouldRemove = x.type.type.isExpanded ? hasInstances && x.children.Any(y => validVersion(row, y)) : false,
@@ -128,7 +129,7 @@ namespace Assemble.Data.Repositories
 						GroupName = x.type.group,
 						ExpandingType = row["EqualToType"].Value is int ? false : x.type.type.isExpanded,
 						// A negative type id means the row has no type, matching a null type id on the path.
-						IsExpanded = subTree != false && expandingTypes && expandedTypes.Any(t => t.Item1 == Convert.ToInt64(row["ModelVersionId"].Value) && t.Item2 == x.type.type.type.categoryName && t.Item3 == (typeId < 0 ? null : typeId))
+						IsExpanded = subTree != false && expandingTypes && expandedTypes.Any(t => t.Item1 == modelVersionId && t.Item2 == x.type.type.type.categoryName && t.Item3 == (typeId < 0 ? null : typeId))
 					};
 				});
 
