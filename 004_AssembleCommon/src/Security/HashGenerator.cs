@@ -106,10 +106,31 @@ namespace Assemble.Common.Security
         /// <returns></returns>
         public bool CompareStringToHash(string data, string hashValue, string salt)
         {
+            if (string.IsNullOrEmpty(salt) && hashValue != null)
+            {
+                salt = ExtractSalt(hashValue);
+            }
+
             var encrptedPasswordData = Encrypt(data, salt);
             bool isEqual = FixedTimeEquals(hashValue, encrptedPasswordData);
 
             return isEqual;
+        }
+
+        private string ExtractSalt(string hashValue)
+        {
+            try
+            {
+                var bytes = Convert.FromBase64String(hashValue);
+                var hashLength = _hashAlgorithm.HashSize / 8;
+                return bytes.Length > hashLength
+                    ? Encoding.UTF8.GetString(bytes, hashLength, bytes.Length - hashLength)
+                    : string.Empty;
+            }
+            catch (FormatException)
+            {
+                return string.Empty;
+            }
         }
 
         private static bool FixedTimeEquals(string left, string right)

@@ -39,6 +39,16 @@ namespace Assemble.Tests.Common
         }
 
         [Fact]
+        public void HashGenerator_VerifiesAHashMadeWithItsOwnSalt()
+        {
+            var generator = new HashGenerator();
+            var hash = generator.Encrypt("s3cret");
+
+            Assert.True(generator.CompareStringToHash("s3cret", hash, null));
+            Assert.False(generator.CompareStringToHash("s3cret!", hash, null));
+        }
+
+        [Fact]
         public void EnvironmentService_ReadsProvidersInOrder()
         {
             var environment = new EnvironmentService(new IConfigurationProvider[]
