@@ -237,8 +237,9 @@ namespace FenleNo.Publishing
                             await aFile.CopyToAsync(geometryOut);
                         }
 
-                        // The copied stream is passed without seeking back to the start; the read
-                        // position is left at the end of the copied data.
+                        // The copied stream is rewound to the start before it is passed for
+                        // upload.
+                        geometryOut.Seek(0, SeekOrigin.Begin);
                         await _graphicsStorageService.UploadGeometrySourceAsync(geometryOut, "geometry.agz", organizationId, 
                             modelVersion, cancellation);
                     }

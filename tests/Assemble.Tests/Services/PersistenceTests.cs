@@ -5,8 +5,11 @@ using Assemble.Common.Environment;
 using Assemble.Data.Interfaces;
 using Assemble.Domain.Entities;
 using Assemble.Domain.Interfaces;
+using Assemble.Domain.Utility;
 using Assemble.Public.Data.Geometry;
 using FenleNo.Persistence;
+using FenleNo.Publishing;
+using FenleNo.Visualization;
 using Moq;
 using Xunit;
 
@@ -54,6 +57,32 @@ public class PersistenceTests
             AssembleObjectXmlHelper.DeleteAssembleObjects(id);
         }
         Assert.Empty(AssembleObjectXmlHelper.LoadInventory(id));
+    }
+
+    [Fact]
+    public async Task JobsFinalizeGeometryUploadsTheStagedGeometry()
+    {
+        var version = new ModelVersion { Guid = Guid.NewGuid() };
+        var geometry = new GeometryDefinition();
+        geometry.Renderables.Add(new Mesh { Vertices = { Vector3.Zero, Vector3.UnitX, Vector3.UnitY }, Faces = { new Face { Indices = { 0, 1, 2 }, Material = new Material { Color = new Color(255, 0, 0, 255) } } } });
+        geometry.Instances.Add(new GeometryInstance { SourceId = 42, SourceDocumentId = 1, Transform = Matrix4x4.Identity });
+        var uploaded = new MemoryStream();
+        var storage = new Mock<IGraphicsStorageService>();
+        storage.Setup(s => s.UploadGeometrySourceAsync(It.IsAny<Stream>(), "geometry.agz", 7, version, It.IsAny<CancellationToken>()))
+            .Callback<Stream, string, int, ModelVersion, CancellationToken>((data, _, _, _, _) => data.CopyTo(uploaded))
+            .Returns(Task.CompletedTask);
+        var service = new JobsPublishService(storage.Object);
+
+        await service.ProcessGeometryPartAsync(7, version, "Geometry", new List<GeometryDefinition> { geometry }, new PerformanceTimer("parts"), CancellationToken.None);
+        try
+        {
+            await service.FinalizeGeometryAsync(7, version, new PerformanceTimer("upload"), CancellationToken.None);
+            Assert.Equal(File.ReadAllBytes(AssembleObjectXmlHelper.GetMergedGeometryFile(version.Guid).FullName), uploaded.ToArray());
+        }
+        finally
+        {
+            AssembleObjectXmlHelper.DeleteAssembleObjects(version.Guid);
+        }
     }
 
     [Fact]
