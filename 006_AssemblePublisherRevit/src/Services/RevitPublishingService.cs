@@ -99,6 +99,7 @@ namespace Assemble.Publisher.Revit.Services
                     {
                         foreach (ModelInfo info in project.Models)
                         {
+                            cancellationSource.Token.ThrowIfCancellationRequested();
                             Publish(batch, project, info, published, cancellationSource.Token);
                             // The count includes models skipped as duplicates, because every model
                             // is added to the list before the duplicate check.
