@@ -87,6 +87,7 @@ namespace Assemble.Publisher.Revit
                 // before grouping, or a second call for the same version would find every item
                 // already taken.
                 _updateBatches.ForEach(x => x.IsComplete = false);
+                _batchesProcessed = 0;
 
                 var output = new List<List<UpdateQueryInfoItem>>();
 
@@ -169,6 +170,8 @@ namespace Assemble.Publisher.Revit
             try
             {
                 _document.Configuration = configuration;
+                _cancelEvent.Reset();
+                _cts = new CancellationTokenSource();
 
                 var batches = InitializeUpdateInfo(modelVersion, configuration);
                 _updatesLogger.Trace(_syncDescription);
@@ -567,7 +570,7 @@ namespace Assemble.Publisher.Revit
 
         /// <summary>
         /// Sets the event that CheckCancelSet polls and cancels pending fetches. _cts is never
-        /// recreated here, so a later run on this instance starts already cancelled.
+        /// recreated here; Process resets the event and recreates _cts at the start of each run.
         /// </summary>
         public void Abort()
         {
