@@ -103,9 +103,9 @@ namespace Assemble.Publisher.AddInManager
             // Any registration of the message inspector extension is removed here and never added
             // back. The behaviour added below therefore has no inspector element.
             var behaviorExtensionsElement = GetElement(extensionsElement, "behaviorExtensions");
-            if (behaviorExtensionsElement.Elements("add").Any(x => x.Attribute("name").Value == WcfClientMessageInspector))
+            if (behaviorExtensionsElement.Elements("add").Any(x => (string)x.Attribute("name") == WcfClientMessageInspector))
             {
-                foreach (var element in behaviorExtensionsElement.Elements("add").Where(x => x.Attribute("name").Value == WcfClientMessageInspector))
+                foreach (var element in behaviorExtensionsElement.Elements("add").Where(x => (string)x.Attribute("name") == WcfClientMessageInspector))
                 {
                     element.Remove();
                 }
@@ -114,9 +114,9 @@ namespace Assemble.Publisher.AddInManager
             // add client behavior
             var behaviorsElement = GetElement(serviceModelElement, "behaviors");
             var endpointBehaviorsElement = GetElement(behaviorsElement, "endpointBehaviors");
-            if (endpointBehaviorsElement.Elements("behavior").Any(x => x.Attribute("name").Value == WcfClientBehaviorName))
+            if (endpointBehaviorsElement.Elements("behavior").Any(x => (string)x.Attribute("name") == WcfClientBehaviorName))
             {
-                foreach (var element in endpointBehaviorsElement.Elements("behavior").Where(x => x.Attribute("name").Value == WcfClientBehaviorName))
+                foreach (var element in endpointBehaviorsElement.Elements("behavior").Where(x => (string)x.Attribute("name") == WcfClientBehaviorName))
                 {
                     element.Remove();
                 }
@@ -202,10 +202,10 @@ namespace Assemble.Publisher.AddInManager
                 if (endpointBehaviorsElement != null)
                 {
                     if (endpointBehaviorsElement.Elements("behavior").Any(x =>
-                        x.Attribute("name").Value == WcfClientBehaviorName))
+                        (string)x.Attribute("name") == WcfClientBehaviorName))
                     {
                         foreach (var element in endpointBehaviorsElement.Elements("behavior").Where(x =>
-                            x.Attribute("name").Value == WcfClientBehaviorName))
+                            (string)x.Attribute("name") == WcfClientBehaviorName))
                         {
                             element.Remove();
                         }
