@@ -116,6 +116,7 @@ namespace Assemble.Publisher.AddInManager
                     catch (Exception ex)
                     {
                         Console.WriteLine(ex.Message);
+                        Environment.ExitCode = 1;
                         Console.ReadLine();
                     }
                 });
