@@ -102,7 +102,19 @@ namespace Assemble.Publisher.AddInManager
 
         public static void RemoveRevitManifestFile(bool currentUserOnly)
         {
-            var addInFolders = GetRevitAddInFolders(currentUserOnly);
+            var addInFolders = GetRevitAddInFolders(currentUserOnly).ToList();
+
+            // Before 2027, the all-users manifest is written to the common application data folder.
+            if (!currentUserOnly)
+            {
+                addInFolders.AddRange(RevitProductUtility.GetAllInstalledRevitProducts()
+                    .Where(product => product.Version < RevitVersion.Revit2027)
+                    .Select(product => Path.Combine(new string[]
+                    {
+                        Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+                        "Autodesk", "Revit", "Addins", product.Version.Number()
+                    })));
+            }
 
             foreach (var folder in addInFolders)
             {
