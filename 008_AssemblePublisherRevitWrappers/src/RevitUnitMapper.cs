@@ -236,7 +236,7 @@ namespace Assemble.Publisher.Revit.Wrappers
                 { ParameterType.HVACFriction, UnitType.UT_HVAC_Friction },
                 { ParameterType.HVACHeatGain, UnitType.UT_HVAC_HeatGain },
                 { ParameterType.HVACHeatingLoad, UnitType.UT_HVAC_Heating_Load },
-                { ParameterType.HVACHeatingLoadDividedByArea, UnitType.UT_Area },
+                { ParameterType.HVACHeatingLoadDividedByArea, UnitType.UT_HVAC_Heating_Load_Divided_By_Area },
                 { ParameterType.HVACHeatingLoadDividedByVolume, UnitType.UT_HVAC_Heating_Load_Divided_By_Volume },
                 { ParameterType.HVACPower, UnitType.UT_HVAC_Power },
                 { ParameterType.HVACPowerDensity, UnitType.UT_HVAC_Power_Density },
