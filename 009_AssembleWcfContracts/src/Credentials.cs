@@ -35,14 +35,21 @@ namespace Assemble.Wcf.Contracts
         public static Credentials FromMessageHeader(Message message)
         {
             var index = message.Headers.FindHeader(CredentialsHeader, CredentialsNamespace);
-            // FindHeader returns -1 when the header is absent; that index is passed to GetHeader
-            // as is.
+            // FindHeader returns -1 when the header is absent; no credentials are returned then.
+            if (index < 0)
+            {
+                return null;
+            }
             return message.Headers.GetHeader<Credentials>(index);
         }
 
         public static Credentials FromHeaders(MessageHeaders headers)
         {
             var index = headers.FindHeader(CredentialsHeader, CredentialsNamespace);
+            if (index < 0)
+            {
+                return null;
+            }
             return headers.GetHeader<Credentials>(index);
         }
 
