@@ -92,6 +92,7 @@ namespace Elviren.Publisher.Revit.Services
                                 // A model that fails is logged inside Publish and does not throw,
                                 // so the rest of the batch still runs. ModelCompleted reports how
                                 // many entries have been handled, including duplicates.
+                                cancellationSource.Token.ThrowIfCancellationRequested();
                                 Publish(batch, project, model, published, cancellationSource.Token);
                                 ModelCompleted?.Invoke(this, published.Count);
                             }
@@ -137,6 +138,8 @@ namespace Elviren.Publisher.Revit.Services
                 var openOptions = new OpenOptions { AllowOpeningLocalByWrongUser = true, DetachFromCentralOption = DetachFromCentralOption.DoNotDetach };
                 using (var document = UIApplication.Application.OpenDocumentFile(userVisibleModelPath, openOptions))
                 {
+                    try
+                    {
                     // Lets the host process pending work after the potentially long open.
                     HostExecute.Yield();
                     var sheets = new RevitSheetsSelection { SelectedSheetSet = batch.PublishAllSheets ? SheetSet.AllSheets : SheetSet.NoSheets };
@@ -207,9 +210,13 @@ namespace Elviren.Publisher.Revit.Services
                         }
                     }
 
+                    }
+                    finally
+                    {
                     Logger.Info("Close document " + document.PathName);
                     // Closed without saving, so opening the file never alters it.
                     document.Close(false);
+                    }
                 }
 
                 Logger.Info("Finished Publishing: Project: '{0}', Model: '{1}', Version: '{2}'", project.Name, model.Name, model.Version.Name);

@@ -148,6 +148,7 @@ namespace Assemble.Publisher.Revit.Services
 
                 Logger.Info("Open Revit doc " + model.Location);
                 using (Document document = UIApplication.Application.OpenDocumentFile(model.Location))
+                try
                 {
                     HostExecute.Yield();
 
@@ -219,7 +220,9 @@ namespace Assemble.Publisher.Revit.Services
                             publisher.Publish(doc, project, modelInfo);
                         }
                     }
-
+                }
+                finally
+                {
                     Logger.Info("Close document " + document.PathName);
                     // Closed without saving; publishing must never write back to the source model.
                     document.Close(false);

@@ -146,6 +146,7 @@ namespace Assemble.Publisher.Revit.Services
                     DetachFromCentralOption = DetachFromCentralOption.DoNotDetach
                 };
                 using (var doc = UIApplication.Application.OpenDocumentFile(modelPath, opts))
+                try
                 {
                     // Yields after the open so the host can handle its pending work before
                     // extraction starts.
@@ -228,7 +229,9 @@ namespace Assemble.Publisher.Revit.Services
                         logger.Info("Publishing " + d.Name + " into " + project.Name);
                         adapter.Publish(d, project, modelInfo);
                     }
-
+                }
+                finally
+                {
                     logger.Info("Close document " + doc.PathName);
                     // Closed without saving, so publishing never changes the source file.
                     doc.Close(false);
