@@ -51,15 +51,15 @@ namespace FenleNo.Core
                 // moves on to the first data row.
                 if ("Description".In(headers) && "Level".In(headers))
                 {
-                    rows.MoveNext();
+                    if (!rows.MoveNext())
+                        yield break;
                 }
                 else
                 {
                     headers = StandardHeaders;
                 }
 
-                // If the sheet has a header row and no data rows, rows.Current stays on the header
-                // and that row is parsed as a code.
+                // If the sheet has a header row and no data rows, no code is returned.
                 var texts = ExcelUtility.BuildCellTexts(rows.Current, spreadSheet.WorkbookPart, headers);
 
                 while (true)

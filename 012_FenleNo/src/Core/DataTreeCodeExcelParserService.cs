@@ -63,11 +63,13 @@ namespace FenleNo.Core
 
                 string[] headers;
                 // A header row is recognised only if it contains both "Description" and "Level";
-                // any other first row is parsed as data under StandardHeaders.
+                // any other first row is parsed as data under StandardHeaders. A header row with
+                // no data rows gives no codes.
                 if ("Description".In(line) && "Level".In(line))
                 {
                     headers = line;
-                    enumerator.MoveNext();
+                    if (!enumerator.MoveNext())
+                        yield break;
                 }
                 else
                 {

@@ -42,6 +42,16 @@ public class ClassificationCodeParserTests
     }
 
     [Fact]
+    public void HeaderOnlyWorkbooksGiveNoCodes()
+    {
+        var parser = new AssemblyCodeExcelParserService(Categories());
+        Assert.Empty(parser.ParseAssemblyCodes(new MemoryStream(parser.Generate(Array.Empty<AssemblyCode>(), true))).ToList());
+
+        var trees = new DataTreeCodeExcelParserService(Categories());
+        Assert.Empty(trees.ParseDataTreeCodes(new MemoryStream(trees.Generate(Array.Empty<DataTreeCode>(), true))).ToList());
+    }
+
+    [Fact]
     public void AssemblyCodesFromTabTextSkipHeaderAndBlankLines()
     {
         var parser = new AssemblyCodeTextParserService(Categories());
