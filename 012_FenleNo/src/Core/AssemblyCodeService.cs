@@ -245,8 +245,10 @@ namespace FenleNo.Core
 		private string GenerateCatalogUpdateSql(string schemaName, bool overwrite, IEnumerable<Instance> ids, int projectId, bool merged)
 		{
 			// Yields "(12),(15)", or "(12,3),(15,3)" for merged versions, used as the VALUES list.
-			var sourceIds = ids.Select((i) => $"({i.SourceId}{(merged ? "," + i.SourceDocumentId : string.Empty)})").StringJoin(",");
-			// {0} schema, {1} project id, {2}-{4} and {6} extra SourceDocumentId pieces for merged
+			var rows = ids.Select((i) => $"({i.SourceId}{(merged ? "," + i.SourceDocumentId : string.Empty)})").ToList();
+			var insertPrefix = $"\n\t\t\t\tinsert #{schemaName}Temp (SourceId{(merged ? ",SourceDocumentId" : string.Empty)}) values \n\t\t\t\t";
+			var sourceIds = Enumerable.Range(0, (rows.Count + 999) / 1000).Select(p => rows.Skip(p * 1000).Take(1000).StringJoin(",")).StringJoin(insertPrefix);
+			// {0} schema, {1} the ProjectId predicate, {2}-{4} and {6} extra SourceDocumentId pieces for merged
 			// versions, {5} the overwrite filter, {7} the id rows. The UnitCost value is cast to
 			// float in SQL.
 			const string fmt = @"
@@ -270,7 +272,7 @@ namespace FenleNo.Core
 							on d.TypeId = temp.SourceId{4}
 						cross apply parseJSON(ac.ExtendedProperties) ep
 					where 
-						ac.ProjectId = {1}
+						ac.ProjectId {1}
 						and ac.ExtendedProperties is not null
 						and ep.NAME = 'TakeoffQuantity'
 				{5}
@@ -296,7 +298,7 @@ namespace FenleNo.Core
 							on d.TypeId = temp.SourceId{4}
 						cross apply parseJSON(ac.ExtendedProperties) ep
 					where 
-						ac.ProjectId = {1}
+						ac.ProjectId {1}
 						and ac.ExtendedProperties is not null
 						and ep.NAME = 'UnitCost'
 				{5}
@@ -308,7 +310,7 @@ namespace FenleNo.Core
 
 			// Without overwrite, both merges only touch rows whose UnitCost is null or 0; existing
 			// costs also keep their TakeoffQuantity.
-			var sql = fmt.Formatter(schemaName, projectId, merged ? ",d.SourceDocumentId" : string.Empty, merged ? ",SourceDocumentId bigint not null" : string.Empty, merged ? " and d.SourceDocumentId = temp.SourceDocumentId" : string.Empty, overwrite ? string.Empty : "  and (q.UnitCost is null or\tq.UnitCost = 0)", merged ? " and t.SourceDocumentId = s.SourceDocumentId" : string.Empty, sourceIds);
+			var sql = fmt.Formatter(schemaName, HasProjectList(projectId) ? "= " + projectId : "is null", merged ? ",d.SourceDocumentId" : string.Empty, merged ? ",SourceDocumentId bigint not null" : string.Empty, merged ? " and d.SourceDocumentId = temp.SourceDocumentId" : string.Empty, overwrite ? string.Empty : "  and (q.UnitCost is null or\tq.UnitCost = 0)", merged ? " and t.SourceDocumentId = s.SourceDocumentId" : string.Empty, sourceIds);
 			return sql;
 		}
 
