@@ -241,7 +241,7 @@ namespace FenleNo.Core
 
                             row.AppendChild(ExcelParser.CreateTextCell("TakeoffQuantity", index, (string)quantity ?? string.Empty));
                             row.AppendChild(ExcelParser.CreateNumericCell("UnitCost", index, unitCost == null ? default(decimal?) : Convert.ToDecimal(unitCost), ExcelParser.CellStyleIndex[ExcelParser.CellStyle.DecimalUnlocked]));
-                            row.AppendChild(ExcelParser.CreateTextCell("TakeoffQuantity", index, (string)comments ?? string.Empty));
+                            row.AppendChild(ExcelParser.CreateTextCell("Comments", index, (string)comments ?? string.Empty));
 
                             quantityWidth = ExcelParser.CalculateMaxWidthOfString(quantity, quantityWidth);
                             unitCostWidth = ExcelParser.CalculateMaxWidthOfString(unitCost, unitCostWidth);
