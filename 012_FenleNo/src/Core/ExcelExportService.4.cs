@@ -441,10 +441,10 @@ namespace FenleNo.Core
                     }
 
                     // This pops the name pushed before the cell loop, leaving outlineValues as it
-                    // was at entry for the next sibling. Remove deletes the first equal string,
-                    // not the last position. If an ancestor has the same AssembleName, the
-                    // ancestor's entry is the one taken out.
-                    outlineValues.Remove(outlineValues.Last());
+                    // was at entry for the next sibling. RemoveAt deletes by position, so the
+                    // last entry is the one taken out even if an ancestor has the same
+                    // AssembleName.
+                    outlineValues.RemoveAt(outlineValues.Count - 1);
                 }
             }
         }
