@@ -206,10 +206,9 @@ namespace FenleNo.Core
 
                     SequenceOfReferences = new ListValue<StringValue> { InnerText = "B1" }
                 };
-                // The formula uses the raw key, but the defined name below goes through
-                // GetSanitizedName. A key that sanitising changes leaves the formula pointing at a
-                // name that does not exist.
-                dataValidation.Append(new Formula1 { Text = elementValuesPair.Key + "_Values" });
+                // The formula and the defined name below both go through GetSanitizedName, so
+                // the formula always refers to the name that is defined.
+                dataValidation.Append(new Formula1 { Text = GetSanitizedName(elementValuesPair.Key + "_Values") });
 
 
                 foreach (var elementValue in elementValuesPair.Value)
@@ -342,7 +341,7 @@ namespace FenleNo.Core
 
             cell.AppendChild(new CellValue
             {
-                Text = text.IsNullOrEmpty() ? null : DateTime.Parse(text).ToOADate().ToString()
+                Text = text.IsNullOrEmpty() ? null : DateTime.Parse(text).ToOADate().ToString(CultureInfo.InvariantCulture)
             });
 
             return cell;

@@ -52,4 +52,33 @@ public class ExcelExportServiceTests
         Assert.Contains("Quantity", texts);
         Assert.Equal(2, part.Workbook.Sheets.Count());
     }
+
+    [Fact]
+    public void ListValidationRefersToItsDefinedName()
+    {
+        var version = new ModelVersion { Id = 3, ProjectId = 1, Name = "V1", ModelDatasource = Datasource.Revit };
+        var query = new Mock<ITakeoffQueryService> { DefaultValue = DefaultValue.Mock };
+        query.Setup(q => q.GetFederatedColumnCatalog(It.IsAny<IEnumerable<ModelVersion>>()))
+            .Returns(new FederatedColumnCatalog(new[] { Loose<IModelVersionColumnCatalog>() }));
+        query.Setup(q => q.GetTakeoffHierarchy(It.IsAny<Query>(), It.IsAny<ModelVersion[]>())).Returns(new DynamicPropertiesObject[0]);
+        var user = new Mock<IUserRequestContext>();
+        user.Setup(u => u.User).Returns(new ClaimsPrincipal(new ClaimsIdentity()));
+        var env = Loose<IEnvironmentService>();
+        var projects = new Mock<IProjectService> { DefaultValue = DefaultValue.Mock };
+        projects.Setup(p => p.GetProjectColorMap(1, "")).Returns(new ProjectColorMap(new Assemble.Public.Data.Projects.ColorMap { ValuesMap = new Dictionary<string, Assemble.Public.Data.Projects.RgbColor>() }));
+        var properties = new Mock<IMutableTakeoffPropertyRepository> { DefaultValue = DefaultValue.Mock };
+        properties.Setup(p => p.GetElementValueDictionary(3)).Returns(new Dictionary<string, IList<string>> { ["Phase-Created"] = new List<string> { "New", "Existing" } });
+
+        var service = new ExcelExportService(Loose<ITakeoffGroupingService>(), query.Object, Loose<IAssemblyCodeService>(), Loose<IUnitService>(),
+            properties.Object, projects.Object, new ExcelFormulaSanitizerService(env), env, user.Object);
+        var stream = new MemoryStream();
+        service.Generate(stream, new[] { version }, "My View", null, "Name", SortDirection.Asc);
+
+        stream.Position = 0;
+        using var doc = SpreadsheetDocument.Open(stream, false);
+        var names = doc.WorkbookPart.Workbook.DefinedNames.Elements<DefinedName>().Select(n => n.Name.Value).ToList();
+        var formulas = doc.WorkbookPart.WorksheetParts.SelectMany(w => w.Worksheet.Descendants<Formula1>()).Select(f => f.Text).ToList();
+        Assert.NotEmpty(formulas);
+        Assert.All(formulas, f => Assert.Contains(f, names));
+    }
 }
