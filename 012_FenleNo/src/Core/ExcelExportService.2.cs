@@ -266,7 +266,7 @@ public partial class ExcelExportService : IExcelExportService
 
             // A streaming writer is used for the main sheet, so its child elements must be written
             // in the order the schema requires: sheetPr, sheetViews, cols, sheetData,
-            // dataValidations, pageMargins, pageSetup.
+            // sheetProtection, dataValidations, pageMargins, pageSetup.
             using (OpenXmlWriter writer = OpenXmlWriter.Create(worksheetPart))
             {
                 writer.WriteStartElement(workSheet);
@@ -351,6 +351,8 @@ public partial class ExcelExportService : IExcelExportService
                 AppendGridRowsToSpreadsheet(query.GroupSpecification.OrderedSelectList, takeoffs, writer, ref rowIndex, new List<string>(), metadataColumns, isCompare: true, sortColumn, sortDirection, valueDictionary, dataValidations, masterInfoDictionary: new Dictionary<long, Dictionary<string, ModelVersionImportColumnInfo>>(), modelVersions: floatingElementVersion, colorsEnabled, "");
 
                 writer.WriteEndElement();
+                // sheetProtection follows sheetData in schema order.
+                writer.WriteElement(sheetProtection);
                 // An empty dataValidations element is not written, because writing it with no
                 // children would leave an invalid sheet.
                 if (dataValidations.HasChildren)
@@ -383,12 +385,12 @@ public partial class ExcelExportService : IExcelExportService
                 writer.WriteStartElement(pageSetup.CloneNode(true));
                 writer.WriteEndElement();
 
-                // Prints the header row (row 4) on every page of sheet 0. The reference has no
-                // sheet name before "!".
+                // Prints the header row (row 4) on every page of sheet 0, whose name goes before
+                // "!".
                 var definesNames1 = definedNames.AppendChild(new DefinedName
                 {
                     Name = "_xlnm.Print_Titles",
-                    Text = "!$4:$4",
+                    Text = "'" + sheet.Name.Value.Replace("'", "''") + "'!$4:$4",
                     LocalSheetId = 0U
                 });
 

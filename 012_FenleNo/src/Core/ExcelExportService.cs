@@ -342,6 +342,9 @@ namespace FenleNo.Core
 
 				writer.WriteEndElement(); // end sheetData
 
+				// sheetProtection follows sheetData in schema order.
+				writer.WriteElement(sheetProtection);
+
 				// add in extra contents.
 				if (dataValidations.HasChildren)
 				{
@@ -367,7 +370,7 @@ namespace FenleNo.Core
 				writer.WriteEndElement();
 
 				definedNames.AppendChild(new DefinedName
-					{ Name = "_xlnm.Print_Titles", Text = "!$4:$4", LocalSheetId = 0 });
+					{ Name = "_xlnm.Print_Titles", Text = "'" + dataWorkSheet.Name.Value.Replace("'", "''") + "'!$4:$4", LocalSheetId = 0 });
 				document.WorkbookPart.Workbook.Append(definedNames);
 
 				writer.WriteEndElement(); // end worksheet
