@@ -230,7 +230,7 @@ namespace FenleNo.Core
                     {
                         vrs,
                         version = exportedVersion != null
-                            ? versions.FirstOrDefault(x => x.Id == vrs.Key || x.ModelId == exportedVersion.ModelId)
+                            ? versions.FirstOrDefault(x => x.Id == vrs.Key) ?? versions.FirstOrDefault(x => x.ModelId == exportedVersion.ModelId)
                             : null
                     };
                 })
@@ -336,7 +336,7 @@ namespace FenleNo.Core
                     {
                         vrs,
                         version = exportedVersion != null
-                            ? versions.FirstOrDefault(x => x.Id == vrs.Key || x.ModelId == exportedVersion.ModelId)
+                            ? versions.FirstOrDefault(x => x.Id == vrs.Key) ?? versions.FirstOrDefault(x => x.ModelId == exportedVersion.ModelId)
                             : null
                     };
                 })
@@ -695,12 +695,26 @@ namespace FenleNo.Core
 
                         {
                             // When a Source Id already has an entry but this property name is not
-                            // yet in its list, neither branch records it, and the value falls
-                            // through to normal staging.
+                            // yet in its list, the value is recorded there and falls through to
+                            // normal staging.
                             if (splitTypePropertyValues.TryGetValue(columnInfo.SourceId, out List<ModelVersionImportColumnValueInfo> splitColumnValues))
                             {
                                 ModelVersionImportColumnValueInfo columnValueObj = splitColumnValues.FirstOrDefault(columnValueObj => columnValueObj.Name == columnInfo.Name);
-                                if (columnValueObj != null)
+                                if (columnValueObj == null)
+                                {
+                                    splitColumnValues.Add(new ModelVersionImportColumnValueInfo
+                                    {
+                                        SourceId = columnInfo.SourceId,
+                                        DataType = columnInfo.DataType,
+                                        IsReadOnly = columnInfo.IsReadOnly,
+                                        IsType = columnInfo.IsType,
+                                        Label = columnInfo.Label,
+                                        Name = columnInfo.Name,
+                                        SourceParameterType = columnInfo.SourceParameterType,
+                                        Value = newValue
+                                    });
+                                }
+                                else
                                 {
                                     if (columnValueObj.Value != newValue)
                                     {
@@ -832,9 +846,9 @@ namespace FenleNo.Core
                     {
                         if (foundSourceIds.TryGetValue(importRow.SourceDocumentId, out HashSet<long> sourceRow) && sourceRow.Contains(importRow.SourceId))
                         {
-                            // The prior row is matched on SourceId alone, without
+                            // The prior row is matched on both SourceId and
                             // SourceDocumentId.
-                            ModelVersionAcceptableImportRow priorRow = acceptableDoc.Objects.FirstOrDefault(item => item.SourceId == importRow.SourceId);
+                            ModelVersionAcceptableImportRow priorRow = acceptableDoc.Objects.FirstOrDefault(item => item.SourceId == importRow.SourceId && item.SourceDocumentId == importRow.SourceDocumentId);
                             if (priorRow != null)
                             {
                                 acceptableDoc.Objects.Remove(priorRow);
@@ -1214,7 +1228,21 @@ namespace FenleNo.Core
                             if (splitTypePropertyValues.TryGetValue(columnInfo.SourceId, out List<ModelVersionImportColumnValueInfo> splitColumnValues))
                             {
                                 ModelVersionImportColumnValueInfo columnValueObj = splitColumnValues.FirstOrDefault(columnValueObj => columnValueObj.Name == columnInfo.Name);
-                                if (columnValueObj != null)
+                                if (columnValueObj == null)
+                                {
+                                    splitColumnValues.Add(new ModelVersionImportColumnValueInfo
+                                    {
+                                        SourceId = columnInfo.SourceId,
+                                        DataType = columnInfo.DataType,
+                                        IsReadOnly = columnInfo.IsReadOnly,
+                                        IsType = columnInfo.IsType,
+                                        Label = columnInfo.Label,
+                                        Name = columnInfo.Name,
+                                        SourceParameterType = columnInfo.SourceParameterType,
+                                        Value = newValue
+                                    });
+                                }
+                                else
                                 {
                                     if (columnValueObj.Value != newValue)
                                     {
@@ -1334,7 +1362,7 @@ namespace FenleNo.Core
                         // path. The repeat removes the earlier row and is itself dropped.
                         if (foundSourceIds.TryGetValue(importRow.SourceDocumentId, out HashSet<long> sourceRow) && sourceRow.Contains(importRow.SourceId))
                         {
-                            ModelVersionAcceptableImportRow priorRow = acceptableDoc.Objects.FirstOrDefault(item => item.SourceId == importRow.SourceId);
+                            ModelVersionAcceptableImportRow priorRow = acceptableDoc.Objects.FirstOrDefault(item => item.SourceId == importRow.SourceId && item.SourceDocumentId == importRow.SourceDocumentId);
                             if (priorRow != null)
                             {
                                 acceptableDoc.Objects.Remove(priorRow);
