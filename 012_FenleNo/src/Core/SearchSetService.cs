@@ -56,7 +56,7 @@ namespace FenleNo.Core
             {
                 Indent = true,
                 IndentChars = "\t",
-                Encoding = Encoding.UTF8
+                Encoding = new UTF8Encoding(false)
             };
 
             using (var memoryStream = new MemoryStream())
