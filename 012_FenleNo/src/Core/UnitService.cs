@@ -188,13 +188,13 @@ namespace FenleNo.Core
                 {
                     if (fromSourceUnit)
                     {
-                        // These results are formatted with the current culture, unlike the rule
-                        // conditions, so the separator depends on the thread culture.
-                        filter.Value = Unit.Convert(quantityColumn.SourceUnit, quantityColumn.Unit, value).ToString();
+                        // These results are formatted with the invariant culture, like the rule
+                        // conditions, so the separator does not depend on the thread culture.
+                        filter.Value = Unit.Convert(quantityColumn.SourceUnit, quantityColumn.Unit, value).ToString(CultureInfo.InvariantCulture);
                     }
                     else
                     {
-                        filter.Value = Unit.Convert(quantityColumn.Unit, quantityColumn.SourceUnit, value).ToString();
+                        filter.Value = Unit.Convert(quantityColumn.Unit, quantityColumn.SourceUnit, value).ToString(CultureInfo.InvariantCulture);
                     }
                 }
                 result.Add(filter);
