@@ -91,10 +91,13 @@ namespace FenleNo
 
             if (request.GroupingId != null)
             {
-                // versions[0] is indexed here, so a request with a GroupingId needs at least one
-                // version, or this throws before the empty-versions check further down.
-                var groupableProperties = _takeoffQueryService.GetGroupableProperties(columnCatalog, versions.CommonDatasource(), versions[0]);
-                groupingGood = ValidateGrouping(request.GroupingId, groupableProperties, out grouping, out validatedGroupByFields);
+                // versions[0] is indexed here, so the grouping is resolved only when there is at
+                // least one version. With none, the empty result is returned further down.
+                if (versions.Count > 0)
+                {
+                    var groupableProperties = _takeoffQueryService.GetGroupableProperties(columnCatalog, versions.CommonDatasource(), versions[0]);
+                    groupingGood = ValidateGrouping(request.GroupingId, groupableProperties, out grouping, out validatedGroupByFields);
+                }
             }
 
             return GetGridResult(request, versions, mappedColumns, colorsEnabled, colorPropDisplayName, validatedGroupByFields, grouping, groupingGood, instancesOnly);
@@ -123,7 +126,7 @@ namespace FenleNo
             // stops before the expensive hierarchy query.
             cancellation.ThrowIfCancellationRequested();
 
-            if (request.GroupingId != null)
+            if (request.GroupingId != null && versions.Count > 0)
             {
                 sw.Restart();
                 var groupableProperties = _takeoffQueryService.GetGroupableProperties(columnCatalog, versions.CommonDatasource(), versions[0]);
@@ -508,7 +511,7 @@ namespace FenleNo
                 var fieldList = grouping.GetFieldList().ToList();
                 if (fieldList.Count > 0)
                 {
-                    validatedGroupByFields.AddRange(fieldList);
+                    validatedGroupByFields.AddRange(fieldList.Where(f => groupableProperties.ContainsKey(f)));
                 }
                 if (validatedGroupByFields.Count != fieldList.Count)
                 {
@@ -537,7 +540,7 @@ namespace FenleNo
                 var fieldList = grouping.GetFieldList().ToList();
                 if (fieldList.Count > 0)
                 {
-                    validatedGroupByFields.AddRange(fieldList);
+                    validatedGroupByFields.AddRange(fieldList.Where(f => groupableProperties.ContainsKey(f)));
                 }
                 if (validatedGroupByFields.Count != fieldList.Count)
                 {

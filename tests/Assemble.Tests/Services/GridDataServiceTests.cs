@@ -1,4 +1,5 @@
 using Assemble.Common.Environment;
+using Assemble.Data.Readers;
 using Assemble.Domain.Entities;
 using Assemble.Domain.Entities.Takeoff;
 using Assemble.Public.Data.Grid;
@@ -25,5 +26,24 @@ public class GridDataServiceTests
 
         dynamic row = Assert.Single(rows);
         Assert.Equal(("instance", "_7_Walls_42_9", 1), ((string)row.RowType, (string)row.Id, (int)row.tree_level));
+    }
+
+    [Fact]
+    public void GroupingFieldsTheVersionCannotGroupByMakeTheGroupingInvalid()
+    {
+        var version = new ModelVersion { Id = 7, ProjectId = 1, ModelDatasource = Datasource.Revit };
+        var query = new Mock<ITakeoffQueryService> { DefaultValue = DefaultValue.Mock };
+        query.Setup(q => q.GetGroupableProperties(It.IsAny<FederatedColumnCatalog>(), It.IsAny<Datasource>(), It.IsAny<ModelVersion>()))
+            .Returns(new Dictionary<string, string> { ["Level"] = "Level" });
+        var grouping = new TakeoffGrouping();
+        grouping.SetFieldList(new[] { "Level", "Phase" });
+        var groupings = new Mock<ITakeoffGroupingService> { DefaultValue = DefaultValue.Mock };
+        groupings.Setup(g => g.GetByIdDapper(5)).Returns(grouping);
+        var service = new GridDataService(query.Object, Loose<IEnvironmentService>(), Loose<IUnitService>(), groupings.Object,
+            Loose<IAssemblyCodeService>(), Loose<IProjectService>());
+
+        var result = service.GetData(1, new GridDataRequest { GroupingId = 5 }, new List<ModelVersion> { version });
+
+        Assert.False(result.IsGroupingValid);
     }
 }
