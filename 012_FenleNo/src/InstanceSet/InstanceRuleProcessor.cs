@@ -389,6 +389,7 @@ namespace FenleNo.InstanceSet
                 }
             }
 
+            var wholeListMerged = false;
             foreach (var targetId in targetIds)
             {
                 // Missing targets or flags resolve to empty lists, so the merges below always
@@ -407,16 +408,17 @@ namespace FenleNo.InstanceSet
                 }
                 else
                 {
-                    // The whole incoming list is passed, not only this target's rules, so with
-                    // several new targets the same merge can run once for each of them.
-                    if (action == RuleAction.Select)
+                    // The whole incoming list is passed, not only this target's rules, so the
+                    // merge runs only for the first target without a stored set.
+                    if (!wholeListMerged && action == RuleAction.Select)
                     {
                         UnhideSelected(domainSet, incomingInstanceRules, action, existingInstanceRules, domainRules);
                     }
-                    else
+                    else if (!wholeListMerged)
                     {
                         domainRules.AddRange(MergeInstanceRules(existingInstanceRules, incomingInstanceRules, action));
                     }
+                    wholeListMerged = true;
 
                     // Done for every target without a stored set, after its merged rules have been
                     // added.
@@ -470,6 +472,7 @@ namespace FenleNo.InstanceSet
                 }
             }
 
+            var wholeListMerged = false;
             foreach (var targetId in targetIds)
             {
                 var forModelByExclusion = newInstances.ContainsKey(targetId) ? newInstances[targetId] : new Dictionary<bool, List<Condition>>();
@@ -485,15 +488,16 @@ namespace FenleNo.InstanceSet
                 }
                 else
                 {
-                    if (action == RuleAction.Select)
+                    if (!wholeListMerged && action == RuleAction.Select)
                     {
                         await UnhideSelectedAsync(domainSet, incomingInstanceRules, action, existingInstanceRules, domainRules);
                     }
-                    else
+                    else if (!wholeListMerged)
                     {
                         var merged = await MergeInstanceRulesAsync(existingInstanceRules, incomingInstanceRules, action);
                         domainRules.AddRange(merged);
                     }
+                    wholeListMerged = true;
 
                     domainSet.RemoveInstanceRules(targetId);
                 }
@@ -555,9 +559,9 @@ namespace FenleNo.InstanceSet
                             foreach (var constraint in constraints)
                             {
                                 var baseInstanceRule = new InstanceRule(constraint, hideRule.TargetId);
-                                // The whole incoming list is merged here, while the other branches
-                                // use only this target's rules.
-                                var newInstanceRule = MergeInstanceRule(baseInstanceRule, incoming, action);
+                                // Only this target's rules are merged here, as in the other
+                                // branches.
+                                var newInstanceRule = MergeInstanceRule(baseInstanceRule, model.ToList(), action);
                                 AddNewConstraints(newConstraints, newInstanceRule);
                             }
 
@@ -611,7 +615,7 @@ namespace FenleNo.InstanceSet
                             foreach (var constraint in constraints)
                             {
                                 var baseInstanceRule = new InstanceRule(constraint, hideRule.TargetId);
-                                var newInstanceRule = await MergeInstanceRuleAsync(baseInstanceRule, incoming, action);
+                                var newInstanceRule = await MergeInstanceRuleAsync(baseInstanceRule, model.ToList(), action);
                                 AddNewConstraints(newConstraints, newInstanceRule);
                             }
 
