@@ -839,10 +839,10 @@ namespace FenleNo.Parsing
                 case (int)CellStyle.BoldDecimal + 1:
                 case (int)CellStyle.BoldDecimalGreyFill + 1:
                 case (int)CellStyle.DecimalLocked + 1:
-                    // "#.##" uses the current culture, so the decimal separator can differ from
-                    // the invariant "." that the cell value expects. A value of 0 formats as an
+                    // "#.##" uses the invariant culture, so the decimal separator is the "." that
+                    // the cell value expects. A value of 0 formats as an
                     // empty string.
-                    value = number.HasValue ? number.Value.ToString("#.##") : string.Empty;
+                    value = number.HasValue ? number.Value.ToString("#.##", CultureInfo.InvariantCulture) : string.Empty;
                     break;
                 case (int)CellStyle.IntegerUnlocked + 1:
                 case (int)CellStyle.BoldInteger + 1:
