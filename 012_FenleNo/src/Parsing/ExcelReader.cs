@@ -100,13 +100,16 @@ namespace FenleNo.Parsing
 			// raw index text.
 			if (cell.CellValue != null && cell.DataType?.Value == CellValues.SharedString && _sharedItems.TryGetValue(cell.CellValue.InnerText, out _))
 			{
-				var text = _sharedItems[cell.CellValue.InnerText].Text;
+				var item = _sharedItems[cell.CellValue.InnerText];
+				var text = item.Text;
 				// Rich-text items have runs instead of a single Text element, so Text is null and
-				// the raw index is returned.
+				// the text of the runs is joined.
 				if (text != null)
 				{
 					return text.Text;
 				}
+
+				return string.Concat(item.Elements<Run>().Select(r => r.Text?.Text));
 			}
 
 			return cell.CellValue == null

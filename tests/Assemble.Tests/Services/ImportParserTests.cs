@@ -57,6 +57,25 @@ public class ImportParserTests
     }
 
     [Fact]
+    public void RichTextCellsAreReadAsTheirText()
+    {
+        var stream = Workbook(new[] { "Item", "Source Id", "Model Version Id", "Comments" }, new[] { "Wall", "101", "3", "x" });
+        using (var doc = SpreadsheetDocument.Open(stream, true))
+        {
+            var strings = doc.WorkbookPart.AddNewPart<SharedStringTablePart>();
+            strings.SharedStringTable = new SharedStringTable(new SharedStringItem(new Run(new Text("che")), new Run(new Text("ck"))));
+            var cell = doc.WorkbookPart.WorksheetParts.Single().Worksheet.Descendants<Cell>().Single(c => c.CellReference == "D2");
+            cell.RemoveAllChildren();
+            cell.DataType = CellValues.SharedString;
+            cell.CellValue = new CellValue("0");
+        }
+        stream.Position = 0;
+
+        var row = Assert.Single(new ExcelImportParser().GetRows(stream, new[] { new ModelVersion { Id = 3 } }).ToList());
+        Assert.Equal("check", row.PropertyValues.Single(p => p.Label == "Comments").Value);
+    }
+
+    [Fact]
     public void MissingIdentifierColumnsAreReported()
     {
         var header = Enumerable.Range(0, 12).Select(i => new[] { "Item" }).ToArray();
