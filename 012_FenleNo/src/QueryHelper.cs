@@ -424,9 +424,9 @@ namespace FenleNo
 				}
 			}
 			
-			// Every child query gets the parent's Filters reference, so all children share one
-			// filter list.
-			query.ChildQueries.ForEach(x => x.Filters = query.Filters);
+			// Every child query gets the parent's FederatedFilters reference, so all children share one
+			// filter group.
+			query.ChildQueries.ForEach(x => x.FederatedFilters = query.FederatedFilters);
 
 			return query;
 		}
