@@ -570,13 +570,19 @@ namespace FenleNo.Visualization
                     Metadata = metadata
                 };
 
-                // Same retry and early-return behaviour as UploadBinaryResourceAsync, but no
-                // BinaryResource record is created for these raw uploads.
+                // Same retry policy and rewind as UploadBinaryResourceAsync, but returns early on
+                // cancellation and no BinaryResource record is created for these raw uploads.
+                var startPosition = source.CanSeek ? source.Position : 0;
                 await UploadRetryPolicy.ExecuteAsync(async () =>
                 {
                     if (cancellation.IsCancellationRequested)
                     {
                         return;
+                    }
+
+                    if (source.CanSeek)
+                    {
+                        source.Position = startPosition;
                     }
 
                     using var assets = _blobService.GetContainer(ASSETS_CONTAINER);
@@ -640,21 +646,22 @@ namespace FenleNo.Visualization
                     Metadata = metadata
                 };
 
-                // A retry writes the same stream again without rewinding it. A partial first write
-                // can leave the position past the start.
-                await UploadRetryPolicy.ExecuteAsync(async () =>
+                // Each attempt rewinds a seekable stream to where it started before writing.
+                var startPosition = source.CanSeek ? source.Position : 0;
+                await UploadRetryPolicy.ExecuteAsync(async ct =>
                 {
-                    // If cancellation is requested, this attempt returns without writing and
-                    // without throwing, so the resource record below is still created for a blob
-                    // that was never written.
-                    if (cancellation.IsCancellationRequested)
+                    // If cancellation is requested, this attempt throws, so no resource record is
+                    // created for a blob that was never written.
+                    cancellation.ThrowIfCancellationRequested();
+
+                    if (source.CanSeek)
                     {
-                        return;
+                        source.Position = startPosition;
                     }
 
                     using var assets = _blobService.GetContainer(ASSETS_CONTAINER);
                     await assets.WriteAsync(source, binaryResource.Path, cancellation, properties);
-                });
+                }, cancellation);
                 // The record is created only after the write succeeds. Callers read
                 // binaryResource.Id after this returns, so this ordering must stay before any use
                 // of the Id.
