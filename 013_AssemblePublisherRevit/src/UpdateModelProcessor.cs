@@ -71,6 +71,11 @@ namespace Assemble.Publisher.Revit
     {
       try
       {
+        if (_cts.IsCancellationRequested)
+        {
+          _cts = new CancellationTokenSource();
+        }
+        _cancelEvent.Reset();
         _batches = new List<List<UpdateQueryInfoItem>>();
         var rtn = 0;
         //if this is the first update, or if it's a different model version than we're currently using, gather new update information from the server
@@ -126,6 +131,7 @@ namespace Assemble.Publisher.Revit
         }
 
         _batchCount = _batches.Count;
+        _batchesProcessed = 0;
         // Counts distinct category names across all items, and GetCategoryCount reports this
         // value.
         _categoryCount = _updateBatches.GroupBy(x => x.CategoryName).Count();
