@@ -99,15 +99,15 @@ public class AcadAssembleObject : IAcadAssembleObject
     
     /// <summary>
     /// AutoCAD matrices keep translation in the fourth column, while System.Numerics uses row
-    /// vectors with translation in the fourth row, so the 3x3 part is copied and translation moves
+    /// vectors with translation in the fourth row, so the 3x3 part is transposed and translation moves
     /// to M41..M43. Doubles are narrowed to float, losing precision at large coordinates.
     /// </summary>
     private static Matrix4x4 ToAssemble(Matrix3d acadMatrix)
     {
         return new System.Numerics.Matrix4x4(
-            (float) acadMatrix[0, 0], (float) acadMatrix[0, 1], (float) acadMatrix[0, 2], 0,
-            (float) acadMatrix[1, 0], (float) acadMatrix[1, 1], (float) acadMatrix[1, 2], 0,
-            (float) acadMatrix[2, 0], (float) acadMatrix[2, 1], (float) acadMatrix[2, 2], 0,
+            (float) acadMatrix[0, 0], (float) acadMatrix[1, 0], (float) acadMatrix[2, 0], 0,
+            (float) acadMatrix[0, 1], (float) acadMatrix[1, 1], (float) acadMatrix[2, 1], 0,
+            (float) acadMatrix[0, 2], (float) acadMatrix[1, 2], (float) acadMatrix[2, 2], 0,
             (float) acadMatrix[0, 3], (float) acadMatrix[1, 3], (float) acadMatrix[2, 3], 1
         );
     }
