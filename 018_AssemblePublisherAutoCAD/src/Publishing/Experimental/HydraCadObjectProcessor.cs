@@ -65,12 +65,11 @@ public class HydraCadObjectProcessor : IAcadObjectProcessor
                     continue;
                 }
 
-                // The category is looked up for the outer block reference, not the sub-object, so
-                // every child of the block shares that result and receives the same parameters and
-                // geometry.
-                if (!owningDocument.CategoryCatalog.GetOrCreateCategory(dbObject, _buildingWorks.CategoryBuilder, out var category))
+                // The category is looked up for each sub-object, so every child of the block
+                // receives its own parameters and geometry.
+                if (!owningDocument.CategoryCatalog.GetOrCreateCategory(subObject, _buildingWorks.CategoryBuilder, out var category))
                 {
-                    yield return dbObject;
+                    yield return subObject;
                 }
                 
                 if (category is null)
@@ -84,15 +83,15 @@ public class HydraCadObjectProcessor : IAcadObjectProcessor
                 }
 
                 var parameterSources = new List<IHasParameters>();
-                parameterSources.Add(new AcadObjectParameters(dbObject, _buildingWorks.ParameterBuilder, _buildingWorks.UnitBuilder));
-                parameterSources.Add(new AcadComObjectParameters(dbObject, _buildingWorks.UnitBuilder, _drawingUnits));
-                parameterSources.Add(new AcadLinkedObjectParameters(dbObject, _buildingWorks, new[] { "SystemId", "RoutingPreferenceId" }));
+                parameterSources.Add(new AcadObjectParameters(subObject, _buildingWorks.ParameterBuilder, _buildingWorks.UnitBuilder));
+                parameterSources.Add(new AcadComObjectParameters(subObject, _buildingWorks.UnitBuilder, _drawingUnits));
+                parameterSources.Add(new AcadLinkedObjectParameters(subObject, _buildingWorks, new[] { "SystemId", "RoutingPreferenceId" }));
                 parameterSources.Add(new AcadDocumentParameters(owningDocument));
 
-            var assembleObject = category.CreateAndStoreObject(dbObject, _buildingWorks.TypeBuilder, owningDocument.SourceDocumentId, parameterSources);
+            var assembleObject = category.CreateAndStoreObject(subObject, _buildingWorks.TypeBuilder, owningDocument.SourceDocumentId, parameterSources);
            
             // Extract geometry data from the object
-            assembleObject.AcadGeometry = owningDocument.TryExtractGeometry(dbObject, xOffset, yOffset);
+            assembleObject.AcadGeometry = owningDocument.TryExtractGeometry(subObject, xOffset, yOffset);
             }
         }
     }
