@@ -138,9 +138,8 @@ namespace Assemble.Publisher.AutoCAD.Publishing.Experimental
 
       public long GetTypeId(DBObject dbObject, ICategory category)
       {
-        // This id depends only on the category. It differs from the name-based id set on types
-        // built by Create, so the two ids for the same object do not match.
-        return WrapperUtilities.GetArtificialInt64IdFromName($"Type: ShipConstructTypeBuilder - {category.Name}");
+        // This id is the same name-based id that Create sets on the type it builds.
+        return GetTypeId(GetName(dbObject, category), category);
       }
 
       /// <summary>
