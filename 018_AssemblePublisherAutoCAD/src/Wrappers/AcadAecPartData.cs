@@ -40,7 +40,8 @@ public class AcadAecPartData : IHasParameters {
 			}
 		}
 		
-		dynamic partData = _partDataMethod!.Invoke(null, new object[] { dbObject });
+		if (_partDataMethod == null) return Enumerable.Empty<IParameter>();
+		dynamic partData = _partDataMethod.Invoke(null, new object[] { dbObject });
 		return GetPartDataParameters(partData);
 	}
 
