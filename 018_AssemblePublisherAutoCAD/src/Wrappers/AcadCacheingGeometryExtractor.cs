@@ -95,6 +95,7 @@ namespace Assemble.Publisher.AutoCAD.Wrappers
                 if (geom != null)
                 {
                     _geometryCache[geometryCacheKey] = geom;
+                    geom.PushTransform(transform);
                 }
             }
             return geom;
