@@ -66,8 +66,8 @@ namespace Assemble.Publisher.AutoCAD.Wrappers
         }
 
         /// <summary>
-        /// Returns the number of feet in one unit, for example "Inch" gives 1/12. Names it does not
-        /// list throw, including "Micro Inch", which ToAssembleUnits can produce.
+        /// Returns the number of feet in one unit, for example "Inch" gives 1/12. Other names that
+        /// ToAssembleUnits can produce are matched back to their unit; any other name throws.
         /// </summary>
         public static double GetScaleFactorToFeet(string distanceUnits)
         {
@@ -144,6 +144,11 @@ namespace Assemble.Publisher.AutoCAD.Wrappers
                     break;
 
                 default:
+                    foreach (UnitsValue units in Enum.GetValues(typeof(UnitsValue)))
+                    {
+                        if (units != UnitsValue.Undefined && ToAssembleUnits(units) == distanceUnits)
+                            return UnitsConverter.GetConversionFactor(units, UnitsValue.Feet);
+                    }
                     throw new ArgumentException("Unknown/unsupported units: " + distanceUnits);
             }
             return scaleFactor;

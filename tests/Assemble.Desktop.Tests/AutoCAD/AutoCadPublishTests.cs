@@ -155,6 +155,52 @@ namespace Assemble.Desktop.Tests.AutoCAD
             Assert.Equal(12, ladderObject.AcadGeometry.TriangleCount);
         }
 
+        // Draws a 2 x 2 plate in the plane of its normal, as host entities do through a normal-only push.
+        private sealed class Plate : Entity
+        {
+            public override bool WorldDraw(Autodesk.AutoCAD.GraphicsInterface.WorldDraw wd)
+            {
+                wd.Geometry.PushModelTransform(new Vector3d(1, 0, 0));
+                wd.Geometry.Shell(new Point3dCollection(new[] { new Point3d(0, 0, 0), new Point3d(2, 0, 0), new Point3d(2, 2, 0), new Point3d(0, 2, 0) }),
+                    new IntegerCollection(new[] { 4, 0, 1, 2, 3 }), null, null, null, false);
+                wd.Geometry.PopModelTransform();
+                return true;
+            }
+        }
+
+        [Fact]
+        public void Publish_BlockWithNormalPushedEntity_PlacesItInItsPlaneAndKeepsTheBlockTransform()
+        {
+            var federated = Open("plate", UnitsValue.Feet, (db, ms) =>
+            {
+                var blockTable = (BlockTable)db.TransactionManager.TopTransaction.GetObject(db.BlockTableId, OpenMode.ForWrite);
+                var block = new BlockTableRecord { Name = "Panel" };
+                blockTable.Add(block);
+                block.AppendEntity(new Plate());
+                block.AppendEntity(Box(2));
+                ms.AppendEntity(new BlockReference(new Point3d(100, 0, 0), block.ObjectId));
+            });
+
+            var panel = (Assemble.Publisher.AutoCAD.Publishing.AcadAssembleObject)federated.Documents.Single()
+                .Categories.Single(c => c.Name == "Block Reference").Objects.Single(o => !o.IsType);
+            Assert.Equal(14, panel.AcadGeometry.TriangleCount);
+            var vertices = ((Assemble.Public.Data.Geometry.Mesh)panel.AcadGeometry.Definition.Renderables.Single()).Vertices;
+            // The plate stands in the world YZ plane at the block's x; the box after it keeps the block's placement.
+            // Points are offset by the model's first corner (99, -1).
+            Assert.Equal(new[] { 0f, 1f, 2f }, vertices.Select(v => v.X).Distinct().OrderBy(x => x));
+            Assert.Equal(3f, vertices.Max(v => v.Y));
+            Assert.Equal(2f, vertices.Max(v => v.Z));
+        }
+
+        [Fact]
+        public void Publish_DrawingInNanometers_ScalesItsGeometryToFeet()
+        {
+            var federated = Open("nano", UnitsValue.Nanometers, (db, ms) => ms.AppendEntity(Box(1)));
+            var document = federated.Documents.Single();
+            Assert.Equal("Nanometer", document.DrawingUnits.Distance);
+            Assert.Equal(1e-9 / 0.3048, document.DrawingUnits.GeometryScaleFactorToFeet, 15);
+        }
+
         [Theory]
         [InlineData("Autodesk AutoCAD 2025", "AutoCAD")]
         [InlineData("Autodesk AutoCAD Map 3D 2025", "Map 3D")]
