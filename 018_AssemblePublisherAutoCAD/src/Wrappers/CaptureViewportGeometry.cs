@@ -170,8 +170,8 @@ namespace Assemble.Publisher.AutoCAD.Wrappers
         }
 
         /// <summary>
-        /// Pops are matched with matrix pushes; a push with only a normal adds nothing, so a pop
-        /// after it would also remove an earlier matrix.
+        /// Pops are matched with pushes; a push with only a normal adds the normal's plane-to-world
+        /// matrix, so a pop after it removes only that entry.
         /// </summary>
         public override bool PopModelTransform()
         {
@@ -186,11 +186,13 @@ namespace Assemble.Publisher.AutoCAD.Wrappers
         }
 
         /// <summary>
-        /// Nothing is pushed onto the geometry's transform stack for a normal-only push.
+        /// The normal's plane-to-world matrix is pushed onto the geometry's transform stack for a
+        /// normal-only push.
         /// </summary>
         public override bool PushModelTransform(Vector3d normal)
         {
             Logger.Trace($"View.PushModelTransform: {normal}");
+            Geometry.PushTransform(Matrix3d.PlaneToWorld(normal));
             return true;
         }
 
