@@ -41,6 +41,7 @@ internal class CaptureWorldGeometry : WorldGeometry {
     /// <returns></returns>
     public override bool PushModelTransform(Vector3d normal) {
         Logger.Trace($"World.PushModelTransform: {normal}");
+        Geometry.PushTransform(Matrix3d.PlaneToWorld(normal));
         return true;
     }
 

@@ -80,6 +80,17 @@ namespace Autodesk.AutoCAD.Geometry
         public static Matrix3d Displacement(Vector3d v) =>
             new Matrix3d(new double[] { 1, 0, 0, v.X, 0, 1, 0, v.Y, 0, 0, 1, v.Z, 0, 0, 0, 1 });
 
+        // The plane's x axis follows the arbitrary axis rule: world Y (near-vertical normal) or world Z crossed with it.
+        public static Matrix3d PlaneToWorld(Vector3d normal)
+        {
+            var n = normal.MultiplyBy(1 / normal.Length);
+            var w = Math.Abs(n.X) < 1.0 / 64 && Math.Abs(n.Y) < 1.0 / 64 ? new Vector3d(0, 1, 0) : new Vector3d(0, 0, 1);
+            var x = new Vector3d(w.Y * n.Z - w.Z * n.Y, w.Z * n.X - w.X * n.Z, w.X * n.Y - w.Y * n.X);
+            x = x.MultiplyBy(1 / x.Length);
+            var y = new Vector3d(n.Y * x.Z - n.Z * x.Y, n.Z * x.X - n.X * x.Z, n.X * x.Y - n.Y * x.X);
+            return new Matrix3d(new double[] { x.X, y.X, n.X, 0, x.Y, y.Y, n.Y, 0, x.Z, y.Z, n.Z, 0, 0, 0, 0, 1 });
+        }
+
         public static Matrix3d Scaling(double s, Point3d c) =>
             new Matrix3d(new double[] { s, 0, 0, c.X * (1 - s), 0, s, 0, c.Y * (1 - s), 0, 0, s, c.Z * (1 - s), 0, 0, 0, 1 });
 
