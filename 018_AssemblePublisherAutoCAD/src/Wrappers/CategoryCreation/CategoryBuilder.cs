@@ -50,7 +50,8 @@ namespace Assemble.Publisher.AutoCAD.Wrappers.CategoryCreation
             factory = _factories.FirstOrDefault(f => f.CanCreate(dbObject));
             // Non-type-specific factories are asked again for every object, because their answer
             // can vary per instance.
-            if (factory != null && factory.IsTypeSpecific)
+            if (factory != null && factory.IsTypeSpecific
+                && _factories.TakeWhile(f => f != factory).All(f => f.IsTypeSpecific))
             {
                 _fastFactoryLookup.Add(dbObject.GetType(), factory);
             }
