@@ -45,7 +45,7 @@ internal class CustomEntityTraits : SubEntityTraits {
         // reference's.
         get {
             if (BlockRefColor != null) {
-                if (TrueColor.IsByBlock)
+                if (_useTrueColor ? TrueColor.IsByBlock : Color == 0)
                     return BlockRefColor;
                 // Children on layer 0 that are ByLayer take the reference's colour when the
                 // reference itself is ByLayer, matching how layer 0 objects inherit inside blocks.
@@ -153,7 +153,7 @@ internal class CustomEntityTraits : SubEntityTraits {
         if (WrapperUtilities.IsReadable(layerId)
          && layerId.Database.TransactionManager.TopTransaction.GetObject(layerId, OpenMode.ForRead) is LayerTableRecord
                 layer)
-            return Autodesk.AutoCAD.Colors.Color.FromColorIndex(ColorMethod.ByAci, layer.Color.ColorIndex);
+            return layer.Color;
         return null;
     }
 
