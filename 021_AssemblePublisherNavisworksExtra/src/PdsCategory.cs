@@ -189,7 +189,7 @@ namespace Assemble.Publisher.Navisworks.Extractors
                     string value = prop.Value as string;
                     // Only values ending in space plus quote are converted, e.g. "15.25 \""
                     // becomes Length 15.25 Inch; anything else passes through unchanged.
-                    if (value != null && value.EndsWith(" \"") && double.TryParse(value.Substring(0, value.Length - 2), out double num))
+                    if (value != null && value.EndsWith(" \"") && double.TryParse(value.Substring(0, value.Length - 2), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double num))
                     {
                         // remove quote and try to parse 
                         yield return new EditableParameter("Length", num, ParameterType.Real, "Inch", "Dimensions");

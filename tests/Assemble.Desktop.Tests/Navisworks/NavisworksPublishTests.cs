@@ -214,6 +214,74 @@ namespace Assemble.Desktop.Tests.Navisworks
         }
 
         [Fact]
+        public void A_Navisworks_cache_without_an_original_system_is_published_as_a_generic_file()
+        {
+            var documents = Publish(File("Hall.nwc", Node("Site", "", "Group", Node("Layer A", "", "Layer", Node("Part", "", "Shape").Solid())))
+                .With("File", ("Creator", "LcNwcLoaderPlugin")));
+
+            Assert.Equal("GenericSourceFile", documents.Single().SourceFile.GetType().Name);
+            Assert.NotEmpty(documents.Single().Instances);
+        }
+
+        [Fact]
+        public void A_Revit_model_with_a_linked_drawing_keeps_its_categories()
+        {
+            var documents = Publish(File("Tower.rvt",
+                Node("Level 1", "LcRevitLayer", "Layer",
+                    Node("Walls", "LcRevitPropertyElementCategory", "Category",
+                        Node("Basic Wall", "LcRevitFamily", "Family",
+                            Node("Generic 200mm", "LcRevitType", "Type",
+                                Node("Basic Wall", "LcRevitInstance", "Basic Wall").Solid()
+                                    .With("LcRevitData_Element", ("LcRevitPropertyElementId", 1234)))
+                            .With("LcRevitData_Type", ("LcRevitPropertyElementId", 500))))),
+                Node("Site.dwg", "LcOpDwgLayer", "Layer")));
+
+            Assert.Equal(new[] { "Walls" }, documents.Single().Categories.Select(c => c.Name));
+        }
+
+        [Fact]
+        public void Pds_pipe_lengths_are_read_in_inches_whatever_the_culture()
+        {
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try
+            {
+                var documents = Publish(File("Pipes.dgn", Node("Level 3", "LcDgnLevel", "Level",
+                    Node("Pipe 1", "LcDgnCell", "Cell").Solid().With("PDS Component Data", ("3D-OE", "yes"), ("Pipe Length", "12.5 \"")))));
+
+                Assert.Equal(12.5, documents.Single().Instances.Single().Parameters.Single(p => p.Name == "Length").Value);
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
+        }
+
+        [Fact]
+        public void A_SmartPlant_item_with_several_geometry_nodes_is_taken_once()
+        {
+            var documents = Publish(File("Plant.vue", Node("Area", "", "Area",
+                Node("P-101", "", "Item", Node("Geometry", "", "Geometry").Solid(), Node("Geometry", "", "Geometry").Solid())
+                    .With("SP3D", ("System Path", @"Mechanical\Pumps"), ("SP3d Moniker", "P-101")))));
+
+            // One instance per geometry fragment, each taken once.
+            Assert.Equal(new[] { "P-101", "P-101" }, documents.Single().Instances.Select(i => i.Name));
+        }
+
+        [Fact]
+        public void Each_Ifc_product_keeps_its_own_parameters_when_read_again()
+        {
+            var document = Publish(File("Site.ifc", Node("Project", "LcIfcProject", "IfcProject",
+                Node("Walls", "LcIfcProduct", "IfcWall",
+                    Node("Wall", "LcIfcProduct", "IfcWall").Solid().With("IFC", ("GLOBALID", "2O2Fr$t4X7Zf8NOew3FLOH"), ("Material", "Brick")),
+                    Node("Wall", "LcIfcProduct", "IfcWall").Solid().With("IFC", ("GLOBALID", "1hOSvn6df7F8_7GcBWlRGQ"), ("Material", "Concrete")))))).Single();
+            string Materials() => string.Join(",", document.Instances.Select(i => i.Parameters.Single(p => p.Name == "Material").Value));
+
+            Assert.Equal("Brick,Concrete", Materials());
+            Assert.Equal("Brick,Concrete", Materials());
+        }
+
+        [Fact]
         public void Ribbon_layout_buttons_are_the_handlers_commands()
         {
             var buttons = XDocument.Load("en-US/AssemblePublisher.xaml").Descendants()

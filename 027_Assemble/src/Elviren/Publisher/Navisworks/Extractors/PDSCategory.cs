@@ -187,7 +187,7 @@ namespace Elviren.Publisher.Navisworks.Extractors
             {
                 // Rewrites a value like 12.5 " into a numeric Length of 12.5 in inches; other
                 // values pass through unchanged.
-                if (parameter.Name == "Pipe Length" && parameter.Value is string val && val.EndsWith(" \"") && double.TryParse(val.Substring(0, val.Length - 2), out double newValue))
+                if (parameter.Name == "Pipe Length" && parameter.Value is string val && val.EndsWith(" \"") && double.TryParse(val.Substring(0, val.Length - 2), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double newValue))
                 {
                     yield return new EditableParameter("Length", newValue, ParameterType.String, "Inch", "Dimensions");
                 }
