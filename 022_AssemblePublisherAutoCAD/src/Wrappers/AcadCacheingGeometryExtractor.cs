@@ -84,6 +84,7 @@ namespace Assemble.Publisher.AutoCAD.Wrappers
                 if (cachedGeometry != null)
                 {
                     _geometryCache[geometryCacheKey] = cachedGeometry;
+                    cachedGeometry.PushTransform(transform);
                 }
             }
             return cachedGeometry;
