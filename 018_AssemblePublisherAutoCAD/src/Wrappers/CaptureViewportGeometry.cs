@@ -205,35 +205,41 @@ namespace Assemble.Publisher.AutoCAD.Wrappers
 
         /// <summary>
         /// Orientation, position and scale behaviours are logged and reported as identity, so
-        /// billboarded or fixed-size content is captured without adjustment.
+        /// billboarded or fixed-size content is captured without adjustment; an identity is pushed
+        /// onto Geometry for them so the matching pop stays balanced.
         /// </summary>
         public override Matrix3d PushOrientationTransform(OrientationBehavior behavior)
         {
             Logger.Trace($"View.PushOrientationTransform: B={behavior}");
+            Geometry.PushTransform(Matrix3d.Identity);
             return Matrix3d.Identity;
         }
 
         public override Matrix3d PushPositionTransform(PositionBehavior behavior, Point3d offset)
         {
             Logger.Trace($"View.PushPositionTransform: B={behavior} O={offset}");
+            Geometry.PushTransform(Matrix3d.Identity);
             return Matrix3d.Identity;
         }
 
         public override Matrix3d PushPositionTransform(PositionBehavior behavior, Point2d offset)
         {
             Logger.Trace($"View.PushPositionTransform: B={behavior} O={offset}");
+            Geometry.PushTransform(Matrix3d.Identity);
             return Matrix3d.Identity;
         }
 
         public override Matrix3d PushScaleTransform(ScaleBehavior behavior, Point3d extents)
         {
             Logger.Trace($"View.PushPositionTransform: B={behavior} X={extents}");
+            Geometry.PushTransform(Matrix3d.Identity);
             return Matrix3d.Identity;
         }
 
         public override Matrix3d PushScaleTransform(ScaleBehavior behavior, Point2d extents)
         {
             Logger.Trace($"View.PushPositionTransform: B={behavior} 2DX={extents}");
+            Geometry.PushTransform(Matrix3d.Identity);
             return Matrix3d.Identity;
         }
 

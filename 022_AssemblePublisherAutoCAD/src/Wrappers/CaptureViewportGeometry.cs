@@ -269,7 +269,7 @@ namespace Assemble.Publisher.AutoCAD.Wrappers
         }
 
         /// <summary>
-        /// Pops must pair with PushModelTransform(Matrix3d), which is the only overload that pushes
+        /// Pops must pair with a model, orientation, position or scale push, each of which pushes
         /// onto Geometry.
         /// </summary>
         public override bool PopModelTransform()
@@ -285,12 +285,13 @@ namespace Assemble.Publisher.AutoCAD.Wrappers
         }
 
         /// <summary>
-        /// The normal-based overload only logs and pushes nothing onto Geometry, yet the matching
-        /// pop still pops; the two overloads are not symmetric.
+        /// The normal-based overload pushes the plane-to-world transform of the normal onto
+        /// Geometry, so the matching pop stays balanced.
         /// </summary>
         public override bool PushModelTransform(Autodesk.AutoCAD.Geometry.Vector3d normal)
         {
             Logger.Trace($"View.PushModelTransform: {normal}");
+            Geometry.PushTransform(Matrix3d.PlaneToWorld(normal));
             return true;
         }
 
@@ -302,12 +303,13 @@ namespace Assemble.Publisher.AutoCAD.Wrappers
         }
 
         /// <summary>
-        /// Orientation, position and scale pushes are logged and answered with identity; nothing is
-        /// pushed onto Geometry for them.
+        /// Orientation, position and scale pushes are logged and answered with identity; an
+        /// identity is pushed onto Geometry for them so the matching pop stays balanced.
         /// </summary>
         public override Matrix3d PushOrientationTransform(OrientationBehavior behavior)
         {
             Logger.Trace($"View.PushOrientationTransform: B={behavior}");
+            Geometry.PushTransform(Matrix3d.Identity);
             return Matrix3d.Identity;
         }
 
@@ -316,6 +318,7 @@ namespace Assemble.Publisher.AutoCAD.Wrappers
             Autodesk.AutoCAD.Geometry.Point3d offset)
         {
             Logger.Trace($"View.PushPositionTransform: B={behavior} O={offset}");
+            Geometry.PushTransform(Matrix3d.Identity);
             return Matrix3d.Identity;
         }
 
@@ -324,6 +327,7 @@ namespace Assemble.Publisher.AutoCAD.Wrappers
             Autodesk.AutoCAD.Geometry.Point2d offset)
         {
             Logger.Trace($"View.PushPositionTransform: B={behavior} O={offset}");
+            Geometry.PushTransform(Matrix3d.Identity);
             return Matrix3d.Identity;
         }
 
@@ -332,12 +336,14 @@ namespace Assemble.Publisher.AutoCAD.Wrappers
             Autodesk.AutoCAD.Geometry.Point3d extents)
         {
             Logger.Trace($"View.PushPositionTransform: B={behavior} X={extents}");
+            Geometry.PushTransform(Matrix3d.Identity);
             return Matrix3d.Identity;
         }
 
         public override Matrix3d PushScaleTransform(ScaleBehavior behavior, Autodesk.AutoCAD.Geometry.Point2d extents)
         {
             Logger.Trace($"View.PushPositionTransform: B={behavior} 2DX={extents}");
+            Geometry.PushTransform(Matrix3d.Identity);
             return Matrix3d.Identity;
         }
 
