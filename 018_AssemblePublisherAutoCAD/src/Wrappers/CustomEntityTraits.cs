@@ -125,8 +125,8 @@ internal class CustomEntityTraits : SubEntityTraits {
     #region Color Logic
 
     private bool IsColorByLayer() {
-        // A ByLayer index of 256 counts even when the true colour is the active source.
-        return _useTrueColor && IsColorByLayer(TrueColor) || Color == 256;
+        // Only the colour currently in use decides, so a stale index or true colour is ignored.
+        return _useTrueColor ? IsColorByLayer(TrueColor) : Color == 256;
     }
 
     private static bool IsValidColor(EntityColor trueColor) {

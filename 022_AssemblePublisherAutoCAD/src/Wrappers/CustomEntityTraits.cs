@@ -41,7 +41,7 @@ namespace Assemble.Publisher.AutoCAD.Wrappers
                 if (BlockRefColor != null)
                 {
                     // Check for entity color by block
-                    if (TrueColor.IsByBlock)
+                    if (_useTrueColor ? TrueColor.IsByBlock : Color == 0)
                     {
                         return BlockRefColor;
                     }
@@ -89,9 +89,8 @@ namespace Assemble.Publisher.AutoCAD.Wrappers
 
         private bool IsColorByLayer()
         {
-            // The index check runs even while TrueColor is in use, so a stale index of 256 still
-            // counts as by-layer.
-            return (_useTrueColor && IsColorByLayer(TrueColor)) || Color == 256;
+            // Only the colour currently in use decides, so a stale index or true colour is ignored.
+            return _useTrueColor ? IsColorByLayer(TrueColor) : Color == 256;
         }
 
         private bool _useTrueColor;
@@ -150,7 +149,7 @@ namespace Assemble.Publisher.AutoCAD.Wrappers
                 var layer = layerId.Database.TransactionManager.TopTransaction.GetObject(
                     layerId, OpenMode.ForRead) as LayerTableRecord;
                 if (layer != null)
-                    return Autodesk.AutoCAD.Colors.Color.FromColorIndex(ColorMethod.ByAci, layer.Color.ColorIndex);
+                    return layer.Color;
             }
 
             return null;
