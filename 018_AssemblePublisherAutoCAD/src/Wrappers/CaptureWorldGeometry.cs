@@ -52,31 +52,36 @@ internal class CaptureWorldGeometry : WorldGeometry {
     }
 
     /// <summary>
-    /// Position, scale and orientation transforms are ignored and report identity; none of them is
-    /// pushed onto the Geometry stack.
+    /// Position, scale and orientation transforms are ignored and report identity; an identity is
+    /// pushed onto the Geometry stack for each so the matching pop stays balanced.
     /// </summary>
     public override Matrix3d PushPositionTransform(PositionBehavior behavior, Point2d offset) {
         Logger.Trace($"World.PushPositionTransform: B={behavior} 2DO={offset}");
+        Geometry.PushTransform(Matrix3d.Identity);
         return Matrix3d.Identity;
     }
 
     public override Matrix3d PushPositionTransform(PositionBehavior behavior, Point3d offset) {
         Logger.Trace($"World.PushPositionTransform: B={behavior} O={offset}");
+        Geometry.PushTransform(Matrix3d.Identity);
         return Matrix3d.Identity;
     }
 
     public override Matrix3d PushScaleTransform(ScaleBehavior behavior, Point2d extents) {
         Logger.Trace($"World.PushScaleTransform: B={behavior} 2DX={extents}");
+        Geometry.PushTransform(Matrix3d.Identity);
         return Matrix3d.Identity;
     }
 
     public override Matrix3d PushScaleTransform(ScaleBehavior behavior, Point3d extents) {
         Logger.Trace($"World.PushScaleTransform: B={behavior} X={extents}");
+        Geometry.PushTransform(Matrix3d.Identity);
         return Matrix3d.Identity;
     }
 
     public override Matrix3d PushOrientationTransform(OrientationBehavior behavior) {
         Logger.Trace($"World.PushOrientationTransform: B={behavior}");
+        Geometry.PushTransform(Matrix3d.Identity);
         return Matrix3d.Identity;
     }
 

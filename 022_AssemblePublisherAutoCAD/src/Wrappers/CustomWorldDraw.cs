@@ -88,8 +88,9 @@ namespace Assemble.Publisher.AutoCAD.Wrappers
         {
             Logger.Trace($"World.PushModelTransform: {normal}");
             
-            // Normal-based pushes put nothing on the stack, yet a drawable will still call
-            // PopModelTransform for it, which pops Geometry's stack.
+            // Normal-based pushes put the normal's plane-to-world transform on the stack, so the
+            // matching PopModelTransform from the drawable keeps Geometry's stack balanced.
+            Geometry.PushTransform(Matrix3d.PlaneToWorld(normal));
             return true;
         }
 
@@ -106,7 +107,9 @@ namespace Assemble.Publisher.AutoCAD.Wrappers
             Logger.Trace($"World.PushPositionTransform: B={behavior} 2DO={offset}");
 
             // Position, scale and orientation pushes are accepted but have no effect; identity
-            // tells the caller nothing changed.
+            // tells the caller nothing changed. An identity entry is still pushed so the
+            // matching PopModelTransform keeps Geometry's stack balanced.
+            Geometry.PushTransform(Matrix3d.Identity);
             return Matrix3d.Identity;
         }
 
@@ -114,6 +117,7 @@ namespace Assemble.Publisher.AutoCAD.Wrappers
         {
             Logger.Trace($"World.PushPositionTransform: B={behavior} O={offset}");
 
+            Geometry.PushTransform(Matrix3d.Identity);
             return Matrix3d.Identity;
         }
 
@@ -121,6 +125,7 @@ namespace Assemble.Publisher.AutoCAD.Wrappers
         {
             Logger.Trace($"World.PushScaleTransform: B={behavior} 2DX={extents}");
 
+            Geometry.PushTransform(Matrix3d.Identity);
             return Matrix3d.Identity;
         }
 
@@ -128,6 +133,7 @@ namespace Assemble.Publisher.AutoCAD.Wrappers
         {
             Logger.Trace($"World.PushScaleTransform: B={behavior} X={extents}");
 
+            Geometry.PushTransform(Matrix3d.Identity);
             return Matrix3d.Identity;
         }
 
@@ -135,6 +141,7 @@ namespace Assemble.Publisher.AutoCAD.Wrappers
         {
             Logger.Trace($"World.PushOrientationTransform: B={behavior}");
 
+            Geometry.PushTransform(Matrix3d.Identity);
             return Matrix3d.Identity;
         }
 
