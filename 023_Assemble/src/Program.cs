@@ -25,7 +25,8 @@ namespace Assemble
             }
             catch (System.Exception ex)
             {
-                Logger.Error("Error: Failed to parse command arguments");
+                System.Environment.ExitCode = 1;
+                Logger.Error(ex, "Error: Command failed");
                 Logger.Debug(ex, "ARGS: "+string.Join(" ", args));
 
                 // In the case of error, quit by running the parser with help text
