@@ -108,7 +108,7 @@ namespace Assemble.Publishing
       {
         // Catches values such as "mail=..." or "mailto:", which can appear when the option name is
         // mistyped.
-        if (EmailAddress.ToLower().StartsWith("mail"))
+        if (EmailAddress.ToLower().StartsWith("mail=") || EmailAddress.ToLower().StartsWith("mailto:"))
         {
           throw new ArgumentException("Invalid email argument. Did you mean '--email'?");
         }

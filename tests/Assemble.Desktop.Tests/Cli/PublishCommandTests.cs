@@ -79,6 +79,16 @@ namespace Assemble.Desktop.Tests.Cli
             Assert.Equal("Struct", batch2025.Projects.Single().Models.Single().Name);
         }
 
+        [Fact]
+        public void PublishDebug_TakesAnAddressThatStartsWithMail()
+        {
+            MakeRevitFile(Path.Combine(_root.FullName, "Tower", "Arch.rvt"), 2024);
+
+            new PublishCommand { Path = _root.FullName, Site = _site.BaseUrl, EmailAddress = "mailroom@company.example", Debug = true }.Execute();
+
+            Assert.Single(_root.GetFiles("2024-batch.json"));
+        }
+
         [Theory]
         [InlineData("mailto:me@company.example", 2024, "Did you mean '--email'?")]
         [InlineData("not-an-email", 2024, "Invalid email 'not-an-email'")]
