@@ -223,7 +223,7 @@ namespace Assemble.Publisher.Navisworks.Extractors
                 {
                     // Null means a drawing primitive from IfcNames, so the whole subtree is
                     // skipped.
-                    if (GetCategoryName(categoryModelItem) == null)
+                    if (_nameMapper.GetCategoryName(_nameMapper.GetIfcProductItem(categoryModelItem)) == null)
                     {
                         continue;
                     }
@@ -243,7 +243,7 @@ namespace Assemble.Publisher.Navisworks.Extractors
 
             string categoryName = _nameMapper.GetCategoryName(ifcProductItem);
             // Falls back to the raw class name, so the result is not null here. The null check in
-            // GetCategoryModelItems uses this method, so that branch is never taken.
+            // GetCategoryModelItems asks the mapper directly.
             if (categoryName == null)
             {
                 categoryName = ifcProductItem.ClassDisplayName;
