@@ -443,9 +443,9 @@ namespace Assemble.Publisher.Navisworks.Extractors
                     var remove = familyName.LastIndexOf('(');
                     if (remove != -1)
                     {
-                        // If "(" is the first character, remove - 1 is negative and Substring
-                        // throws.
-                        familyName = familyName.Substring(0, remove - 1);
+                        // If "(" is the first character, the length is held at zero and the
+                        // name becomes empty.
+                        familyName = familyName.Substring(0, Math.Max(0, remove - 1));
                     }
                 }
 
@@ -458,7 +458,7 @@ namespace Assemble.Publisher.Navisworks.Extractors
                     var remove = typeName.LastIndexOf('[');
                     if (remove != -1)
                     {
-                        typeName = typeName.Substring(0, remove - 1);
+                        typeName = typeName.Substring(0, Math.Max(0, remove - 1));
                     }
                 }
 

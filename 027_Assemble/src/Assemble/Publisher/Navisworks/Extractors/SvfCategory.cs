@@ -420,7 +420,7 @@ namespace Assemble.Publisher.Navisworks.Extractors
                     int firstIndex = typeName.LastIndexOf('(');
                     if (firstIndex != -1)
                     {
-                        typeName = typeName.Substring(0, firstIndex - 1);
+                        typeName = typeName.Substring(0, Math.Max(0, firstIndex - 1));
                     }
                 }
                 categoryName = instance.DisplayName;
@@ -430,7 +430,7 @@ namespace Assemble.Publisher.Navisworks.Extractors
                     int lastIndex = categoryName.LastIndexOf('[');
                     if (lastIndex != -1)
                     {
-                        categoryName = categoryName.Substring(0, lastIndex - 1);
+                        categoryName = categoryName.Substring(0, Math.Max(0, lastIndex - 1));
                     }
                 }
                 IObject dwgType = null;

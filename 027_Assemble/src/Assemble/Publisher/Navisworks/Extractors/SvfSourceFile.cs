@@ -430,13 +430,13 @@ namespace Assemble.Publisher.Navisworks.Extractors
 				if (!string.IsNullOrEmpty(value))
 				{
 					// Trailing parenthesised text and the char before it are cut: "Doors (3)"
-					// becomes "Doors". If '(' is at index 0, index - 1 is negative and Substring
-					// throws.
+					// becomes "Doors". If '(' is at index 0, the length is held at zero and the
+					// name becomes empty.
 					if(value.Contains("(") && value.EndsWith(")"))
 					{
 						var index = value.LastIndexOf('(');
 						if (index != -1)
-							value = value.Substring(0, index - 1);
+							value = value.Substring(0, Math.Max(0, index - 1));
 					}
 					return value;
 				}
