@@ -69,9 +69,8 @@ namespace Assemble.Publisher.Navisworks.Extractors
             {
                 if (raw == "ACPPPIPE") return "Pipe";
                 if (raw == "ACPPPIPEINLINEASSET") return "Inline Asset";
-                // Unlike the structure branch, this one uses the item's DisplayName rather than
-                // its class name.
-                var result = modelItem.DisplayName.Replace("ACPPPIPE", "").ToLower();
+                // Like the structure branch, this one uses the item's class name.
+                var result = raw.Replace("ACPPPIPE", "").ToLower();
                 if (result.Length > 1)
                     result = char.ToUpper(result[0]) + result.Substring(1);
                 return result;

@@ -160,9 +160,8 @@ namespace Assemble.Publisher.Navisworks.Extractors
                     return "Inline Asset";
                 }
 
-                // This uses DisplayName, not the class name, so the prefix is only removed if the
-                // display name contains it.
-                string type = modelItem.DisplayName.Replace("ACPPPIPE", "").ToLower();
+                // Like the structure branch, this one uses the item's class name.
+                string type = categoryName.Replace("ACPPPIPE", "").ToLower();
                 if (type.Length > 1)
                 {
                     type = char.ToUpper(type[0]) + type.Substring(1);
