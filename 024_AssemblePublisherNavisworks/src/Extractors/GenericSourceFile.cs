@@ -33,7 +33,7 @@ namespace Assemble.Publisher.Navisworks.Extractors
                 var propertyCategory = rootNode.PropertyCategories.FindCategoryByDisplayName("File");
                 // A missing "File" category or property yields null through the conditional chain,
                 // and "== true" turns that into false rather than an exception.
-                if (propertyCategory?.Properties.FindPropertyByDisplayName("Original System").Value
+                if (propertyCategory?.Properties.FindPropertyByDisplayName("Original System")?.Value
                         .ToDisplayString().Contains("Rhinoceros") == true)
                 {
                     isRhino = true;
