@@ -39,6 +39,7 @@ namespace Assemble.Publisher.Navisworks.Extractors
         };
 
         private IEnumerable<IParameter> _instanceParameters;
+        private ModelItem _instanceParametersProduct;
         private bool _is12D;
 
         public IfcCategory(string name, IEnumerable<ModelItem> categoryModelItems, IfcNames nameMapper,
@@ -228,15 +229,16 @@ namespace Assemble.Publisher.Navisworks.Extractors
                     transform.Append(ModelTransform);
                 }
 
-                // A repeated product reuses the parameters cached from the previous call. This is
-                // correct only when that call was for the same product.
+                // A repeated product reuses the parameters cached from the previous call when that
+                // call was for the same product.
                 var instanceParameters = _instanceParameters;
-                if (requireProps)
+                if (requireProps || !Equals(_instanceParametersProduct, ifcProduct))
                 {
                     instanceParameters = GetInstanceProperties(ifcProduct, assembleType, uniqueId, instantName);
                 }
 
                 _instanceParameters = instanceParameters;
+                _instanceParametersProduct = ifcProduct;
 
                 var trans = transform;
                 // Scale is applied to a copy; the Matrix3D struct keeps transform itself
