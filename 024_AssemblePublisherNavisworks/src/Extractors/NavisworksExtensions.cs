@@ -23,6 +23,11 @@ public static class NavisworksExtensions
                 yield return child;
                 foreach (var childChild in child.Children)
                 {
+                    if (childChild.ClassDisplayName == "File")
+                    {
+                        yield return childChild;
+                    }
+
                     foreach (var found in GetDocumentFiles(childChild))
                     {
                         yield return found;

@@ -8,8 +8,8 @@ namespace Elviren.Publisher.Navisworks.Extractors
     public static class NavisworksExtensions
     {
         /// <summary>
-        /// Only file nodes and files nested under a file's children are returned; branches below
-        /// non-file children are not searched.
+        /// Only file nodes, their file children and files nested under a file's children are
+        /// returned; branches below non-file children are not searched.
         /// </summary>
         public static IEnumerable<ModelItem> GetDocumentFiles(this ModelItem modelItem)
         {
@@ -21,6 +21,11 @@ namespace Elviren.Publisher.Navisworks.Extractors
 
                     foreach (var grandChild in child.Children)
                     {
+                        if (grandChild.ClassDisplayName == "File")
+                        {
+                            yield return grandChild;
+                        }
+
                         foreach (var file in GetDocumentFiles(grandChild))
                         {
                             yield return file;
