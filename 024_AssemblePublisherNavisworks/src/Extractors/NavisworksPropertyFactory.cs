@@ -220,8 +220,8 @@ namespace Assemble.Publisher.Navisworks.Extractors
         }
 
         /// <summary>
-        /// propertyScale applies only to plain doubles and lengths; areas and volumes stay unscaled
-        /// even though their unit label follows Units.
+        /// propertyScale applies to plain doubles and lengths; areas and volumes are scaled by its
+        /// square and cube, and their unit label follows Units.
         /// </summary>
         public EditableParameter GetProperty(DataProperty dataProperty, double propertyScale = 1)
         {
@@ -285,10 +285,10 @@ namespace Assemble.Publisher.Navisworks.Extractors
                     parameter = new EditableParameter(name, value.ToDoubleAngle(), ParameterType.Number, "Radians");
                     break;
                 case VariantDataType.DoubleArea:
-                    parameter = new EditableParameter(name, value.ToDoubleArea(), ParameterType.Number, GetAreaUnit());
+                    parameter = new EditableParameter(name, value.ToDoubleArea() * propertyScale * propertyScale, ParameterType.Number, GetAreaUnit());
                     break;
                 case VariantDataType.DoubleVolume:
-                    parameter = new EditableParameter(name, value.ToDoubleVolume(), ParameterType.Number, GetVolumeUnit());
+                    parameter = new EditableParameter(name, value.ToDoubleVolume() * propertyScale * propertyScale * propertyScale, ParameterType.Number, GetVolumeUnit());
                     break;
                 default:
                     parameter = new EditableParameter(name, value.ToString(), ParameterType.Text);
