@@ -74,8 +74,8 @@ internal class PDMSSourceFile2 : BaseSourceFile, Assemble.Publisher.Common.ViewM
         foreach (var c in category.Children.Where(c => !c.IsHidden))
         {
             if (SkipDetailItems && SkipByIgnoreString(c.DisplayName)) continue;
-            // Here the item's own class is checked against the skip list; the recursive search
-            // below checks the parent's class instead.
+            // Here the item's own class is checked against the skip list, as in the recursive
+            // search below.
             if (c.HasGeometry && NavisworksGeometryExtensions.HasTriangles(c.Geometry) && !GeometryItemsToSkip.Contains(c.ClassDisplayName))
             {
                 categoryModelItems.Add(c);
@@ -96,9 +96,8 @@ internal class PDMSSourceFile2 : BaseSourceFile, Assemble.Publisher.Common.ViewM
         foreach (var c in node.Children.Where(c => !c.IsHidden))
         {
             if (SkipDetailItems && SkipByIgnoreString(c.DisplayName)) continue;
-            // The skip check uses the node's class, not the child's, so a skipped child class is
-            // still added when its parent class is not listed.
-            if (c.HasGeometry && NavisworksGeometryExtensions.HasTriangles(c.Geometry) && !GeometryItemsToSkip.Contains(node.ClassDisplayName))
+            // The skip check uses the child's own class.
+            if (c.HasGeometry && NavisworksGeometryExtensions.HasTriangles(c.Geometry) && !GeometryItemsToSkip.Contains(c.ClassDisplayName))
             {
                 categoryModelItems.Add(c);
             }
