@@ -259,7 +259,7 @@ internal class PdsCategory : NavisworksCategory
             {
                 if (property.Value is string length
                     && length.EndsWith(" \"")
-                    && double.TryParse(length.Substring(0, length.Length - 2), out var lengthDouble))
+                    && double.TryParse(length.Substring(0, length.Length - 2), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var lengthDouble))
                 {
                     yield return new EditableParameter(
                         "Length",
