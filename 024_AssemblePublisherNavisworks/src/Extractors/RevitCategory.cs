@@ -52,8 +52,8 @@ namespace Assemble.Publisher.Navisworks.Extractors
         public override int GetObjectCount(bool excludeHidden)
         {
             // The instance list is built once per category name and kept on the shared source
-            // file, so later calls return the stored count without walking the tree again.
-            if (!_sourceFile.categoryModelItems.ContainsKey(Name))
+            // file, so later calls return a non-zero stored count without walking the tree again.
+            if (!_sourceFile.categoryModelItems.ContainsKey(Name) || _sourceFile.numInstances[Name] == 0)
             {
                 _sourceFile.categoryModelItems[Name] = new List<Autodesk.Navisworks.Api.ModelItem>(GetInstances(true));
                 _sourceFile.numInstances[Name] = _sourceFile.categoryModelItems[Name].Count;

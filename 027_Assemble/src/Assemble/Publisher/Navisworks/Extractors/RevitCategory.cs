@@ -51,8 +51,9 @@ namespace Assemble.Publisher.Navisworks.Extractors
         public override int GetObjectCount(bool excludeHidden)
         {
             // The instance list is cached per category name on the source file. Counting and
-            // enumeration share one tree walk, and whichever runs first fills the cache.
-            if (!_sourceFile.categoryModelItems.ContainsKey(Name))
+            // enumeration share one tree walk, and whichever runs first fills the cache; a zero
+            // count is worked out again.
+            if (!_sourceFile.categoryModelItems.ContainsKey(Name) || _sourceFile.numInstances[Name] == 0)
             {
                 _sourceFile.categoryModelItems[Name] = new List<ModelItem>(GetInstances());
                 _sourceFile.numInstances[Name] = _sourceFile.categoryModelItems[Name].Count;
