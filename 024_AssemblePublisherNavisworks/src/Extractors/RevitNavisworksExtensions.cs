@@ -291,11 +291,11 @@ namespace Assemble.Publisher.Navisworks.Extractors
                         if (modelItem.ClassName.Equals("lcoaexcomposite", StringComparison.InvariantCultureIgnoreCase))
                         {
                             loc = modelItem.GetPropertyValueInt("Element", "LcRevitPropertyElementId");
-                            val = loc?.ToString();
-                            if (val == null)
+                            val = loc?.ToString() ?? val;
+                            if (loc == null)
                             {
                                 loc = modelItem.Parent.GetPropertyValueInt("Element", "LcRevitPropertyElementId");
-                                val = loc?.ToString();
+                                val = loc?.ToString() ?? val;
                             }
                         }
                     }
@@ -340,11 +340,11 @@ namespace Assemble.Publisher.Navisworks.Extractors
                         if (modelItem.ClassName.Equals("lcoaexcomposite", StringComparison.InvariantCultureIgnoreCase))
                         {
                             loc = modelItem.GetPropertyValueInt("Element", "LcRevitPropertyElementId");
-                            val = loc?.ToString();
-                            if (val == null)
+                            val = loc?.ToString() ?? val;
+                            if (loc == null)
                             {
                                 loc = modelItem.Parent.GetPropertyValueInt("Element", "LcRevitPropertyElementId");
-                                val = loc?.ToString();
+                                val = loc?.ToString() ?? val;
                             }
                         }
                     }

@@ -234,11 +234,11 @@ namespace Assemble.Publisher.Navisworks.Extractors
                         else if(modelItem.ClassName.Equals("lcoaexcomposite", StringComparison.InvariantCultureIgnoreCase))
                         {
                             id = modelItem.GetPropertyValueInt("Element", "LcRevitPropertyElementId");
-                            instanceId = id?.ToString();
-                            if (instanceId == null)
+                            instanceId = id?.ToString() ?? instanceId;
+                            if (id == null)
                             {
                                 id = modelItem.Parent.GetPropertyValueInt("Element", "LcRevitPropertyElementId");
-                                instanceId = id?.ToString();
+                                instanceId = id?.ToString() ?? instanceId;
                             }
                         }
                     }
@@ -282,11 +282,11 @@ namespace Assemble.Publisher.Navisworks.Extractors
                     else if (modelItem.ClassName.Equals("lcoaexcomposite", StringComparison.InvariantCultureIgnoreCase))
                     {
                         id = modelItem.GetPropertyValueInt("Element", "LcRevitPropertyElementId");
-                        instanceId = id?.ToString();
-                        if (instanceId == null)
+                        instanceId = id?.ToString() ?? instanceId;
+                        if (id == null)
                         {
                             id = modelItem.Parent.GetPropertyValueInt("Element", "LcRevitPropertyElementId");
-                            instanceId = id?.ToString();
+                            instanceId = id?.ToString() ?? instanceId;
                         }
                     }
                 }
