@@ -76,7 +76,7 @@ namespace Assemble.Publisher.Navisworks.Extractors
             foreach (string key in value)
             {
                 // Any key containing ".dwg" in any case is dropped, such as "Plan.DWG Layer".
-                if (key.ToLowerInvariant().Contains(".dwg")) continue;
+                if (key == null || key.ToLowerInvariant().Contains(".dwg")) continue;
                 // Both spellings are matched exactly because the comparison here is
                 // case-sensitive.
                 if (key == "Center line") continue;
@@ -210,10 +210,10 @@ namespace Assemble.Publisher.Navisworks.Extractors
                     else
                     {
                         // A composite without its own category falls back to its parent; this path
-                        // does not guard against adding that parent twice.
+                        // adds that parent only once.
                         var partitionItem = instanceItem.Parent;
                         categoryName = GetCategoryName(partitionItem);
-                        if (categoryName != null)
+                        if (categoryName != null && !items.Contains(partitionItem))
                         {
                             items.Add(partitionItem);
                         }
@@ -286,7 +286,7 @@ namespace Assemble.Publisher.Navisworks.Extractors
                     {
                         var partitionItem = instanceItem.Parent;
                         categoryName = GetCategoryName(partitionItem);
-                        if (categoryName != null)
+                        if (categoryName != null && !items.Contains(partitionItem))
                         {
                             items.Add(partitionItem);
                         }
@@ -374,7 +374,7 @@ namespace Assemble.Publisher.Navisworks.Extractors
                 {
                     var categoryName = GetCategoryName(layer);
                     // Filter out Mechanical Fasteners as they are not always present in the model.
-                    if (!SkipDetailItems || !categoryName.Equals("IFCMECHANICALFASTENER"))
+                    if (!SkipDetailItems || !"IFCMECHANICALFASTENER".Equals(categoryName))
                     {
                         modelItems.Add(layer);
                     }
@@ -410,9 +410,8 @@ namespace Assemble.Publisher.Navisworks.Extractors
                 }
                 else if (layer.ClassName.Equals("lcopdwglayer", System.StringComparison.OrdinalIgnoreCase))
                 {
-                    // Replaces everything gathered so far instead of appending, so a DWG layer
-                    // discards earlier layers' items.
-                    modelItems = GetCategoryItems(layer);
+                    // Appends the DWG layer's items to those gathered from earlier layers.
+                    modelItems.AddRange(GetCategoryItems(layer));
                 }
             }
 

@@ -216,11 +216,11 @@ namespace Elviren.Publisher.Navisworks.Extractors
                     }
                     else
                     {
-                        // A composite without a category is represented by its parent; the parent
-                        // may already be in the list and is added again.
+                        // A composite without a category is represented by its parent, added
+                        // only once.
                         var parent = child.Parent;
                         categoryExists = GetCategoryName(parent);
-                        if (categoryExists != null)
+                        if (categoryExists != null && !instanceCategories.Contains(parent))
                         {
                             instanceCategories.Add(parent);
                         }
@@ -297,7 +297,7 @@ namespace Elviren.Publisher.Navisworks.Extractors
                     else
                     {
                         var parent = child.Parent;
-                        if (GetCategoryName(parent) != null)
+                        if (GetCategoryName(parent) != null && !instanceCategories.Contains(parent))
                         {
                             instanceCategories.Add(parent);
                         }
