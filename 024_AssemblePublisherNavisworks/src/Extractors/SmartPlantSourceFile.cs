@@ -126,8 +126,11 @@ namespace Assemble.Publisher.Navisworks.Extractors
                     if (!string.IsNullOrWhiteSpace(categoryName))
                     {
                         // Preferring the parent groups a part's geometry under the owning object;
-                        // siblings may add the same parent again.
-                        modelItems.Add(parentModelItem);
+                        // the parent is added only once however many siblings lead to it.
+                        if (!modelItems.Contains(parentModelItem))
+                        {
+                            modelItems.Add(parentModelItem);
+                        }
                         continue;
                     }
 
