@@ -192,7 +192,10 @@ namespace Assemble.Publisher.Navisworks.Extractors
                     {
                         // The element id is the absolute hash of the scene user name, so two
                         // different names can map to the same id.
-                        var elementId = Math.Abs(modelItem.GetPropertyValueString("LcSvf_Element ID", "LcRevitId:LcOaSceneBaseUserName").GetHashCode());
+                        var userName = modelItem.GetPropertyValueString("LcSvf_Element ID", "LcRevitId:LcOaSceneBaseUserName");
+                        if (userName == null)
+                            return null;
+                        var elementId = Math.Abs(userName.GetHashCode());
                         return elementId.ToString();
                     }
                     else if (sourceFile.isRevitIFCv2)
@@ -201,7 +204,10 @@ namespace Assemble.Publisher.Navisworks.Extractors
                     }
                     else if (sourceFile.isRevitIFCv3)
                     {
-                        var elementId = Math.Abs(modelItem.GetPropertyValueString("LcSvf_Element ID", "LcRevitId:LcOaSceneBaseUserName").GetHashCode());
+                        var userName = modelItem.GetPropertyValueString("LcSvf_Element ID", "LcRevitId:LcOaSceneBaseUserName");
+                        if (userName == null)
+                            return null;
+                        var elementId = Math.Abs(userName.GetHashCode());
                         return elementId.ToString();
                     }
                     else if (sourceFile.isDwg)
