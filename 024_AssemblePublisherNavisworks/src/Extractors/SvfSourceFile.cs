@@ -423,7 +423,7 @@ namespace Assemble.Publisher.Navisworks.Extractors
                 }
                 else if (categoryName.DisplayName.Equals("Geometry"))
                 {
-                    if (modelItem.HasGeometry3D())
+                    if (child.HasGeometry3D())
                     {
                         modelItems.Add(child);
                     }
@@ -568,7 +568,7 @@ namespace Assemble.Publisher.Navisworks.Extractors
                 {
                     categoryName = modelItem.Parent.DisplayName;
                 }
-                else
+                if (String.IsNullOrWhiteSpace(categoryName))
                 {
                     categoryName = modelItem.DisplayName;
                 }

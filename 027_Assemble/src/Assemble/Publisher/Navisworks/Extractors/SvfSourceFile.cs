@@ -322,9 +322,8 @@ namespace Assemble.Publisher.Navisworks.Extractors
 				}
 				else if (nodeType.DisplayName.Equals("Geometry"))
 				{
-					// This checks the parent, not the child, so every Geometry child of a 3D
-					// parent is kept.
-					if (modelItem.HasGeometry3D())
+					// Only a Geometry child with 3D geometry of its own is kept.
+					if (childModelItem.HasGeometry3D())
 					{
 						modelItems.Add(childModelItem);
 					}
@@ -425,7 +424,7 @@ namespace Assemble.Publisher.Navisworks.Extractors
 
 				if (modelItem.Parent != null)
 					value = modelItem.Parent.DisplayName;
-				else
+				if (string.IsNullOrEmpty(value))
 					value = modelItem.DisplayName;
 				if (!string.IsNullOrEmpty(value))
 				{
