@@ -196,10 +196,10 @@ public class NavisworksToJson
                 return value.ToDoubleVolume();
 
             case VariantDataType.Point3D:
-                return value.ToPoint3D();
+                return new JObject(new JProperty("X", value.ToPoint3D().X), new JProperty("Y", value.ToPoint3D().Y), new JProperty("Z", value.ToPoint3D().Z));
 
             case VariantDataType.Point2D:
-                return value.ToPoint2D();
+                return new JObject(new JProperty("X", value.ToPoint2D().X), new JProperty("Y", value.ToPoint2D().Y));
 
             default:
                 throw new ArgumentException(string.Format("Unknown variant data type: {0}", value.DataType));
