@@ -70,6 +70,7 @@ namespace Assemble.Api.Publish
 
             obj.GeometryId = geomId;
             obj.Transform = transform;
+            this.Objects.Add(obj);
 
 
             return success;
