@@ -11,9 +11,15 @@ namespace Assemble.Publisher.Common
 		/// </summary>
 		public static void Apply<TItem, TKey>(this ICollection<TItem> source, ICollection<TItem> update, Func<TItem, TKey> keySelector)
 		{
-			update.Where(u => !source.Any(s => Equals(keySelector(s), keySelector(u)))).ToList();
+			var toAdd = update.Where(u => !source.Any(s => Equals(keySelector(s), keySelector(u)))).ToList();
 
-			source.Where(s => !update.Any(u => Equals(keySelector(s), keySelector(u)))).ToList();
+			var toRemove = source.Where(s => !update.Any(u => Equals(keySelector(s), keySelector(u)))).ToList();
+
+			foreach (var item in toRemove)
+				source.Remove(item);
+
+			foreach (var item in toAdd)
+				source.Add(item);
 		}
 
 	}
