@@ -148,7 +148,7 @@ namespace Assemble.Publisher.Common
                 throw new ArgumentNullException(name, string.Format("{0} is not an instance of {1} because it is null.", name, type.ToString()));
             }
 
-            if (!type.IsInstanceOfType(value))
+            if ((null != value) && !type.IsInstanceOfType(value))
             {
                 throw new ArgumentException(string.Format("{0} is not an instance of {1}.", name, type.ToString()));
             }
