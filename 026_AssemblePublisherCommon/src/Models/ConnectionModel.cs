@@ -111,10 +111,10 @@ namespace Assemble.Publisher.Common.Models
 
         public bool RemoveConnection(Guid id)
         {
-            ConnectionInfo connection = _connections.SingleOrDefault(c => c.Guid == id);
+            ConnectionInfo connection = _connections.FirstOrDefault(c => c.Guid == id);
             if (connection != null)
             {
-                _connections.Remove(connection);
+                _connections.RemoveAll(c => c.Guid == id);
                 SaveConnections(_connections);
                 return true;
             }
