@@ -582,12 +582,14 @@ namespace Assemble.Publisher.Common
             if(item.Key == null) throw new ArgumentNullException("item");
 
             ICollection<TValue> valueCollection;
-			// Here the key stays even when its last value is removed, so a key with an empty
-			// collection can remain; Remove(key, value) below removes the key instead.
+			// As in Remove(key, value) below, a key whose last value is removed is dropped, so
+			// no key is left with an empty collection.
 			if (dictionary.TryGetValue(item.Key, out valueCollection) &&
 				valueCollection.Remove(item.Value))
 			{
 				count--;
+				if (valueCollection.Count == 0)
+					dictionary.Remove(item.Key);
 				return true;
 			}
 			return false;
