@@ -159,6 +159,7 @@ namespace Assemble.Publisher.Common
                                     }
 
                                     errorMessage.AppendFormat("\n\nService Version: {0}\nAdd-in Version: {1}", serviceVersion, assemblyVersion);
+                                    PublisherConfiguration = null;
                                     throw new NotSupportedException(errorMessage.ToString());
                                 }
                             }
