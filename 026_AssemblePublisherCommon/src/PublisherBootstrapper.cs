@@ -277,14 +277,14 @@ namespace Assemble.Publisher.Common
                 return Task.FromResult((bool?)false);
             }
             
-            return _executor.Enqueue<bool?>(() =>
+            return _executor.Enqueue<Task<bool?>>(async () =>
             {
                 try
                 {
                     var view = IoC.Get<PublishWizardViewModel>();
-                    // ShowDialogAsync is not awaited here, so the result below is read straight
-                    // after the call returns.
-                    IoC.Get<IWindowManager>().ShowDialogAsync(view);
+                    // ShowDialogAsync is awaited here, so the result below is read after the
+                    // dialog has closed.
+                    await IoC.Get<IWindowManager>().ShowDialogAsync(view);
                     // Success means not cancelled, progress at 1 (complete) and a progress state
                     // other than Error.
                     var result = !view.Cancellation.IsCancellationRequested
@@ -312,7 +312,7 @@ namespace Assemble.Publisher.Common
                     _lifetimeScope = null;
                     _dialogLock.Release();
                 }
-            });
+            }).Unwrap();
         }
 
         public async Task<bool?> LaunchUpdateWizardAsync(Models.Update.UpdateModel model)
