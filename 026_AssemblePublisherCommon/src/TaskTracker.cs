@@ -33,7 +33,7 @@ namespace Assemble.Publisher.Common
                     {
                         taskStarted.Reset();
 
-                        task.Value = new Task(() =>
+                        Task runningTask = task.Value = new Task(() =>
                         {
                             try
                             {
@@ -52,7 +52,7 @@ namespace Assemble.Publisher.Common
                             }
                         });
 
-                        task.Value.Start();
+                        runningTask.Start();
 
                         if (async)
                         {
@@ -62,7 +62,7 @@ namespace Assemble.Publisher.Common
                         }
                         else
                         {
-                            task.Value.Wait();
+                            runningTask.Wait();
                         }
                         return;
                     }
