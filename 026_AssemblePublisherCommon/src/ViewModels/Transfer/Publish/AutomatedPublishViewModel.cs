@@ -43,9 +43,9 @@ namespace Assemble.Publisher.Common.ViewModels.Transfer.Publish
 
         public override async Task TryCloseAsync(bool? dialogResult = null)
         {
-            // Taskbar state None means nothing is running, so closing needs no confirmation. While
+            // Any taskbar state other than Normal means nothing is running, so closing needs no confirmation. While
             // publishing, the user must confirm the cancel first.
-            bool result = Progress.State == TaskbarItemProgressState.None;
+            bool result = Progress.State != TaskbarItemProgressState.Normal;
             if (!result)
             {
                 var prompt = MessageBox.Show("Are you sure you want to cancel your batch publishing operation?",
@@ -86,8 +86,8 @@ namespace Assemble.Publisher.Common.ViewModels.Transfer.Publish
                 catch (Exception)
                 {
                     Progress.State = TaskbarItemProgressState.Error;
-                    // False keeps the window open after an error so the log can be checked.
-                    await TryCloseAsync(false); // Keep open - report log file
+                    // The window stays open after an error so the log can be checked.
+                    CloseLabel = "Close"; // Keep open - report log file
                     throw;
                 }
             });
