@@ -100,5 +100,35 @@ namespace Assemble.Desktop.Tests.PublisherCommon
             // The model chosen for the file is remembered for the next publish.
             Assert.Equal(42, publish.GetAssembleModelId(document.Object));
         }
+
+        [Fact]
+        public void ModelPublish_AFileThatFailsDoesNotFailTheFileAfterIt()
+        {
+            var tower = CreateDocument();
+            var annex = CreateDocument();
+            annex.SetupGet(d => d.Name).Returns("Annex");
+            annex.SetupGet(d => d.FileName).Returns("Annex.rvt");
+            annex.SetupGet(d => d.FilePath).Returns(@"C:\models\Annex.rvt");
+            var service = new Mock<IPublishRestfulService>();
+            service.Setup(s => s.GetCategoryChunkSize()).ReturnsAsync(256L);
+            service.SetupSequence(s => s.UploadModel(It.IsAny<ModelVersion>()))
+                .Throws(new InvalidOperationException("upload refused")).Returns(Guid.NewGuid());
+            service.Setup(s => s.UploadCategoryAsync(It.IsAny<CategoryDto>(), It.IsAny<int>(), It.IsAny<int>())).ReturnsAsync(true);
+            service.Setup(s => s.CompleteModelProcessingAsync(It.IsAny<ModelVersion>())).ReturnsAsync(true);
+
+            var publish = new PublishModel("Test Publisher", new[] { tower.Object, annex.Object }, new TestClient(service), false) { RevisionName = "v1" };
+            publish.Connection.SelectedConnection = new ConnectionInfo { Guid = Guid.NewGuid(), Server = "https://acme.example.com", Email = "ann@acme.example" };
+            publish.Connection.PublisherConfiguration = new PublisherConfiguration();
+            publish.SelectedAssembleProject = new Project { ProjectId = 7 };
+            var model = new Model { Id = 42, ProjectId = 7, ModelName = "Tower" };
+            foreach (var association in publish.ModelAssociations) association.AssembleModel = model;
+            var viewModel = new ModelPublishViewModel(publish.ModelAssociations.GroupBy(a => a.AssembleModel).Single(), new EventAggregator());
+
+            viewModel.Initialize(publish, CancellationToken.None);
+            viewModel.Process(publish, new PerformanceTimer("publish"), new CancellationTokenSource());
+
+            // Files go by name: the upload of Annex, the first, fails; Tower after it is still published.
+            Assert.Equal(2, viewModel.PublishedObjectsCount);
+        }
     }
 }

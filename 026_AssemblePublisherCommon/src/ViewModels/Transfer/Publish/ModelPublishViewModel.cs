@@ -131,8 +131,8 @@ namespace Assemble.Publisher.Common.ViewModels.Transfer.Publish
                     IsMerged = IsMerged,
                     Datasource = Model.Key.Datasource
                 };
-                // Shared by every file's handlers; once set it is never cleared, so an error from
-                // one file is rethrown again after each later file.
+                // Shared by every file's handlers; cleared at the start of each file, so an error
+                // is only rethrown for the file that raised it.
                 Exception error = null;
                 IModelProcessor modelProcessor = null;
 
@@ -168,6 +168,7 @@ namespace Assemble.Publisher.Common.ViewModels.Transfer.Publish
                                 // the last file that was actually processed; empty files skip it
                                 // and leave it null if every file was empty.
                                 modelProcessor = null;
+                                error = null;
                                 CurrentFile = f;
                                 CurrentFile.IsProcessing = true;
                                 // Position is 1-based, for example the second of three files shows
@@ -180,6 +181,7 @@ namespace Assemble.Publisher.Common.ViewModels.Transfer.Publish
                                     CurrentFile.ResultImage = "/Assemble.Publisher.Common;component/Resources/x.png";
                                     CurrentFile.IsProcessing = false;
                                     CurrentFile.CurrentStatus = "(empty)";
+                                    CurrentFile.Document.EndTransaction(true);
                                     continue;
                                 }
                                 try
