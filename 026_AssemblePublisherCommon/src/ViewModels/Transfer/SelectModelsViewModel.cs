@@ -241,6 +241,11 @@ public class SelectModelsViewModel : TransferStepViewModel<IModelsModel>, IHandl
                 }
                 else
                 {
+                    if (!CanCreateModel)
+                    {
+                        Logger.Warn($"AutoPublish: Existing model '{AutoPublish.Config.ModelName}' not found and models cannot be created");
+                        continue;
+                    }
                     Logger.Info($"AutoPublish: Existing model not found, create new model '{AutoPublish.Config.ModelName}'");
                     // The first entry is the create-new prompt when creation is allowed; selecting
                     // it opens the create-model overlay.
