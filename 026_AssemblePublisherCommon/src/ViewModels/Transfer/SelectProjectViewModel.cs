@@ -130,7 +130,7 @@ public class SelectProjectViewModel : TransferStepViewModel<IProjectsModel>, IHa
 
         if (AutoPublish.Config != null && AutoPublish.Config.ProjectName != null)
         {
-            var project = Projects.FirstOrDefault(prj => prj.Name == AutoPublish.Config.ProjectName);
+            var project = Projects?.FirstOrDefault(prj => prj.Name == AutoPublish.Config.ProjectName);
 
             if (project != null)
             {
