@@ -56,32 +56,18 @@ namespace Assemble.Publisher.Common.ViewModels.Transfer
             return Email.Length > 0 && Password.Length > 0;
         }
 
-        private void SignIn()
+        private async void SignIn()
         {
             var task = _client.AuthorizeAsync(Email, Password);
-            // Wait blocks the calling thread until authorization finishes; a faulted task throws
-            // AggregateException here.
-            task.Wait();
+            // Awaiting frees the calling thread until authorization finishes; a faulted task throws
+            // its exception here.
+            await task;
 
             // A null result means success. Any non-null string is the failure message and is shown
             // to the user as-is.
             if (task.Result is null)
             {
-                string val = string.Empty;
-                // The pointer starts at zero so the finally block always has a value to pass.
-                System.IntPtr wstr = System.IntPtr.Zero;
-                try
-                {
-                    wstr = System.Runtime.InteropServices.Marshal.SecureStringToGlobalAllocUnicode(Password);
-                    val = System.Runtime.InteropServices.Marshal.PtrToStringUni(wstr);
-                }
-                finally
-                {
-                    // This zeroes and frees the unmanaged copy even if the conversion throws.
-                    System.Runtime.InteropServices.Marshal.ZeroFreeGlobalAllocUnicode(wstr);
-                }
-
-                MessageBox.Show($"Succesfully signed in with '{Email}' and '{val}'", "Sign-in Successful", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+                MessageBox.Show($"Succesfully signed in with '{Email}'", "Sign-in Successful", MessageBoxButton.OK, MessageBoxImage.Asterisk);
                 TryClose(true);
             }
             else
