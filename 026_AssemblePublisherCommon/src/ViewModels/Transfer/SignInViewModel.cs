@@ -37,7 +37,7 @@ namespace Assemble.Publisher.Common.ViewModels.Transfer
             // Skips the page entirely when saved cookies already give a working connection.
             if (this.CanContinue)
             {
-                this.Continue();
+                this.Wizard.Continue();
             }
         }
 
@@ -114,7 +114,8 @@ namespace Assemble.Publisher.Common.ViewModels.Transfer
         /// effects. It runs on every evaluation, including each UpdateWizard refresh.
         /// </summary>
         public override bool CanContinue =>
-            this.AuthCookies.Count > 0 && this.Model.Connect() == ConnectResult.Success;
+            (this.AuthCookies.Count > 0 || !string.IsNullOrEmpty(this.BearerToken)) &&
+            this.Model.Connect() == ConnectResult.Success;
 
         public override bool Continue()
         {
