@@ -60,5 +60,27 @@ namespace Assemble.Desktop.Tests.PublisherCommon
             processor.Verify(p => p.Process(It.Is<ModelVersion>(v => v.Id == 101 && v.ModelId == 42 && v.Source == "Publisher"),
                 It.Is<PublisherConfiguration>(c => c.SyncInfo.SyncType == SyncType.View && c.SyncInfo.TakeoffViewId == 9)), Times.Once);
         }
+
+        [Fact]
+        public void ModelUpdate_FailsWhenTheProcessorReportsAnUploadFailure()
+        {
+            var document = PublishTests.CreateDocument();
+            var processor = new Mock<IModelProcessor>();
+            processor.Setup(p => p.Process(It.IsAny<ModelVersion>(), It.IsAny<PublisherConfiguration>()))
+                .Callback(() => processor.Raise(p => p.UploadFailed += null, new InvalidOperationException("upload refused")));
+            var update = new UpdateModel("Test Publisher", document.Object, processor.Object, new TestClient(new Mock<IPublishRestfulService>()));
+            update.Connection.PublisherConfiguration = new PublisherConfiguration();
+            update.ModelAssociations.Single().AssembleModel = new Model
+            {
+                Id = 42, ModelName = "Tower",
+                Versions = new List<ModelVersion> { new ModelVersion { Id = 100, CreatedDate = new DateTime(2024, 1, 1) } }
+            };
+            var viewModel = new ModelUpdateViewModel(update.ModelAssociations.GroupBy(a => a.AssembleModel).Single(), new EventAggregator());
+
+            viewModel.Initialize(update, CancellationToken.None);
+            viewModel.Process(update, new PerformanceTimer("sync"), new CancellationTokenSource());
+
+            Assert.Equal(ProcessStatus.Failure, viewModel.ProcessStatus);
+        }
     }
 }

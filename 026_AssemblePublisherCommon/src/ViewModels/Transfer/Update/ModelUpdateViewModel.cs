@@ -146,13 +146,11 @@ namespace Assemble.Publisher.Common.ViewModels.Transfer.Update
                         // Load document
                         processor.ExtractingCategory += OnCategoryChanged;
                         processor.ExtractingObject += OnObjectChanged;
+                        processor.UploadFailed += (e) => error = e;
                         // Runs once the upload finishes. It stops progress updates and moves this
                         // file's progress to its total.
                         processor.UploadedModel += (sender, args) =>
                         {
-                            // The failure handler is attached only inside the upload callback, so
-                            // a failure raised before the upload completes never reaches error.
-                            processor.UploadFailed += (e) => error = e;
                             processor.ExtractingCategory -= OnCategoryChanged;
                             processor.ExtractingObject -= OnObjectChanged;
 
@@ -195,7 +193,8 @@ namespace Assemble.Publisher.Common.ViewModels.Transfer.Update
                 CurrentStatus = "Sync Failed";
                 // CurrentFile is null if the failure happens before the first file starts, such as
                 // an unexpected model type.
-                CurrentFile.ResultImage = "/Assemble.Publisher.Common;component/Resources/x.png";
+                if (CurrentFile != null)
+                    CurrentFile.ResultImage = "/Assemble.Publisher.Common;component/Resources/x.png";
                 cancellation.Cancel();
             }
         }
