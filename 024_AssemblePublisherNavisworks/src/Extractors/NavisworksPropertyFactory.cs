@@ -60,8 +60,8 @@ namespace Assemble.Publisher.Navisworks.Extractors
 
         /// <summary>
         /// Collects properties from the override category on the item and on all of its
-        /// descendants. A name that already appeared is added again only when some kept parameter
-        /// has a different group, so same-name entries can still repeat.
+        /// descendants. A name that already appeared is added again only when no kept parameter
+        /// has that name in the same group.
         /// </summary>
         public IEnumerable<IParameter> GetOverrideCatProperties(ModelItem modelItem)
         {
@@ -91,7 +91,7 @@ namespace Assemble.Publisher.Navisworks.Extractors
                 {
                     if (filteredOverrideProperties.Where(c => c.Name.Equals(parameter.Name)).Any())
                     {
-                        if (filteredOverrideProperties.Where(x => !x.SourceParameterGroup.Equals(parameter.SourceParameterGroup)).Any())
+                        if (!filteredOverrideProperties.Where(x => x.Name.Equals(parameter.Name) && x.SourceParameterGroup.Equals(parameter.SourceParameterGroup)).Any())
                         {
                             filteredOverrideProperties.Add(parameter);
                         }

@@ -101,7 +101,7 @@ namespace Assemble.Publisher.Navisworks.Extractors
                 // name are judged by the check below.
                 if (finalParameters.Where(c => c.Name.Equals(parameter.Name)).Any())
                 {
-                    if (finalParameters.Where(x => !x.SourceParameterGroup.Equals(parameter.SourceParameterGroup)).Any())
+                    if (!finalParameters.Where(x => x.Name.Equals(parameter.Name) && x.SourceParameterGroup.Equals(parameter.SourceParameterGroup)).Any())
                     {
                         finalParameters.Add(parameter);
                     }
