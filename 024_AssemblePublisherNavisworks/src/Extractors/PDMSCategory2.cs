@@ -6,6 +6,7 @@ using Assemble.Publisher.Common.ViewModels;
 using Autodesk.Navisworks.Api;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Windows.Media.Media3D;
 
@@ -144,7 +145,7 @@ internal class PDMSCategory2 : NavisworksCategory
             {
                 // Only values ending in space plus double quote are converted, e.g. "12.5 \""
                 // gives Length 12.5 inch; anything else passes through unchanged.
-                if (property.Value is string pipeLengthText && pipeLengthText.EndsWith(" \"") && double.TryParse(pipeLengthText.Substring(0, pipeLengthText.Length - 2), out var pipeLengthNumber))
+                if (property.Value is string pipeLengthText && pipeLengthText.EndsWith(" \"") && double.TryParse(pipeLengthText.Substring(0, pipeLengthText.Length - 2), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var pipeLengthNumber))
                 {
                     yield return new EditableParameter("Length", pipeLengthNumber, Domain.Interfaces.ParameterType.Double, "Inch", "Dimensions");
                 }

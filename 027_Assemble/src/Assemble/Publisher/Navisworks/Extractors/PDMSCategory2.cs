@@ -2,6 +2,7 @@ namespace Assemble.Publisher.Navisworks.Extractors
 {
     using System;
     using System.Collections.Generic;
+    using System.Globalization;
     using System.Linq;
     using Assemble.Domain.Interfaces;
     using Assemble.Publisher.Common.Publishing;
@@ -150,7 +151,7 @@ namespace Assemble.Publisher.Navisworks.Extractors
                     var v = iParameter.Value as string;
                     // A value such as 7639.938 " is replaced by a numeric Length of 7639.938
                     // inches; anything that does not parse passes through unchanged.
-                    if (v != null && v.EndsWith(" \"") && double.TryParse(v.Substring(0, v.Length - 2), out var size))
+                    if (v != null && v.EndsWith(" \"") && double.TryParse(v.Substring(0, v.Length - 2), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var size))
                     {
                         yield return new EditableParameter("Length", size, ParameterType.Number, "Inch", "Dimensions");
                     }
