@@ -632,7 +632,7 @@ namespace Assemble.Publisher.Navisworks.Extractors
                             continue;
                         }
 
-                        isIfcType = element.PropertyCategories.FindCategoryByName("LcSvf_IFC Type") != null;
+                        isIfcType = child.PropertyCategories.FindCategoryByName("LcSvf_IFC Type") != null;
 
                         if (element.IsComposite || element.HasGeometry)
                         {

@@ -577,7 +577,7 @@ namespace Assemble.Publisher.Navisworks.Extractors
                     {
                         continue;
                     }
-                    isType = (grandChild.PropertyCategories.FindCategoryByName("LcSvf_IFC Type") != null);
+                    isType = (child.PropertyCategories.FindCategoryByName("LcSvf_IFC Type") != null);
                     if (grandChild.IsComposite || grandChild.HasGeometry)
                     {
                         if (!isType)
