@@ -196,8 +196,10 @@ namespace Assemble.Publisher.Navisworks.Extractors
 				else if (sourceFile.isRevitIFCv3)
 				{
 					var sRawElementId = modelItem.GetPropertyValueString("LcSvf_Element ID", "LcRevitId:LcOaSceneBaseUserName");
-					// sRawElementId is not checked for null, so a missing property throws here;
+					// A missing property yields no id;
 					// this hash is also not stable across runtimes.
+					if (sRawElementId == null)
+						return null;
 					var rawElementId = Math.Abs(sRawElementId.GetHashCode());
 					return rawElementId.ToString();
 				}
