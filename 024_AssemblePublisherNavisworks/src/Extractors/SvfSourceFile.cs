@@ -139,7 +139,7 @@ namespace Assemble.Publisher.Navisworks.Extractors
         {
         }
 
-        public Dictionary<string, IObject> AssembleTypeNames { get; set; }
+        public Dictionary<string, IObject> AssembleTypeNames { get { return _assembleTypeNames; } set { _assembleTypeNames = value; } }
         public bool SkipDetailItems { get; set; }
         /// <summary>
         /// Lazy iterator. Each enumeration re-walks the model tree and builds new SvfCategory

@@ -43,9 +43,8 @@ namespace Assemble.Publisher.Navisworks.Extractors
 
             // if the external_id looks like a document (ie it starts with "doc_") then process as a Revit model
             var model_external_id = rootNode.GetPropertyValueString("LcSvfProperty", "svf:external_id");
-            // model_external_id is not checked for null, so a root without svf:external_id throws
-            // here.
-            if (model_external_id.StartsWith("doc_"))
+            // A root without svf:external_id is not treated as a Revit model.
+            if (model_external_id != null && model_external_id.StartsWith("doc_"))
             {
                 isRevit = true;
                 // Detection stops at the first match, so each file gets exactly one source flag,
@@ -108,7 +107,7 @@ namespace Assemble.Publisher.Navisworks.Extractors
 		/// Gets or sets the assemble type names.
 		/// </summary>
 		/// <value>The assemble type names.</value>
-		public Dictionary<string, IObject> AssembleTypeNames { get; set; }
+		public Dictionary<string, IObject> AssembleTypeNames { get { return _assembleTypeNames; } set { _assembleTypeNames = value; } }
 
 		/// <summary>
 		/// Gets or sets a value indicating whether [skip detail items].
