@@ -131,8 +131,10 @@ namespace Assemble.Publisher.Navisworks.Extractors
                 }
                 return cbListener.MeshBuilder.Build();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                CountCaptureErrors++;
+                Logger.Error(ex, "Geometry capture failed.");
                 return null;
             }
         }

@@ -85,8 +85,10 @@ namespace Elviren.Publisher.Navisworks.Extractors
 
                 return listener.MeshBuilder.Build();
             }
-            catch (System.Exception)
+            catch (System.Exception ex)
             {
+                this.CountCaptureErrors++;
+                Logger.Error(ex, "Geometry capture failed.");
                 return null;
             }
         }
