@@ -59,7 +59,9 @@ namespace Elviren.Publisher.Navisworks.Extractors
             // first yield.
             foreach (var categoryName in orderedUniqueCategories)
             {
-                // exclude dwg references and center lines
+                // exclude uncategorised items, dwg references and center lines
+                if (categoryName == null)
+                    continue;
                 if (categoryName.ToLowerInvariant().Contains(".dwg"))
                     continue;
                 // The exact-match checks are case sensitive, so only these two spellings of the
@@ -384,10 +386,9 @@ namespace Elviren.Publisher.Navisworks.Extractors
                 }
                 else if (isIFC && RevitNavisworksExtensions.IsIfcRevitItem(child))
                 {
-                    // GetCategoryName can return null here, in which case the Equals call below
-                    // throws when SkipDetailItems is set.
+                    // GetCategoryName can return null here, in which case the item is kept.
                     var category =  GetCategoryName(child);
-                    if (SkipDetailItems && category.Equals("IFCMECHANICALFASTENER"))
+                    if (SkipDetailItems && category != null && category.Equals("IFCMECHANICALFASTENER"))
                         continue;
                     else
                         instances.Add(child);
@@ -420,9 +421,8 @@ namespace Elviren.Publisher.Navisworks.Extractors
                 }
                 else if (child.ClassName.Equals("lcopdwglayer", System.StringComparison.OrdinalIgnoreCase))
                 {
-                    // Assignment replaces everything gathered so far, and a later DWG layer
-                    // replaces the results of an earlier one.
-                    instances = GetCategoryItems(child);
+                    // The DWG layer items are appended to everything gathered so far.
+                    instances.AddRange(GetCategoryItems(child));
                 }
             }
             return instances;
