@@ -116,6 +116,7 @@ namespace Assemble.Publisher.Revit.Services
                 }
                 finally
                 {
+                    cancellationSource.Cancel();
                     _application.DialogBoxShowing -= SuppressDialogs;
                 }
             });

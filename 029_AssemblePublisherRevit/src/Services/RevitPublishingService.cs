@@ -62,17 +62,18 @@ namespace Assemble.Publisher.Revit.Services
                 ProgressChanged?.Invoke(this, 0.0);
 
                 var cancellationSource = CancellationTokenSource.CreateLinkedTokenSource(cancellation);
+                var idleToken = cancellationSource.Token;
 
                 // Background loop that calls PreventIdle every 30 seconds until the linked token
                 // is cancelled. Cancellation ends the Delay with TaskCanceledException, which is
                 // caught so the loop exits through its condition.
                 var ignore = Task.Run(async () =>
                 {
-                    while (!cancellationSource.Token.IsCancellationRequested)
+                    while (!idleToken.IsCancellationRequested)
                     {
                         try
                         {
-                            await Task.Delay(30000, cancellationSource.Token);
+                            await Task.Delay(30000, idleToken);
                             DialogUtilities.PreventIdle();
                         }
                         catch (TaskCanceledException)
@@ -89,6 +90,7 @@ namespace Assemble.Publisher.Revit.Services
                     {
                         foreach (var model in project.Models)
                         {
+                            cancellation.ThrowIfCancellationRequested();
                             Publish(batch, project, model, published, cancellationSource.Token);
 
                             ModelCompleted?.Invoke(this, published.Count);
@@ -104,6 +106,8 @@ namespace Assemble.Publisher.Revit.Services
                 }
                 finally
                 {
+                    cancellationSource.Cancel();
+                    cancellationSource.Dispose();
                     _application.DialogBoxShowing -= SuppressDialogs;
                 }
             });
