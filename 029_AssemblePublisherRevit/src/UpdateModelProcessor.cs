@@ -58,6 +58,10 @@ namespace Assemble.Publisher.Revit
 		{
 			try
 			{
+				_cancelEvent.Reset();
+				if (_cts.IsCancellationRequested)
+					_cts = new CancellationTokenSource();
+
 				_batches = new List<List<UpdateQueryInfoItem>>();
 
 				// Batches are fetched from the server only on the first call or when the model
@@ -115,6 +119,7 @@ namespace Assemble.Publisher.Revit
 				}
 
 				_batchCount = _batches.Count;
+				_batchesProcessed = 0;
 
 				_categoryCount = _updateBatches.GroupBy(x => x.CategoryName).Count();
 
