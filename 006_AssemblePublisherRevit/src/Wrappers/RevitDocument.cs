@@ -563,9 +563,11 @@ namespace Assemble.Publisher.Revit.Wrappers
                 }
             }
 
-            // On a miss TryGetValue sets result to 0, so the initial -1 is not what a miss
-            // returns.
-            CategoryInstanceNameIdCache[categoryIdValue].TryGetValue(instanceName, out result);
+            // On a miss TryGetValue sets result to 0, so a miss is set back to -1 here.
+            if (!CategoryInstanceNameIdCache[categoryIdValue].TryGetValue(instanceName, out result))
+            {
+                result = -1;
+            }
 
             return result;
         }

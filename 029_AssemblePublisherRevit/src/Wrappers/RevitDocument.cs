@@ -728,9 +728,13 @@ namespace Assemble.Publisher.Revit.Wrappers
                 }
             }
 
-            // TryGetValue writes 0 to id when the name is missing, so the -1 set above is not what
-            // a miss returns.
-            this.CategoryInstanceNameIdCache[categoryId].TryGetValue(instanceName, out id);
+            // TryGetValue writes 0 to id when the name is missing, so a miss is set back to -1
+            // here.
+            if (!this.CategoryInstanceNameIdCache[categoryId].TryGetValue(instanceName, out id))
+            {
+                id = -1;
+            }
+
             return id;
         }
 

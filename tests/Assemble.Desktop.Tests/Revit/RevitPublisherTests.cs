@@ -188,6 +188,46 @@ namespace Assemble.Desktop.Tests.Revit
         }
 
         [Fact]
+        public void UpdatedValueIsReadBackAfterTheWrite()
+        {
+            var document = CreateDocument(out var wall);
+            var parameter = new RevitParameter(false, wall.ParametersMap["Comments"], document);
+            Assert.Equal("north", parameter.Value);
+
+            using (var t = new Transaction(document.Document, "Assemble Sync"))
+            {
+                t.Start();
+                parameter.Value = "south";
+                t.Commit();
+            }
+
+            Assert.Equal("south", parameter.Value);
+        }
+
+        [Fact]
+        public void UpdateToAnUnknownPhaseNameFailsAndKeepsTheReference()
+        {
+            var document = CreateDocument(out var wall);
+            var phases = new Category(new ElementId(-2000320), "Phases");
+            wall.Document.Settings.Categories.Add(phases);
+            var existing = wall.Document.Add(new Phase { Name = "Existing", Category = phases });
+            var phaseCreated = wall.AddParameter(new Parameter(new InternalDefinition("Phase Created", new ForgeTypeId("")), StorageType.ElementId, existing.Id));
+            var parameter = new RevitParameter(false, phaseCreated, document)
+            {
+                SetValueReferencedCategory = new ApplicationCategory("Phases", phases.Id.IntegerValue)
+            };
+
+            using (var t = new Transaction(document.Document, "Assemble Sync"))
+            {
+                t.Start();
+                Assert.Throws<UpdateReferencedElementNotFoundException>(() => parameter.Value = "New Construction");
+                t.Commit();
+            }
+
+            Assert.Equal(existing.Id.IntegerValue, phaseCreated.AsElementId().IntegerValue);
+        }
+
+        [Fact]
         public void ReadsTheBatchFileTheCommandLineWrites()
         {
             // Written as 023's PublishCommand writes it: default settings, indented, encrypted cookies.
