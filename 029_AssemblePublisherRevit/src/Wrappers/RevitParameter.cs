@@ -328,9 +328,10 @@ namespace Assemble.Publisher.Revit.Wrappers
                     value = CheckStringLength(value.ToString(), this, false);
                 }
                 
-                // The cached _value is not refreshed here; Value keeps returning the value read
-                // before the write.
+                // The cached _value is cleared after the write, so the next read of Value reloads
+                // it from Revit.
                 ParameterConverter.SetParameterValue(this, value);
+                _value = null;
             }
         }
 
