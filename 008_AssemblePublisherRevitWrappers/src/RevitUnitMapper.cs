@@ -5,7 +5,7 @@ namespace Assemble.Publisher.Revit.Wrappers
 {
     /// <summary>
     /// Turns Revit unit types into readable unit names. Names are those of Revit internal units
-    /// (feet, radians, Fahrenheit and so on), not the units the model displays.
+    /// (feet, radians, Kelvin and so on), not the units the model displays.
     /// </summary>
     public class RevitUnitMapper
     {
@@ -93,7 +93,7 @@ namespace Assemble.Publisher.Revit.Wrappers
                 case UnitType.UT_HVAC_Temperature:
                 case UnitType.UT_Piping_Temperature:
                 case UnitType.UT_Electrical_Temperature:
-                    return "Fahrenheit";
+                    return "Kelvin";
                 // Airflow and piping flow share one internal rate unit, cubic feet per second.
                 case UnitType.UT_HVAC_Airflow:
                 case UnitType.UT_Piping_Flow:

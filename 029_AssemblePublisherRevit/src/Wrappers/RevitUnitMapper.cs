@@ -95,7 +95,7 @@ namespace Assemble.Publisher.Revit.Wrappers
                 || ut == SpecTypeId.ElectricalTemperature // obsolete
                 || ut == SpecTypeId.HvacTemperature)
             {
-                return "Fahrenheit";
+                return "Kelvin";
             }
 
             if (ut == SpecTypeId.Flow
