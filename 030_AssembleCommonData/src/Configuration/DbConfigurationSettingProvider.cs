@@ -25,7 +25,7 @@ public class DbConfigurationSettingProvider : ConfigurationProvider
         {
             var settings = sqlConnection.Query("select SettingKey, Value from ConfigurationSetting");
             // This replaces all data from earlier loads.
-            Data = settings.ToDictionary(d => (string)d.SettingKey, d => (string)d.Value);
+            Data = settings.ToDictionary(d => (string)d.SettingKey, d => (string)d.Value, StringComparer.OrdinalIgnoreCase);
         }
     }
 }
