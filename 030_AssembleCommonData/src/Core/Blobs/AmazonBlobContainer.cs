@@ -408,7 +408,8 @@ namespace Assemble.Common.Data.Core.Blobs {
             // (environment, profile, instance role).
             string[] credentials = _blobUri.UserInfo.Split(':');
             if (credentials.Length >= 2) {
-                BasicAWSCredentials awsCreds = new BasicAWSCredentials(credentials[0], credentials[1]);
+                BasicAWSCredentials awsCreds = new BasicAWSCredentials(Uri.UnescapeDataString(credentials[0]),
+                    Uri.UnescapeDataString(credentials[1]));
                 return new AmazonS3Client(awsCreds, amazonConfig);
             }
 
