@@ -31,9 +31,9 @@ public class AmazonParameterStoreConfigurationProvider : Assemble.Common.Data.En
         {
             try
             {
-                // This blocks on the async call, and other failures surface wrapped in an
-                // AggregateException.
-                var response = smClient.GetParameterAsync(new GetParameterRequest { Name =  "/assemble/" + EnvironmentServiceFactory.GetPath(EnvironmentConfig) + '/' + name, WithDecryption = true}).Result;
+                // This blocks on the async call, and failures surface as their original
+                // exception types.
+                var response = smClient.GetParameterAsync(new GetParameterRequest { Name =  "/assemble/" + EnvironmentServiceFactory.GetPath(EnvironmentConfig) + '/' + name, WithDecryption = true}).GetAwaiter().GetResult();
                 if(response.HttpStatusCode != HttpStatusCode.OK)
                     throw new ArgumentOutOfRangeException($"Unable to locate setting for {name} - {response.HttpStatusCode}");
 
