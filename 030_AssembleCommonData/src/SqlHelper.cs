@@ -23,7 +23,7 @@ public static class SqlHelper
         // GO counts only as the last token on a line, in any case. The appended newline lets a
         // trailing GO match, and empty pieces are dropped.
         var commands =
-            Regex.Split(sqlWithGo + "\n", @"\s*GO\s*$", RegexOptions.Multiline | RegexOptions.IgnoreCase)
+            Regex.Split(sqlWithGo + "\n", @"\s*\bGO\s*$", RegexOptions.Multiline | RegexOptions.IgnoreCase)
                 .Where(a => !string.IsNullOrEmpty(a));
 
         using (IDbCommand com = connection.CreateCommand())
@@ -53,7 +53,7 @@ public static class SqlHelper
             await connection.OpenAsync(cancellationToken).ConfigureAwait(false);
 
         var commands =
-            Regex.Split(sqlWithGo + "\n", @"\s*GO\s*$", RegexOptions.Multiline | RegexOptions.IgnoreCase)
+            Regex.Split(sqlWithGo + "\n", @"\s*\bGO\s*$", RegexOptions.Multiline | RegexOptions.IgnoreCase)
                 .Where(a => !string.IsNullOrEmpty(a));
 
         using (var com = connection.CreateCommand())
