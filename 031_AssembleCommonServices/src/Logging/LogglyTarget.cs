@@ -68,7 +68,10 @@ public class LogglyTarget : TargetWithContext {
     /// </summary>
     protected override void Write(LogEventInfo logEvent) {
         try {
-            _queue.Add(GetLogglyEvent(logEvent));
+            var logglyEvent = GetLogglyEvent(logEvent);
+            if (logglyEvent != null) {
+                _queue.Add(logglyEvent);
+            }
         } catch (Exception ex) {
             InternalLogger.Log(ex, LogLevel.Error, "Error writing Loggly Event");
         }
@@ -82,7 +85,7 @@ public class LogglyTarget : TargetWithContext {
         // ReSharper disable once AsyncConverter.AsyncAwaitMayBeElidedHighlighting
         var loggly = new LogglyClient();
 
-        while (!cancellation.IsCancellationRequested) {
+        while (!cancellation.IsCancellationRequested && !_queue.IsCompleted) {
             try {
                 // Cancelling _stopping ends this wait with an exception. The outer catch logs it
                 // and the loop test then exits.
@@ -132,6 +135,7 @@ public class LogglyTarget : TargetWithContext {
     protected override void Dispose(bool disposing) {
         _queue.CompleteAdding();
         _sending.Wait(TimeSpan.FromMinutes(1));
+        _stopping.Cancel();
         _queue.Dispose();
 
         base.Dispose(disposing);

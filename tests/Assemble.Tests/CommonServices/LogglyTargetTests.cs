@@ -42,5 +42,35 @@ namespace Assemble.Tests.CommonServices
             Assert.Contains("\"ClassName\":\"Shipper\"", body);
             Assert.Contains("\"Level\":\"Warning\"", body);
         }
+
+        [Fact]
+        public async Task LogglyTarget_ShutdownSendsWhatIsQueuedAndReturnsPromptly()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            using var listener = new HttpListener();
+            listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+            listener.Start();
+            Environment.SetEnvironmentVariable("LOGGLY_URL", $"http://127.0.0.1:{port}");
+
+            var factory = new LogFactory();
+            var config = new LoggingConfiguration(factory);
+            var target = new LogglyTarget { LogglyToken = "tok", ApplicationName = "Tests", SiteName = "s1" };
+            config.AddRuleForAllLevels(target);
+            factory.Configuration = config;
+            factory.GetLogger("Assemble.Tests.Shipper").Error("stopping now");
+            var shutdown = Task.Run(() => ((IDisposable)target).Dispose());
+
+            var received = listener.GetContextAsync();
+            Assert.Same(received, await Task.WhenAny(received, Task.Delay(TimeSpan.FromSeconds(30))));
+            var context = received.Result;
+            var body = new StreamReader(context.Request.InputStream).ReadToEnd();
+            context.Response.Close();
+
+            Assert.Contains("\"Message\":\"stopping now\"", body);
+            Assert.Same(shutdown, await Task.WhenAny(shutdown, Task.Delay(TimeSpan.FromSeconds(20))));
+        }
     }
 }
