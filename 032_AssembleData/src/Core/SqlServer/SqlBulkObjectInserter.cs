@@ -234,8 +234,8 @@ public class SqlBulkObjectInserter : BulkObjectInserter
                                 ELSE
                                 BEGIN
                                     INSERT INTO {{dataTableName}}
-                                    OUTPUT {{(hasSourceDocumentId ? "inserted.SourceDocumentId, " : "")}}inserted.SourceId, inserted.PK, inserted.IsType
-                                        INTO #InsertedIds ({{(hasSourceDocumentId ? "SourceDocumentId, " : "")}}SourceId, PK, IsType)
+                                    OUTPUT {{(hasSourceDocumentId ? "inserted.SourceDocumentId, " : "")}}inserted.SourceId, inserted.PK, inserted.TypePK, inserted.IsType
+                                        INTO #InsertedIds ({{(hasSourceDocumentId ? "SourceDocumentId, " : "")}}SourceId, PK, TypePK, IsType)
                                     SELECT *
                                     FROM #NewData;
                                 END
