@@ -40,8 +40,11 @@ public class PropertyTypeRepository : DatabaseRepository, IPropertyTypeRepositor
         }
 
         // With the LEFT JOIN a type without metadata yields a null meta here, so its Metadata list
-        // then holds a single null entry.
-        e.Metadata.Add(meta);
+        // then stays empty.
+        if (meta != null)
+        {
+            e.Metadata.Add(meta);
+        }
         return e;
 
     }
