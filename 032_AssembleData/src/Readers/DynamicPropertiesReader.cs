@@ -162,7 +162,7 @@ namespace Assemble.Data.Readers
           decimal valueDecimal;
           // UniqueTypeIdName is never treated as a quantity even if it has metadata. Parsing uses
           // en-US, so "1,5" does not become 1.5.
-          if (propertyUnit != UniqueTypeIdName && decimal.TryParse(value.ToString(), NumberStyles.Float, _cultureInfo, out valueDecimal))
+          if (propertyUnit != UniqueTypeIdName && decimal.TryParse(Convert.ToString(value, _cultureInfo), NumberStyles.Float, _cultureInfo, out valueDecimal))
           {
             try
             {
@@ -182,7 +182,7 @@ namespace Assemble.Data.Readers
                    out quantityData))
         {
           decimal valueDecimal;
-          if (propertyUnit != UniqueTypeIdName && decimal.TryParse(value.ToString(), NumberStyles.Float, _cultureInfo, out valueDecimal))
+          if (propertyUnit != UniqueTypeIdName && decimal.TryParse(Convert.ToString(value, _cultureInfo), NumberStyles.Float, _cultureInfo, out valueDecimal))
           {
             try
             {
@@ -197,8 +197,8 @@ namespace Assemble.Data.Readers
         _swQuantityMetadata.Stop();
         _swIsTypeProperty.Start();
         // The flag column is read even when the value cell is DBNull-free but the flag cell may
-        // not be; Convert.ToBoolean treats DBNull as false.
-        var isTypeProperty = canBeTypeProperty && Convert.ToBoolean(_reader.GetValue(typePropertyColumn));
+        // not be; a DBNull flag cell counts as false.
+        var isTypeProperty = canBeTypeProperty && !_reader.IsDBNull(typePropertyColumn) && Convert.ToBoolean(_reader.GetValue(typePropertyColumn));
         _swIsTypeProperty.Stop();
 
         // A TakeoffQuantity needs a parsed number, a non-string column and a known target unit;
