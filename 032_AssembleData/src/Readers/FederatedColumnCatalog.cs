@@ -21,6 +21,7 @@ namespace Assemble.Data.Readers
 	{
 		private readonly List<IModelVersionColumnCatalog> _columnCatalogs;
 		private Dictionary<string, string>                _stringColumnMetadata;
+		private Dictionary<string, string>                _unionedStringColumnMetadata;
 		private Dictionary<string, PropertyMetadata>      _quantityMetadata;
 		private Dictionary<string, PropertyMetadata>      _quantityMetadataWithCurrency;
 		private Dictionary<string, PropertyMetadata>      _dataMetadata;
@@ -324,7 +325,7 @@ namespace Assemble.Data.Readers
 		[Trace]
 		public Dictionary<string, string> GetUnionedStringColumnMetadata()
 		{
-			return _stringColumnMetadata ?? (_stringColumnMetadata = GetUnionedStringColumns());
+			return _unionedStringColumnMetadata ?? (_unionedStringColumnMetadata = GetUnionedStringColumns());
 		}
 
 		private Dictionary<string, string> GetUnionedStringColumns()
