@@ -45,7 +45,7 @@ select Id, ColumnName, Display, Type, 1{3}{5}
 from dbo.AssemblePropertyColumnCatalog
 where ProjectId = {1}";
 
-        private const string ProjectIdSubselect = "(select ProjectId from dbo.Model where Id = (select ModelId from dbo.ModelVersion where Id = {0})";
+        private const string ProjectIdSubselect = "(select ProjectId from dbo.Model where Id = (select ModelId from dbo.ModelVersion where Id = {0}))";
 
         public LightweightModelVersionColumnCatalog(AssembleSqlConnection connection, ModelVersion modelVersion) : this(connection, modelVersion, null)
         {
