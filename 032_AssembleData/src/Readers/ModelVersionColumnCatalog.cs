@@ -868,7 +868,7 @@ where u.Name = @unitName";
         /// For Scaling Operations, gets the data metadata along with count + cost
         /// </summary>
         /// <returns>A dictionary containing all the utilized takeoff quantities, count + cost, along with their attributes.</returns>
-        public Dictionary<string, PropertyMetadata> ScopedQuantityData() => QuantityMetadataWithCurrency.Where(x => UtilizedTakeoffQuantities.Contains(x.Key) || x.Value.Unit.DimensionType.Description == "Currency").ToDictionary(x => x.Key, x => x.Value);
+        public Dictionary<string, PropertyMetadata> ScopedQuantityData() => QuantityMetadataWithCurrency.Where(x => UtilizedTakeoffQuantities.Contains(x.Key) || x.Value.Unit?.DimensionType.Description == "Currency").ToDictionary(x => x.Key, x => x.Value);
 
         /// <summary>
         /// For custom columns and Scaling Operations, returns a dictionary
@@ -878,8 +878,8 @@ where u.Name = @unitName";
         /// <returns>A dictionary containing all the utilized takeoff quantities, count + cost, and all columns contained in additionalColumns, along with their attributes.</returns>
         public Dictionary<string, PropertyMetadata> ScopedQuantityData(IEnumerable<string> additionalColumns)
         {
-            // Unit is null-checked here, unlike the overload without additionalColumns, which
-            // dereferences Unit directly and throws for a quantity row that has none.
+            // Unit is null-checked here, as in the overload without additionalColumns, so a
+            // quantity row that has none is simply not treated as currency.
             return QuantityMetadataWithCurrency.Where(x => additionalColumns.Contains(x.Key) || UtilizedTakeoffQuantities.Contains(x.Key) || x.Value.Unit?.DimensionType.Description == "Currency").ToDictionary(x => x.Key, x => x.Value);
         }
 
