@@ -274,7 +274,7 @@ namespace Assemble.Data.Readers
                 AppendNewLine();
             }
 
-            if (columnCatalog.DataMetadata.ContainsKey("ExternalId"))
+            if (!query.AdditionalColumns.Contains("ExternalId", StringComparer.OrdinalIgnoreCase) && columnCatalog.DataMetadata.ContainsKey("ExternalId"))
             {
                 _stringBuilder.Append("D.ExternalId,");
                 AppendNewLine();

@@ -96,6 +96,49 @@ public class SqlGenerationTests
     }
 
     [Fact]
+    public void Instance_comparison_pairs_on_the_source_id_and_pads_a_column_only_the_primary_has()
+    {
+        var depth = new PropertyMetadata { PropertyName = "Depth", ColumnName = "Depth", Display = "Depth", DataType = "numeric", AggregationRule = AggregationRule.Numeric };
+        var primary = Create(7, Text("Level"), Quantity("Length"), depth);
+        Moq.Mock.Get(primary).Setup(c => c.ScopedNonQuantityNumericData(Moq.It.IsAny<IEnumerable<string>>())).Returns(new Dictionary<string, PropertyMetadata> { ["Depth"] = depth });
+        var secondary = Create(8, Text("Level"), Quantity("Length"));
+        var query = new Query { QueryType = QueryType.Instances, IsComparison = true, GroupSpecification = GroupBy(("Level", null)), AdditionalColumns = new List<string> { "Depth" } };
+
+        var sql = SqlQueryVisitor.Write(query, primary, secondary);
+
+        var secondaryInstances = sql.Substring(sql.IndexOf("Secondary_Instances", StringComparison.Ordinal), sql.IndexOf("Secondary_CTE", StringComparison.Ordinal) - sql.IndexOf("Secondary_Instances", StringComparison.Ordinal));
+        Assert.DoesNotContain("[Depth]", secondaryInstances.Replace("CAST(Null as float) as [Depth]", ""));
+        Assert.Contains("CAST(Null as float) as [Depth], [Depth_TypeScope] = 0", secondaryInstances);
+        Assert.Contains("B.[Depth] as [Secondary_Depth]", sql);
+        Assert.Contains("Secondary_Instances as B on  A.SourceId = B.SourceId", sql);
+    }
+
+    [Fact]
+    public void Instances_select_the_external_id_once_when_it_is_an_additional_column()
+    {
+        var catalog = Create(7, Text("Level"), Text("ExternalId"));
+        var query = new Query { QueryType = QueryType.Instances, GroupSpecification = GroupBy(("Level", null)), AdditionalColumns = new List<string> { "ExternalId" } };
+
+        var sql = SqlQueryVisitor.Write(query, catalog);
+
+        Assert.Contains("D.[ExternalId] as [ExternalId]", sql);
+        Assert.DoesNotContain("D.ExternalId,", sql);
+    }
+
+    [Fact]
+    public void Federated_element_selections_keep_the_elements_of_every_source_document()
+    {
+        var version = new ModelVersion { Id = 7, SchemaName = "ModelVersion7" };
+        var merged = Create(7, Text("Name"), new PropertyMetadata { PropertyName = "SourceDocumentId", ColumnName = "SourceDocumentId", DataType = "bigint" });
+
+        var sql = SqlQueryVisitor.GetFederatedElementSelectionsSql(new Dictionary<ModelVersion, EditQuery> { [version] = new EditQuery() }, new FederatedColumnCatalog(new[] { merged }), "Rooms");
+
+        Assert.Contains("FROM [ModelVersion7].Data as D", sql);
+        Assert.Contains("C.Name = N'Rooms'", sql);
+        Assert.DoesNotContain("SourceDocumentId", sql);
+    }
+
+    [Fact]
     public void Ghost_filters_follow_the_catalog_columns_and_the_curtain_wall_switch()
     {
         var catalog = Create(7, Text("Level"), Quantity("Height"), Quantity("Width"));
