@@ -163,12 +163,11 @@ namespace Assemble.Data.Readers
             AppendNewLine(Indentation.Same);
             _stringBuilder.Append("FULL OUTER JOIN");
             AppendNewLine(Indentation.Same);
-            // Elements are paired on the source property, with ISNULL turning a missing value into
-            // 0, so every element with no source value on either side is paired with every such
-            // element on the other side. When both model versions are merged models, the source
+            // Elements are paired on the source property. An element with no source value is never
+            // paired, so it appears as a row of its own. When both model versions are merged models, the source
             // document id must match as well, because a source value alone can repeat across the
             // documents in a merged model.
-            _stringBuilder.AppendFormat("Secondary_Instances as B on {1} ISNULL(A.{0}, 0) = ISNULL(B.{0},0)", _comparisonProperties.SourceProperty,
+            _stringBuilder.AppendFormat("Secondary_Instances as B on {1} A.{0} = B.{0}", _comparisonProperties.SourceProperty,
                 (_primaryModelVersionColumnCatalog.IsMergedModel && _secondaryModelVersionColumnCatalog.IsMergedModel) ? "A.SourceDocumentId = B.SourceDocumentId AND" : string.Empty );
             AppendNewLine(Indentation.Same);
             _stringBuilder.AppendFormat(@"OUTER APPLY (
@@ -326,7 +325,9 @@ namespace Assemble.Data.Readers
             propertyNames.AddRange(quantitiesToCompare.Select(x => $"{x.Item1} as [{x.Item2}]"));
             propertyNames.AddRange(allColumnCatalogQuantityNumeric
                 .Where(x=> !secondaryColumnCatalog.QuantityMetadataWithCurrency.ContainsKey(x.Key))
-                .Select(numeric => "[{0}{1}] = CASE WHEN D.TypeId IS NOT NULL AND ISNULL(D.[{0}],0) = ISNULL(TD.[{0}],0) THEN 1 ELSE 0 END".Formatter(numeric.Key, "_TypeScope")));
+                .Select(numeric => secondaryColumnCatalog.DataMetadata.ContainsKey(numeric.Key)
+                    ? "[{0}{1}] = CASE WHEN D.TypeId IS NOT NULL AND ISNULL(D.[{0}],0) = ISNULL(TD.[{0}],0) THEN 1 ELSE 0 END".Formatter(numeric.Key, "_TypeScope")
+                    : "CAST(Null as float) as [{0}], [{0}{1}] = 0".Formatter(numeric.Key, "_TypeScope")));
             var propertySelect = string.Join(", ", propertyNames);
 
 #region Info Data build

@@ -348,10 +348,10 @@ namespace Assemble.Data.Readers
 		_stringBuilder.Append("FULL OUTER JOIN");
 		AppendNewLine();
 		// The full outer join pairs an instance in both versions only when source id, type id and
-		// category all match; ISNULL(...,0) lets null keys on both sides match each other instead
-		// of dropping the row. An instance whose type changed therefore appears twice, once with
-		// only A and once with only B.
-		_stringBuilder.Append($"Secondary_Instances_{versionPair.SecondaryVersionColumnCatalog.ModelVersionId} as B on {(versionPair.BothAreMerged ? "A.SourceDocumentId = B.SourceDocumentId AND " : string.Empty)} ISNULL(A.{sourceProperty}, 0) = ISNULL(B.{sourceProperty},0) AND ISNULL(A.{typeProperty}, 0) = ISNULL(B.{typeProperty},0) AND ISNULL(A.[CategoryName], 0) = ISNULL(B.[CategoryName], 0) ");
+		// category all match; ISNULL(...,0) lets null type and category keys on both sides match
+		// each other, while an instance with no source value is never paired. An instance whose
+		// type changed therefore appears twice, once with only A and once with only B.
+		_stringBuilder.Append($"Secondary_Instances_{versionPair.SecondaryVersionColumnCatalog.ModelVersionId} as B on {(versionPair.BothAreMerged ? "A.SourceDocumentId = B.SourceDocumentId AND " : string.Empty)} A.{sourceProperty} = B.{sourceProperty} AND ISNULL(A.{typeProperty}, 0) = ISNULL(B.{typeProperty},0) AND ISNULL(A.[CategoryName], 0) = ISNULL(B.[CategoryName], 0) ");
 		AppendNewLine();
 		AppendNewLine();
 		// The takeoff lookup is keyed on the primary version, the shared type id and B's category;
