@@ -1295,11 +1295,11 @@ where u.Name = @unitName";
                     INNER JOIN Category as C on D.CategoryId = C.Id 
                     WHERE D.IsType = 0 AND C.Name = @referencedCategoryName", this._schema);
 
-            // The filter is added only when the Data rows carry SourceDocumentId; then the default
-            // 0 matches only rows whose SourceDocumentId is 0.
+            // The filter is added only when the Data rows carry SourceDocumentId; with the default
+            // 0, rows from every document match.
             var metadataFound = DataMetadata.ContainsKey("SourceDocumentId");
 
-            if (metadataFound)
+            if (metadataFound && sourceDocumentId != 0)
             {
                 associatedReferenceColumnsQuery += " AND D.SourceDocumentId = @sourceDocumentId";
             }

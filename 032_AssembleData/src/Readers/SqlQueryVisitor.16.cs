@@ -98,9 +98,8 @@ namespace Assemble.Data.Readers
             sb.Append(
                 $"SELECT D.SourceId, D.Name FROM [{columnCatalog.Schema}].Data as D \r\n                    INNER JOIN Category as C on D.CategoryId = C.Id \r\n                    WHERE D.IsType = 0 AND C.Name = N'{referencedCategoryName?.Replace("'", "''")}'");
             // The document filter is added only when the Data table has a SourceDocumentId column.
-            // With the default of 0, callers that pass no id match only rows whose
-            // SourceDocumentId is 0.
-            if (columnCatalog.DataMetadata.ContainsKey("SourceDocumentId"))
+            // With the default of 0, callers that pass no id match rows from every document.
+            if (columnCatalog.DataMetadata.ContainsKey("SourceDocumentId") && sourceDocumentId != 0)
             {
                 sb.Append($" AND D.SourceDocumentId = {sourceDocumentId}");
             }
