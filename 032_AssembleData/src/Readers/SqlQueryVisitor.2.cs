@@ -236,9 +236,10 @@ namespace Assemble.Data.Readers
             _stringBuilder.Append("WHERE D.IsType = 0");
             VisitGhostFilters(_primaryModelVersionColumnCatalog, query.TurnOffCurtainWallGhostFilter);
             AppendNewLine(Indentation.Same);
-            // query.WhereClause is inserted as-is with no emptiness check, so an empty value
-            // leaves a dangling AND.
-            _stringBuilder.AppendFormat(" AND {0}", query.WhereClause);  //Note that we've used D as alias on our inner where string, the caller is responsible for replacing them with valid query sql
+            // query.WhereClause is inserted as-is, and an empty value is skipped so no
+            // dangling AND is produced.
+            if (!string.IsNullOrWhiteSpace(query.WhereClause))
+                _stringBuilder.AppendFormat(" AND {0}", query.WhereClause);  //Note that we've used D as alias on our inner where string, the caller is responsible for replacing them with valid query sql
             AppendNewLine(Indentation.Outer);
             _stringBuilder.Append(") as D");
             AppendNewLine(Indentation.Outer);
@@ -266,7 +267,7 @@ namespace Assemble.Data.Readers
             VisitDenormalizedObjects(query, _primaryModelVersionColumnCatalog.Original);
             _stringBuilder.Append("WHERE D.IsType = 0");
             VisitGhostFilters(_primaryModelVersionColumnCatalog, query.TurnOffCurtainWallGhostFilter);
-            // Unlike the available-properties query, an empty WhereClause is skipped here, so no
+            // As in the available-properties query, an empty WhereClause is skipped here, so no
             // dangling AND is produced.
             if (!string.IsNullOrWhiteSpace(query.WhereClause))
             {
