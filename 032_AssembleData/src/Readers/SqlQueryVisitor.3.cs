@@ -313,7 +313,7 @@ namespace Assemble.Data.Readers
             _stringBuilder.Append("SELECT D.TypeId, C.Name as CategoryName");
             AppendNewLine(Indentation.Same);
 
-            var additionalColumns = string.Join(",", query.GroupSpecification.GroupByFieldsAndValues.Where(x => x.Item1 != "CategoryName").Select(x => $"D.[{x.Item1}]"));
+            var additionalColumns = query.GroupSpecification == null ? string.Empty : string.Join(",", query.GroupSpecification.GroupByFieldsAndValues.Where(x => x.Item1 != "CategoryName").Select(x => $"D.[{x.Item1}]"));
             if (!string.IsNullOrWhiteSpace(additionalColumns)) {
                 // Assembly code level and custom assembly code columns come from the assembly code
                 // join, not Data, so the D. alias is dropped from them.
@@ -468,6 +468,8 @@ namespace Assemble.Data.Readers
             return VisitTotalCostAggregated(query, prefix, "D");
         }
         protected virtual Query VisitTotalCostAggregated(Query query, string prefix, string tableAlias) {
+            EnterComment();
+
             _stringBuilder.Append(GetTotalCostAggregated(prefix, tableAlias));
             AppendNewLine(Indentation.Same);
 
