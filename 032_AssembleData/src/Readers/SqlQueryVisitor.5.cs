@@ -51,7 +51,7 @@ namespace Assemble.Data.Readers
             // AssemblyCode is not already an extra column, so it never appears twice.
             if (written && !query.ContainsExtraColumns("AssemblyCode"))
             {
-                if (query.GetWhereClauseGenerator(_primaryModelVersionColumnCatalog).ColumnNames.Any(columnName => columnName != "AssemblyCode"))
+                if (query.GetWhereClauseGenerator(_primaryModelVersionColumnCatalog).ColumnNames.All(columnName => columnName != "AssemblyCode"))
                 {
                     VisitConsistencyValueDefinition(query, "AssemblyCode", alias: dataAlias);
                     this.AppendNewLine();
