@@ -70,6 +70,11 @@ public partial class SqlQueryVisitor
                     // GetGroupLevelAdditionalColumns compares in the outer query. The column names
                     // must stay in step with that method. ISNULL to '' makes NULL and empty
                     // compare equal, so a group mixing NULL and "" is not marked as mixed.
+                    if (item.DataType == "date")
+                    {
+                        return new[] { $@"Min(ISNULL(Cast([{item.PropertyName}] as nvarchar(50)), '')) as [Min{item.PropertyName}]", $@"Max(ISNULL(Cast([{item.PropertyName}] as nvarchar(50)), '')) as [Max{item.PropertyName}]" };
+                    }
+
                     return new[] { $@"Min(ISNULL([{item.PropertyName}], '')) as [Min{item.PropertyName}]", $@"Max(ISNULL([{item.PropertyName}], '')) as [Max{item.PropertyName}]" };
                 case AggregationRule.Summed:
                     return new[] { $@"Sum(D.[{item.PropertyName}]) as [{item.PropertyName}]" };
