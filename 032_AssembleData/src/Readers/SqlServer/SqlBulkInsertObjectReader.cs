@@ -174,7 +174,7 @@ namespace Assemble.Data.Readers.SqlServer
         public override void Close()
         {
             _currentItem = null;
-            Enumerator.Dispose();
+            Enumerator?.Dispose();
             Enumerator = null;
             SourceIdEnumerator?.Dispose();
             SourceIdEnumerator = null;
