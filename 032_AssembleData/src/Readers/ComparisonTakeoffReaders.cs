@@ -91,7 +91,7 @@ namespace Assemble.Data.Readers
                         detail = new ComparisonTakeoffDetail
                         {
                             DisplayName = metaData.Display,
-                            Format = metaData.Format ?? "{0:2}",
+                            Format = metaData.Format ?? "{0:F2}",
                             IsActiveTakeoffQuantity = name == activeQuantity
                         };
                         detail.SetTakeoffQuantity(new TakeoffQuantity(name, metaData.SourceUnit, metaData.Unit, null));

@@ -53,7 +53,7 @@ namespace Assemble.Data.Readers
                         var td = new TakeoffDetail
                         {
                             DisplayName = metaData.Display,
-                            Format = metaData.Format ?? "{0:2}",
+                            Format = metaData.Format ?? "{0:F2}",
                             IsActiveTakeoffQuantity = colName == activeQuantity
                         };
                         td.SetTakeoffQuantity(new TakeoffQuantity(colName, metaData.SourceUnit, metaData.Unit,
