@@ -468,10 +468,10 @@ namespace Assemble.Data.Repositories
                         string fileid = reader.GetString(3);
                         string instanceid = reader.GetString(4);
 
-                        // Instance entries are shared by project, version, source and source
-                        // document. For example, "7:3:abc:doc1" maps to one entry. The InstanceId
-                        // stored is the one from the first row seen for that key.
-                        string instanceMapKey = $"{projectId}:{versionid}:{sourceid}:{sourcedocid}";
+                        // Instance entries are shared by project, version, source, source
+                        // document and instance id. For example, "7:3:abc:doc1:i1" maps to one
+                        // entry. Each entry keeps the InstanceId of the rows that map to it.
+                        string instanceMapKey = $"{projectId}:{versionid}:{sourceid}:{sourcedocid}:{instanceid}";
                         // create the instance entity if it doesn't exist
                         if (!instancemap.ContainsKey(instanceMapKey))
                         {
@@ -561,7 +561,7 @@ namespace Assemble.Data.Repositories
                         string fileid = reader.GetString(3);
                         string instanceid = reader.GetString(4);
 
-                        string instanceMapKey = $"{projectId}:{versionid}:{sourceid}:{sourcedocid}";
+                        string instanceMapKey = $"{projectId}:{versionid}:{sourceid}:{sourcedocid}:{instanceid}";
                         // create the instance entity if it doesn't exist
                         if (!instancemap.ContainsKey(instanceMapKey))
                         {

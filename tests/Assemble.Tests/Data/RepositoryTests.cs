@@ -1,0 +1,97 @@
+using System.Data;
+using System.Data.Common;
+using System.Data.SqlClient;
+using Assemble.Data.Repositories;
+using Xunit;
+
+namespace Assemble.Tests.Data;
+
+/// <summary>
+/// Repositories run against a connection that answers each command with the next queued result
+/// sets (SQL Server can't run here) and records the SQL and parameters it was given.
+/// </summary>
+public class RepositoryTests
+{
+    [Fact]
+    public void Drive_links_keep_each_instance_id_of_one_source_document()
+    {
+        var links = Table(("VersionId", typeof(int)), ("SourceId", typeof(string)), ("SourceDocumentId", typeof(string)), ("FileId", typeof(string)), ("InstanceId", typeof(string)));
+        links.Rows.Add(3, "abc", "doc1", "f1", "i1");
+        links.Rows.Add(3, "abc", "doc1", "f2", "i2");
+        var files = Table(("FileId", typeof(string)), ("Name", typeof(string)));
+        files.Rows.Add("f1", "Spec.pdf");
+        files.Rows.Add("f2", "Detail.pdf");
+        var connection = new FakeConnection().Returns(links).Returns(files);
+
+        var info = new AssembleDriveRepository(connection).GetDriveLinks(7, withMetadata: false);
+
+        Assert.Equal(new[] { "i1", "i2" }, info.Links.Select(link => info.Instances[link.InstanceIndex].InstanceId));
+    }
+
+    private static DataTable Table(params (string Name, Type Type)[] columns)
+    {
+        var table = new DataTable();
+        foreach (var (name, type) in columns)
+            table.Columns.Add(name, type);
+        return table;
+    }
+
+    private sealed class FakeConnection : DbConnection
+    {
+        private readonly Queue<DataTable[]> _results = new();
+        public List<(string Sql, Dictionary<string, object> Parameters)> Commands { get; } = new();
+
+        public FakeConnection Returns(params DataTable[] resultSets)
+        {
+            _results.Enqueue(resultSets);
+            return this;
+        }
+
+        internal DbDataReader Answer(DbCommand command)
+        {
+            Commands.Add((command.CommandText, command.Parameters.Cast<DbParameter>().ToDictionary(p => p.ParameterName, p => p.Value)));
+            return new DataTableReader(_results.Count > 0 ? _results.Dequeue() : new[] { new DataTable() });
+        }
+
+        public override string ConnectionString { get; set; } = "";
+        public override string Database => "Assemble";
+        public override string DataSource => "fake";
+        public override string ServerVersion => "16.0";
+        public override ConnectionState State => ConnectionState.Open;
+        public override void ChangeDatabase(string databaseName) { }
+        public override void Close() { }
+        public override void Open() { }
+        protected override DbTransaction BeginDbTransaction(IsolationLevel isolationLevel) => throw new NotSupportedException();
+        protected override DbCommand CreateDbCommand() => new FakeCommand(this);
+    }
+
+    private sealed class FakeCommand(FakeConnection connection) : DbCommand
+    {
+        private readonly SqlParameterCollection _parameters = new SqlCommand().Parameters;
+
+        public override string CommandText { get; set; } = "";
+        public override int CommandTimeout { get; set; }
+        public override CommandType CommandType { get; set; }
+        public override bool DesignTimeVisible { get; set; }
+        public override UpdateRowSource UpdatedRowSource { get; set; }
+        protected override DbConnection? DbConnection { get; set; }
+        protected override DbParameterCollection DbParameterCollection => _parameters;
+        protected override DbTransaction? DbTransaction { get; set; }
+        public override void Cancel() { }
+        public override void Prepare() { }
+        protected override DbParameter CreateDbParameter() => new SqlParameter();
+        protected override DbDataReader ExecuteDbDataReader(CommandBehavior behavior) => connection.Answer(this);
+
+        public override int ExecuteNonQuery()
+        {
+            using var reader = connection.Answer(this);
+            return 1;
+        }
+
+        public override object? ExecuteScalar()
+        {
+            using var reader = connection.Answer(this);
+            return reader.Read() ? reader.GetValue(0) : null;
+        }
+    }
+}
