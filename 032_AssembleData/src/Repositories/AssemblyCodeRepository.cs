@@ -125,16 +125,16 @@ namespace Assemble.Data.Repositories
 
         /// <summary>
         /// When neither the project nor the default set has rows, max returns a single NULL rather
-        /// than no row.
+        /// than no row; isnull turns it into 0.
         /// </summary>
         private const string AssemblyCodeDepthSql = @"
                 if(exists(select * from AssemblyCode where ProjectId = @projectId))
                 begin
-                    select max(Level) from AssemblyCode where ProjectId = @projectId
+                    select isnull(max(Level), 0) from AssemblyCode where ProjectId = @projectId
                 end
                 else
                 begin
-                    select max(Level) from AssemblyCode where ProjectId is null
+                    select isnull(max(Level), 0) from AssemblyCode where ProjectId is null
                 end
             ";
 
