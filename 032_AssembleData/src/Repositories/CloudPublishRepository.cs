@@ -112,10 +112,11 @@ public class CloudPublishRepository : DapperRepository<CloudPublishModel>, IClou
 
     /// <summary>
     /// Takes the text before the first '?'; for "abc?v=2" it returns "abc", and a URN with no '?'
-    /// makes IndexOf return -1 and Substring throw.
+    /// is returned whole.
     /// </summary>
     private static string BaseUrn(string urn)
     {
-        return urn.Substring(0, urn.IndexOf('?'));
+        var index = urn.IndexOf('?');
+        return index < 0 ? urn : urn.Substring(0, index);
     }
 }

@@ -1,7 +1,13 @@
 using System.Data;
 using System.Data.Common;
 using System.Data.SqlClient;
+using System.Security;
+using System.Security.Claims;
+using Assemble.Common.Caching;
+using Assemble.Common.Core.Security;
+using Assemble.Common.Security;
 using Assemble.Data.Repositories;
+using Moq;
 using Xunit;
 
 namespace Assemble.Tests.Data;
@@ -26,6 +32,42 @@ public class RepositoryTests
         var info = new AssembleDriveRepository(connection).GetDriveLinks(7, withMetadata: false);
 
         Assert.Equal(new[] { "i1", "i2" }, info.Links.Select(link => info.Instances[link.InstanceIndex].InstanceId));
+    }
+
+    [Fact]
+    public void Project_mapping_returns_the_stored_metadata()
+    {
+        var rows = Table(("Metadata", typeof(string)));
+        rows.Rows.Add("{\"folder\":\"42\"}");
+        var connection = new FakeConnection().Returns(rows);
+
+        var metadata = new DocumentsRepository(connection).LoadProjectMapping(5);
+
+        Assert.Equal("{\"folder\":\"42\"}", metadata);
+    }
+
+    [Fact]
+    public async Task Model_origin_saves_a_urn_without_a_version_query()
+    {
+        var connection = new FakeConnection();
+
+        await new CloudPublishRepository(connection).SaveModelOrigin(5, 9, "urn:adsk.wipprod:dm.lineage:abc");
+
+        Assert.Equal("urn:adsk.wipprod:dm.lineage:abc", connection.Commands.Single().Parameters["baseUrn"]);
+    }
+
+    [Fact]
+    public void Depoted_changes_of_another_user_are_not_applied()
+    {
+        var owners = Table(("UserId", typeof(int)));
+        owners.Rows.Add(7);
+        owners.Rows.Add(8);
+        var connection = new FakeConnection().Returns(owners);
+        var user = new ClaimsPrincipal(new ClaimsIdentity(new[] { new Claim(AssembleClaimTypes.User.Id, "7") }));
+        var repository = new MutableTakeoffPropertyRepository(connection, Mock.Of<IUserRequestContext>(c => c.User == user), Mock.Of<ICacheService>());
+
+        Assert.Throws<SecurityException>(() => repository.ApplyDepotedChanges("mine", "theirs"));
+        Assert.DoesNotContain(connection.Commands, command => command.Sql.StartsWith("UPDATE Depot"));
     }
 
     private static DataTable Table(params (string Name, Type Type)[] columns)
