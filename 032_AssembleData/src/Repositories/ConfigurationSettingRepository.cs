@@ -46,8 +46,9 @@ namespace Assemble.Data.Repositories
             var toChange = this.Find(x => x.SettingKey == setting.SettingKey);
             if (toChange != null)
             {
-                // Update goes by the entity's key fields, not by SettingKey, so the passed setting
-                // must carry the stored row's identity.
+                // Update goes by the entity's key fields, so the passed setting takes the stored
+                // row's identity.
+                setting.Id = toChange.Id;
                 Update(setting);
             }
             else
