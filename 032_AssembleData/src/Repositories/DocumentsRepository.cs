@@ -227,7 +227,7 @@ namespace Assemble.Data.Repositories
                 // A missing row and a failed query both return "{}", an empty JSON object, so
                 // callers cannot tell them apart. A stored empty string is returned as it is.
                 if (results.Count() > 0)
-                    return results.First()["Metadata"];
+                    return results.First().Metadata;
                 else
                     return "{}";
 
@@ -249,7 +249,7 @@ namespace Assemble.Data.Repositories
             {
                 var results = await _connection.QueryAsync(sqlQuery);
                 if (results.Count() > 0)
-                    return results.First()["Metadata"];
+                    return results.First().Metadata;
                 else
                     return "{}";
 
