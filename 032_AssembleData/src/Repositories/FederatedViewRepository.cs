@@ -393,14 +393,15 @@ where sv.ShareToken = @token";
                     return v;
                 }, "id");
 
-                // The share rows are returned lazily. The reader stays open until the caller has
-                // finished enumerating them.
+                // The share rows are collected before the reader is closed.
+                var result = new List<SharedView>();
                 foreach (var view in sharedViews)
                 {
                     // FederatedView stays null when no view row came back for that id.
                     view.FederatedView = federatedViews.FirstOrDefault(f => f.Id == view.FederatedViewId);
-                    yield return view;
+                    result.Add(view);
                 }
+                return result;
             }
         }
         public async Task<IEnumerable<SharedView>> CreateSharedViewsAsync(User user, int projectId, IEnumerable<int> viewIds, string clientId = null)
@@ -513,7 +514,7 @@ where sv.ShareToken = @token";
                 {
                     // Every remaining view-level rule is copied once per selected model, targeted
                     // at that model. For two models, one view filter therefore becomes two rules.
-                    var modelRule = new Rule { TargetId = currentModelId, IsExcluded = rule.IsExcluded, Property = rule.Property, PropertyType = rule.PropertyType, Conditions = rule.Conditions };
+                    var modelRule = new Rule { TargetId = currentModelId, IsExcluded = rule.IsExcluded, Property = rule.Property, PropertyType = rule.PropertyType, Conditions = new List<Condition>(rule.Conditions) };
                     CombineNewRule(rules, modelRule);
                 }
                 foreach (var rule in selectedModel.ModelFilters.Select(filter => ConvertFilterToRule(filter, currentModelId, convertDefaultRulesToGlobal)))
