@@ -285,7 +285,9 @@ BEGIN
 	SELECT CAST(R.SourceId as bigint) as SourceId,
            C.Name as CategoryName, 
            G.Serialized,
-           G.MaterialId
+           G.MaterialId,
+           COALESCE(G.VertexCount,0) as VertexCount,
+           0 as SourceDocumentId
     FROM cte_g R
     INNER JOIN [{0}].[Geometry] as G on R.SourceId = G.{5}
 	INNER JOIN [{0}].[Data] as D on D.{6} = G.{5}
@@ -373,6 +375,7 @@ END
             G.Size,
             G.Volume,
             G.MaterialId,
+            COALESCE(G.VertexCount,0) as VertexCount,
             M.Transparency            
     FROM   [{0}].[Geometry]  as G 
     INNER JOIN [{0}].[Data] as D on D.{5} = G.{4}
@@ -383,7 +386,9 @@ END
     SELECT  SourceId, 
             CategoryName,
             Serialized,
-            MaterialId
+            MaterialId,
+            VertexCount,
+            0 as SourceDocumentId
 FROM cte
 ORDER BY Transparency, MaterialId, CategoryName",
                 modelVersion.SchemaName,
