@@ -28,8 +28,9 @@ namespace Assemble.Data.Repositories
             using (var get = _connection.CreateCommand(MigsharpVersionSelect))
             {
                 // The direct cast requires the Timestamp column to be a string type; any other
-                // type, including DBNull from an empty table, throws InvalidCastException.
-                var version = (string)get.ExecuteScalar();
+                // type throws InvalidCastException. DBNull from an empty table gives null.
+                var result = get.ExecuteScalar();
+                var version = result is DBNull ? null : (string)result;
                return version;
             }
         }
