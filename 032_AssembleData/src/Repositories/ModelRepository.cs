@@ -170,7 +170,8 @@ namespace Assemble.Data.Repositories
             return QueryModelsChildrenHydrated();
         }
 
-        private IEnumerable<Model> QueryModelsChildrenHydrated(string whereClause = "", object? parameters = null)
+        private IEnumerable<Model> QueryModelsChildrenHydrated(string whereClause = "", object? parameters = null,
+            IDbTransaction? transaction = null)
         {
             // Callers that pass their own order by (such as the guid lookup) replace the default
             // ordering; the check is a plain substring test on the lowercased clause.
@@ -247,12 +248,12 @@ namespace Assemble.Data.Repositories
 
                         return modelEntry;
                     },
-                    parameters)
+                    parameters, transaction)
                 .Distinct();
         }
 
         private async Task<IEnumerable<Model>> QueryModelsChildrenHydratedAsync(string whereClause = "",
-            object? parameters = null)
+            object? parameters = null, IDbTransaction? transaction = null)
         {
             var orderByClause =
                 whereClause.ToLowerInvariant().Contains("order by") ? string.Empty : "order by m.Id, v.Id desc";
@@ -294,7 +295,7 @@ namespace Assemble.Data.Repositories
 
                         return modelEntry;
                     },
-                    parameters)
+                    parameters, transaction)
                 .ConfigureAwait(false);
 
             return result.Distinct();
@@ -363,11 +364,13 @@ namespace Assemble.Data.Repositories
 
         public Model UpdateActiveVersionToLatestCompleted(Model model, IDbTransaction? transaction = null)
         {
-            // The update and the following reload are separate calls; the reload does not use the
-            // transaction passed in.
+            // The update and the following reload are separate calls; both use the transaction
+            // passed in.
             _connection.Execute(UPDATE_ACTIVE_VERSION_LATEST_SQL, new { modelId = model.Id }, transaction);
 
-            return FindById(model.Id);
+            return QueryModelsChildrenHydrated($@"
+                where m.Id = @modelId", new { modelId = model.Id }, transaction)
+                .FirstOrDefault();
         }
 
         public async Task<Model> UpdateActiveVersionToLatestCompletedAsync(Model model,
@@ -375,10 +378,11 @@ namespace Assemble.Data.Repositories
         {
             await _connection.ExecuteAsync(UPDATE_ACTIVE_VERSION_LATEST_SQL, new { modelId = model.Id }, transaction);
 
-            var result = await FindByIdAsync(model.Id)
+            var result = await QueryModelsChildrenHydratedAsync($@"
+                where m.Id = @modelId", new { modelId = model.Id }, transaction)
                 .ConfigureAwait(false);
 
-            return result;
+            return result.FirstOrDefault();
         }
 
         /// <summary>
@@ -559,9 +563,10 @@ namespace Assemble.Data.Repositories
         public async Task<bool> DeleteByGuidAsync(Guid modelGuid, IDbTransaction? transaction = null,
             CancellationToken cancellationToken = default)
         {
-            // The guid lookup is not enlisted in the caller's transaction; only the delete uses
-            // it.
-            var foundModel = await FindByGuidAsync(modelGuid, cancellationToken).ConfigureAwait(false);
+            // The guid lookup and the delete both run in the caller's transaction.
+            var foundModel = await _connection.QueryFirstOrDefaultAsync<Model?>(
+                    "select * from dbo.Model where Guid = @modelGuid", new { modelGuid }, transaction)
+                .ConfigureAwait(false);
 
             if (foundModel == null)
             {
