@@ -571,10 +571,11 @@ where Id = @pk;
             //Delete the schema first.
             DeleteSchema(modelVersion.DefaultSchemaName, transaction: trans);
 
+            var activeVersionId = _connection.QueryFirstOrDefault<int?>("select ActiveVersionId from dbo.Model where Id = @modelId", new { modelId = modelVersion.ModelId }, trans);
             var returnValue = DeleteById(modelVersion.Id, transaction: trans);
-            // ModelActiveVersionId is the value that was read together with the item. A stale item
-            // may skip this step, or may run it when it is not needed.
-            if (modelVersion.ModelActiveVersionId == modelVersion.Id)
+            // The active version id is read from the model inside the transaction, before the row
+            // is deleted, so earlier deletes in the same transaction are taken into account.
+            if (activeVersionId == modelVersion.Id)
             {
                 UpdateActiveVersionToLatestCompleted(modelVersion.ModelId, transaction: trans);
             }
@@ -588,8 +589,9 @@ where Id = @pk;
         {
 	        await DeleteSchemaAsync(modelVersion.DefaultSchemaName, trans).ConfigureAwait(false);
 
+	        var activeVersionId = await _connection.QueryFirstOrDefaultAsync<int?>("select ActiveVersionId from dbo.Model where Id = @modelId", new { modelId = modelVersion.ModelId }, trans).ConfigureAwait(false);
 	        var deleted = await DeleteByIdAsync(modelVersion.Id, transaction: trans);
-	        if (modelVersion.ModelActiveVersionId == modelVersion.Id)
+	        if (activeVersionId == modelVersion.Id)
 	        {
 		        await UpdateActiveVersionToLatestCompletedAsync(modelVersion.ModelId, transaction: trans).ConfigureAwait(false);
 	        }
