@@ -28,7 +28,7 @@ namespace Assemble.Data.Repositories
                 return new VersionValuesGroup();
             if (realPropertyIds.Any(prop => prop.Contains("___AssemblyCode")))
             {
-                var projectCheck = Connection.QueryMultiple(@"
+                using (var projectCheck = Connection.QueryMultiple(@"
                         declare @projectId int
                         declare @tableName nvarchar(20)
 
@@ -41,7 +41,7 @@ namespace Assemble.Data.Repositories
 			            set @tableName = 'Project' + CAST(@projectId as nvarchar) 
                         select 1 from INFORMATION_SCHEMA.TABLES where TABLE_SCHEMA = 'AssemblyCodePivot' and TABLE_NAME = @tableName
                         select @projectId as ProjectId
-                        ", new { modelVersionId = modelVersionIds.First() });
+                        ", new { modelVersionId = modelVersionIds.First() }))
                 // The first grid has a row only when the AssemblyCodePivot table for the project
                 // of the first version exists; without it no assembly-code values are collected.
                 // Only the first version's project is checked, so all versions are taken to share
@@ -199,7 +199,7 @@ namespace Assemble.Data.Repositories
 						)
 						select coalesce([{1}], '(blank)') as Value
 						from cte_{2}
-                        ".Formatter(modelVersionId, propertyId, ++counter));
+                        ".Formatter(modelVersionId, propertyId.Replace("]", "]]"), ++counter));
                                             // foundResults records one entry per appended select,
                                             // in the same order, so each Read below matches its
                                             // own query.
