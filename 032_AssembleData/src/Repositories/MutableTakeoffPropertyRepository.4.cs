@@ -39,7 +39,7 @@ public partial class MutableTakeoffPropertyRepository : DapperRepository<Mutable
 			var unitDimensionsSql = @"
 				select 
 					u.Abbreviation UnitAbbreviation, 
-					u.Description DimensionDescription
+					d.Description DimensionDescription
 				from Unit u
 				inner join DimensionType d
 					on d.Id = u.DimensionTypeId
@@ -100,7 +100,7 @@ public partial class MutableTakeoffPropertyRepository : DapperRepository<Mutable
 				var unitDimensionsSql = @"
 				select 
 					u.Abbreviation UnitAbbreviation, 
-					u.Description DimensionDescription
+					d.Description DimensionDescription
 				from Unit u
 				inner join DimensionType d
 					on d.Id = u.DimensionTypeId
