@@ -80,7 +80,7 @@ namespace Assemble.Data.Repositories
 							left Join AssemblePropertyGroupAssociation pga on pga.PropertyGroupId = pg.Id --and pg.ProjectId is not null
 							left join AssemblePropertyColumnCatalog pcc on pcc.Id = pga.PropertyId
 										left join Unit u on pcc.UnitId = u.Id
-							where pg.ProjectId = @projectId)
+							where pg.ProjectId = @projectId and pcc.Id is not null)
 					) D
                     order by 
 						[Order], ISNULL(DisplayOrder,1000), Name ";

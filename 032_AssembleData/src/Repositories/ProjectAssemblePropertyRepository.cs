@@ -74,7 +74,7 @@ namespace Assemble.Data.Repositories
 				select pcc.Id from AssemblePropertyGroup pg
 				left Join AssemblePropertyGroupAssociation pga on pga.PropertyGroupId = pg.Id --and pg.ProjectId is not null
 				left join AssemblePropertyColumnCatalog pcc on pcc.Id = pga.PropertyId
-				where pg.ProjectId = @projectId)
+				where pg.ProjectId = @projectId and pcc.Id is not null)
 			) d
             order by 
                 [Order], ISNULL(DisplayOrder,1000), Display";
