@@ -237,7 +237,7 @@ namespace Assemble.Data.Repositories
 
 				var sql = $@"
                     select * from {SqlGenerator.TableName} M 
-                    where M.RevitUpdateType != {RevitUpdateTypes.Unknown.ToString()} 
+                    where M.RevitUpdateType != {(int)RevitUpdateTypes.Unknown} 
                         and M.Name in @columnDictionaryKeys";
 
 				return Connection.Query<MutableTakeoffProperty>(sql, new { columnDictionaryKeys })
