@@ -125,10 +125,11 @@ namespace Assemble.Data.Repositories
             // Depot status changes, rolls back.
             using (var transactionScope = new TransactionScope(TransactionScopeOption.Required, TimeSpan.FromSeconds(600)))
             {
-                // The query groups by UserId and reads only the first row, so tickets staged by
-                // several users yield just one of them; with no matching ticket it yields 0, which
-                // never equals a real user id and so throws.
-                var userId = Connection.QueryFirstOrDefault<int>("select UserId from Depot where Ticket in @tickets group by UserId", new { tickets });
+                // The query groups by UserId, so tickets staged by several users yield several rows
+                // and are treated as 0; with no matching ticket it also yields 0, which never
+                // equals a real user id and so throws.
+                var userIds = Connection.Query<int>("select UserId from Depot where Ticket in @tickets group by UserId", new { tickets }).ToList();
+                var userId = userIds.Count == 1 ? userIds[0] : 0;
                 if (userId != _userRequestContext.User.GetUserId())
                 {
                     //Throw a security exception if the user that Depotted is not the user that is trying to apply.
@@ -163,7 +164,8 @@ namespace Assemble.Data.Repositories
             // and the queries after them would run outside it.
             using (var transactionScope = new TransactionScope(TransactionScopeOption.Required, TimeSpan.FromSeconds(600), TransactionScopeAsyncFlowOption.Enabled))
             {
-                var userId = await Connection.QueryFirstOrDefaultAsync<int>("select UserId from Depot where Ticket in @tickets group by UserId", new { tickets });
+                var userIds = (await Connection.QueryAsync<int>("select UserId from Depot where Ticket in @tickets group by UserId", new { tickets })).ToList();
+                var userId = userIds.Count == 1 ? userIds[0] : 0;
                 if (userId != _contextAccessor.HttpContext.User.GetUserId())
                 {
                     //Throw a security exception if the user that Depotted is not the user that is trying to apply.
