@@ -267,8 +267,8 @@ WHEN MATCHED
             toReturn.ProjectId = projectId;
 
             // Only versions whose PublishStatus is 'Completed' are included. If the project has
-            // none, the list is empty and the derived subquery becomes "() v", which the server
-            // rejects when the batch runs.
+            // none, the list is empty and the derived subquery falls back to an empty select, so
+            // no category names are returned.
             List<string> schemaNames = Connection.Query<string>(allModelVersionSchemaSql, new { projectId = projectId })
                 .ToList();
 
@@ -284,7 +284,7 @@ WHEN MATCHED
 				inner join {schemaName}.Data d
 					on c.Id = d.CategoryId
                  where c.IsReferenced = 0
-				").StringJoin("union ") + ") v \n";
+				").StringJoin("union ") + (schemaNames.Count == 0 ? " select top 0 null as Value " : "") + ") v \n";
 
             using (var reader = Connection.QueryMultiple(query))
             {
