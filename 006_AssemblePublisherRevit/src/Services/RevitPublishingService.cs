@@ -99,6 +99,7 @@ namespace Assemble.Publisher.Revit.Services
                     {
                         foreach (ModelInfo info in project.Models)
                         {
+                            cancellationSource.Token.ThrowIfCancellationRequested();
                             Publish(batch, project, info, published, cancellationSource.Token);
                             // The count includes models skipped as duplicates, because every model
                             // is added to the list before the duplicate check.
@@ -115,6 +116,7 @@ namespace Assemble.Publisher.Revit.Services
                 }
                 finally
                 {
+                    cancellationSource.Cancel();
                     _application.DialogBoxShowing -= SuppressDialogs;
                 }
             });
@@ -147,6 +149,7 @@ namespace Assemble.Publisher.Revit.Services
 
                 Logger.Info("Open Revit doc " + model.Location);
                 using (Document document = UIApplication.Application.OpenDocumentFile(model.Location))
+                try
                 {
                     HostExecute.Yield();
 
@@ -218,7 +221,9 @@ namespace Assemble.Publisher.Revit.Services
                             publisher.Publish(doc, project, modelInfo);
                         }
                     }
-
+                }
+                finally
+                {
                     Logger.Info("Close document " + document.PathName);
                     // Closed without saving; publishing must never write back to the source model.
                     document.Close(false);

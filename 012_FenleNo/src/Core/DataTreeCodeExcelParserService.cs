@@ -63,11 +63,13 @@ namespace FenleNo.Core
 
                 string[] headers;
                 // A header row is recognised only if it contains both "Description" and "Level";
-                // any other first row is parsed as data under StandardHeaders.
+                // any other first row is parsed as data under StandardHeaders. A header row with
+                // no data rows gives no codes.
                 if ("Description".In(line) && "Level".In(line))
                 {
                     headers = line;
-                    enumerator.MoveNext();
+                    if (!enumerator.MoveNext())
+                        yield break;
                 }
                 else
                 {
@@ -239,7 +241,7 @@ namespace FenleNo.Core
 
                             row.AppendChild(ExcelParser.CreateTextCell("TakeoffQuantity", index, (string)quantity ?? string.Empty));
                             row.AppendChild(ExcelParser.CreateNumericCell("UnitCost", index, unitCost == null ? default(decimal?) : Convert.ToDecimal(unitCost), ExcelParser.CellStyleIndex[ExcelParser.CellStyle.DecimalUnlocked]));
-                            row.AppendChild(ExcelParser.CreateTextCell("TakeoffQuantity", index, (string)comments ?? string.Empty));
+                            row.AppendChild(ExcelParser.CreateTextCell("Comments", index, (string)comments ?? string.Empty));
 
                             quantityWidth = ExcelParser.CalculateMaxWidthOfString(quantity, quantityWidth);
                             unitCostWidth = ExcelParser.CalculateMaxWidthOfString(unitCost, unitCostWidth);

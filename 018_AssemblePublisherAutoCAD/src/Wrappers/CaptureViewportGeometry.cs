@@ -170,8 +170,8 @@ namespace Assemble.Publisher.AutoCAD.Wrappers
         }
 
         /// <summary>
-        /// Pops are matched with matrix pushes; a push with only a normal adds nothing, so a pop
-        /// after it would also remove an earlier matrix.
+        /// Pops are matched with pushes; a push with only a normal adds the normal's plane-to-world
+        /// matrix, so a pop after it removes only that entry.
         /// </summary>
         public override bool PopModelTransform()
         {
@@ -186,11 +186,13 @@ namespace Assemble.Publisher.AutoCAD.Wrappers
         }
 
         /// <summary>
-        /// Nothing is pushed onto the geometry's transform stack for a normal-only push.
+        /// The normal's plane-to-world matrix is pushed onto the geometry's transform stack for a
+        /// normal-only push.
         /// </summary>
         public override bool PushModelTransform(Vector3d normal)
         {
             Logger.Trace($"View.PushModelTransform: {normal}");
+            Geometry.PushTransform(Matrix3d.PlaneToWorld(normal));
             return true;
         }
 
@@ -203,35 +205,41 @@ namespace Assemble.Publisher.AutoCAD.Wrappers
 
         /// <summary>
         /// Orientation, position and scale behaviours are logged and reported as identity, so
-        /// billboarded or fixed-size content is captured without adjustment.
+        /// billboarded or fixed-size content is captured without adjustment; an identity is pushed
+        /// onto Geometry for them so the matching pop stays balanced.
         /// </summary>
         public override Matrix3d PushOrientationTransform(OrientationBehavior behavior)
         {
             Logger.Trace($"View.PushOrientationTransform: B={behavior}");
+            Geometry.PushTransform(Matrix3d.Identity);
             return Matrix3d.Identity;
         }
 
         public override Matrix3d PushPositionTransform(PositionBehavior behavior, Point3d offset)
         {
             Logger.Trace($"View.PushPositionTransform: B={behavior} O={offset}");
+            Geometry.PushTransform(Matrix3d.Identity);
             return Matrix3d.Identity;
         }
 
         public override Matrix3d PushPositionTransform(PositionBehavior behavior, Point2d offset)
         {
             Logger.Trace($"View.PushPositionTransform: B={behavior} O={offset}");
+            Geometry.PushTransform(Matrix3d.Identity);
             return Matrix3d.Identity;
         }
 
         public override Matrix3d PushScaleTransform(ScaleBehavior behavior, Point3d extents)
         {
             Logger.Trace($"View.PushPositionTransform: B={behavior} X={extents}");
+            Geometry.PushTransform(Matrix3d.Identity);
             return Matrix3d.Identity;
         }
 
         public override Matrix3d PushScaleTransform(ScaleBehavior behavior, Point2d extents)
         {
             Logger.Trace($"View.PushPositionTransform: B={behavior} 2DX={extents}");
+            Geometry.PushTransform(Matrix3d.Identity);
             return Matrix3d.Identity;
         }
 

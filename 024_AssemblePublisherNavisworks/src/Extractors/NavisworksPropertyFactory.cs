@@ -60,8 +60,8 @@ namespace Assemble.Publisher.Navisworks.Extractors
 
         /// <summary>
         /// Collects properties from the override category on the item and on all of its
-        /// descendants. A name that already appeared is added again only when some kept parameter
-        /// has a different group, so same-name entries can still repeat.
+        /// descendants. A name that already appeared is added again only when no kept parameter
+        /// has that name in the same group.
         /// </summary>
         public IEnumerable<IParameter> GetOverrideCatProperties(ModelItem modelItem)
         {
@@ -91,7 +91,7 @@ namespace Assemble.Publisher.Navisworks.Extractors
                 {
                     if (filteredOverrideProperties.Where(c => c.Name.Equals(parameter.Name)).Any())
                     {
-                        if (filteredOverrideProperties.Where(x => !x.SourceParameterGroup.Equals(parameter.SourceParameterGroup)).Any())
+                        if (!filteredOverrideProperties.Where(x => x.Name.Equals(parameter.Name) && x.SourceParameterGroup.Equals(parameter.SourceParameterGroup)).Any())
                         {
                             filteredOverrideProperties.Add(parameter);
                         }
@@ -220,8 +220,8 @@ namespace Assemble.Publisher.Navisworks.Extractors
         }
 
         /// <summary>
-        /// propertyScale applies only to plain doubles and lengths; areas and volumes stay unscaled
-        /// even though their unit label follows Units.
+        /// propertyScale applies to plain doubles and lengths; areas and volumes are scaled by its
+        /// square and cube, and their unit label follows Units.
         /// </summary>
         public EditableParameter GetProperty(DataProperty dataProperty, double propertyScale = 1)
         {
@@ -285,10 +285,10 @@ namespace Assemble.Publisher.Navisworks.Extractors
                     parameter = new EditableParameter(name, value.ToDoubleAngle(), ParameterType.Number, "Radians");
                     break;
                 case VariantDataType.DoubleArea:
-                    parameter = new EditableParameter(name, value.ToDoubleArea(), ParameterType.Number, GetAreaUnit());
+                    parameter = new EditableParameter(name, value.ToDoubleArea() * propertyScale * propertyScale, ParameterType.Number, GetAreaUnit());
                     break;
                 case VariantDataType.DoubleVolume:
-                    parameter = new EditableParameter(name, value.ToDoubleVolume(), ParameterType.Number, GetVolumeUnit());
+                    parameter = new EditableParameter(name, value.ToDoubleVolume() * propertyScale * propertyScale * propertyScale, ParameterType.Number, GetVolumeUnit());
                     break;
                 default:
                     parameter = new EditableParameter(name, value.ToString(), ParameterType.Text);

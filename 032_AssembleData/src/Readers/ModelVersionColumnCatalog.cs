@@ -868,7 +868,7 @@ where u.Name = @unitName";
         /// For Scaling Operations, gets the data metadata along with count + cost
         /// </summary>
         /// <returns>A dictionary containing all the utilized takeoff quantities, count + cost, along with their attributes.</returns>
-        public Dictionary<string, PropertyMetadata> ScopedQuantityData() => QuantityMetadataWithCurrency.Where(x => UtilizedTakeoffQuantities.Contains(x.Key) || x.Value.Unit.DimensionType.Description == "Currency").ToDictionary(x => x.Key, x => x.Value);
+        public Dictionary<string, PropertyMetadata> ScopedQuantityData() => QuantityMetadataWithCurrency.Where(x => UtilizedTakeoffQuantities.Contains(x.Key) || x.Value.Unit?.DimensionType.Description == "Currency").ToDictionary(x => x.Key, x => x.Value);
 
         /// <summary>
         /// For custom columns and Scaling Operations, returns a dictionary
@@ -878,8 +878,8 @@ where u.Name = @unitName";
         /// <returns>A dictionary containing all the utilized takeoff quantities, count + cost, and all columns contained in additionalColumns, along with their attributes.</returns>
         public Dictionary<string, PropertyMetadata> ScopedQuantityData(IEnumerable<string> additionalColumns)
         {
-            // Unit is null-checked here, unlike the overload without additionalColumns, which
-            // dereferences Unit directly and throws for a quantity row that has none.
+            // Unit is null-checked here, as in the overload without additionalColumns, so a
+            // quantity row that has none is simply not treated as currency.
             return QuantityMetadataWithCurrency.Where(x => additionalColumns.Contains(x.Key) || UtilizedTakeoffQuantities.Contains(x.Key) || x.Value.Unit?.DimensionType.Description == "Currency").ToDictionary(x => x.Key, x => x.Value);
         }
 
@@ -1295,11 +1295,11 @@ where u.Name = @unitName";
                     INNER JOIN Category as C on D.CategoryId = C.Id 
                     WHERE D.IsType = 0 AND C.Name = @referencedCategoryName", this._schema);
 
-            // The filter is added only when the Data rows carry SourceDocumentId; then the default
-            // 0 matches only rows whose SourceDocumentId is 0.
+            // The filter is added only when the Data rows carry SourceDocumentId; with the default
+            // 0, rows from every document match.
             var metadataFound = DataMetadata.ContainsKey("SourceDocumentId");
 
-            if (metadataFound)
+            if (metadataFound && sourceDocumentId != 0)
             {
                 associatedReferenceColumnsQuery += " AND D.SourceDocumentId = @sourceDocumentId";
             }

@@ -43,9 +43,8 @@ namespace Assemble.Publisher.Navisworks.Extractors
 
             // if the external_id looks like a document (ie it starts with "doc_") then process as a Revit model
             var model_external_id = rootNode.GetPropertyValueString("LcSvfProperty", "svf:external_id");
-            // model_external_id is not checked for null, so a root without svf:external_id throws
-            // here.
-            if (model_external_id.StartsWith("doc_"))
+            // A root without svf:external_id is not treated as a Revit model.
+            if (model_external_id != null && model_external_id.StartsWith("doc_"))
             {
                 isRevit = true;
                 // Detection stops at the first match, so each file gets exactly one source flag,
@@ -108,7 +107,7 @@ namespace Assemble.Publisher.Navisworks.Extractors
 		/// Gets or sets the assemble type names.
 		/// </summary>
 		/// <value>The assemble type names.</value>
-		public Dictionary<string, IObject> AssembleTypeNames { get; set; }
+		public Dictionary<string, IObject> AssembleTypeNames { get { return _assembleTypeNames; } set { _assembleTypeNames = value; } }
 
 		/// <summary>
 		/// Gets or sets a value indicating whether [skip detail items].
@@ -322,9 +321,8 @@ namespace Assemble.Publisher.Navisworks.Extractors
 				}
 				else if (nodeType.DisplayName.Equals("Geometry"))
 				{
-					// This checks the parent, not the child, so every Geometry child of a 3D
-					// parent is kept.
-					if (modelItem.HasGeometry3D())
+					// Only a Geometry child with 3D geometry of its own is kept.
+					if (childModelItem.HasGeometry3D())
 					{
 						modelItems.Add(childModelItem);
 					}
@@ -425,18 +423,18 @@ namespace Assemble.Publisher.Navisworks.Extractors
 
 				if (modelItem.Parent != null)
 					value = modelItem.Parent.DisplayName;
-				else
+				if (string.IsNullOrEmpty(value))
 					value = modelItem.DisplayName;
 				if (!string.IsNullOrEmpty(value))
 				{
 					// Trailing parenthesised text and the char before it are cut: "Doors (3)"
-					// becomes "Doors". If '(' is at index 0, index - 1 is negative and Substring
-					// throws.
+					// becomes "Doors". If '(' is at index 0, the length is held at zero and the
+					// name becomes empty.
 					if(value.Contains("(") && value.EndsWith(")"))
 					{
 						var index = value.LastIndexOf('(');
 						if (index != -1)
-							value = value.Substring(0, index - 1);
+							value = value.Substring(0, Math.Max(0, index - 1));
 					}
 					return value;
 				}
