@@ -700,21 +700,7 @@ namespace FenleNo.Core
                             if (splitTypePropertyValues.TryGetValue(columnInfo.SourceId, out List<ModelVersionImportColumnValueInfo> splitColumnValues))
                             {
                                 ModelVersionImportColumnValueInfo columnValueObj = splitColumnValues.FirstOrDefault(columnValueObj => columnValueObj.Name == columnInfo.Name);
-                                if (columnValueObj == null)
-                                {
-                                    splitColumnValues.Add(new ModelVersionImportColumnValueInfo
-                                    {
-                                        SourceId = columnInfo.SourceId,
-                                        DataType = columnInfo.DataType,
-                                        IsReadOnly = columnInfo.IsReadOnly,
-                                        IsType = columnInfo.IsType,
-                                        Label = columnInfo.Label,
-                                        Name = columnInfo.Name,
-                                        SourceParameterType = columnInfo.SourceParameterType,
-                                        Value = newValue
-                                    });
-                                }
-                                else
+                                if (columnValueObj != null)
                                 {
                                     if (columnValueObj.Value != newValue)
                                     {
@@ -763,21 +749,21 @@ namespace FenleNo.Core
                             else
                             {
                                 splitTypePropertyValues[columnInfo.SourceId] = splitColumnValues = new List<ModelVersionImportColumnValueInfo>();
+                            }
 
-                                if (splitColumnValues.All(columnValueObj => columnValueObj.Name != columnInfo.Name))
+                            if (splitColumnValues.All(columnValueObj => columnValueObj.Name != columnInfo.Name))
+                            {
+                                splitColumnValues.Add(new ModelVersionImportColumnValueInfo
                                 {
-                                    splitColumnValues.Add(new ModelVersionImportColumnValueInfo
-                                    {
-                                        SourceId = columnInfo.SourceId,
-                                        DataType = columnInfo.DataType,
-                                        IsReadOnly = columnInfo.IsReadOnly,
-                                        IsType = columnInfo.IsReadOnly,
-                                        Label = columnInfo.Label,
-                                        Name = columnInfo.Name,
-                                        SourceParameterType = columnInfo.SourceParameterType,
-                                        Value = newValue
-                                    });
-                                }
+                                    SourceId = columnInfo.SourceId,
+                                    DataType = columnInfo.DataType,
+                                    IsReadOnly = columnInfo.IsReadOnly,
+                                    IsType = columnInfo.IsReadOnly,
+                                    Label = columnInfo.Label,
+                                    Name = columnInfo.Name,
+                                    SourceParameterType = columnInfo.SourceParameterType,
+                                    Value = newValue
+                                });
                             }
                         }
 
@@ -1228,21 +1214,7 @@ namespace FenleNo.Core
                             if (splitTypePropertyValues.TryGetValue(columnInfo.SourceId, out List<ModelVersionImportColumnValueInfo> splitColumnValues))
                             {
                                 ModelVersionImportColumnValueInfo columnValueObj = splitColumnValues.FirstOrDefault(columnValueObj => columnValueObj.Name == columnInfo.Name);
-                                if (columnValueObj == null)
-                                {
-                                    splitColumnValues.Add(new ModelVersionImportColumnValueInfo
-                                    {
-                                        SourceId = columnInfo.SourceId,
-                                        DataType = columnInfo.DataType,
-                                        IsReadOnly = columnInfo.IsReadOnly,
-                                        IsType = columnInfo.IsType,
-                                        Label = columnInfo.Label,
-                                        Name = columnInfo.Name,
-                                        SourceParameterType = columnInfo.SourceParameterType,
-                                        Value = newValue
-                                    });
-                                }
-                                else
+                                if (columnValueObj != null)
                                 {
                                     if (columnValueObj.Value != newValue)
                                     {
@@ -1286,21 +1258,21 @@ namespace FenleNo.Core
                             else
                             {
                                 splitTypePropertyValues[columnInfo.SourceId] = splitColumnValues = new List<ModelVersionImportColumnValueInfo>();
+                            }
 
-                                if (splitColumnValues.All(columnValueObj => columnValueObj.Name != columnInfo.Name))
+                            if (splitColumnValues.All(columnValueObj => columnValueObj.Name != columnInfo.Name))
+                            {
+                                splitColumnValues.Add(new ModelVersionImportColumnValueInfo
                                 {
-                                    splitColumnValues.Add(new ModelVersionImportColumnValueInfo
-                                    {
-                                        SourceId = columnInfo.SourceId,
-                                        DataType = columnInfo.DataType,
-                                        IsReadOnly = columnInfo.IsReadOnly,
-                                        IsType = columnInfo.IsReadOnly,
-                                        Label = columnInfo.Label,
-                                        Name = columnInfo.Name,
-                                        SourceParameterType = columnInfo.SourceParameterType,
-                                        Value = newValue
-                                    });
-                                }
+                                    SourceId = columnInfo.SourceId,
+                                    DataType = columnInfo.DataType,
+                                    IsReadOnly = columnInfo.IsReadOnly,
+                                    IsType = columnInfo.IsReadOnly,
+                                    Label = columnInfo.Label,
+                                    Name = columnInfo.Name,
+                                    SourceParameterType = columnInfo.SourceParameterType,
+                                    Value = newValue
+                                });
                             }
                         }
 
