@@ -12,17 +12,34 @@ namespace Assemble.Tests.CommonServices
 {
     public class LogglyTargetTests
     {
-        [Fact]
-        public async Task LogglyTarget_SendsQueuedEventsInABatch()
+        // A listener on a free loopback port, which LOGGLY_URL points the target at.
+        private static HttpListener ListenAsLoggly()
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             var port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            using var listener = new HttpListener();
+            var listener = new HttpListener();
             listener.Prefixes.Add($"http://127.0.0.1:{port}/");
             listener.Start();
             Environment.SetEnvironmentVariable("LOGGLY_URL", $"http://127.0.0.1:{port}");
+            return listener;
+        }
+
+        private static async Task<(HttpListenerContext, string)> Receive(HttpListener listener)
+        {
+            var received = listener.GetContextAsync();
+            Assert.Same(received, await Task.WhenAny(received, Task.Delay(TimeSpan.FromSeconds(30))));
+            var context = received.Result;
+            var body = new StreamReader(context.Request.InputStream).ReadToEnd();
+            context.Response.Close();
+            return (context, body);
+        }
+
+        [Fact]
+        public async Task LogglyTarget_SendsQueuedEventsInABatch()
+        {
+            using var listener = ListenAsLoggly();
 
             var factory = new LogFactory();
             var config = new LoggingConfiguration(factory);
@@ -30,11 +47,7 @@ namespace Assemble.Tests.CommonServices
             factory.Configuration = config;
             factory.GetLogger("Assemble.Tests.Shipper").Warn("disk {0} full", "C");
 
-            var received = listener.GetContextAsync();
-            Assert.Same(received, await Task.WhenAny(received, Task.Delay(TimeSpan.FromSeconds(30))));
-            var context = received.Result;
-            var body = new StreamReader(context.Request.InputStream).ReadToEnd();
-            context.Response.Close();
+            var (context, body) = await Receive(listener);
 
             Assert.StartsWith("/bulk/tok/tag/", context.Request.Url.AbsolutePath);
             Assert.Contains("App-Tests", context.Request.Url.AbsolutePath);
@@ -46,14 +59,7 @@ namespace Assemble.Tests.CommonServices
         [Fact]
         public async Task LogglyTarget_ShutdownSendsWhatIsQueuedAndReturnsPromptly()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            using var listener = new HttpListener();
-            listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-            listener.Start();
-            Environment.SetEnvironmentVariable("LOGGLY_URL", $"http://127.0.0.1:{port}");
+            using var listener = ListenAsLoggly();
 
             var factory = new LogFactory();
             var config = new LoggingConfiguration(factory);
@@ -63,11 +69,7 @@ namespace Assemble.Tests.CommonServices
             factory.GetLogger("Assemble.Tests.Shipper").Error("stopping now");
             var shutdown = Task.Run(() => ((IDisposable)target).Dispose());
 
-            var received = listener.GetContextAsync();
-            Assert.Same(received, await Task.WhenAny(received, Task.Delay(TimeSpan.FromSeconds(30))));
-            var context = received.Result;
-            var body = new StreamReader(context.Request.InputStream).ReadToEnd();
-            context.Response.Close();
+            var (_, body) = await Receive(listener);
 
             Assert.Contains("\"Message\":\"stopping now\"", body);
             Assert.Same(shutdown, await Task.WhenAny(shutdown, Task.Delay(TimeSpan.FromSeconds(20))));

@@ -21,15 +21,14 @@ namespace Assemble.Tests.Services;
 
 public class ExcelExportServiceTests
 {
-    [Fact]
-    public void TakeoffExportsToAnXlsxThatReadsBack()
+    // Exports version 3 of project 1 as the view "My View", sorted by Name, and opens the workbook.
+    private static SpreadsheetDocument Export(DynamicPropertiesObject[] hierarchy, IMutableTakeoffPropertyRepository properties)
     {
         var version = new ModelVersion { Id = 3, ProjectId = 1, Name = "V1", ModelDatasource = Datasource.Revit };
         var query = new Mock<ITakeoffQueryService> { DefaultValue = DefaultValue.Mock };
         query.Setup(q => q.GetFederatedColumnCatalog(It.IsAny<IEnumerable<ModelVersion>>()))
             .Returns(new FederatedColumnCatalog(new[] { Loose<IModelVersionColumnCatalog>() }));
-        var group = new TakeoffGroup { AssembleName = "Walls", Children = new List<TakeoffBase>() };
-        query.Setup(q => q.GetTakeoffHierarchy(It.IsAny<Query>(), It.IsAny<ModelVersion[]>())).Returns(new DynamicPropertiesObject[] { group });
+        query.Setup(q => q.GetTakeoffHierarchy(It.IsAny<Query>(), It.IsAny<ModelVersion[]>())).Returns(hierarchy);
         var user = new Mock<IUserRequestContext>();
         user.Setup(u => u.User).Returns(new ClaimsPrincipal(new ClaimsIdentity()));
         var env = Loose<IEnvironmentService>();
@@ -38,12 +37,19 @@ public class ExcelExportServiceTests
         projects.Setup(p => p.GetProjectColorMap(1, "")).Returns(new ProjectColorMap(new Assemble.Public.Data.Projects.ColorMap { ValuesMap = new Dictionary<string, Assemble.Public.Data.Projects.RgbColor>() }));
 
         var service = new ExcelExportService(Loose<ITakeoffGroupingService>(), query.Object, Loose<IAssemblyCodeService>(), Loose<IUnitService>(),
-            Loose<IMutableTakeoffPropertyRepository>(), projects.Object, new ExcelFormulaSanitizerService(env), env, user.Object);
+            properties, projects.Object, new ExcelFormulaSanitizerService(env), env, user.Object);
         var stream = new MemoryStream();
         service.Generate(stream, new[] { version }, "My View", null, "Name", SortDirection.Asc);
 
         stream.Position = 0;
-        using var doc = SpreadsheetDocument.Open(stream, false);
+        return SpreadsheetDocument.Open(stream, false);
+    }
+
+    [Fact]
+    public void TakeoffExportsToAnXlsxThatReadsBack()
+    {
+        var group = new TakeoffGroup { AssembleName = "Walls", Children = new List<TakeoffBase>() };
+        using var doc = Export(new DynamicPropertiesObject[] { group }, Loose<IMutableTakeoffPropertyRepository>());
         var part = doc.WorkbookPart;
         var texts = part.WorksheetParts.SelectMany(w => w.Worksheet.Descendants<Cell>())
             .Select(c => c.DataType?.Value == CellValues.SharedString ? part.SharedStringTablePart.SharedStringTable.ElementAt(int.Parse(c.InnerText)).InnerText : c.InnerText).ToList();
@@ -56,26 +62,10 @@ public class ExcelExportServiceTests
     [Fact]
     public void ListValidationRefersToItsDefinedName()
     {
-        var version = new ModelVersion { Id = 3, ProjectId = 1, Name = "V1", ModelDatasource = Datasource.Revit };
-        var query = new Mock<ITakeoffQueryService> { DefaultValue = DefaultValue.Mock };
-        query.Setup(q => q.GetFederatedColumnCatalog(It.IsAny<IEnumerable<ModelVersion>>()))
-            .Returns(new FederatedColumnCatalog(new[] { Loose<IModelVersionColumnCatalog>() }));
-        query.Setup(q => q.GetTakeoffHierarchy(It.IsAny<Query>(), It.IsAny<ModelVersion[]>())).Returns(new DynamicPropertiesObject[0]);
-        var user = new Mock<IUserRequestContext>();
-        user.Setup(u => u.User).Returns(new ClaimsPrincipal(new ClaimsIdentity()));
-        var env = Loose<IEnvironmentService>();
-        var projects = new Mock<IProjectService> { DefaultValue = DefaultValue.Mock };
-        projects.Setup(p => p.GetProjectColorMap(1, "")).Returns(new ProjectColorMap(new Assemble.Public.Data.Projects.ColorMap { ValuesMap = new Dictionary<string, Assemble.Public.Data.Projects.RgbColor>() }));
         var properties = new Mock<IMutableTakeoffPropertyRepository> { DefaultValue = DefaultValue.Mock };
         properties.Setup(p => p.GetElementValueDictionary(3)).Returns(new Dictionary<string, IList<string>> { ["Phase-Created"] = new List<string> { "New", "Existing" } });
 
-        var service = new ExcelExportService(Loose<ITakeoffGroupingService>(), query.Object, Loose<IAssemblyCodeService>(), Loose<IUnitService>(),
-            properties.Object, projects.Object, new ExcelFormulaSanitizerService(env), env, user.Object);
-        var stream = new MemoryStream();
-        service.Generate(stream, new[] { version }, "My View", null, "Name", SortDirection.Asc);
-
-        stream.Position = 0;
-        using var doc = SpreadsheetDocument.Open(stream, false);
+        using var doc = Export(new DynamicPropertiesObject[0], properties.Object);
         var names = doc.WorkbookPart.Workbook.DefinedNames.Elements<DefinedName>().Select(n => n.Name.Value).ToList();
         var formulas = doc.WorkbookPart.WorksheetParts.SelectMany(w => w.Worksheet.Descendants<Formula1>()).Select(f => f.Text).ToList();
         Assert.NotEmpty(formulas);
