@@ -136,7 +136,7 @@ namespace Assemble.Data.Repositories
             {
                 Name = property.ColumnName,
                 PropertyName = property.ColumnName,
-                SqlDataType = isVirtual ? "as " + property.ColumnDefinition : property.PersistenceDescriptor.SqlPersistenceDataTypeName,
+                SqlDataType = isVirtual ? "as " + property.ColumnDefinition : persistenceDescriptor.SqlPersistenceDataTypeName,
                 IsSparse = !isVirtual,
                 IsQuantity = false,
                 IsVirtual = isVirtual
