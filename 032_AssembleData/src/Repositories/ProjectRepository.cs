@@ -1059,7 +1059,7 @@ namespace Assemble.Data.Repositories
             // A negative instanceId removes the document from every instance in the project.
             if (instanceId >= 0)
             {
-                strSql = "delete from ProjectDocuments where project_id = @projectId and instance_id = @instanceId and bim_doc_urn = @urn";
+                strSql = "delete from ProjectDocuments where project_id = @projectId and source_id = @instanceId and bim_doc_urn = @urn";
             }
             else
             {

@@ -6,6 +6,7 @@ using System.Security.Claims;
 using Assemble.Common.Caching;
 using Assemble.Common.Core.Security;
 using Assemble.Common.Security;
+using Assemble.Data.Interfaces;
 using Assemble.Data.Repositories;
 using Moq;
 using Xunit;
@@ -68,6 +69,16 @@ public class RepositoryTests
 
         Assert.Throws<SecurityException>(() => repository.ApplyDepotedChanges("mine", "theirs"));
         Assert.DoesNotContain(connection.Commands, command => command.Sql.StartsWith("UPDATE Depot"));
+    }
+
+    [Fact]
+    public void Detaching_a_document_from_one_instance_filters_on_its_source_id()
+    {
+        var connection = new FakeConnection();
+
+        new ProjectRepository(connection, Mock.Of<IModelRepository>()).DetachBimDocument(5, 12, "urn:doc");
+
+        Assert.Equal("delete from ProjectDocuments where project_id = @projectId and source_id = @instanceId and bim_doc_urn = @urn", connection.Commands.Single().Sql);
     }
 
     private static DataTable Table(params (string Name, Type Type)[] columns)
