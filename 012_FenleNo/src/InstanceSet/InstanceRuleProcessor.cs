@@ -365,7 +365,7 @@ namespace FenleNo.InstanceSet
                         forModel = new List<InstanceRule>();
                         modified[targetId] = forModel;
                     }
-                    if (merged.Count != 0)
+                    if (merged != null && merged.Count != 0)
                     {
                         forModel.Add(merged);
                     }
@@ -450,7 +450,7 @@ namespace FenleNo.InstanceSet
                         forModel = new List<InstanceRule>();
                         modified[targetId] = forModel;
                     }
-                    if (merged.Count != 0)
+                    if (merged != null && merged.Count != 0)
                     {
                         forModel.Add(merged);
                     }

@@ -156,13 +156,13 @@ namespace Assemble.Data.Repositories
             InstanceRule instanceRule = rule;
 
             // Additions are merged before removals, and the removal pass works on the rule the
-            // addition produced. A null result from the first pass is passed on to the second.
+            // addition produced. A null result from the first pass skips the second.
             if (conditions.Any())
             {
                 instanceRule = this.MergeInstanceRule(instanceRule, conditions);
             }
 
-            if (removeConditions.Any())
+            if (instanceRule != null && removeConditions.Any())
             {
                 instanceRule = this.MergeInstanceRule(instanceRule, removeConditions, false);
             }
@@ -190,13 +190,13 @@ namespace Assemble.Data.Repositories
             InstanceRule instanceRule = rule;
 
             // Additions are merged before removals, and the removal pass works on the rule the
-            // addition produced.
+            // addition produced. A null result from the first pass skips the second.
             if (conditions.Any())
             {
                 instanceRule = await this.MergeInstanceRuleAsync(instanceRule, conditions);
             }
 
-            if (removeConditions.Any())
+            if (instanceRule != null && removeConditions.Any())
             {
                 instanceRule = await this.MergeInstanceRuleAsync(instanceRule, removeConditions, false);
             }
