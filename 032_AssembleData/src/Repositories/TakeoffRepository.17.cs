@@ -56,8 +56,8 @@ public partial class TakeoffRepository : ITakeoffRepository, IMergeInstances {
         // We need to know the available columns across all the versions so after we make the query we can group by type and instance meaning we expect
         // instances of the same type and id but there is no guarantee that the ddt will have the same columns..though that would be ideal.
         var mergedMetadata = new Dictionary<string, PropertyMetadata>();
-        // The selector runs concurrently, and every catalog fetch writes into the same
-        // non-thread-safe dictionary.
+        // The selector runs concurrently, so every catalog fetch writes into the same
+        // non-thread-safe dictionary under a lock.
         var columnCatalog = await Task.WhenAll(versionPairs.Select(async vp => {
             // The column name used to merge the type and instance are the same.
             var comparisonCatalog = await modelContext.FetchComparisonCatalogAsync(vp.ModelId1, vp.Version1Id, vp.Version2Id, default);
@@ -65,7 +65,9 @@ public partial class TakeoffRepository : ITakeoffRepository, IMergeInstances {
                 // TryAdd keeps the first metadata seen for a column name; later versions with the
                 // same NameInDb do not overwrite it, and which one wins depends on fetch
                 // completion order.
-                mergedMetadata.TryAdd(propMeta.NameInDb, propMeta);
+                lock (mergedMetadata) {
+                    mergedMetadata.TryAdd(propMeta.NameInDb, propMeta);
+                }
             }
 
             return new ColumnCatalogPair(vp, comparisonCatalog.Between, comparisonCatalog.OnlyIn1, comparisonCatalog.OnlyIn2);
