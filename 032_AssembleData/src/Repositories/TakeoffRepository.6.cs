@@ -67,7 +67,7 @@ namespace Assemble.Data.Repositories
 			// Children are grouped once by their id so each parent looks its own children up in
 			// the dictionary rather than scanning the whole level.
 			var childrollups = hasInstances ?
-				rollups[itemLevel + 1].GroupBy(x => x[idProp].Value).ToDictionary(x => x.Key, x => x.ToList()) :
+				rollups[itemLevel + 1].Where(x => x[idProp].Value != null).GroupBy(x => x[idProp].Value).ToDictionary(x => x.Key, x => x.ToList()) :
 				null;
 
 			var expandingTypes = expandedTypes != null;
@@ -95,7 +95,7 @@ namespace Assemble.Data.Repositories
 			});
 
 			// A type with no grouped children gets a fresh empty list, never null.
-			var getChildrenFunc = new Func<DynamicPropertiesObject, IEnumerable<DynamicPropertiesObject>>(type => (hasInstances && childrollups.ContainsKey(type[idProp].Value)) ? childrollups[type[idProp].Value] : new List<DynamicPropertiesObject>());
+			var getChildrenFunc = new Func<DynamicPropertiesObject, IEnumerable<DynamicPropertiesObject>>(type => (hasInstances && type[idProp].Value != null && childrollups.ContainsKey(type[idProp].Value)) ? childrollups[type[idProp].Value] : new List<DynamicPropertiesObject>());
 
 			if (rollups.ContainsKey(itemLevel))
 			{

@@ -25,7 +25,7 @@ public class TakeoffHierarchyTests
     private static DynamicPropertiesObject Wall(long typeId) => Row(("Level", "L1"), ("ModelVersionId", 7), ("SourceId", "w" + typeId));
 
     // GetTakeoffHierarchy's call: the rollup rows by grouping level, as TakeoffRepository reads them from the hierarchy query.
-    private static IEnumerable<TakeoffBase> Hierarchy(IList<List<string>> nodepaths)
+    private static IEnumerable<TakeoffBase> Hierarchy(IList<List<string>> nodepaths, IList<DynamicPropertiesObject> types = null, IList<DynamicPropertiesObject> instances = null)
     {
         var query = new Query
         {
@@ -35,8 +35,8 @@ public class TakeoffHierarchyTests
         var rollups = new Dictionary<int, IList<DynamicPropertiesObject>>
         {
             [0] = new List<DynamicPropertiesObject> { Row(("Level", "L1")) },
-            [1] = new List<DynamicPropertiesObject> { WallType(101, "Generic 200"), WallType(102, "Generic 300") },
-            [2] = new List<DynamicPropertiesObject> { Wall(101), Wall(102) }
+            [1] = types ?? new List<DynamicPropertiesObject> { WallType(101, "Generic 200"), WallType(102, "Generic 300") },
+            [2] = instances ?? new List<DynamicPropertiesObject> { Wall(101), Wall(102) }
         };
         var hydrate = typeof(TakeoffRepository).GetMethods(BindingFlags.NonPublic | BindingFlags.Static).Single(m => m.Name == "HydrateTakeoffHierarchy");
         return (IEnumerable<TakeoffBase>)hydrate.Invoke(null, new object[] { query, rollups, query.GroupSpecification, 0, null, null, nodepaths, null, null });
@@ -60,5 +60,23 @@ public class TakeoffHierarchyTests
         Assert.Equal(new[] { true, false }, items.Select(item => item.IsExpanded));
         var rows = tree.ToExpando(null, 0, null, null, SortDirection.Asc, _ => new string[0]).Cast<dynamic>();
         Assert.Equal(new[] { "group", "item", "instance", "item" }, rows.Select(row => (string)row.RowType));
+    }
+
+    [Fact]
+    public void Instances_without_an_assemble_id_beside_ones_with_it_leave_the_tree_readable()
+    {
+        static DynamicPropertiesObject WithAssembleId(DynamicPropertiesObject row, long typeId)
+        {
+            row.Properties.Add(new Property("AssembleId") { Value = "a" + typeId });
+            row.Properties.Add(new Property("AssembleTypeId") { Value = typeId });
+            return row;
+        }
+
+        var tree = Hierarchy(null,
+            new List<DynamicPropertiesObject> { WithAssembleId(WallType(101, "Generic 200"), 101), WallType(102, "Generic 300") },
+            new List<DynamicPropertiesObject> { WithAssembleId(Wall(101), 101), Wall(102) });
+
+        var items = Assert.Single(tree).Children.Cast<TakeoffItem>().ToList();
+        Assert.Equal(new[] { 1, 0 }, items.Select(item => item.Children.Count()));
     }
 }
