@@ -238,9 +238,9 @@ namespace Assemble.Data.Repositories
 
                 query.AdditionalColumns = includedAddColumns;
 
-                // An item query always yields exactly one category, taken from the first takeoff
+                // An item query yields at most one category, taken from the first takeoff
                 // row.
-                return new[] { (string)takeoff["CategoryName"].Value };
+                return takeoff == null ? new string[0] : new[] { (string)takeoff["CategoryName"].Value };
             }
             // get CategoryName via TakeoffObjects
             else
