@@ -116,8 +116,13 @@ namespace Assemble.Data.Repositories
         public async Task<IEnumerable<User>> FindByProfileIdsAsync(IEnumerable<int> profileIds)
         {
             // The ids are joined straight into the SQL text rather than passed as a parameter. An
-            // empty sequence produces "in ()", which SQL Server rejects.
-            var users = await QueryUsersChildrenHydratedAsync($"WHERE U.ProfileId in ({string.Join(",", profileIds)})", null);
+            // empty sequence would produce "in ()", which SQL Server rejects, so it returns no users.
+            var ids = profileIds.ToList();
+            if (!ids.Any())
+            {
+                return Enumerable.Empty<User>();
+            }
+            var users = await QueryUsersChildrenHydratedAsync($"WHERE U.ProfileId in ({string.Join(",", ids)})", null);
 
             return users;
         }
@@ -484,8 +489,8 @@ namespace Assemble.Data.Repositories
         }
 
         /// <summary>
-        /// Blocks on the async version; ConfigureAwait(false) stops the continuation from needing
-        /// the caller's synchronisation context.
+        /// Blocks on the async version, which awaits with ConfigureAwait(false) so its continuation
+        /// does not need the caller's synchronisation context.
         /// </summary>
         public void AddUserToSampleProjects(int userId)
         {
@@ -508,7 +513,7 @@ namespace Assemble.Data.Repositories
 		                values (Src.UserId, Src.RoleId, Src.ProjectId)
                 output inserted.*;";
 
-            await _connection.ExecuteAsync(sql, new { userId, role = "Contributor" });
+            await _connection.ExecuteAsync(sql, new { userId, role = "Contributor" }).ConfigureAwait(false);
         }
 
         private bool Merge(List<UserRole> userRoles)
