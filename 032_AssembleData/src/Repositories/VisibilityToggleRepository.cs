@@ -12,8 +12,8 @@ using System.Threading.Tasks;
 namespace Assemble.Data.Repositories;
 
 /// <summary>
-/// The effective toggles are cached on the first call for whichever userId is passed, and later
-/// calls return that same list even for another user.
+/// The effective toggles are cached for the last userId passed; a call for another user reads
+/// them again.
 /// </summary>
 public class VisibilityToggleRepository(IDbConnection connection) : IVisibilityToggleRepository
 {
@@ -45,17 +45,26 @@ public class VisibilityToggleRepository(IDbConnection connection) : IVisibilityT
                 where UserId is null";
 
     private List<IToggle>? _cached = null;
+    private int? _cachedUserId = null;
 
     public IEnumerable<IToggle> ReadEffective(int userId)
     {
-        _cached ??= GetEffective(userId).ToList();
+        if (_cached == null || _cachedUserId != userId)
+        {
+            _cached = GetEffective(userId).ToList();
+            _cachedUserId = userId;
+        }
 
         return _cached;
     }
 
     public async Task<IEnumerable<IToggle>> ReadEffectiveAsync(int userId)
     {
-        _cached ??= (await GetEffectiveAsync(userId)).ToList();
+        if (_cached == null || _cachedUserId != userId)
+        {
+            _cached = (await GetEffectiveAsync(userId)).ToList();
+            _cachedUserId = userId;
+        }
 
         return _cached;
     }

@@ -81,6 +81,23 @@ public class RepositoryTests
         Assert.Equal("delete from ProjectDocuments where project_id = @projectId and source_id = @instanceId and bim_doc_urn = @urn", connection.Commands.Single().Sql);
     }
 
+    [Fact]
+    public void Effective_toggles_are_read_again_for_another_user()
+    {
+        var definitions = Table(("Id", typeof(int)), ("Name", typeof(string)), ("IsVisible", typeof(bool)));
+        definitions.Rows.Add(1, "Costs", false);
+        var toggles = Table(("Level", typeof(int)), ("Id", typeof(int)), ("VisibilityToggleDefinitionId", typeof(int)), ("IsVisible", typeof(bool)));
+        var userToggles = toggles.Clone();
+        userToggles.Rows.Add(2, 9, 1, true);
+        var connection = new FakeConnection()
+            .Returns(definitions, userToggles, toggles.Clone())
+            .Returns(definitions.Copy(), toggles.Clone(), toggles.Clone());
+        var repository = new VisibilityToggleRepository(connection);
+
+        Assert.True(repository.ReadEffective(7).Single().IsOn);
+        Assert.False(repository.ReadEffective(8).Single().IsOn);
+    }
+
     private static DataTable Table(params (string Name, Type Type)[] columns)
     {
         var table = new DataTable();
