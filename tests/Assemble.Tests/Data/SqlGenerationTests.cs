@@ -83,6 +83,16 @@ public class SqlGenerationTests
     }
 
     [Fact]
+    public void Schema_ddl_drops_removed_columns_in_an_alter_statement_of_their_own()
+    {
+        var version = new ModelVersion { Id = 7, SchemaName = "ModelVersion7" };
+
+        var alter = PropertyDefinitionBuilder.Create(DatabaseType.SqlServer).BuildAlterTableCommands(version, new[] { Text("Fire Rating") }, new[] { Text("Old") });
+
+        Assert.Contains("NULL ALTER TABLE [ModelVersion7].[Data] DROP COLUMN [Old]", alter);
+    }
+
+    [Fact]
     public void Object_insert_sends_values_as_parameters_into_data_and_quantity()
     {
         var version = new ModelVersion { Id = 7, SchemaName = "ModelVersion7" };

@@ -174,6 +174,12 @@ END");
 
             if (removed.Any())
             {
+                if (added.Any())
+                {
+                    buffer.Append(" ALTER TABLE ");
+                    this._fragmentBuilder.AppendDataTableName(modelVersion, buffer);
+                }
+
                 buffer.Append(" DROP COLUMN ");
                 this._fragmentBuilder.AppendColumnNameList(removed, ",", false, buffer);
             }
