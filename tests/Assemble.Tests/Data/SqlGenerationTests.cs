@@ -79,7 +79,7 @@ public class SqlGenerationTests
         Assert.Contains("ALTER TABLE [ModelVersion7].[Data] ADD [Fire Rating] ", alter);
         Assert.EndsWith("DROP COLUMN [Old]", alter.TrimEnd());
         Assert.Contains("WHERE SCHEMA_ID = SCHEMA_ID('Model''7')", drop);
-        Assert.Contains("DROP SCHEMA Model''7", drop);
+        Assert.Contains("DROP SCHEMA [Model'7]", drop);
     }
 
     [Fact]

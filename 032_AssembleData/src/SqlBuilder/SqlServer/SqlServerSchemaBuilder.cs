@@ -54,8 +54,8 @@ END
 
 IF SCHEMA_ID('{0}') IS NOT NULL
 BEGIN
-    DROP SCHEMA {0}
-END", escapedSchema);
+    DROP SCHEMA [{1}]
+END", escapedSchema, schema?.Replace("]", "]]"));
         }
     }
 }
