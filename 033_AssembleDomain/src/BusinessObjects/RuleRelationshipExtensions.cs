@@ -148,17 +148,17 @@ namespace Assemble.Domain.BusinessObjects
                             return false;
                     }
                 }
-                // For the four range operators the second condition's operator is not looked at;
-                // only the two DoubleValue numbers are compared. For example, first > 5 against
-                // any second with value 8 gives 5 < 8, which is true.
+                // For the four range operators a second condition open in the same direction always
+                // overlaps; otherwise only the two DoubleValue numbers are compared. For example,
+                // first > 5 against a second = 8 or < 8 gives 5 < 8, which is true.
                 case Operator.GreaterThan:
-                    return first.DoubleValue < second.DoubleValue;
+                    return second.Operator is Operator.GreaterThan or Operator.GreaterThanOrEqualTo || first.DoubleValue < second.DoubleValue;
                 case Operator.GreaterThanOrEqualTo:
-                    return first.DoubleValue <= second.DoubleValue;
+                    return second.Operator is Operator.GreaterThan or Operator.GreaterThanOrEqualTo || first.DoubleValue <= second.DoubleValue;
                 case Operator.LessThan:
-                    return first.DoubleValue > second.DoubleValue;
+                    return second.Operator is Operator.LessThan or Operator.LessThanOrEqualTo || first.DoubleValue > second.DoubleValue;
                 case Operator.LessThanOrEqualTo:
-                    return first.DoubleValue >= second.DoubleValue;
+                    return second.Operator is Operator.LessThan or Operator.LessThanOrEqualTo || first.DoubleValue >= second.DoubleValue;
                 default:
                     Logger.LogWarning("Unhandled operators: {0} & {1}", first, second);
                     return false;

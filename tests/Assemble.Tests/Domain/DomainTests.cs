@@ -37,6 +37,15 @@ namespace Assemble.Tests.Domain
             Assert.Equal("Doors", (string)rule.Conditions.Single().Value);
         }
 
+        [Fact]
+        public void Merge_HideInsideShownRange_IsKept()
+        {
+            var set = new RuleSet(new Rule("Area", PropertyType.Numeric, new Condition(Operator.GreaterThan, 3)) { TargetId = 1 });
+            new RulesEngine().Merge(set, new Rule("Area", PropertyType.Numeric, new Condition(Operator.GreaterThan, 5)) { IsExcluded = true, TargetId = 1 });
+
+            Assert.Contains(set.Rules, r => r.IsExcluded);
+        }
+
         private static Unit U(int id, double scale, double shift) =>
             new Unit { Id = id, Scale = scale, Shift = shift, DimensionTypeId = 1, DimensionType = new DimensionType { Id = 1 } };
 
