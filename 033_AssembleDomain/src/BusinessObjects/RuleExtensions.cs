@@ -169,14 +169,11 @@ public static class RuleExtensions
 	{
 		if (ruleSet != null)
 		{
-			// Collected from every rule before removal, so versions are hidden even for
-			// non-SourceId rules whose condition value is "all".
-			var rulesToHide = ruleSet.Rules.Where(rule => rule.Conditions.Any(c => c.Value == "all")).ToList();
+			// Collected from SourceId rules before removal; only they hide their target's versions.
+			var rulesToHide = ruleSet.Rules.Where(rule => rule.Property == "SourceId" && rule.Conditions.Any(c => c.Value == "all")).ToList();
 
 			var modelIdsToHide = rulesToHide.Select(rule => rule.TargetId).ToList();
 
-			// Only SourceId rules are removed; other "all" rules stay but still hide their
-			// target's versions.
 			ruleSet.Rules.RemoveAll(rule => rule.Property == "SourceId" && rule.Conditions.Any(c => c.Value == "all"));
 
 			versions.RemoveAll(version => modelIdsToHide.Contains(version.ModelId));

@@ -62,10 +62,10 @@ namespace Assemble.Domain.BusinessObjects
 
         public void RemoveSourceIdAllConditions(List<ModelVersion> modelVersions)
         {
-            // The target ids are taken from rules of any property that contain an "all" condition,
-            // but only SourceId rules are removed. Model versions for all those targets are then
+            // The target ids are taken from SourceId rules that contain an "all" condition,
+            // and those rules are removed. Model versions for all those targets are then
             // dropped from the passed list.
-            var sourceIdRulesSelectingAll = Rules.Where(rule => rule.Conditions.Any(c => c.Value == "all"));
+            var sourceIdRulesSelectingAll = Rules.Where(rule => rule.Property == "SourceId" && rule.Conditions.Any(c => c.Value == "all"));
             var modelIdsToHide = sourceIdRulesSelectingAll.Select(rule => rule.TargetId).ToList();
             Rules.RemoveAll(rule => rule.Property == "SourceId" && rule.Conditions.Any(c => c.Value == "all"));
             modelVersions.RemoveAll(version => modelIdsToHide.Contains(version.ModelId));

@@ -46,6 +46,19 @@ namespace Assemble.Tests.Domain
             Assert.Contains(set.Rules, r => r.IsExcluded);
         }
 
+        [Fact]
+        public void RemoveSourceIdAllConditions_HidesOnlySourceIdTargets()
+        {
+            var set = new RuleSet(
+                new Rule("Category", PropertyType.String, new Condition(Operator.Equals, "all")) { TargetId = 7 },
+                new Rule("SourceId", PropertyType.String, new Condition(Operator.Equals, "all")) { TargetId = 8 });
+            var versions = new List<ModelVersion> { new ModelVersion { ModelId = 7 }, new ModelVersion { ModelId = 8 } };
+            set.RemoveSourceIdAllConditions(versions);
+
+            Assert.Equal(new[] { 7 }, versions.Select(v => v.ModelId));
+            Assert.Equal("Category", Assert.Single(set.Rules).Property);
+        }
+
         private static Unit U(int id, double scale, double shift) =>
             new Unit { Id = id, Scale = scale, Shift = shift, DimensionTypeId = 1, DimensionType = new DimensionType { Id = 1 } };
 
