@@ -147,7 +147,7 @@ namespace Assemble.Domain.BusinessObjects
             var ruleMatches = includeRuleMatches.Select(newRule.GetMatch).OrderByDescending(x => x.TotalConditionsMatch).ToList();
             foreach (var match in ruleMatches)
             {
-                anyMatchApplied = anyMatchApplied || match.Apply(set);
+                anyMatchApplied = match.Apply(set) || anyMatchApplied;
                 RemoveEmptyRules(set);
             }
             var matches = FindCandidateRules(candidates, newRule, IsExistingExcluded);
@@ -187,7 +187,7 @@ namespace Assemble.Domain.BusinessObjects
                             set.Rules.Remove(match.SecondItem);
                         } else
                         {
-                            anyMatchApplied = anyMatchApplied || match.Apply(set);
+                            anyMatchApplied = match.Apply(set) || anyMatchApplied;
                         }
                         break;
                     case SetRelationship.FullyContains:
@@ -202,7 +202,7 @@ namespace Assemble.Domain.BusinessObjects
                         }
                         break;
                     default:
-                        anyMatchApplied = anyMatchApplied || match.Apply(set);
+                        anyMatchApplied = match.Apply(set) || anyMatchApplied;
                         break;
                 }
                 RemoveEmptyRules(set);

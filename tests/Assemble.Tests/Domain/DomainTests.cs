@@ -37,6 +37,20 @@ namespace Assemble.Tests.Domain
             Assert.Equal("Doors", (string)rule.Conditions.Single().Value);
         }
 
+        private static Rule Categories(bool hide, params string[] names) =>
+            new Rule("Category", PropertyType.String, names.Select(n => new Condition(Operator.Equals, n)).ToArray()) { IsExcluded = hide, TargetId = 1 };
+
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void Merge_TrimsEveryOppositeRuleItOverlaps(bool hide)
+        {
+            var set = new RuleSet(Categories(!hide, "Walls", "Doors"), Categories(!hide, "Walls", "Floors"));
+            new RulesEngine().Merge(set, Category("Walls", hide));
+
+            Assert.DoesNotContain(set.Rules, r => r.IsExcluded != hide && r.Conditions.Any(c => (string)c.Value == "Walls"));
+        }
+
         [Fact]
         public void Merge_HideInsideShownRange_IsKept()
         {
