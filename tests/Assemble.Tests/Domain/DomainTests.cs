@@ -61,6 +61,19 @@ namespace Assemble.Tests.Domain
         }
 
         [Fact]
+        public void Merge_DisjointRule_AddsItsCountOnce()
+        {
+            var walls = Category("Walls", true);
+            walls.Count = 10;
+            var set = new RuleSet(walls);
+            var added = Categories(true, "Doors", "Floors");
+            added.Count = 5;
+            new RulesEngine().Merge(set, added);
+
+            Assert.Equal(15, Assert.Single(set.Rules).Count);
+        }
+
+        [Fact]
         public void RemoveSourceIdAllConditions_HidesOnlySourceIdTargets()
         {
             var set = new RuleSet(

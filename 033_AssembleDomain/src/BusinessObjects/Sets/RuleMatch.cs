@@ -358,8 +358,11 @@ namespace Assemble.Domain.BusinessObjects.Sets
                 foreach (var c in FirstOnlyConditions)
                 {
                     SecondItem.Conditions.Add(c);
-                    // The first count is added once per added condition; two conditions add it
-                    // twice.
+                }
+
+                if (FirstOnlyConditions.Length != 0)
+                {
+                    // The first count is added once when any condition is added.
                     SecondItem.Count += FirstItem.Count;
                 }
 
@@ -402,7 +405,7 @@ namespace Assemble.Domain.BusinessObjects.Sets
             if (AllConditionsAreFullyContained)
             {
                 // Exactly one first constraint must be left unmatched for this branch.
-                if (!SecondOnlyConstraints.Any() && ConstraintMatches.Count() == FirstItem.Constraints.Count() - 1)
+                if (!SecondOnlyConstraints.Any() && FirstItem.HasConstraints() && ConstraintMatches.Count() == FirstItem.Constraints.Count() - 1)
                 {
                     if (ConstraintMatches.All(c => c.Relationship == SetRelationship.FullyContains))
                     {
