@@ -531,7 +531,7 @@ namespace FenleNo.Core
 					}
 					else
 					{
-						ExtendedProperties = JsonConvert.DeserializeObject<Dictionary<string, object>>(value);
+						ExtendedProperties = JsonConvert.DeserializeObject<Dictionary<string, object>>(value) ?? new Dictionary<string, object>();
 					}
 				}
 			}

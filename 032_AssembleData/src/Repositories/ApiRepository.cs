@@ -86,7 +86,7 @@ namespace Assemble.Data.Repositories
                 }
                 else
                 {
-                    this.ExtendedProperties = Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<string, dynamic>>(value);
+                    this.ExtendedProperties = Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<string, dynamic>>(value) ?? new Dictionary<string, dynamic>();
                 }
             }
 

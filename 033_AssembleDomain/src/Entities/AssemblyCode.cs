@@ -35,14 +35,15 @@ public class AssemblyCode : EntityObject
     public virtual Dictionary<string, object> ExtendedProperties { get; set; }
 
     /// <summary>
-    /// This is the stored column. Setting it replaces the dictionary, and a JSON "null" makes it
-    /// null, which breaks GetExtendedPropertySafely.
+    /// This is the stored column. Setting it replaces the dictionary, and a null value or a JSON
+    /// "null" yields an empty dictionary.
     /// </summary>
     [Column("ExtendedProperties")]
     public virtual string ExtendedPropertiesJson
     {
         get => JsonConvert.SerializeObject(ExtendedProperties);
-        set => ExtendedProperties = JsonConvert.DeserializeObject<Dictionary<string, object>>(value);
+        set => ExtendedProperties = (value == null ? null : JsonConvert.DeserializeObject<Dictionary<string, object>>(value))
+            ?? new Dictionary<string, object>();
     }
 
     /// <summary>

@@ -57,7 +57,7 @@ namespace Assemble.Domain.Entities
         public virtual string ExtendedPropertiesJson
         {
             get { return JsonConvert.SerializeObject(ExtendedProperties); }
-            set { ExtendedProperties =  JsonConvert.DeserializeObject<Dictionary<string, object>>(value); }
+            set { ExtendedProperties = (value == null ? null : JsonConvert.DeserializeObject<Dictionary<string, object>>(value)) ?? new Dictionary<string, object>(); }
         }
 
         /// <summary>

@@ -160,6 +160,16 @@ namespace Assemble.Tests.Domain
         }
 
         [Fact]
+        public void CodeWithJsonNullExtendedProperties_FallsBack()
+        {
+            var code = new AssemblyCode { ExtendedPropertiesJson = "null" };
+            var treeCode = new DataTreeCode { ExtendedPropertiesJson = "null" };
+
+            Assert.Equal("none", code.GetExtendedPropertySafely("UnitCost", "none"));
+            Assert.Equal("none", treeCode.GetExtendedPropertySafely("UnitCost", "none"));
+        }
+
+        [Fact]
         public void EventsFilter_BuildsWhereAndPagesForward()
         {
             var filter = new EventsFilter(new EventsRequestViewModel { StreamType = "admin_logs", Limit = 10, Types = "CreateModelVersion", Users = "a@b.c" });
