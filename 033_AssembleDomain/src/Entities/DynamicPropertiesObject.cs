@@ -76,9 +76,8 @@ namespace Assemble.Domain.Entities
                 }
             }
 
-            // An empty or whitespace string is not null, so it is added as is, not as "Not
-            // Assigned".
-            nameItems.Add(assembleNameElement ?? "Not Assigned");
+            // A null, empty or whitespace value is added as "Not Assigned".
+            nameItems.Add(string.IsNullOrWhiteSpace(assembleNameElement) ? "Not Assigned" : assembleNameElement);
         }
 
 
