@@ -176,8 +176,8 @@ namespace Assemble.Domain.Entities
         }
 
         /// <summary>
-        /// An empty or absent byte field leaves that dictionary null after deserialization, since
-        /// the constructor does not run.
+        /// An empty or absent byte field leaves that dictionary empty after deserialization; it is
+        /// created here since the constructor does not run.
         /// </summary>
         [OnDeserialized]
         void OnDeserialized(StreamingContext context)
@@ -195,6 +195,9 @@ namespace Assemble.Domain.Entities
                 _propertyEnumerationsByCat = ObjectCopier.InflateObject<Dictionary<string, Dictionary<string, Dictionary<int, string>>>>(CompressedEnumerationsByCat);
                 CompressedEnumerationsByCat = null;
             }
+
+            _propertyEnumerationsAllCats = _propertyEnumerationsAllCats ?? new Dictionary<string, Dictionary<int, string>>();
+            _propertyEnumerationsByCat = _propertyEnumerationsByCat ?? new Dictionary<string, Dictionary<string, Dictionary<int, string>>>();
         }
     }
 }

@@ -160,6 +160,18 @@ namespace Assemble.Tests.Domain
         }
 
         [Fact]
+        public void EnumerationMapper_WithoutCategoryMaps_SurvivesDataContractRoundTrip()
+        {
+            var serializer = new DataContractSerializer(typeof(EnumerationMapper));
+            var buffer = new MemoryStream();
+            serializer.WriteObject(buffer, new EnumerationMapper(new[] { new EnumerationMap { PropertyName = "Function", IntValue = 1, TextValue = "Exterior" } }));
+            buffer.Position = 0;
+            var copy = (EnumerationMapper)serializer.ReadObject(buffer);
+
+            Assert.Equal("Exterior", copy.Map("Function", 1, "Walls"));
+        }
+
+        [Fact]
         public void CodeWithJsonNullExtendedProperties_FallsBack()
         {
             var code = new AssemblyCode { ExtendedPropertiesJson = "null" };
