@@ -12,7 +12,7 @@ namespace Assemble.Domain.Entities.Takeoff
         private TakeoffQuantity _secondaryTakeoffQuantity;
         public void SetVariance()
         {
-            if (TakeoffQuantity != null && TakeoffQuantityProperty.HasUnit && SecondaryTakeoffQuantity != null && SecondaryTakeoffQuantity.HasUnit)
+            if (TakeoffQuantity != null && TakeoffQuantityProperty.HasUnit && _secondaryTakeoffQuantity != null && _secondaryTakeoffQuantity.HasUnit)
             {
                 // Both have units.
 
