@@ -149,6 +149,17 @@ public class SqlGenerationTests
     }
 
     [Fact]
+    public void Element_set_join_matches_any_of_several_sets()
+    {
+        var sets = new[] { Guid.NewGuid(), Guid.NewGuid() };
+        var rule = new Rule(InstanceRule.InstanceSetProperty, PropertyType.String, sets.Select(g => new Condition(Operator.Equals, g.ToString())).ToArray());
+
+        var sql = SqlQueryVisitor.GetInstancesSetJoinSql(new Query { RuleSet = new RuleSet { Rules = new List<Rule> { rule } } }, Create(7, Text("Level")));
+
+        Assert.Contains($"i.InstanceSetId in (SELECT Id FROM dbo.InstanceSet WHERE [Guid] in ('{sets[0]}', '{sets[1]}'))", sql);
+    }
+
+    [Fact]
     public void Ghost_filters_follow_the_catalog_columns_and_the_curtain_wall_switch()
     {
         var catalog = Create(7, Text("Level"), Quantity("Height"), Quantity("Width"));

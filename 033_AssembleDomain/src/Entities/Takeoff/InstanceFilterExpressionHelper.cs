@@ -37,7 +37,7 @@ INNER JOIN dbo.Instance i on d.IsType = 0 AND i.SourceId = d.SourceId
                     result += join;
                     // Single quotes are doubled so each guid stays inside its SQL string literal.
                     conditionsParts.Add(
-                        $"\ni.InstanceSetId = (SELECT Id FROM dbo.InstanceSet WHERE [Guid] in ({string.Join(", ", part.Select(x => $"'{Convert.ToString((object)x.Value)?.Replace("'", "''")}'"))}))");
+                        $"\ni.InstanceSetId in (SELECT Id FROM dbo.InstanceSet WHERE [Guid] in ({string.Join(", ", part.Select(x => $"'{Convert.ToString((object)x.Value)?.Replace("'", "''")}'"))}))");
                 }
                 else
                 {
@@ -68,9 +68,9 @@ INNER JOIN dbo.Instance i on d.IsType = 0 AND i.SourceId = d.SourceId
                 $"{(exclude ? "NOT" : string.Empty)} EXISTS (SELECT 1 FROM dbo.Instance i inner join dbo.InstanceSet s on i.InstanceSetId = s.Id WHERE s.[Guid] = '{guid?.Replace("'", "''")}' AND i.SourceId = {alias}SourceId \n";
             if (isMerged)
             {
-                // Here only the element's document is wrapped in ISNULL, so an instance row with a
-                // null SourceDocumentId never matches.
-                result += $" AND i.SourceDocumentId = ISNULL({alias}SourceDocumentId,0) ";
+                // Both documents are wrapped in ISNULL, so a null document on both sides counts as
+                // equal.
+                result += $" AND ISNULL(i.SourceDocumentId,0) = ISNULL({alias}SourceDocumentId,0) ";
             }
 
             result += ")";
