@@ -159,6 +159,33 @@ namespace Assemble.Tests.Domain
             Assert.Equal(1, copy.UnMap("Function", "exterior", "Doors"));
         }
 
+        private static IWhereClauseGenerator RulesWhere(params Rule[] rules)
+        {
+            var catalog = Assemble.Tests.Data.DataTestCatalog.Create(7, Assemble.Tests.Data.DataTestCatalog.Text("Category"), Assemble.Tests.Data.DataTestCatalog.Text("Level"),
+                Assemble.Tests.Data.DataTestCatalog.Quantity("Width"), Assemble.Tests.Data.DataTestCatalog.Text("SourceId"));
+            Moq.Mock.Get(catalog).SetupGet(c => c.ModelId).Returns(1);
+            return new Query { RuleSet = new RuleSet { Rules = rules.ToList() } }.GetWhereClauseGenerator(catalog);
+        }
+
+        [Fact]
+        public void RulesWhereClause_JoinsConstraintsAndKeepsExclusions()
+        {
+            // A constraint holding only instance-set references drops out of the clause without instance sets.
+            var walls = Category("Walls", false);
+            walls.Constraints.Add(new Constraint("Level", PropertyType.String, false, new Condition(Operator.Equals, Guid.NewGuid().ToString())));
+            Assert.Equal("((( (D.[Category] = N'Walls'))))", RulesWhere(walls).WhereClauseWithPrefixExcludeInstanceSet);
+
+            // A hide rule on a missing column still joins its two constraints.
+            var missing = new Rule("Missing", PropertyType.String, new Condition(Operator.Equals, "x")) { IsExcluded = true };
+            missing.Constraints.Add(new Constraint("Category", PropertyType.String, false, new Condition(Operator.Equals, "Walls")));
+            missing.Constraints.Add(new Constraint("Level", PropertyType.String, false, new Condition(Operator.Equals, "L1")));
+            Assert.Equal("(( ([Category] = N'Walls' AND ([Level] = N'L1'))))", RulesWhere(missing).WhereClause);
+
+            // Hiding 5 < Width < 10 keeps the widths outside that range.
+            var range = new Rule("Width", PropertyType.Numeric, new Condition(Operator.GreaterThan, "5"), new Condition(Operator.LessThan, "10")) { IsExcluded = true, TargetId = 1 };
+            Assert.Contains("<= 5) OR (", RulesWhere(range).WhereClause);
+        }
+
         [Fact]
         public void EnumerationMapper_WithoutCategoryMaps_SurvivesDataContractRoundTrip()
         {

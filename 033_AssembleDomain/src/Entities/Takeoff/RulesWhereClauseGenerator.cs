@@ -106,15 +106,17 @@ public class RulesWhereClauseGenerator : IWhereClauseGenerator
 
                 if (consHasProperty)
                 {
-                    constraintsFragment = string.Format("({0}", 
-                        GetConditionsFragment(cons, expressionFunction, !cons.IsExcluded ? " OR " : " AND ", includeInstanceSetRule));
+                    var consConditionsFragment = GetConditionsFragment(cons, expressionFunction, !cons.IsExcluded ? " OR " : " AND ", includeInstanceSetRule);
+                    if (string.IsNullOrWhiteSpace(consConditionsFragment))
+                        continue;
+                    constraintsFragment = string.Format("({0}", consConditionsFragment);
                     // ruleExcluded carries the previous constraint's exclusion forward, so the
                     // joiner for the next constraint depends on the one before it, not on the
                     // rule.
                     ruleExcluded = cons.IsExcluded;
-                    // With no rule property there is no left operand yet, so the joiner is left
-                    // out to avoid a leading AND/OR.
-                    if(ruleHasProperty) ruleFragment.Append(constraintsJoiner);
+                    // With no rule property and no earlier constraint there is no left operand yet,
+                    // so the joiner is left out to avoid a leading AND/OR.
+                    if(ruleHasProperty || close > 0) ruleFragment.Append(constraintsJoiner);
                     ruleFragment.Append(constraintsFragment);
 
                     close++;
@@ -190,7 +192,8 @@ public class RulesWhereClauseGenerator : IWhereClauseGenerator
         {
             var ruleConditionGroupStrings = new List<string>();
             // Equality conditions are joined with the caller's joiner; range or other non-equality
-            // conditions are always ANDed so bounds like > 5 and < 10 combine into one range.
+            // conditions are ANDed so bounds like > 5 and < 10 combine into one range, and ORed
+            // (parenthesized) when the operators are negated for an exclusion.
             foreach (var conditionGroup in filterRules.GroupBy(x => x.HasEqualityOperation))
             {
                 if (conditionGroup.Key)
@@ -199,7 +202,9 @@ public class RulesWhereClauseGenerator : IWhereClauseGenerator
                             .StringJoin(conditionJoin)
                     );
                 else
-                    ruleConditionGroupStrings.Add(conditionGroup.Select(f => string.Format("{0}", expressionFunction(f))).StringJoin(" AND "));
+                    ruleConditionGroupStrings.Add(rule.IsExcluded
+                        ? conditionGroup.Select(f => string.Format("{0}", expressionFunction(f))).StringJoin(" OR ").Parenthesize()
+                        : conditionGroup.Select(f => string.Format("{0}", expressionFunction(f))).StringJoin(" AND "));
             }
             var ruleConditionsString = ruleConditionGroupStrings.StringJoin(conditionJoin);
 
