@@ -187,6 +187,13 @@ namespace Assemble.Tests.Domain
         }
 
         [Fact]
+        public void RulesWhereClause_BlankSourceIdBecomesIsNull()
+        {
+            var blankId = new Rule("SourceId", PropertyType.Numeric, new Condition(Operator.Equals, "(blank)")) { TargetId = 1 };
+            Assert.Equal("((( ((CAST(D.SourceId as bigint)) IS NULL))))", RulesWhere(blankId).WhereClause);
+        }
+
+        [Fact]
         public void EnumerationMapper_WithoutCategoryMaps_SurvivesDataContractRoundTrip()
         {
             var serializer = new DataContractSerializer(typeof(EnumerationMapper));

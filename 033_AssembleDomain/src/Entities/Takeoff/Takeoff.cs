@@ -51,6 +51,10 @@ namespace Assemble.Domain.Entities.Takeoff
                 // against the stored ID rather than the one the user typed.
                 _value = _idProvider.TransformId(id, modelVersionId).ToString();
             }
+            else
+            {
+                _idProvider = columnCatalog.UniqueIdProvider;
+            }
         }
 
         private string GetExpression(string operation, string value)
