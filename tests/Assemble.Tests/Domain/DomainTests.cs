@@ -119,6 +119,21 @@ namespace Assemble.Tests.Domain
         }
 
         [Fact]
+        public void TreeNodeId_VersionlessIdParsesBack()
+        {
+            var group = new GroupSpecification();
+            group.GroupByFieldsAndValues.Add(Tuple.Create("Level", "L1"));
+            var info = new TreeNodeInfo { TakeoffType = TakeoffType.Instance, GroupSpecification = group, VersionId = 7, CategoryName = "Walls", ItemId = 42, Id = 9L };
+
+            var id = TreeNodeId.GetNodeId(info, 0, embedVersionId: false);
+            Assert.Equal("L1_Walls_42_9", id);
+
+            var parsed = TreeNodeId.ParseNodeId(id, 0, new[] { "Level" });
+            Assert.Equal((null, "Walls", 42L, 9L), (parsed.VersionId, parsed.CategoryName, parsed.ItemId.Value, (long)parsed.Id));
+            Assert.Equal("Walls", TreeNodeId.ParseNodeId(id, new[] { "Level" }).CategoryName);
+        }
+
+        [Fact]
         public void Geometry_RoundTripsThroughCompressedBinary()
         {
             // Layout written by ToBinary: length, vertex count, XYZ floats, indices, face per triangle, RGBA per face.

@@ -148,9 +148,8 @@ namespace Assemble.Domain.Entities.Takeoff
             // For Details, we add the detail name to the id
             if (info.TakeoffType == TakeoffType.Detail)
             {
-                // The detail name is not passed through sanitize here, so an underscore in it adds
-                // tokens to the id.
-                idTokens.Add(info.AssembleName);
+                // The detail name is passed through sanitize, like the other name portions.
+                idTokens.Add(sanitize(info.AssembleName));
             }
 
             return string.Join("_", idTokens);
@@ -211,9 +210,14 @@ namespace Assemble.Domain.Entities.Takeoff
                 // start adding object metadata
                 while (string.IsNullOrWhiteSpace(idTokens[count]) && count++ < idTokens.Count) ; // Skip empties
 
-                // This expects the version token right after the group values or skipped empties.
-                // A non-numeric token here throws FormatException.
-                info.VersionId = int.Parse(idTokens[count++]);
+                // A numeric token right after the group values or skipped empties is the version.
+                // Otherwise the id has no version and this token is the category.
+                int parsedVersionId;
+                if (int.TryParse(idTokens[count], out parsedVersionId))
+                {
+                    info.VersionId = parsedVersionId;
+                    count++;
+                }
                 info.CategoryName = reconstruct(idTokens[count++]);
                 if (idTokens.Count() == count)
                 {
@@ -298,7 +302,12 @@ namespace Assemble.Domain.Entities.Takeoff
                 // start adding object metadata
                 while (string.IsNullOrWhiteSpace(idTokens[count]) && count++ < idTokens.Count) ; // Skip empties
 
-                info.VersionId = int.Parse(idTokens[count++]);
+                int parsedVersionId;
+                if (int.TryParse(idTokens[count], out parsedVersionId))
+                {
+                    info.VersionId = parsedVersionId;
+                    count++;
+                }
                 info.CategoryName = reconstruct(idTokens[count++]);
                 if (idTokens.Count() == count)
                 {
