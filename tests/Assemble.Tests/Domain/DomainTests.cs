@@ -221,6 +221,13 @@ namespace Assemble.Tests.Domain
         }
 
         [Fact]
+        public void Face_FromBinaryReadsWhatToBinaryWrote()
+        {
+            var face = new Face { Indices = { 3, 70000, 5 } };
+            Assert.Equal(face.Indices, Face.FromBinary(face.ToBinary().Bytes).Indices);
+        }
+
+        [Fact]
         public void CodeWithJsonNullExtendedProperties_FallsBack()
         {
             var code = new AssemblyCode { ExtendedPropertiesJson = "null" };

@@ -52,8 +52,8 @@ namespace Assemble.Domain.Entities.Visualization
         }
 
         /// <summary>
-        /// Indices are read as 2-byte unsigned values starting at offset 4. That is not the 4-byte
-        /// layout ToBinary writes, so the two are not inverses.
+        /// Indices are read as 4-byte ints starting at offset 4, matching the layout ToBinary
+        /// writes.
         /// </summary>
         public static Face FromBinary(IEnumerable<byte> bytes)
         {
@@ -63,7 +63,7 @@ namespace Assemble.Domain.Entities.Visualization
 
             for (var i = 0; i < indicesCount; i++)
             {
-                face.Indices.Add((int)BitConverter.ToUInt16(byteArray, 4 + (2 * i)));
+                face.Indices.Add(BitConverter.ToInt32(byteArray, 4 + (4 * i)));
             }
             return face;
         }
