@@ -48,6 +48,20 @@ namespace Assemble.Tests.Public
         }
 
         [Fact]
+        public void AddInstance_KeepsInstanceWhenAnotherCallStoredTheKeyFirst()
+        {
+            // The inner call stands in for a second thread storing key 1 while the outer factory runs.
+            var geometry = new GeometryBuilder();
+            geometry.AddInstance(1, k =>
+            {
+                geometry.AddInstance(1, _ => Triangle(1), d => new GeometryInstance { SourceId = 100 });
+                return Triangle(1);
+            }, d => new GeometryInstance { SourceId = 101 });
+
+            Assert.Equal(new long[] { 100, 101 }, geometry.Build().Single().Instances.Select(i => i.SourceId));
+        }
+
+        [Fact]
         public void Writer_RejectsDefinitionsWithoutRenderablesOrInstances()
         {
             using var writer = new GeometryWriter(new MemoryStream());

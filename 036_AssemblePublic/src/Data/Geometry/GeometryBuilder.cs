@@ -55,9 +55,13 @@ namespace Assemble.Public.Data.Geometry
 				return null;
 			}
 				
-			// If another thread stored a definition first, the local one is still the one used
-			// here, and the stored copy receives no instance.
-			Definitions.GetOrAdd(key, definition);
+			// If another thread stored a definition first, the stored one is used here instead.
+			GeometryDefinition stored = Definitions.GetOrAdd(key, definition);
+			if ( !ReferenceEquals( stored, definition ) )
+			{
+				definition = stored;
+				created = false;
+			}
 			GeometryInstance instance = instanceFactory(definition);
 			definition.Instances.Add(instance);
 
