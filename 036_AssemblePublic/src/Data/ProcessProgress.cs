@@ -102,7 +102,7 @@ namespace Assemble.Public.Data
             }
         }
         /// <summary>
-        /// Getter that returns the current UTC time as the completion time
+        /// Getter that returns the estimated UTC time of the operation's completion
         /// </summary>
         [DataMember]
         public DateTime EstimatedCompletionTime
@@ -110,7 +110,7 @@ namespace Assemble.Public.Data
             get
             {
                 // Evaluated on every read, so the value changes each time it is serialized.
-                return DateTime.UtcNow;
+                return DateTime.UtcNow.AddSeconds(this.EstimatedSecondsToCompletion);
             }
         }
 

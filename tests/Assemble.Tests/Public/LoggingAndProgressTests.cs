@@ -37,6 +37,15 @@ namespace Assemble.Tests.Public
         }
 
         [Fact]
+        public void ProcessProgress_EstimatesCompletionFromElapsedTime()
+        {
+            var progress = new Assemble.Public.Data.ProcessProgress { StartTime = DateTime.UtcNow.AddSeconds(-30), Value = 25, Maximum = 100 };
+
+            // 30 s for a quarter leaves about 90 s.
+            Assert.InRange(progress.EstimatedCompletionTime, DateTime.UtcNow.AddSeconds(80), DateTime.UtcNow.AddSeconds(100));
+        }
+
+        [Fact]
         public void Progress_ReportsSnapshotsAndCapsAtMaximum()
         {
             var progress = new PublishProgress { Maximum = 2 };
