@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Runtime.CompilerServices;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 
@@ -21,6 +22,7 @@ namespace Assemble.Public.Logging
             return LoggerFactory.CreateLogger(categoryName);
         }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static Microsoft.Extensions.Logging.ILogger? GetCurrentClassLogger()
         {
             return LoggerFactory.CreateLogger(GetCallingClass());
@@ -28,8 +30,9 @@ namespace Assemble.Public.Logging
 
         /// <summary>
         /// Frame 0 is this method and frame 1 is GetCurrentClassLogger, so frame 2 is its caller.
-        /// Inlining could shift the frames.
+        /// Both methods are kept from inlining so the frames do not shift.
         /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
         private static string GetCallingClass(int skipFrames = 2)
         {
             var stackTrace = new StackTrace();
