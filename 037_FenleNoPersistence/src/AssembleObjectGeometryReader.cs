@@ -268,9 +268,11 @@ namespace FenleNo.Persistence
                     {
                         if (Enumerator.Current.GeometryStream?.Material != null)
                         {
-                            // The material must be a key of _materialIds; an absent key throws
-                            // KeyNotFoundException and stops the read.
-                            return _materialIds[Enumerator.Current.GeometryStream.Material];
+                            // A material that is not a key of _materialIds is stored as DBNull.
+                            if (_materialIds.TryGetValue(Enumerator.Current.GeometryStream.Material, out var materialId))
+                            {
+                                return materialId;
+                            }
                         }
 
                         break;

@@ -1,6 +1,8 @@
 using Assemble.Data.Readers;
 using Assemble.Domain.Entities;
+using Assemble.Domain.Entities.Visualization;
 using Assemble.Domain.Persistence;
+using AssembleObjectGeometryReader = FenleNo.Persistence.AssembleObjectGeometryReader;
 using Xunit;
 
 namespace Assemble.Tests.Data;
@@ -36,5 +38,18 @@ public class AssembleObjectReaderTests
         Assert.Equal(new object[] { 5L, DBNull.Value, DBNull.Value }, new[] { reader[0], reader[1], reader[2] });
         Assert.False(reader.Read());
         Assert.Equal(new[] { "Memo" }, reader.SparseColumnsSkipped);
+    }
+
+    [Fact]
+    public void Geometry_rows_with_a_material_read_through_the_recommended_constructor()
+    {
+        var item = Item(4);
+        item.GeometryStream = new GeometryCompressionByteStream(new byte[] { 1, 2 }, true, 2, new Extents(), 3, 3, new Material { Red = 255 });
+
+        using var reader = new AssembleObjectGeometryReader(new[] { item });
+
+        Assert.True(reader.Read());
+        Assert.Equal(DBNull.Value, reader["MaterialId"]);
+        Assert.Equal(3, reader["VertexCount"]);
     }
 }
