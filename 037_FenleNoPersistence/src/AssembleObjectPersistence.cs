@@ -530,8 +530,14 @@ namespace FenleNo.Persistence
                         else if (MaximizeRowSizeStorageSiteWide)
                         {
                             // Any SQL error other than 2714 is retried here while the site-wide
-                            // toggle is on, and rethrown otherwise. The first such failure only
-                            // switches on maximized row size and stores the per-model setting.
+                            // toggle is on, within the same three attempts, and rethrown otherwise.
+                            // The first such failure only switches on maximized row size and
+                            // stores the per-model setting.
+                            if (storeAttemptCount >= 3)
+                            {
+                                throw;
+                            }
+
                             if (!maximizeRowSize)
                             {
                                 maximizeRowSize = true;
@@ -556,8 +562,8 @@ namespace FenleNo.Persistence
                                 }
                             }
 
-                            // From the second attempt on, each retry lowers both non-sparse column
-                            // limits by 50, so a limit of N becomes N-50, then N-100.
+                            // From the second attempt on, a retry lowers both non-sparse column
+                            // limits by 50, so a limit of N becomes N-50.
                             if (storeAttemptCount > 1)
                             {
                                 schemaBuilder._dataNonSparseColumnLimit -= 50;

@@ -1,7 +1,9 @@
 using System.Configuration;
+using System.Data.SqlClient;
 using System.Linq.Expressions;
 using System.Numerics;
 using Assemble.Common.Environment;
+using Assemble.Data;
 using Assemble.Data.Interfaces;
 using Assemble.Domain.Entities;
 using Assemble.Domain.Interfaces;
@@ -103,5 +105,26 @@ public class PersistenceTests
         Assert.Contains("CREATE TABLE [mv_7].[Data] ([PK] int IDENTITY(1, 1) NOT NULL,[SourceId] bigint NOT NULL ,[SourceDocumentId] bigint NOT NULL ,[Width] float SPARSE ,[Comments] nvarchar(max) SPARSE ,[SparseColumns] XML column_set FOR ALL_SPARSE_COLUMNS", ddl);
         Assert.Contains("CREATE TABLE [mv_7].[Quantity]", ddl);
         Assert.Contains("CREATE TABLE [m_3].[SourceColumnCatalog]", ddl);
+    }
+
+    [Fact]
+    public async Task StoreGivesUpAfterThreeAttemptsWhenTheServerCannotBeReached()
+    {
+        var environment = new Mock<IEnvironmentService>();
+        environment.Setup(e => e.GetSettingBool("pub-inventory-alt-sparse", true)).Returns(true);
+        var models = new Mock<IModelRepository>();
+        models.Setup(m => m.FindById(3)).Returns(new Model());
+        var projects = new Mock<IProjectRepository>();
+        projects.Setup(p => p.GetProjectColumnPersistence(It.IsAny<int>())).Returns(new ColumnPersistence());
+        var persistence = new AssembleObjectPersistence(new Mock<IConfigurationSettingRepository>().Object,
+            () => new AssembleSqlConnection("Data Source=127.0.0.1,1;Connect Timeout=1;Pooling=false"),
+            environment.Object, projects.Object, models.Object);
+        var ao = new AssembleObject();
+        ao.Properties.Add(Prop("SourceId", 42L, ParameterType.ElementId, "bigint"));
+
+        var store = Task.Run(() => persistence.Store(new[] { ao }, new ModelVersion { ModelId = 3 }, new List<Assemble.Domain.Persistence.SqlColumnInformation>(), true));
+
+        await Assert.ThrowsAsync<SqlException>(() => store.WaitAsync(TimeSpan.FromMinutes(1)));
+        projects.Verify(p => p.CreateConfigSetting(It.IsAny<ProjectConfigSetting>()), Times.Once);
     }
 }
