@@ -1056,7 +1056,7 @@ namespace FenleNo.Persistence
             }
 
             // Write out geometry to a file, each instance is a separate object
-            using (var stream = File.OpenWrite(filename))
+            using (var stream = File.Create(filename))
             {
                 SaveGeometry(stream, geometry);
             }
@@ -1324,7 +1324,7 @@ namespace FenleNo.Persistence
                     geometryFilePath.Directory.Create();
                 }
 
-                using (var file = File.OpenWrite(geometryFilePath.FullName))
+                using (var file = File.Create(geometryFilePath.FullName))
                 {
                     using (var bufferedStream = new GZipStream(file, CompressionLevel.Optimal))
                     {

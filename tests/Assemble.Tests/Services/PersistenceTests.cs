@@ -108,6 +108,34 @@ public class PersistenceTests
     }
 
     [Fact]
+    public async Task JobsGeometryPartSentAgainReplacesTheStagedFile()
+    {
+        var version = new ModelVersion { Guid = Guid.NewGuid() };
+        var service = new JobsPublishService(new Mock<IGraphicsStorageService>().Object);
+        List<GeometryDefinition> Part(int count) => Enumerable.Range(1, count).Select(i =>
+        {
+            var geometry = new GeometryDefinition();
+            geometry.Renderables.Add(new Mesh { Vertices = { new Vector3(i, i * 7, i * 13), Vector3.UnitX, Vector3.UnitY }, Faces = { new Face { Indices = { 0, 1, 2 }, Material = new Material { Color = new Color(255, 0, 0, 255) } } } });
+            geometry.Instances.Add(new GeometryInstance { SourceId = i, SourceDocumentId = 1, Transform = Matrix4x4.CreateTranslation(i, i * 3, i * 5) });
+            return geometry;
+        }).ToList();
+
+        await service.ProcessGeometryPartAsync(7, version, "Geometry", Part(200), new PerformanceTimer("parts"), CancellationToken.None);
+        await service.ProcessGeometryPartAsync(7, version, "Geometry", Part(1), new PerformanceTimer("parts"), CancellationToken.None);
+        try
+        {
+            var fresh = new MemoryStream();
+            AssembleObjectXmlHelper.SaveGeometry(fresh, Part(1));
+            var staged = Path.Combine(AssembleObjectXmlHelper.GetModelVersionDirectory(version.Guid).FullName, "Geometry.agz");
+            Assert.Equal(fresh.ToArray(), File.ReadAllBytes(staged));
+        }
+        finally
+        {
+            AssembleObjectXmlHelper.DeleteAssembleObjects(version.Guid);
+        }
+    }
+
+    [Fact]
     public async Task StoreGivesUpAfterThreeAttemptsWhenTheServerCannotBeReached()
     {
         var environment = new Mock<IEnvironmentService>();
