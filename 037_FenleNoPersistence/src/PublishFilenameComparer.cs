@@ -29,12 +29,13 @@ namespace FenleNo.Persistence
                 return string.Compare(filename1, filename2, StringComparison.OrdinalIgnoreCase);
 
             // Numeric compare puts "publish2" before "publish10", which ordinal text order would
-            // reverse. Digit runs too large for int make Parse throw.
-            int num1 = int.Parse(match1.Groups[1].Value);
-            int num2 = int.Parse(match2.Groups[1].Value);
+            // reverse. Digit runs of any length are compared by length, then digit by digit.
+            var num1 = match1.Groups[1].Value.TrimStart('0');
+            var num2 = match2.Groups[1].Value.TrimStart('0');
 
             // Different names with the same number compare as 0.
-            return num1.CompareTo(num2);
+            if (num1.Length != num2.Length) return num1.Length.CompareTo(num2.Length);
+            return string.CompareOrdinal(num1, num2);
         }
     }
 

@@ -136,6 +136,27 @@ public class PersistenceTests
     }
 
     [Fact]
+    public async Task JobsInventoryPartsNamedWithLongStampsReadBackInOrder()
+    {
+        var version = new ModelVersion { Guid = Guid.NewGuid() };
+        var service = new JobsPublishService(new Mock<IGraphicsStorageService>().Object);
+        foreach (var (name, sourceId) in new[] { ("Inventory20260114093500", 2L), ("Inventory20260114093000", 1L) })
+        {
+            var ao = new AssembleObject();
+            ao.Properties.Add(Prop("SourceId", sourceId, ParameterType.ElementId, "bigint"));
+            await service.ProcessInventoryPartAsync(7, version, name, new[] { ao }, new PerformanceTimer("parts"), CancellationToken.None);
+        }
+        try
+        {
+            Assert.Equal(new[] { 1L, 2L }, AssembleObjectXmlHelper.LoadInventory(version.Guid).Select(x => (long)x.Properties["SourceId"].Value));
+        }
+        finally
+        {
+            AssembleObjectXmlHelper.DeleteAssembleObjects(version.Guid);
+        }
+    }
+
+    [Fact]
     public async Task StoreGivesUpAfterThreeAttemptsWhenTheServerCannotBeReached()
     {
         var environment = new Mock<IEnvironmentService>();
