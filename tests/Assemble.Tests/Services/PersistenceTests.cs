@@ -157,6 +157,19 @@ public class PersistenceTests
     }
 
     [Fact]
+    public void SchemaColumnKeepsItsDisplayNameWhenAnotherDataTypeIsMergedIn()
+    {
+        var builder = new SchemaBuilder(new Mock<IConfigurationSettingRepository>().Object, new Mock<IEnvironmentService>().Object);
+        var text = Prop("Mark_string", "A1", ParameterType.String, "nvarchar(max)");
+        text.DisplayName = "Mark (Instance)";
+        builder.AddModelColumns(new[] { text });
+        builder.AddModelColumns(new[] { Prop("Mark_int", 5, ParameterType.Int, "int") });
+
+        var column = Assert.Single(builder.AllModelColumns);
+        Assert.Equal(("nvarchar(max)", 2L, "Mark (Instance)"), (column.SqlDataType, column.ObjectCount, column.DisplayName));
+    }
+
+    [Fact]
     public async Task StoreGivesUpAfterThreeAttemptsWhenTheServerCannotBeReached()
     {
         var environment = new Mock<IEnvironmentService>();
