@@ -671,7 +671,7 @@ namespace FenleNo.Persistence
             PublishForwardDocumentsLinks(modelVersion, connection);
 
 	        using (var objectReader = new AssembleObjectReader(
-		        builder.QuantityColumns,
+		        sqlQuantityColumns,
 		        inventory,
 		        AssembleObjectReader.SparseColumnsName,
                 _sparseColumnSetSizeThreshold,
