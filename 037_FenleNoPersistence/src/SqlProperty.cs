@@ -26,7 +26,7 @@ namespace FenleNo.Persistence
             this.DimensionType = typedProperty.DimensionType;
             // Any DataType containing "varchar" (including the inferred "nvarchar(max)") maps to
             // Varchar; every other type, such as float or bit, maps to Int.
-            this.ParameterType = this.DataType.Contains("varchar") ? ParameterType.Varchar : ParameterType.Int;
+            this.ParameterType = this.SqlDataType.Contains("varchar") ? ParameterType.Varchar : ParameterType.Int;
             this.SourceParameterGroup = typedProperty.SourceParameterGroup;
         }
 
