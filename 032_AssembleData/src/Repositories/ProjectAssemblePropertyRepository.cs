@@ -222,7 +222,7 @@ namespace Assemble.Data.Repositories
                 .StringJoin("\n\n\n");
 
             // An empty batch would fail to run, so every property gets an empty list instead.
-            if (string.IsNullOrEmpty(query))
+            if (string.IsNullOrWhiteSpace(query))
             {
                 foreach (var property in properties)
                 {
@@ -277,7 +277,7 @@ namespace Assemble.Data.Repositories
                 .StringJoin("\n\n\n");
 
             // Returns right away with empty lists, because an empty command text cannot be run.
-            if (string.IsNullOrEmpty(query))
+            if (string.IsNullOrWhiteSpace(query))
             {
                 var emptyResult = new List<ProjectAssemblePropertyLookupValues>();
                 foreach (var property in properties)

@@ -82,6 +82,21 @@ public class RepositoryTests
     }
 
     [Fact]
+    public void Lookup_properties_of_a_project_without_active_versions_get_empty_lists()
+    {
+        var properties = Table(("Id", typeof(int)), ("Display", typeof(string)), ("ColumnName", typeof(string)), ("Type", typeof(string)), ("IsHidden", typeof(bool)));
+        properties.Rows.Add(1, "Finish", "Finish", "textList", false);
+        properties.Rows.Add(2, "Zone", "Zone", "textList", false);
+        var connection = new FakeConnection().Returns(properties).Returns(Table(("SchemaName", typeof(string))));
+
+        var result = new ProjectAssemblePropertyRepository(connection).GetPropertiesWithLookupValues(5).ToList();
+
+        Assert.Equal(new[] { "Finish", "Zone" }, result.Select(r => r.Property.ColumnName));
+        Assert.All(result, r => Assert.Empty(r.Values));
+        Assert.DoesNotContain(connection.Commands, command => string.IsNullOrWhiteSpace(command.Sql));
+    }
+
+    [Fact]
     public void Effective_toggles_are_read_again_for_another_user()
     {
         var definitions = Table(("Id", typeof(int)), ("Name", typeof(string)), ("IsVisible", typeof(bool)));
