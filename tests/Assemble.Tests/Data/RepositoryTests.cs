@@ -6,6 +6,7 @@ using System.Security.Claims;
 using Assemble.Common.Caching;
 using Assemble.Common.Core.Security;
 using Assemble.Common.Security;
+using Assemble.Data.Interfaces;
 using Assemble.Data.Repositories;
 using Moq;
 using Xunit;
@@ -68,6 +69,48 @@ public class RepositoryTests
 
         Assert.Throws<SecurityException>(() => repository.ApplyDepotedChanges("mine", "theirs"));
         Assert.DoesNotContain(connection.Commands, command => command.Sql.StartsWith("UPDATE Depot"));
+    }
+
+    [Fact]
+    public void Detaching_a_document_from_one_instance_filters_on_its_source_id()
+    {
+        var connection = new FakeConnection();
+
+        new ProjectRepository(connection, Mock.Of<IModelRepository>()).DetachBimDocument(5, 12, "urn:doc");
+
+        Assert.Equal("delete from ProjectDocuments where project_id = @projectId and source_id = @instanceId and bim_doc_urn = @urn", connection.Commands.Single().Sql);
+    }
+
+    [Fact]
+    public void Lookup_properties_of_a_project_without_active_versions_get_empty_lists()
+    {
+        var properties = Table(("Id", typeof(int)), ("Display", typeof(string)), ("ColumnName", typeof(string)), ("Type", typeof(string)), ("IsHidden", typeof(bool)));
+        properties.Rows.Add(1, "Finish", "Finish", "textList", false);
+        properties.Rows.Add(2, "Zone", "Zone", "textList", false);
+        var connection = new FakeConnection().Returns(properties).Returns(Table(("SchemaName", typeof(string))));
+
+        var result = new ProjectAssemblePropertyRepository(connection).GetPropertiesWithLookupValues(5).ToList();
+
+        Assert.Equal(new[] { "Finish", "Zone" }, result.Select(r => r.Property.ColumnName));
+        Assert.All(result, r => Assert.Empty(r.Values));
+        Assert.DoesNotContain(connection.Commands, command => string.IsNullOrWhiteSpace(command.Sql));
+    }
+
+    [Fact]
+    public void Effective_toggles_are_read_again_for_another_user()
+    {
+        var definitions = Table(("Id", typeof(int)), ("Name", typeof(string)), ("IsVisible", typeof(bool)));
+        definitions.Rows.Add(1, "Costs", false);
+        var toggles = Table(("Level", typeof(int)), ("Id", typeof(int)), ("VisibilityToggleDefinitionId", typeof(int)), ("IsVisible", typeof(bool)));
+        var userToggles = toggles.Clone();
+        userToggles.Rows.Add(2, 9, 1, true);
+        var connection = new FakeConnection()
+            .Returns(definitions, userToggles, toggles.Clone())
+            .Returns(definitions.Copy(), toggles.Clone(), toggles.Clone());
+        var repository = new VisibilityToggleRepository(connection);
+
+        Assert.True(repository.ReadEffective(7).Single().IsOn);
+        Assert.False(repository.ReadEffective(8).Single().IsOn);
     }
 
     private static DataTable Table(params (string Name, Type Type)[] columns)

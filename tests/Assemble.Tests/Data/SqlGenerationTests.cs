@@ -79,7 +79,17 @@ public class SqlGenerationTests
         Assert.Contains("ALTER TABLE [ModelVersion7].[Data] ADD [Fire Rating] ", alter);
         Assert.EndsWith("DROP COLUMN [Old]", alter.TrimEnd());
         Assert.Contains("WHERE SCHEMA_ID = SCHEMA_ID('Model''7')", drop);
-        Assert.Contains("DROP SCHEMA Model''7", drop);
+        Assert.Contains("DROP SCHEMA [Model'7]", drop);
+    }
+
+    [Fact]
+    public void Schema_ddl_drops_removed_columns_in_an_alter_statement_of_their_own()
+    {
+        var version = new ModelVersion { Id = 7, SchemaName = "ModelVersion7" };
+
+        var alter = PropertyDefinitionBuilder.Create(DatabaseType.SqlServer).BuildAlterTableCommands(version, new[] { Text("Fire Rating") }, new[] { Text("Old") });
+
+        Assert.Contains("NULL ALTER TABLE [ModelVersion7].[Data] DROP COLUMN [Old]", alter);
     }
 
     [Fact]
@@ -136,6 +146,17 @@ public class SqlGenerationTests
         Assert.Contains("FROM [ModelVersion7].Data as D", sql);
         Assert.Contains("C.Name = N'Rooms'", sql);
         Assert.DoesNotContain("SourceDocumentId", sql);
+    }
+
+    [Fact]
+    public void Element_set_join_matches_any_of_several_sets()
+    {
+        var sets = new[] { Guid.NewGuid(), Guid.NewGuid() };
+        var rule = new Rule(InstanceRule.InstanceSetProperty, PropertyType.String, sets.Select(g => new Condition(Operator.Equals, g.ToString())).ToArray());
+
+        var sql = SqlQueryVisitor.GetInstancesSetJoinSql(new Query { RuleSet = new RuleSet { Rules = new List<Rule> { rule } } }, Create(7, Text("Level")));
+
+        Assert.Contains($"i.InstanceSetId in (SELECT Id FROM dbo.InstanceSet WHERE [Guid] in ('{sets[0]}', '{sets[1]}'))", sql);
     }
 
     [Fact]

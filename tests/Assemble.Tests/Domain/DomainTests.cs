@@ -37,6 +37,55 @@ namespace Assemble.Tests.Domain
             Assert.Equal("Doors", (string)rule.Conditions.Single().Value);
         }
 
+        private static Rule Categories(bool hide, params string[] names) =>
+            new Rule("Category", PropertyType.String, names.Select(n => new Condition(Operator.Equals, n)).ToArray()) { IsExcluded = hide, TargetId = 1 };
+
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void Merge_TrimsEveryOppositeRuleItOverlaps(bool hide)
+        {
+            var set = new RuleSet(Categories(!hide, "Walls", "Doors"), Categories(!hide, "Walls", "Floors"));
+            new RulesEngine().Merge(set, Category("Walls", hide));
+
+            Assert.DoesNotContain(set.Rules, r => r.IsExcluded != hide && r.Conditions.Any(c => (string)c.Value == "Walls"));
+        }
+
+        [Fact]
+        public void Merge_HideInsideShownRange_IsKept()
+        {
+            var set = new RuleSet(new Rule("Area", PropertyType.Numeric, new Condition(Operator.GreaterThan, 3)) { TargetId = 1 });
+            new RulesEngine().Merge(set, new Rule("Area", PropertyType.Numeric, new Condition(Operator.GreaterThan, 5)) { IsExcluded = true, TargetId = 1 });
+
+            Assert.Contains(set.Rules, r => r.IsExcluded);
+        }
+
+        [Fact]
+        public void Merge_DisjointRule_AddsItsCountOnce()
+        {
+            var walls = Category("Walls", true);
+            walls.Count = 10;
+            var set = new RuleSet(walls);
+            var added = Categories(true, "Doors", "Floors");
+            added.Count = 5;
+            new RulesEngine().Merge(set, added);
+
+            Assert.Equal(15, Assert.Single(set.Rules).Count);
+        }
+
+        [Fact]
+        public void RemoveSourceIdAllConditions_HidesOnlySourceIdTargets()
+        {
+            var set = new RuleSet(
+                new Rule("Category", PropertyType.String, new Condition(Operator.Equals, "all")) { TargetId = 7 },
+                new Rule("SourceId", PropertyType.String, new Condition(Operator.Equals, "all")) { TargetId = 8 });
+            var versions = new List<ModelVersion> { new ModelVersion { ModelId = 7 }, new ModelVersion { ModelId = 8 } };
+            set.RemoveSourceIdAllConditions(versions);
+
+            Assert.Equal(new[] { 7 }, versions.Select(v => v.ModelId));
+            Assert.Equal("Category", Assert.Single(set.Rules).Property);
+        }
+
         private static Unit U(int id, double scale, double shift) =>
             new Unit { Id = id, Scale = scale, Shift = shift, DimensionTypeId = 1, DimensionType = new DimensionType { Id = 1 } };
 
@@ -67,6 +116,21 @@ namespace Assemble.Tests.Domain
             Assert.Equal(TakeoffType.Instance, parsed.TakeoffType);
             Assert.Equal(("Level", "L1"), (parsed.GroupSpecification.GroupByFieldsAndValues[0].Item1, parsed.GroupSpecification.GroupByFieldsAndValues[0].Item2));
             Assert.Equal((7, "Walls", 42L, 9L), (parsed.VersionId.Value, parsed.CategoryName, parsed.ItemId.Value, (long)parsed.Id));
+        }
+
+        [Fact]
+        public void TreeNodeId_VersionlessIdParsesBack()
+        {
+            var group = new GroupSpecification();
+            group.GroupByFieldsAndValues.Add(Tuple.Create("Level", "L1"));
+            var info = new TreeNodeInfo { TakeoffType = TakeoffType.Instance, GroupSpecification = group, VersionId = 7, CategoryName = "Walls", ItemId = 42, Id = 9L };
+
+            var id = TreeNodeId.GetNodeId(info, 0, embedVersionId: false);
+            Assert.Equal("L1_Walls_42_9", id);
+
+            var parsed = TreeNodeId.ParseNodeId(id, 0, new[] { "Level" });
+            Assert.Equal((null, "Walls", 42L, 9L), (parsed.VersionId, parsed.CategoryName, parsed.ItemId.Value, (long)parsed.Id));
+            Assert.Equal("Walls", TreeNodeId.ParseNodeId(id, new[] { "Level" }).CategoryName);
         }
 
         [Fact]
@@ -108,6 +172,69 @@ namespace Assemble.Tests.Domain
             Assert.Equal("Bearing", copy.Map("Function", 1, "Basic Walls"));
             Assert.Equal("Exterior", copy.Map("Function", 1, "Doors"));
             Assert.Equal(1, copy.UnMap("Function", "exterior", "Doors"));
+        }
+
+        private static IWhereClauseGenerator RulesWhere(params Rule[] rules)
+        {
+            var catalog = Assemble.Tests.Data.DataTestCatalog.Create(7, Assemble.Tests.Data.DataTestCatalog.Text("Category"), Assemble.Tests.Data.DataTestCatalog.Text("Level"),
+                Assemble.Tests.Data.DataTestCatalog.Quantity("Width"), Assemble.Tests.Data.DataTestCatalog.Text("SourceId"));
+            Moq.Mock.Get(catalog).SetupGet(c => c.ModelId).Returns(1);
+            return new Query { RuleSet = new RuleSet { Rules = rules.ToList() } }.GetWhereClauseGenerator(catalog);
+        }
+
+        [Fact]
+        public void RulesWhereClause_JoinsConstraintsAndKeepsExclusions()
+        {
+            // A constraint holding only instance-set references drops out of the clause without instance sets.
+            var walls = Category("Walls", false);
+            walls.Constraints.Add(new Constraint("Level", PropertyType.String, false, new Condition(Operator.Equals, Guid.NewGuid().ToString())));
+            Assert.Equal("((( (D.[Category] = N'Walls'))))", RulesWhere(walls).WhereClauseWithPrefixExcludeInstanceSet);
+
+            // A hide rule on a missing column still joins its two constraints.
+            var missing = new Rule("Missing", PropertyType.String, new Condition(Operator.Equals, "x")) { IsExcluded = true };
+            missing.Constraints.Add(new Constraint("Category", PropertyType.String, false, new Condition(Operator.Equals, "Walls")));
+            missing.Constraints.Add(new Constraint("Level", PropertyType.String, false, new Condition(Operator.Equals, "L1")));
+            Assert.Equal("(( ([Category] = N'Walls' AND ([Level] = N'L1'))))", RulesWhere(missing).WhereClause);
+
+            // Hiding 5 < Width < 10 keeps the widths outside that range.
+            var range = new Rule("Width", PropertyType.Numeric, new Condition(Operator.GreaterThan, "5"), new Condition(Operator.LessThan, "10")) { IsExcluded = true, TargetId = 1 };
+            Assert.Contains("<= 5) OR (", RulesWhere(range).WhereClause);
+        }
+
+        [Fact]
+        public void RulesWhereClause_BlankSourceIdBecomesIsNull()
+        {
+            var blankId = new Rule("SourceId", PropertyType.Numeric, new Condition(Operator.Equals, "(blank)")) { TargetId = 1 };
+            Assert.Equal("((( ((CAST(D.SourceId as bigint)) IS NULL))))", RulesWhere(blankId).WhereClause);
+        }
+
+        [Fact]
+        public void EnumerationMapper_WithoutCategoryMaps_SurvivesDataContractRoundTrip()
+        {
+            var serializer = new DataContractSerializer(typeof(EnumerationMapper));
+            var buffer = new MemoryStream();
+            serializer.WriteObject(buffer, new EnumerationMapper(new[] { new EnumerationMap { PropertyName = "Function", IntValue = 1, TextValue = "Exterior" } }));
+            buffer.Position = 0;
+            var copy = (EnumerationMapper)serializer.ReadObject(buffer);
+
+            Assert.Equal("Exterior", copy.Map("Function", 1, "Walls"));
+        }
+
+        [Fact]
+        public void Face_FromBinaryReadsWhatToBinaryWrote()
+        {
+            var face = new Face { Indices = { 3, 70000, 5 } };
+            Assert.Equal(face.Indices, Face.FromBinary(face.ToBinary().Bytes).Indices);
+        }
+
+        [Fact]
+        public void CodeWithJsonNullExtendedProperties_FallsBack()
+        {
+            var code = new AssemblyCode { ExtendedPropertiesJson = "null" };
+            var treeCode = new DataTreeCode { ExtendedPropertiesJson = "null" };
+
+            Assert.Equal("none", code.GetExtendedPropertySafely("UnitCost", "none"));
+            Assert.Equal("none", treeCode.GetExtendedPropertySafely("UnitCost", "none"));
         }
 
         [Fact]
