@@ -202,9 +202,10 @@ public class RulesWhereClauseGenerator : IWhereClauseGenerator
                             .StringJoin(conditionJoin)
                     );
                 else
-                    ruleConditionGroupStrings.Add(rule.IsExcluded
-                        ? conditionGroup.Select(f => string.Format("{0}", expressionFunction(f))).StringJoin(" OR ").Parenthesize()
-                        : conditionGroup.Select(f => string.Format("{0}", expressionFunction(f))).StringJoin(" AND "));
+                {
+                    var bounds = conditionGroup.Select(f => string.Format("{0}", expressionFunction(f))).StringJoin(rule.IsExcluded ? " OR " : " AND ");
+                    ruleConditionGroupStrings.Add(rule.IsExcluded ? bounds.Parenthesize() : bounds);
+                }
             }
             var ruleConditionsString = ruleConditionGroupStrings.StringJoin(conditionJoin);
 
