@@ -1,8 +1,0 @@
-using Assemble.Data.Interfaces;
-using Assemble.Domain.Interfaces;
-
-namespace Assemble.Data.Repositories;
-
-public partial class TakeoffRepository : ITakeoffRepository, IMergeInstances
-{
-}
