@@ -1,0 +1,6 @@
+namespace Assemble.Data.Interfaces
+{
+    // not using generic func to inject this as a service to make testing easier
+    public delegate IHubDependentRepository HubDependentRepositoryFactory();
+
+}
