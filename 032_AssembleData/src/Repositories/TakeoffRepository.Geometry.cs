@@ -58,7 +58,6 @@ namespace Assemble.Data.Repositories
                     }
                 }
             }
-            var uniqueIdProvider = version.UniqueIdProvider;
             // Data without a SourceDocumentId column still returns that field as 0, so every
             // result row has the same shape.
             var sourceDocumentId = columnCatalog.MetadataDictionary.ContainsKey("SourceDocumentId") ? ", d.SourceDocumentId" : ", 0 as SourceDocumentId" ;
@@ -97,7 +96,6 @@ where d.AssembleHasGeometry = 1 {filterExpression}";
                     }
                 }
             }
-            var uniqueIdProvider = version.UniqueIdProvider;
             var sourceDocumentId = columnCatalog.MetadataDictionary.ContainsKey("SourceDocumentId") ? ", d.SourceDocumentId" : ", 0 as SourceDocumentId";
             var layerSelect = columnCatalog.MetadataDictionary.ContainsKey("Layer") ? ", d.Layer" : string.Empty;
             var levelSelect = columnCatalog.MetadataDictionary.ContainsKey("Level") ? ", d.Level" : string.Empty;

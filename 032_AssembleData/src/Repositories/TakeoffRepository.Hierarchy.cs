@@ -207,18 +207,18 @@ namespace Assemble.Data.Repositories
                                 // name puts Primary_ first, so the value becomes primary minus
                                 // secondary. For example, Primary_Area 120 and Secondary_Area 95
                                 // give Area 25.
-                                takeoff.Properties[(string)duplicateProperty.Key].Value = d[0].Value - d[1].Value;
+                                takeoff.Properties[duplicateProperty.Key].Value = d[0].Value - d[1].Value;
                             }
                             else if (d[0].Name.IndexOf("Primary_") == 0)
                             {
-                                takeoff.Properties[(string)duplicateProperty.Key].Value = d[0].Value;
+                                takeoff.Properties[duplicateProperty.Key].Value = d[0].Value;
                             }
                             else
                             {
                                 // A quantity seen only in the secondary version is negated, as if
                                 // the primary value were zero. For example, Secondary_Area 40
                                 // alone gives Area -40.
-                                takeoff.Properties[(string)duplicateProperty.Key].Value = -d[0].Value;
+                                takeoff.Properties[duplicateProperty.Key].Value = -d[0].Value;
                             }
                         }
                     }

@@ -137,8 +137,7 @@ namespace Assemble.Data.Repositories
 				// time the result is enumerated.
 				if (query.IsComparison)
 				{
-                    var list3 = list2.Select(x => new ComparisonTakeoffItem(x));
-					return list3;
+                    return list2.Select(x => new ComparisonTakeoffItem(x));
 				}
 
 				return list2;

@@ -30,9 +30,7 @@ public partial class TakeoffRepository : ITakeoffRepository, IMergeInstances
             // so a level that returns no rows has no key.
             var rollups = new Dictionary<int, IList<DynamicPropertiesObject>>();
 
-            InMemoryDataReader inMemoryDataReader = await GetInMemoryDataReaderAsync(sql, cancellation);
-
-            using (var reader = inMemoryDataReader)
+            using (var reader = await GetInMemoryDataReaderAsync(sql, cancellation))
             {
                 // GetOrdinal runs once, outside the per-row callback, so each row reads the
                 // grouping level by index rather than looking up the column name.

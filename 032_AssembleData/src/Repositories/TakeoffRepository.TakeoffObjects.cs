@@ -50,7 +50,7 @@ namespace Assemble.Data.Repositories
             }
 
 
-            return (new TakeoffBase[] { takeoff }).FirstOrDefault();
+            return takeoff;
         }
 
         /// <summary>

@@ -592,8 +592,7 @@ namespace Assemble.Data.Repositories
                                 else
                                 {
                                     var value = await reader.GetFieldValueAsync<object>(i, cancellationToken).ConfigureAwait(false);
-                                    var v = value;
-                                    currentRow.Add((propertiesToSelect[i], v));
+                                    currentRow.Add((propertiesToSelect[i], value));
                                 }
                             }
 
