@@ -78,13 +78,13 @@ namespace Assemble.Data.Repositories
                 var totalCostFound = false;
 
 
-                foreach (var id in resultProperties)
+                foreach (var resultProperty in resultProperties)
                 {
-                    if (id.PropertyName == "UnitCost")
+                    if (resultProperty.PropertyName == "UnitCost")
                     {
                         unitCostFound = true;
                     }
-                    else if (id.PropertyName == Constants.TotalCostPropertyName)
+                    else if (resultProperty.PropertyName == Constants.TotalCostPropertyName)
                     {
                         totalCostFound = true;
                     }

@@ -37,9 +37,9 @@ namespace Assemble.Data.Repositories
             var query = GetInstanceSetQuery(version, new[] { ruleCopy }, filterRuleConverter);
             query.TurnOffCurtainWallGhostFilter = _environmentService.GetSettingBool("turn-off-curtain-wall-ghost-filter", false);
 
-            var model = GetColumnCatalog(version);
+            var columnCatalog = GetColumnCatalog(version);
 
-            var command = Assemble.Data.Readers.SqlQueryVisitor.GetInstanceRuleIntersectionSql(query, model, instanceRule);
+            var command = Assemble.Data.Readers.SqlQueryVisitor.GetInstanceRuleIntersectionSql(query, columnCatalog, instanceRule);
 
             // First() throws if the intersection SQL returns no rows, so it must always yield
             // exactly one summary row.
@@ -56,7 +56,7 @@ namespace Assemble.Data.Repositories
                 resultingRule = new InstanceRule(guid, count)
                 {
                     IsExcluded = instanceRule.IsExcluded,
-                    TargetId = model.ModelId,
+                    TargetId = columnCatalog.ModelId,
                     VersionId = version.Id
                 };
             }
@@ -90,9 +90,9 @@ namespace Assemble.Data.Repositories
             var query = GetInstanceSetQuery(version, new[] { ruleToIntersectDuplicate }, filterRuleConverter);
             query.TurnOffCurtainWallGhostFilter = _environmentService.GetSettingBool("turn-off-curtain-wall-ghost-filter", false);
 
-            var model = await GetColumnCatalogAsync(version);
+            var columnCatalog = await GetColumnCatalogAsync(version);
 
-            var command = Readers.SqlQueryVisitor.GetInstanceRuleIntersectionSql(query, model, instanceRule);
+            var command = Readers.SqlQueryVisitor.GetInstanceRuleIntersectionSql(query, columnCatalog, instanceRule);
 
             var queryResult = await Connection.QueryAsync(command);
             dynamic queryRow = queryResult.First();
@@ -104,7 +104,7 @@ namespace Assemble.Data.Repositories
                 instanceRuleIntersection.ResultingRule = new InstanceRule(guid, count)
                 {
                     IsExcluded = instanceRule.IsExcluded,
-                    TargetId = model.ModelId,
+                    TargetId = columnCatalog.ModelId,
                     VersionId = version.Id
                 };
             }

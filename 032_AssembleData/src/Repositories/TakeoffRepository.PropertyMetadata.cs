@@ -102,14 +102,14 @@ namespace Assemble.Data.Repositories
 				// Each projection wraps the previous anonymous object in a new "type" member, so
 				// the original row sits one level deeper per step; adding or removing a step
 				// changes every x.type.type... chain below it.
-				var list = rollups[itemLevel].Select(x => new { row = x, expError = 0, path = "", actualParent = (DynamicPropertiesObject)null })
+				var typeRows = rollups[itemLevel].Select(x => new { row = x, expError = 0, path = "", actualParent = (DynamicPropertiesObject)null })
 					.Select(x => new { type = x, count = (int?)x.row["ModelVersionId"].Value })
 					.Select(x => new { type = x, categoryName = (string)x.type.row["CategoryName"].Value })
 					.Select(x => new { type = x, isExpanded = x.categoryName == "<MultipleValues>" })
 					.Select(x => new { type = x, group = x.type.type.type.row["EqualToType"].Value as string ?? x.type.type.type.row["EqualToType"].Value.ToString() })
 					.Select(x => new { type = x, children = getChildrenFunc(x.type.type.type.type.row) });
 
-				var list2 = list.Select(x =>
+				var items = typeRows.Select(x =>
 				{
 					var row = x.type.type.type.type.type.row;
 					var modelVersionId = Convert.ToInt64(row["ModelVersionId"].Value);
@@ -137,10 +137,10 @@ namespace Assemble.Data.Repositories
 				// time the result is enumerated.
 				if (query.IsComparison)
 				{
-                    return list2.Select(x => new ComparisonTakeoffItem(x));
+                    return items.Select(x => new ComparisonTakeoffItem(x));
 				}
 
-				return list2;
+				return items;
 			}
 
 			return new List<TakeoffItem>();
@@ -284,9 +284,9 @@ namespace Assemble.Data.Repositories
 
 			// A non-comparison clone is written so the SQL runs against this single version's
 			// catalog only; the caller's query is not changed.
-			var query2 = query.Clone() as Query;
-			query2.IsComparison = false;
-			var sql = SqlQueryVisitor.Write(query2, new IModelVersionColumnCatalog[] { columnCatalog });
+			var nonComparisonQuery = query.Clone() as Query;
+			nonComparisonQuery.IsComparison = false;
+			var sql = SqlQueryVisitor.Write(nonComparisonQuery, new IModelVersionColumnCatalog[] { columnCatalog });
 			using (var cmd = this.Connection.CreateCommand(sql))
 			{
 				cmd.CommandTimeout = TakeoffRepository.CommandTimeout;
@@ -311,7 +311,7 @@ namespace Assemble.Data.Repositories
 
 			// Where-clause columns missing from the catalog are skipped, unlike group-by columns,
 			// whose lookup throws when missing.
-			var props2 = from prop in from columnName in query.GetWhereClauseGenerator(columnCatalog).ColumnNames
+			var whereClauseProps = from prop in from columnName in query.GetWhereClauseGenerator(columnCatalog).ColumnNames
 										select metadata.TryGetValue(columnName, out var propMetadata) ? propMetadata : null
 						 where prop != null
 						 select prop;
@@ -320,7 +320,7 @@ namespace Assemble.Data.Repositories
 							   where !groupByColumn.Item1.Contains("AssemblyCodeLevel")
 							   select metadata[groupByColumn.Item1];
 
-			var additionalProps = props2.Concat(groupByProps);
+			var additionalProps = whereClauseProps.Concat(groupByProps);
 
 			// With confirmUnitCost, unit cost and total cost are included even if the query
 			// returned no values for them.
@@ -328,31 +328,31 @@ namespace Assemble.Data.Repositories
 			{
 				var unitCostMeta = metadata["UnitCost"];
 				var totalCostMeta = metadata[Domain.Constants.TotalCostPropertyName];
-				var flag = false;
-				var flag2 = false;
-				foreach (var propertyMetadata2 in propertyMetadata)
+				var unitCostFound = false;
+				var totalCostFound = false;
+				foreach (var property in propertyMetadata)
 				{
-					if (propertyMetadata2.PropertyName == "UnitCost")
+					if (property.PropertyName == "UnitCost")
 					{
-						flag = true;
+						unitCostFound = true;
 					}
-					else if (propertyMetadata2.PropertyName == Domain.Constants.TotalCostPropertyName)
+					else if (property.PropertyName == Domain.Constants.TotalCostPropertyName)
 					{
-						flag2 = true;
+						totalCostFound = true;
 					}
 
-					if (flag2 && flag)
+					if (totalCostFound && unitCostFound)
 					{
 						break;
 					}
 				}
 
-				if (!flag)
+				if (!unitCostFound)
 				{
 					propertyMetadata.Add(unitCostMeta);
 				}
 
-				if (!flag2)
+				if (!totalCostFound)
 				{
 					propertyMetadata.Add(totalCostMeta);
 				}
