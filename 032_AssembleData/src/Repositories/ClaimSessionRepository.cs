@@ -129,7 +129,7 @@ public class ClaimSessionRepository : IClaimSessionRepository
     public bool Insert(ClaimSession claimSession)
     {
         // The row count is not checked, so true comes back whenever Execute does not throw.
-        var affected = _connection.Execute(InsertSql, claimSession);
+        _connection.Execute(InsertSql, claimSession);
 
         UpdateCache(claimSession);
 
@@ -141,7 +141,7 @@ public class ClaimSessionRepository : IClaimSessionRepository
         Logger.LogTrace("Deleting claim session");
         // The cache entry is removed after the row, so a lookup in between can still find the
         // cached session.
-        var deleted = _connection.Execute(DeleteSql, new {claimSession.BearerToken});
+        _connection.Execute(DeleteSql, new {claimSession.BearerToken});
 
         UpdateCache(claimSession, false);
     }

@@ -237,7 +237,7 @@ where sv.ShareToken = @token";
         public FederatedView Import(TakeoffView takeoffView)
         {
             var viewParms = new { Id = takeoffView.Id, WriteToDatabase = true, UpgradeToXyz = true };
-            return GetView((dynamic)_connection.Query<dynamic>("MigrateTakeoffViewToFederatedView", viewParms, commandType: CommandType.StoredProcedure).First().Id);
+            return GetView(_connection.Query<dynamic>("MigrateTakeoffViewToFederatedView", viewParms, commandType: CommandType.StoredProcedure).First().Id);
         }
         public async Task<FederatedView> ImportAsync(TakeoffView takeoffView)
         {

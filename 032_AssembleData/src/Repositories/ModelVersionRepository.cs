@@ -545,15 +545,13 @@ where Id = @pk;
 	        var deleted = false;
 	        if (transaction != null)
 	        {
-		        var result = await DeleteModelVersionAsync(item, transaction).ConfigureAwait(false);
-		        deleted = result;
+		        deleted = await DeleteModelVersionAsync(item, transaction).ConfigureAwait(false);
 	        }
 	        else
 	        {
 		        using (var newTransaction = _connection.BeginTransaction())
 		        {
-			        var result = await DeleteModelVersionAsync(item, newTransaction).ConfigureAwait(false);
-			        deleted = result;
+			        deleted = await DeleteModelVersionAsync(item, newTransaction).ConfigureAwait(false);
 			        newTransaction.Commit();
 		        }
 	        }

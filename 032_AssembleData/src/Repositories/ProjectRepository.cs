@@ -955,8 +955,7 @@ namespace Assemble.Data.Repositories
 
         private async Task<Dictionary<int, Unit>> GetUnitsDictionaryAsync<TId>(IDbConnection connection, TId id)
         {
-            var resultsset = await connection.QueryAsync<dynamic>(ProjectUnits, new { projectId = id });
-            var rows = resultsset;
+            var rows = await connection.QueryAsync<dynamic>(ProjectUnits, new { projectId = id });
             
             // Get all units in metric/imperial dimension
             return rows.ToDictionary<dynamic, int, Unit>(row => row.DimensionTypeId, row => new Unit {
