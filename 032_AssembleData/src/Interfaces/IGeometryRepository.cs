@@ -23,7 +23,7 @@ public interface IGeometryRepository
 	/// <summary>
 	/// skip and take page through the matching results.
 	/// </summary>
-	IList<EntityCompressionByteStream> GetGeometryStream(IEnumerable<FilterRule> fitlers, ModelVersion modelVersion, int skip, int take);
+	IList<EntityCompressionByteStream> GetGeometryStream(IEnumerable<FilterRule> filters, ModelVersion modelVersion, int skip, int take);
 
 	IList<EntityCompressionByteStream> GetGeometryStream(RuleSet ruleset, ModelVersion modelVersion, int skip, int take);
 

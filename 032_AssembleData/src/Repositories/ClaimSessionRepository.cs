@@ -24,12 +24,12 @@ public class ClaimSessionRepository : IClaimSessionRepository
     #region Sql
     private const string WhereByBearerTokenSql = "Where BearerToken =  @bearerToken";
     private const string WhereUserIdSql = "Where UserId =  @userId";
-    private const string WherepPofileIdSql = "Where ProfileId =  @profileId";
+    private const string WhereProfileIdSql = "Where ProfileId =  @profileId";
 
     private const string SelectSql = "Select * From dbo.ClaimSession ";
     private const string SelectByBearerTokenSql = "Select * From dbo.ClaimSession "+ WhereByBearerTokenSql;
     private const string SelectByUserIdSql = "Select * From dbo.ClaimSession "+ WhereUserIdSql;
-    private const string SelectByProfileIdSql = "Select * From dbo.ClaimSession " + WherepPofileIdSql;
+    private const string SelectByProfileIdSql = "Select * From dbo.ClaimSession " + WhereProfileIdSql;
 
     private const string UpdateSql = "Update dbo.ClaimSession Set Claims = @claims " + WhereByBearerTokenSql;
 

@@ -1095,7 +1095,7 @@ end
     private const string SourceDocumentId = ", SourceDocumentId";
 
     private static string GenerateCatalogUpdateSql(string schemaName, string columnName, bool overwrite, int projectId,
-        bool merged, string instancdeCodeTable)
+        bool merged, string instanceCodeTable)
     {
         // Easier to generate query per column and conditionals
         var sql = @"
@@ -1163,7 +1163,7 @@ end
 
                 select SourceId, Code, FamilyName, TypeName, CategoryName, ExtendedPropertiesJson, SchemaName from @instanceCode where SourceId not in (select SourceId from @goodResults);
 				";
-        var formatedSql = sql.Formatter(schemaName, projectId, QuoteIdentifier(columnName), instancdeCodeTable);
+        var formatedSql = sql.Formatter(schemaName, projectId, QuoteIdentifier(columnName), instanceCodeTable);
         return formatedSql;
     }
 

@@ -47,9 +47,9 @@ public class UnitRepository : DapperRepository<Unit>, IUnitRepository
     public async Task<IEnumerable<Unit>?> GetAllWithDimensionTypesAsync()
     {
 
-        var rlts = await Connection.QueryAsync<Unit, DimensionType, Unit>(GetAllWithDimensionTypesSql, QueryMapUnit);
+        var units = await Connection.QueryAsync<Unit, DimensionType, Unit>(GetAllWithDimensionTypesSql, QueryMapUnit);
 
-        return rlts?.ToList();
+        return units?.ToList();
     }
 
     /// <summary>
