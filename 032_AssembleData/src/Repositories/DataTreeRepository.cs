@@ -496,7 +496,7 @@ where [Id] in (select [ColumnId] from [{modelVersion.SchemaName}].[TreeCodeColum
         {
             dataTree.Id = Connection.Query<int>(query, dataTree, transaction: trans).First();
         }
-        catch (SqlException e) when (e.Number == 2601 || e.Number == 2627)
+        catch (SqlException e) when (e.Number == (int)SqlServerErrorCode.UniqueIndexViolation || e.Number == (int)SqlServerErrorCode.PrimaryKeyConstraintViolation)
         {
             throw new DataTreeException(DuplicateDataTreeNameMessage, e, DataTreeExceptionCode.DuplicateName);
         }
@@ -524,7 +524,7 @@ where [Id] in (select [ColumnId] from [{modelVersion.SchemaName}].[TreeCodeColum
                 .QueryAsync<int>(query, dataTree, transaction: trans)
                 .ConfigureAwait(false)).First();
         }
-        catch (SqlException e) when (e.Number == 2601 || e.Number == 2627)
+        catch (SqlException e) when (e.Number == (int)SqlServerErrorCode.UniqueIndexViolation || e.Number == (int)SqlServerErrorCode.PrimaryKeyConstraintViolation)
         {
             throw new DataTreeException(DuplicateDataTreeNameMessage, e, DataTreeExceptionCode.DuplicateName);
         }
@@ -619,7 +619,7 @@ where [Id] in (select [ColumnId] from [{modelVersion.SchemaName}].[TreeCodeColum
                     lastUpdatedBy = _userRequestContext.User.GetUserId()
                 });
         }
-        catch (SqlException e) when (e.Number == 2601)
+        catch (SqlException e) when (e.Number == (int)SqlServerErrorCode.UniqueIndexViolation)
         {
             throw new DataTreeException(DuplicateDataTreeNameMessage, e, DataTreeExceptionCode.DuplicateName);
         }
@@ -648,7 +648,7 @@ where [Id] in (select [ColumnId] from [{modelVersion.SchemaName}].[TreeCodeColum
                 }).ConfigureAwait(false);
             return dataTrees.FirstOrDefault();
         }
-        catch (SqlException e) when (e.Number == 2601)
+        catch (SqlException e) when (e.Number == (int)SqlServerErrorCode.UniqueIndexViolation)
         {
             throw new DataTreeException(DuplicateDataTreeNameMessage, e, DataTreeExceptionCode.DuplicateName);
         }
@@ -884,7 +884,7 @@ end
             Connection.Execute(UpdateDataTreeNameSql,
                 new { dataTreeId = dataTree.Id, name = dataTree.Name });
         }
-        catch (SqlException e) when (e.Number == 2601)
+        catch (SqlException e) when (e.Number == (int)SqlServerErrorCode.UniqueIndexViolation)
         {
             throw new DataTreeException(DuplicateDataTreeNameMessage, e, DataTreeExceptionCode.DuplicateName);
         }

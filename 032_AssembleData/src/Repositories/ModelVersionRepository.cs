@@ -381,7 +381,7 @@ where Id = @pk;
             {
                 // Error 2601 from this batch is reported as a duplicate Guid. Every other SQL
                 // error is rethrown unchanged.
-                if (e.Number == 2601)
+                if (e.Number == (int)SqlServerErrorCode.UniqueIndexViolation)
                 {
                    throw new ModelVersionException("The provided Guid already exists.");
                 }
@@ -423,7 +423,7 @@ where Id = @pk;
             catch (System.Data.SqlClient.SqlException e)
             {
                 // Error 2601 is mapped to the same duplicate-Guid exception as in Insert.
-                if (e.Number == 2601)
+                if (e.Number == (int)SqlServerErrorCode.UniqueIndexViolation)
                 {
                     throw new ModelVersionException("The provided Guid already exists.");
                 }

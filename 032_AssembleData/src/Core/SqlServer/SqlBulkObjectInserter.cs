@@ -300,7 +300,7 @@ public class SqlBulkObjectInserter : BulkObjectInserter
             catch (SqlException ex)
             {
                 // check for unique source id constraint violation
-                if (ex.Number == 2601)
+                if (ex.Number == (int)SqlServerErrorCode.UniqueIndexViolation)
                 {
                     throw new BucketObjectException("At least one object source id already existed", BucketObjectExceptionCode.SourceIdExists);
                 }
