@@ -60,7 +60,7 @@ namespace Assemble.Data.Repositories
             }
             // Data without a SourceDocumentId column still returns that field as 0, so every
             // result row has the same shape.
-            var sourceDocumentId = columnCatalog.MetadataDictionary.ContainsKey("SourceDocumentId") ? ", d.SourceDocumentId" : ", 0 as SourceDocumentId" ;
+            var sourceDocumentIdSelect = columnCatalog.MetadataDictionary.ContainsKey("SourceDocumentId") ? ", d.SourceDocumentId" : ", 0 as SourceDocumentId" ;
             // Layer, Level and Material are selected only when the version's catalog has them, so
             // the result columns vary by version.
             var layerSelect = columnCatalog.MetadataDictionary.ContainsKey("Layer") ? ", d.Layer" : string.Empty;
@@ -68,7 +68,7 @@ namespace Assemble.Data.Repositories
             var materialSelect = columnCatalog.MetadataDictionary.ContainsKey("Material") ? ", d.Material" : string.Empty;
             // Only rows with AssembleHasGeometry = 1 are listed; rows where the flag was never set
             // are NULL and are left out.
-            var sql = $"Select c.Name as Category, d.SourceId{sourceDocumentId}{layerSelect}{levelSelect}{materialSelect} from " +
+            var sql = $"Select c.Name as Category, d.SourceId{sourceDocumentIdSelect}{layerSelect}{levelSelect}{materialSelect} from " +
                 $"[ModelVersion{version.Id}].Data d  \n" +
                 $@"
 inner join  [dbo].Category as c on C.Id = d.CategoryId 
@@ -96,11 +96,11 @@ where d.AssembleHasGeometry = 1 {filterExpression}";
                     }
                 }
             }
-            var sourceDocumentId = columnCatalog.MetadataDictionary.ContainsKey("SourceDocumentId") ? ", d.SourceDocumentId" : ", 0 as SourceDocumentId";
+            var sourceDocumentIdSelect = columnCatalog.MetadataDictionary.ContainsKey("SourceDocumentId") ? ", d.SourceDocumentId" : ", 0 as SourceDocumentId";
             var layerSelect = columnCatalog.MetadataDictionary.ContainsKey("Layer") ? ", d.Layer" : string.Empty;
             var levelSelect = columnCatalog.MetadataDictionary.ContainsKey("Level") ? ", d.Level" : string.Empty;
             var materialSelect = columnCatalog.MetadataDictionary.ContainsKey("Material") ? ", d.Material" : string.Empty;
-            var sql = $"Select c.Name as Category, d.SourceId{sourceDocumentId}{layerSelect}{levelSelect}{materialSelect} from " +
+            var sql = $"Select c.Name as Category, d.SourceId{sourceDocumentIdSelect}{layerSelect}{levelSelect}{materialSelect} from " +
                 $"[ModelVersion{version.Id}].Data d  \n" +
                 $@"
 inner join  [dbo].Category as c on C.Id = d.CategoryId 

@@ -103,7 +103,7 @@ namespace Assemble.Data.Repositories
 				// the original row sits one level deeper per step; adding or removing a step
 				// changes every x.type.type... chain below it.
 				var typeRows = rollups[itemLevel].Select(x => new { row = x, expError = 0, path = "", actualParent = (DynamicPropertiesObject)null })
-					.Select(x => new { type = x, count = (int?)x.row["ModelVersionId"].Value })
+					.Select(x => new { type = x, modelVersionId = (int?)x.row["ModelVersionId"].Value })
 					.Select(x => new { type = x, categoryName = (string)x.type.row["CategoryName"].Value })
 					.Select(x => new { type = x, isExpanded = x.categoryName == "<MultipleValues>" })
 					.Select(x => new { type = x, group = x.type.type.type.row["EqualToType"].Value as string ?? x.type.type.type.row["EqualToType"].Value.ToString() })
