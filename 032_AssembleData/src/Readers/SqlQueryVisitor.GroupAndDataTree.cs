@@ -91,7 +91,7 @@ namespace Assemble.Data.Readers
 			_stringBuilder.Append(",Count(*) as Count, Max(D.SourceId) as InstanceId,");
 			AppendNewLine(Indentation.Same);
 
-			// (1.2) Need to capture the TotalCost and UnitCost from the query, since they are defined in the Takeoff 
+			// Need to capture the TotalCost and UnitCost from the query, since they are defined in the Takeoff 
 			// Library QueryView (and not the Model Data Mart) in order to ensure consistency of values displayed 
 			// in the Take-off UI. Users might change which columns are selected in the Take-off UI in the future
 			VisitUnitCostAggregated(query, alias: "D.");
@@ -141,7 +141,7 @@ namespace Assemble.Data.Readers
 			// SELECT
 			VisitDetailsSelect(query);
 
-			// (1.2) Need to capture the TotalCost and UnitCost from the query, since they are defined in the Takeoff 
+			// Need to capture the TotalCost and UnitCost from the query, since they are defined in the Takeoff 
 			// Library QueryView (and not the Model Data Mart) in order to ensure consistency of values displayed 
 			// in the Take-off UI. Users might change which columns are selected in the Take-off UI in the future
 			VisitAllTotalCostsAggregated(query, _primaryModelVersionColumnCatalog);

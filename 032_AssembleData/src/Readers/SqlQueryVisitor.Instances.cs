@@ -473,7 +473,7 @@ namespace Assemble.Data.Readers
             // equals the type row TD's value.
             if (!alreadyIncluded.Contains(data.PropertyName.ToLowerInvariant()))
             {
-                // ADP-357: SQL Server thinks something can be 'null' OR '0'. ISNULL having the second parameter be
+                // SQL Server thinks something can be 'null' OR '0'. ISNULL having the second parameter be
                 // (possibly implicitly) converted to a number doesn't seem to do the trick. EXCEPT it turns
                 // out that doing the comparison with ISNULL(X,0) works in one direction, but not the other.
                 // For literals, it appears SQL Server doesn't consider '' to be 0, but for some (possibly related) reason
@@ -524,7 +524,6 @@ namespace Assemble.Data.Readers
                     selections.Add(string.Format("[{0}{1}] = 0 ", propertyName, "_TypeScope"));
                     break;
                 case AggregationRule.Replace:
-                    // There is a specific ticket for these casting issues VAC-270
                     selections.Add(string.Format("[{3}{1}] = CASE WHEN {2}.TypeId IS NOT NULL AND ISNULL({2}.[{0}],0) = ISNULL(T.[{0}],0) THEN 1 ELSE 0 END", quantity.PropertyName, "_TypeScope", quantityColumnPrefix, propertyName));
                     break;
             }
