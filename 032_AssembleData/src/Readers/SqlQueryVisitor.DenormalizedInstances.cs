@@ -324,7 +324,7 @@ namespace Assemble.Data.Readers
                 var possibleInheritedColumns = columnCatalog.PossibleInheritedColumns(query.AdditionalColumns);
                 foreach (var column in possibleInheritedColumns)
                 {
-                    _stringBuilder.AppendFormat(",scc.[{0}] as [{0}{1}]", column, "_TypeScope");
+                    _stringBuilder.AppendFormat(",scc.[{0}] as [{0}{1}]", column, UnitDataConstants.TypeScopedColumnIndicator);
                     AppendNewLine(Indentation.Same);
                 }
             }

@@ -405,7 +405,7 @@ namespace Assemble.Data.Readers
                 // Null overrides count as '000,000,000' in the comparison, so a mix of null and
                 // that value counts as uniform.
                 _stringBuilder.AppendFormat("[ColorOverrides] = CASE WHEN MAX(ISNULL(ColorOverrides, '000,000,000')) = MIN(ISNULL(ColorOverrides, '000,000,000')) THEN max(ColorOverrides) ELSE '{0}' END,",
-                    "<MultipleValues>");
+                    UnitDataConstants.MultipleValues);
                 AppendNewLine(Indentation.Same);
             }
 
@@ -442,7 +442,7 @@ namespace Assemble.Data.Readers
         private static string GetTakeoffQuantity(string prefix = null, bool withLeadingComma = true, string alias = "D.") {
             // TakeoffQuantity is compared as text with null as '', so a group mixing null and
             // empty values still shows one value; different values show <MultipleValues>.
-            return $"{(withLeadingComma ? "," : string.Empty)}{prefix ?? string.Empty}TakeoffQuantity = CASE WHEN Max(ISNULL({alias}TakeoffQuantity,'')) = MIN(ISNULL({alias}TakeoffQuantity,'')) THEN MAX({alias}TakeoffQuantity) ELSE '{"<MultipleValues>"}' END";
+            return $"{(withLeadingComma ? "," : string.Empty)}{prefix ?? string.Empty}TakeoffQuantity = CASE WHEN Max(ISNULL({alias}TakeoffQuantity,'')) = MIN(ISNULL({alias}TakeoffQuantity,'')) THEN MAX({alias}TakeoffQuantity) ELSE '{UnitDataConstants.MultipleValues}' END";
         }
 
         protected virtual Query VisitUnitCostAggregated(Query query, bool endingComma = true, string alias = "D.") {

@@ -82,7 +82,7 @@ namespace Assemble.Data.Readers
 				// of null and a colour reports the multiple-values marker.
 				_stringBuilder.AppendFormat(
 					",[ColorOverrides] = CASE WHEN MAX(ISNULL(ColorOverrides, '000,000,000')) = MIN(ISNULL(ColorOverrides, '000,000,000')) THEN max(ColorOverrides) ELSE '{0}' END",
-					"<MultipleValues>");
+					UnitDataConstants.MultipleValues);
 				AppendNewLine(Indentation.Same);
 			}
 			
@@ -182,7 +182,7 @@ namespace Assemble.Data.Readers
 			if (consistencyValue == null)
 			{
 				// Interpolate badge query value.
-				consistencyValue = query.IsComparison ? "NULL" : string.Format("'{0}'", "<MultipleValues>");
+				consistencyValue = query.IsComparison ? "NULL" : string.Format("'{0}'", UnitDataConstants.MultipleValues);
 			}
 
 			_stringBuilder.AppendFormat(

@@ -371,7 +371,7 @@ namespace Assemble.Data.Readers
             // The final select reads everything from Secondary_CTE and adds Variance only when the
             // primary side has a single takeoff quantity; rows where the primary is missing or
             // reports "<MultipleValues>" get a NULL variance rather than a misleading difference.
-            _stringBuilder.AppendFormat("SELECT *,Variance = CASE WHEN [PrimaryTakeoffQuantity] is not null AND [PrimaryTakeoffQuantity] <> '{0}' THEN ISNULL(Primary_TakeoffQuantityValue,0) - ISNULL(Secondary_TakeoffQuantityValue,0) ELSE NULL END FROM Secondary_CTE", "<MultipleValues>");
+            _stringBuilder.AppendFormat("SELECT *,Variance = CASE WHEN [PrimaryTakeoffQuantity] is not null AND [PrimaryTakeoffQuantity] <> '{0}' THEN ISNULL(Primary_TakeoffQuantityValue,0) - ISNULL(Secondary_TakeoffQuantityValue,0) ELSE NULL END FROM Secondary_CTE", UnitDataConstants.MultipleValues);
 
             ExitComment();
 

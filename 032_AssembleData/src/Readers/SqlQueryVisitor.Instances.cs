@@ -485,12 +485,12 @@ namespace Assemble.Data.Readers
                         // Dates compare through ISNULL(x,'') so a null on both sides counts as
                         // equal; e.g. instance null and type null gives 1, instance null and type
                         // set gives 0.
-                        selections.Add(string.Format("[{3}{1}] = CASE WHEN {2}.TypeId IS NOT NULL AND ISNULL({2}.[{0}],'') = ISNULL(TD.[{0}],'') THEN 1 ELSE 0 END", data.PropertyName, "_TypeScope", dataColumnPrefix, propertyName));
+                        selections.Add(string.Format("[{3}{1}] = CASE WHEN {2}.TypeId IS NOT NULL AND ISNULL({2}.[{0}],'') = ISNULL(TD.[{0}],'') THEN 1 ELSE 0 END", data.PropertyName, UnitDataConstants.TypeScopedColumnIndicator, dataColumnPrefix, propertyName));
                         break;
                     default:
                         // Non-date columns treat null as 0, so null on one side and 0 on the other
                         // counts as a match.
-                        selections.Add(string.Format("[{3}{1}] = CASE WHEN {2}.TypeId IS NOT NULL AND ISNULL({2}.[{0}],0) = ISNULL(TD.[{0}],0) THEN 1 ELSE 0 END", data.PropertyName, "_TypeScope", dataColumnPrefix, propertyName));
+                        selections.Add(string.Format("[{3}{1}] = CASE WHEN {2}.TypeId IS NOT NULL AND ISNULL({2}.[{0}],0) = ISNULL(TD.[{0}],0) THEN 1 ELSE 0 END", data.PropertyName, UnitDataConstants.TypeScopedColumnIndicator, dataColumnPrefix, propertyName));
                         break;
                 }
             }
@@ -521,10 +521,10 @@ namespace Assemble.Data.Readers
                 // Additive quantities always get a flag of 0, so they are never treated as
                 // matching their type.
                 case AggregationRule.Additive:
-                    selections.Add(string.Format("[{0}{1}] = 0 ", propertyName, "_TypeScope"));
+                    selections.Add(string.Format("[{0}{1}] = 0 ", propertyName, UnitDataConstants.TypeScopedColumnIndicator));
                     break;
                 case AggregationRule.Replace:
-                    selections.Add(string.Format("[{3}{1}] = CASE WHEN {2}.TypeId IS NOT NULL AND ISNULL({2}.[{0}],0) = ISNULL(T.[{0}],0) THEN 1 ELSE 0 END", quantity.PropertyName, "_TypeScope", quantityColumnPrefix, propertyName));
+                    selections.Add(string.Format("[{3}{1}] = CASE WHEN {2}.TypeId IS NOT NULL AND ISNULL({2}.[{0}],0) = ISNULL(T.[{0}],0) THEN 1 ELSE 0 END", quantity.PropertyName, UnitDataConstants.TypeScopedColumnIndicator, quantityColumnPrefix, propertyName));
                     break;
             }
         }

@@ -326,8 +326,8 @@ namespace Assemble.Data.Readers
             propertyNames.AddRange(allColumnCatalogQuantityNumeric
                 .Where(x=> !secondaryColumnCatalog.QuantityMetadataWithCurrency.ContainsKey(x.Key))
                 .Select(numeric => secondaryColumnCatalog.DataMetadata.ContainsKey(numeric.Key)
-                    ? "[{0}{1}] = CASE WHEN D.TypeId IS NOT NULL AND ISNULL(D.[{0}],0) = ISNULL(TD.[{0}],0) THEN 1 ELSE 0 END".Formatter(numeric.Key, "_TypeScope")
-                    : "CAST(Null as float) as [{0}], [{0}{1}] = 0".Formatter(numeric.Key, "_TypeScope")));
+                    ? "[{0}{1}] = CASE WHEN D.TypeId IS NOT NULL AND ISNULL(D.[{0}],0) = ISNULL(TD.[{0}],0) THEN 1 ELSE 0 END".Formatter(numeric.Key, UnitDataConstants.TypeScopedColumnIndicator)
+                    : "CAST(Null as float) as [{0}], [{0}{1}] = 0".Formatter(numeric.Key, UnitDataConstants.TypeScopedColumnIndicator)));
             var propertySelect = string.Join(", ", propertyNames);
 
 #region Info Data build

@@ -157,7 +157,7 @@ namespace Assemble.Data.Readers
                     // lacking a colour, which map to '000,000,000', that colour is returned;
                     // otherwise the literal <MultipleValues> is returned. A group with no colours
                     // at all yields NULL, because the THEN branch uses max without ISNULL.
-                    _stringBuilder.AppendFormat(@"[ColorOverrides] = CASE WHEN MAX(ISNULL(cast(IC.Red as varchar(3)) +','+ cast(IC.Green as varchar(3)) +','+ cast(IC.Blue as varchar(3)), '000,000,000')) = MIN(ISNULL(cast(IC.Red as varchar(3)) +','+ cast(IC.Green as varchar(3)) +','+ cast(IC.Blue as varchar(3)), '000,000,000')) THEN max(cast(IC.Red as varchar(3)) +','+ cast(IC.Green as varchar(3)) +','+ cast(IC.Blue as varchar(3))) ELSE '{0}' END,", "<MultipleValues>");
+                    _stringBuilder.AppendFormat(@"[ColorOverrides] = CASE WHEN MAX(ISNULL(cast(IC.Red as varchar(3)) +','+ cast(IC.Green as varchar(3)) +','+ cast(IC.Blue as varchar(3)), '000,000,000')) = MIN(ISNULL(cast(IC.Red as varchar(3)) +','+ cast(IC.Green as varchar(3)) +','+ cast(IC.Blue as varchar(3)), '000,000,000')) THEN max(cast(IC.Red as varchar(3)) +','+ cast(IC.Green as varchar(3)) +','+ cast(IC.Blue as varchar(3))) ELSE '{0}' END,", UnitDataConstants.MultipleValues);
                 }
                 
                 this.AppendNewLine();
@@ -172,7 +172,7 @@ namespace Assemble.Data.Readers
             // No comparison check is made here, so this should be called only where IC is joined.
             if (columnCatalog.HasInstanceColors)
             {
-                _stringBuilder.AppendFormat(@"[ColorOverrides] = CASE WHEN MAX(ISNULL(cast(IC.Red as varchar(3)) +','+ cast(IC.Green as varchar(3)) +','+ cast(IC.Blue as varchar(3)), '000,000,000')) = MIN(ISNULL(cast(IC.Red as varchar(3)) +','+ cast(IC.Green as varchar(3)) +','+ cast(IC.Blue as varchar(3)), '000,000,000')) THEN max(cast(IC.Red as varchar(3)) +','+ cast(IC.Green as varchar(3)) +','+ cast(IC.Blue as varchar(3))) ELSE '{0}' END,", "<MultipleValues>");
+                _stringBuilder.AppendFormat(@"[ColorOverrides] = CASE WHEN MAX(ISNULL(cast(IC.Red as varchar(3)) +','+ cast(IC.Green as varchar(3)) +','+ cast(IC.Blue as varchar(3)), '000,000,000')) = MIN(ISNULL(cast(IC.Red as varchar(3)) +','+ cast(IC.Green as varchar(3)) +','+ cast(IC.Blue as varchar(3)), '000,000,000')) THEN max(cast(IC.Red as varchar(3)) +','+ cast(IC.Green as varchar(3)) +','+ cast(IC.Blue as varchar(3))) ELSE '{0}' END,", UnitDataConstants.MultipleValues);
                
                 this.AppendNewLine();
             }
