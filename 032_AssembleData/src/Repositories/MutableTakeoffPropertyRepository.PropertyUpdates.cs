@@ -56,7 +56,7 @@ namespace Assemble.Data.Repositories
 			{
 				if ((property.RevitUpdateType & RevitUpdateTypes.Type) == RevitUpdateTypes.Type)
 				{
-					summationsSql = "1";
+					summationsSql = CategoryInfoSummationsTypeOrInstanceSql;
 				}
 				else
 				{
