@@ -215,7 +215,7 @@ CROSS APPLY
             // Edit queries use the edit where clause; all other queries use the table-specific one
             // with alias D.
             var whereClause = query is EditQuery q ?
-                                  GetWhereClauseForEdit(query as EditQuery, columnCatalog, false) :
+                                  GetWhereClauseForEdit(q, columnCatalog, false) :
                                   GetSpecificTablesWhereClause(query, columnCatalog, "D");
             sb.AppendLine()
               .AppendFormat($"FROM [{columnCatalog.Schema}].[Data] as D")

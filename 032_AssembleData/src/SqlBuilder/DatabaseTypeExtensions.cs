@@ -9,7 +9,7 @@ public static class DatabaseTypeExtensions
     public static DatabaseType GetDatabaseType(this AssembleSqlConnection connection)
     {
         // Resolves the dialect from the wrapped connection, not the wrapper.
-        return ((IDbConnection)connection.Underlying).GetDatabaseType();
+        return connection.Underlying.GetDatabaseType();
     }
     
 	public static DatabaseType GetDatabaseType(this IDbConnection connection)
@@ -18,9 +18,7 @@ public static class DatabaseTypeExtensions
 		{
 			throw new ArgumentNullException("connection");
 		}
-        // The cast to object lets this test compile whatever AssembleSqlConnection's relation to
-        // IDbConnection is.
-        if (connection is SqlConnection || (object)connection is AssembleSqlConnection)
+        if (connection is SqlConnection || connection is AssembleSqlConnection)
         {
             return DatabaseType.SqlServer;
         }
