@@ -700,10 +700,8 @@ namespace Assemble.Data.Readers
             // into the same lookup table.
             foreach (var item in this._comparisonVersionPairs)
             {
-                IModelVersionColumnCatalog columnCatalog = item.PrimaryVersionColumnCatalog;
-                this.AddTakeoffTypeInserts(columnCatalog);
-                columnCatalog = item.SecondaryVersionColumnCatalog;
-                this.AddTakeoffTypeInserts(columnCatalog);
+                this.AddTakeoffTypeInserts(item.PrimaryVersionColumnCatalog);
+                this.AddTakeoffTypeInserts(item.SecondaryVersionColumnCatalog);
             }
         }
 

@@ -127,8 +127,7 @@ namespace Assemble.Data.Readers
                 .Union(query.GroupSpecification.SelectList)
                 .ToList();
 
-            var list = typeComparisonPropertyColumns.Where(typeComparisonProperty => !alreadyIncluded.Contains(typeComparisonProperty));
-            return list;
+            return typeComparisonPropertyColumns.Where(typeComparisonProperty => !alreadyIncluded.Contains(typeComparisonProperty));
         }
 
         /// <summary>

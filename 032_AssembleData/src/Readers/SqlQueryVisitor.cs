@@ -61,8 +61,7 @@ SELECT @newInstanceSetGuid as [Guid], @instanceCount as [Count]";
         // that called them.
         StackFrame callerFrame = new StackFrame(2 + stackFrameDepth);
         MethodBase caller = callerFrame.GetMethod();
-        string name = caller.Name;
-        return name;
+        return caller.Name;
     }
 
     public static void EnterComment(StringBuilder stringBuilder, int stackFrameDepth = 0)

@@ -24,8 +24,7 @@ namespace Assemble.Data.Repositories
         {
             var forTypesText = forTypes ? "true" : "false";
             var ret = 0;
-            var g = await connection.QueryAsync(string.Format(GetDepotPropertyNamesSql, forTypesText), new { ticket });
-            var properties = g.ToList();
+            var properties = (await connection.QueryAsync(string.Format(GetDepotPropertyNamesSql, forTypesText), new { ticket })).ToList();
             if (properties.Count > 0)
             {
                 foreach (var schema in properties.GroupBy(p => p.SchemaName))
