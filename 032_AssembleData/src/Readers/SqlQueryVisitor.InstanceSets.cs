@@ -227,8 +227,8 @@ CROSS APPLY
               .Append(GetInstancesSetJoinSql(query, columnCatalog, "sel", "D"))
               .AppendFormat("WHERE D.IsType = 0 {0}", string.IsNullOrWhiteSpace(whereClause) ? string.Empty : " AND " + whereClause)
               .AppendLine();
-            var paramCounter = 0;
-            VisitGhostFilters(columnCatalog, sb, ref paramCounter, query.TurnOffCurtainWallGhostFilter, false, true, false);
+            var depth = 0;
+            VisitGhostFilters(columnCatalog, sb, ref depth, query.TurnOffCurtainWallGhostFilter, false, true, false);
 
             return sb.ToString();
         }

@@ -69,7 +69,7 @@ namespace Assemble.Data.Readers
         private static string BuildModelParametersSqlSelectUsingLookup(string modelSchema,
             string versionSchema, IEnumerable<string> modelColumns, bool isMerged)
         {
-            string ssaf = string.Empty;
+            string sourceDocumentMatch = string.Empty;
             string joinSourceDocToData = string.Empty;
             // Non-merged queries emit a constant 0 so that both branches of the final UNION still
             // have the same column count and order.
@@ -81,7 +81,7 @@ namespace Assemble.Data.Readers
             {
                 // Format template: {0} and {1} are the two table aliases filled in at each join
                 // site, for example "S" and "M" for #SourceIds against the lookup.
-                ssaf = "and {0}.SourceDocumentId = {1}.SourceDocumentId";
+                sourceDocumentMatch = "and {0}.SourceDocumentId = {1}.SourceDocumentId";
                 joinSourceDocToData = " M.SourceDocumentId,";
                 zeroOrActualSourceDocCommaPrefix = ",d.SourceDocumentId";
             }
@@ -102,7 +102,7 @@ namespace Assemble.Data.Readers
 					SELECT M.SourceId,{joinSourceDocToData} ColumnName, IsReadOnly, InheritedFromType
 					FROM [{versionSchema}].SourceColumnCatalogLookup M
 					INNER JOIN [{modelSchema}].SourceColumnCatalog SCC on M.SCC_PK = SCC.PK
-					INNER JOIN #SourceIds S on S.SourceId = M.SourceId {string.Format(ssaf, "S", "M")}
+					INNER JOIN #SourceIds S on S.SourceId = M.SourceId {string.Format(sourceDocumentMatch, "S", "M")}
                 )
         
                 INSERT INTO #ModelParameters
@@ -126,7 +126,7 @@ namespace Assemble.Data.Readers
 	                ,CC.PropertyName
                     FROM props as p
                     INNER JOIN [{versionSchema}].Data as d
-	                on p.SourceId = d.SourceId {string.Format(ssaf, "p", "d")}
+	                on p.SourceId = d.SourceId {string.Format(sourceDocumentMatch, "p", "d")}
                     INNER JOIN [{versionSchema}].ColumnCatalog as CC 
 	                on p.ColumnName = CC.ColumnName  
                     WHERE p.IsReadOnly = 0
@@ -165,7 +165,7 @@ namespace Assemble.Data.Readers
                     union
                 
                     {GetUnionMutableTakoffPropertyToColumnCatalog(versionSchema, zeroOrActualSourceDocCommaPrefix,
-                string.Format(ssaf, "s", "d"), modelColumnsValues)}
+                string.Format(sourceDocumentMatch, "s", "d"), modelColumnsValues)}
             ";
         }
 
@@ -235,11 +235,11 @@ namespace Assemble.Data.Readers
         /// </summary>
         private static string BuildDefaultModelParametersSql(string versionSchema, IEnumerable<string> modelColumns, bool isMerged)
         {
-            string ssaf = string.Empty;
+            string sourceDocumentMatch = string.Empty;
             string zeroOrActualSourceDocCommaSuffix = ",0 as SourceDocumentId";
             if (isMerged)
             {
-                ssaf = "and s.SourceDocumentId = d.SourceDocumentId";
+                sourceDocumentMatch = "and s.SourceDocumentId = d.SourceDocumentId";
                 zeroOrActualSourceDocCommaSuffix = ",d.SourceDocumentId";
             }
 
@@ -256,7 +256,7 @@ namespace Assemble.Data.Readers
 	                ,0 [ReadOnly]
                 from #SourceIds s
                 inner join [{versionSchema}].Data d
-	                on s.SourceId = d.SourceId {ssaf}
+	                on s.SourceId = d.SourceId {sourceDocumentMatch}
                 inner join MutableTakeoffProperty m
 	                on (d.IsType = 1 and (m.RevitUpdateType = 1 OR m.RevitUpdateType = 3))
                 inner join [{versionSchema}].ColumnCatalog cc
@@ -274,7 +274,7 @@ namespace Assemble.Data.Readers
 	                ,0 [ReadOnly]
                 from #SourceIds s
                 inner join [{versionSchema}].Data d
-	                on s.SourceId = d.SourceId {ssaf}
+	                on s.SourceId = d.SourceId {sourceDocumentMatch}
                 inner join MutableTakeoffProperty m
 	                on (d.IsType = 0 and (m.RevitUpdateType = 1 OR m.RevitUpdateType = 3 OR m.RevitUpdateType = 0))
                 inner join [{versionSchema}].ColumnCatalog cc
