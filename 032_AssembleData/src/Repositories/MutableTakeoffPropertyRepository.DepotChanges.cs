@@ -24,13 +24,13 @@ public partial class MutableTakeoffPropertyRepository : DapperRepository<Mutable
             foreach (var schema in modelVersions)
             {
                 var objects = schema.GroupBy(p => p.TableName);
-                foreach (var tableName in objects)
+                foreach (var table in objects)
                 {
                     // Each property yields two pivot columns: a #HAS_ flag that is 1 when the
                     // staged rows name the property at all, and its value, with the stored text
                     // 'null' turned into SQL NULL so a staged null can clear a column.
                     var select = string.Join(",\r\n\t\t",
-                        tableName.Select(p =>
+                        table.Select(p =>
                             string.Format(
                                 "MAX(CASE WHEN PropertyName = N'{0}' THEN 1 ELSE 0 END) as [#HAS_{1}], MAX(CASE WHEN PropertyName = N'{0}' and c.[Value] <> 'null' THEN c.[Value] ELSE NULL END) as [{1}]",
                                 EscapeLiteral(p.PropertyName), EscapeIdentifier(p.PropertyName))));
@@ -38,13 +38,13 @@ public partial class MutableTakeoffPropertyRepository : DapperRepository<Mutable
                     // from the staged rows keep their current values instead of being overwritten
                     // with NULL.
                     var mergeUpdate = string.Join(",\r\n\t\t",
-                        tableName.Select(p =>
+                        table.Select(p =>
                             string.Format("T.[{0}] = CASE WHEN S.[#HAS_{0}] = 1 THEN s.[{0}] ELSE T.[{0}] END",
                                 EscapeIdentifier(p.PropertyName))));
                     // Only the first staged row's IsMerged decides whether the source-document
                     // match is added, for every table in this call.
                     string sql = string.Format(ApplyDepotChangesSql, forTypesValue, QuoteIdentifier(schema.Key),
-                        QuoteIdentifier(tableName.Key), select,
+                        QuoteIdentifier(table.Key), select,
                             forTypes ? "OR d.TypeId = c.SourceId" : string.Empty,
                             mergeUpdate,
                             depotProperties.First().IsMerged

@@ -29,22 +29,22 @@ namespace Assemble.Data.Repositories
             {
                 foreach (var schema in properties.GroupBy(p => p.SchemaName))
                 {
-                    foreach (var property in schema.GroupBy(p => p.TableName))
+                    foreach (var table in schema.GroupBy(p => p.TableName))
                     {
                         // Property names are escaped two ways: doubled ' for the N'...' literal
                         // and doubled ] for the bracketed column. Each name yields a #HAS_ flag,
                         // so a change to the text 'null' can still be told apart from no change.
-                        var colList = string.Join(",\r\n\t\t", property.Select(p => string.Format("MAX(CASE WHEN PropertyName = N'{0}' THEN 1 ELSE 0 END) as [#HAS_{1}], MAX(CASE WHEN PropertyName = N'{0}' and c.[Value] <> 'null' THEN c.[Value] ELSE NULL END) as [{1}]", ((string)p.PropertyName)?.Replace("'", "''"), ((string)p.PropertyName)?.Replace("]", "]]"))));
+                        var colList = string.Join(",\r\n\t\t", table.Select(p => string.Format("MAX(CASE WHEN PropertyName = N'{0}' THEN 1 ELSE 0 END) as [#HAS_{1}], MAX(CASE WHEN PropertyName = N'{0}' and c.[Value] <> 'null' THEN c.[Value] ELSE NULL END) as [{1}]", ((string)p.PropertyName)?.Replace("'", "''"), ((string)p.PropertyName)?.Replace("]", "]]"))));
                         // Columns without a change in the source row keep their current value
                         // rather than being set to NULL.
-                        var updateList = string.Join(",\r\n\t\t", property.Select(p => string.Format("T.[{0}] = CASE WHEN S.[#HAS_{0}] = 1 THEN s.[{0}] ELSE T.[{0}] END", ((string)p.PropertyName)?.Replace("]", "]]"))));
+                        var updateList = string.Join(",\r\n\t\t", table.Select(p => string.Format("T.[{0}] = CASE WHEN S.[#HAS_{0}] = 1 THEN s.[{0}] ELSE T.[{0}] END", ((string)p.PropertyName)?.Replace("]", "]]"))));
                         // The IsMerged flag is read from the first property of the whole list, not
                         // from the current table, and decides source-document matching for every
                         // table.
                         string command = string.Format(ApplyDepotChangesSql,
                             forTypesText,
                             schema.Key,
-                            property.Key,
+                            table.Key,
                             colList,
                             forTypes ? "OR d.TypeId = c.SourceId" : string.Empty,
                             updateList,

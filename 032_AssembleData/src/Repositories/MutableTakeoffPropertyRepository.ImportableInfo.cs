@@ -104,11 +104,11 @@ namespace Assemble.Data.Repositories
 
             // Only additional columns known to the catalog and not marked as quantities are
             // importable.
-            var viableColancs = query.AdditionalColumns.Where(ac => columnCatalog.Metadata.Any(md => md.PropertyName == ac && !md.IsQuantity));
+            var viableColumns = query.AdditionalColumns.Where(ac => columnCatalog.Metadata.Any(md => md.PropertyName == ac && !md.IsQuantity));
 
             // Names become quoted Unicode literals with single quotes doubled, e.g. O'Brien
             // becomes N'O''Brien'.
-            var columnList = string.Join(", ", viableColancs.Select(pn => "N'" + pn?.Replace("'", "''") + "'").ToArray());
+            var columnList = string.Join(", ", viableColumns.Select(pn => "N'" + pn?.Replace("'", "''") + "'").ToArray());
 
             // With no importable columns, no SQL is run and an empty list is returned.
             if (string.IsNullOrEmpty(columnList)) return new List<ModelVersionImportColumnInfo>();

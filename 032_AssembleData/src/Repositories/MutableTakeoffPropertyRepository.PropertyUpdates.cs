@@ -31,16 +31,16 @@ namespace Assemble.Data.Repositories
 			}
 			var sql = SqlQueryVisitor.GetFederatedMutablePropertiesSql(queries, federatedColumnCatalog);
 
-			var gdprKeys = new DynamicParameters();
+			var parameters = new DynamicParameters();
 
 			foreach (var q in queries)
 			{
 				// Each model version's instances are passed as a dbo.Instances table-valued
 				// parameter, named by that query's SourceIdTableParameter.
-				gdprKeys.Add(q.Value.SourceIdTableParameter, q.Value.GetEditQueryInstanceParameterTable().AsTableValuedParameter("dbo.Instances"));
+				parameters.Add(q.Value.SourceIdTableParameter, q.Value.GetEditQueryInstanceParameterTable().AsTableValuedParameter("dbo.Instances"));
 			}
 
-			var result = await Connection.QueryAsync<ExpandedMutableProperty>(new CommandDefinition(sql, gdprKeys,
+			var result = await Connection.QueryAsync<ExpandedMutableProperty>(new CommandDefinition(sql, parameters,
 				flags: CommandFlags.Buffered,
 				cancellationToken: cancellation));
 

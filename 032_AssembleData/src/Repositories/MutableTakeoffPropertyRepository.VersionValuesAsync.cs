@@ -161,10 +161,10 @@ namespace Assemble.Data.Repositories
                         {
                             // create a lookup by <column name, version id> so we can verify that all of the properties used in the filter
                             // exist on all of the selected versions
-                            if (!propertyLookup.TryGetValue(propertyGroup.Key, out var versionLookupLookup))
+                            if (!propertyLookup.TryGetValue(propertyGroup.Key, out var versionRows))
                             {
-                                versionLookupLookup = new Dictionary<int, PropertyVersionRow>();
-                                propertyLookup.Add(propertyGroup.Key, versionLookupLookup);
+                                versionRows = new Dictionary<int, PropertyVersionRow>();
+                                propertyLookup.Add(propertyGroup.Key, versionRows);
                             }
 
                             foreach (var propertyVersion in propertyGroup)
@@ -172,7 +172,7 @@ namespace Assemble.Data.Repositories
                                 // A column name may give at most one row per version across both
                                 // catalogs. A second row makes Add throw for the duplicate version
                                 // key.
-                                versionLookupLookup.Add(modelVersionId, propertyVersion);
+                                versionRows.Add(modelVersionId, propertyVersion);
                             }
                         }
                     }
