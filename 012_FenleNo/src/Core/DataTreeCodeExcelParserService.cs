@@ -230,8 +230,8 @@ namespace FenleNo.Core
 
                         codeWidth = ExcelParser.CalculateMaxWidthOfString(code.Code, codeWidth);
                         descriptionWidth = ExcelParser.CalculateMaxWidthOfString(code.Description, descriptionWidth);
-                        levelWidth = ExcelParser.CalculateMaxWidthOfString((object)code.Level, levelWidth);
-                        categoryWidth = ExcelParser.CalculateMaxWidthOfString((object)code.CategoryId, categoryWidth);
+                        levelWidth = ExcelParser.CalculateMaxWidthOfString(code.Level, levelWidth);
+                        categoryWidth = ExcelParser.CalculateMaxWidthOfString(code.CategoryId, categoryWidth);
 
                         if (includeExtendedProperties)
                         {

@@ -52,7 +52,7 @@ namespace FenleNo.Core
                 int addRows = 0;
                 foreach (var headerText in headerTexts)
                 {
-                    row = new Row { RowIndex = (UInt32Value)((uint)(rowNumber + addRows)), Height = 18.6, CustomFormat = true, DyDescent = 0.35 };
+                    row = new Row { RowIndex = (uint)(rowNumber + addRows), Height = 18.6, CustomFormat = true, DyDescent = 0.35 };
                     row.AppendChild(CreateTextCell("A", rowNumber + addRows, headerText, addRows == 0 ? 1 : _cellStyleIndex[CellStyle.NoBorderLocked], false));
                     rows.Add(row);
                     addRows++;
@@ -60,7 +60,7 @@ namespace FenleNo.Core
             }
             else
             {
-                row = new Row { RowIndex = (UInt32Value)((uint)rowNumber), Height = 18.6, CustomFormat = true, DyDescent = 0.35 };
+                row = new Row { RowIndex = (uint)rowNumber, Height = 18.6, CustomFormat = true, DyDescent = 0.35 };
                 var headerText = string.Format("{0} - {1}{2}", modelVersion.ProjectName, modelVersion.ModelName,
                     string.IsNullOrEmpty(takeoffViewName) ? string.Empty : string.Format(" - {0}", takeoffViewName));
                 row.AppendChild(CreateTextCell("A", rowNumber, headerText, 1, false));
@@ -72,7 +72,7 @@ namespace FenleNo.Core
         }
         private Row GetSheetHeaderDateRow(int rowNumber)
         {
-            var row = new Row { RowIndex = (UInt32Value)((uint)rowNumber), Height = 16, CustomFormat = true, DyDescent = 0.35 };
+            var row = new Row { RowIndex = (uint)rowNumber, Height = 16, CustomFormat = true, DyDescent = 0.35 };
             var dateHeader = _userRequestContext.User.UserLocalTime().ToString("f");
             row.AppendChild(CreateTextCell("A", rowNumber, dateHeader, _cellStyleIndex[CellStyle.NoBorderLocked], false));
 
@@ -90,7 +90,7 @@ namespace FenleNo.Core
         {
             if (primaryModelVersion == null) throw new ArgumentNullException("primaryModelVersion");
 
-            var cellHeaderRow = new Row { RowIndex = (UInt32Value)(uint)rowNumber }; //HeaderRow
+            var cellHeaderRow = new Row { RowIndex = (uint)rowNumber }; //HeaderRow
 
             var index = 0;
 

@@ -90,7 +90,7 @@ public partial class ExcelExportService : IExcelExportService
 	{
 		// Instance rows that have an Id and a registered style for their tree path get a
 		// path-based override cell, so their colour follows the per-instance style.
-		if (takeoff.IsInstance && ((ITreeNodeGetInfo)takeoff).Id != null && ExcelParser.InstanceCellStyleIndex.ContainsKey(takeoff.TreeNodePath))
+		if (takeoff.IsInstance && takeoff.Id != null && ExcelParser.InstanceCellStyleIndex.ContainsKey(takeoff.TreeNodePath))
 		{
 			row.AppendChild(CreateColorOverrideCell(GetExcelColumnName(columnIndex), rowNumber, takeoff.IsGroup, takeoff.TreeNodePath));
 		}

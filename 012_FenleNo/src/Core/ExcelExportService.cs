@@ -161,7 +161,7 @@ namespace FenleNo.Core
 				var sheetProtection = new SheetProtection();
 
 				var sheetViews = new SheetViews();
-				var sheetView = new SheetView { WorkbookViewId = (UInt32Value)0U, TabSelected = false };
+				var sheetView = new SheetView { WorkbookViewId = 0U, TabSelected = false };
 				// Freezes rows 1 to 4 (the header rows, the date row, one blank row and the column
 				// titles), so scrolling starts at A5. This must match the rows written below.
 				var pane = new Pane { VerticalSplit = 4, TopLeftCell = "A5", ActivePane = PaneValues.BottomLeft, State = PaneStateValues.Frozen };

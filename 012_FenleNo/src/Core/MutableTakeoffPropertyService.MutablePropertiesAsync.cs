@@ -42,7 +42,7 @@ namespace FenleNo.Core
 
             foreach (var query in queries)
             {
-                ((Query)query.Value).UseTempTables = useTempTables;
+                query.Value.UseTempTables = useTempTables;
             }
 
             var expanded = await this.GetContainedExpandedMutablePropertiesAsync(queries, columnCatalog, cancellation);
@@ -89,7 +89,7 @@ namespace FenleNo.Core
 
                 // ColorOverrides has no metadata entry and is the only name let through without
                 // it; every other property without metadata is logged and dropped.
-                if (!columnCatalog.MetadataDictionary.TryGetValue((string)column.Name, out var propertyMetadata) && column.Name != "ColorOverrides")
+                if (!columnCatalog.MetadataDictionary.TryGetValue(column.Name, out var propertyMetadata) && column.Name != "ColorOverrides")
                 {
                     MutableTakeoffPropertyService.Logger.LogWarning("Could not locate or utilize metadata for property: {0}", column.Name);
                     continue;
@@ -141,7 +141,7 @@ namespace FenleNo.Core
                 {
                     // Each OrderBy replaces the previous ordering, so the final order is by name
                     // only; the priority and Model-group sorts have no lasting effect.
-                    element.AvailableValues = editInformation.AvailableTakeoffQuantities.Select(x => new { name = x.Metadata.Source == PropertySource.Model ? x.Metadata.DisplayWithUnit : x.Metadata.Display, group = x.Metadata.Source == PropertySource.Model ? "Model" : "Assemble", units = x.Units, totalCost = x.TotalCost, isPriority = IsPriority(projectId, x) }).OrderByDescending(x => (bool)x.isPriority).OrderBy(x => (string)x.group == "Model").OrderBy(x => x.name);
+                    element.AvailableValues = editInformation.AvailableTakeoffQuantities.Select(x => new { name = x.Metadata.Source == PropertySource.Model ? x.Metadata.DisplayWithUnit : x.Metadata.Display, group = x.Metadata.Source == PropertySource.Model ? "Model" : "Assemble", units = x.Units, totalCost = x.TotalCost, isPriority = IsPriority(projectId, x) }).OrderByDescending(x => x.isPriority).OrderBy(x => x.group == "Model").OrderBy(x => x.name);
                 }
                 else if (column.Name == "AssemblyCode")
                 {
@@ -240,7 +240,7 @@ namespace FenleNo.Core
 
                 // A total cost without a unit cost is not shown, so a stale total is never
                 // displayed.
-                if (column.Name == "AssembleTotalCost" && (((object)elementInformation["UnitCost"] == null) || elementInformation["UnitCost"].Value == null))
+                if (column.Name == "AssembleTotalCost" && ((elementInformation["UnitCost"] == null) || elementInformation["UnitCost"].Value == null))
                 {
                     element.Value = null;
                 }
@@ -252,7 +252,7 @@ namespace FenleNo.Core
                 {
                     element.Source = PropertySource.Takeoff;
                 }
-                else if (columnCatalog.AssembleMetadata.ContainsKey((string)column.Name))
+                else if (columnCatalog.AssembleMetadata.ContainsKey(column.Name))
                 {
                     element.Source = PropertySource.Assemble;
                 }

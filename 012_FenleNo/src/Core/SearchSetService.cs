@@ -148,7 +148,7 @@ namespace FenleNo.Core
             xmlWriter.WriteAttributeString("internal", "LcRevitId");
             // The takeoff must be a DynamicPropertiesObject; any other ITakeoff throws
             // InvalidCastException here.
-            dataSource = GetMergedDataSource(((DynamicPropertiesObject)(object)takeoff).Properties, dataSource);
+            dataSource = GetMergedDataSource(((DynamicPropertiesObject)takeoff).Properties, dataSource);
 
             // Revit objects are matched on Element ID; every other data source uses Entity Handle.
             xmlWriter.WriteValue(dataSource == Datasource.Revit ? "Element ID" : "Entity Handle");
