@@ -397,8 +397,7 @@ namespace FenleNo.Core
             {
                 CellReference = column + row
             };
-            var colors = colorizationValue;
-            var styleIndex = ExcelParser.CellStyleIndexFromIndex(colors);
+            var styleIndex = ExcelParser.CellStyleIndexFromIndex(colorizationValue);
             if (styleIndex < 0)
             {
                 cell.StyleIndex = (UInt32)_cellStyleIndex[CellStyle.Invisible];

@@ -387,7 +387,7 @@ public partial class ExcelExportService : IExcelExportService
 
                 // Prints the header row (row 4) on every page of sheet 0, whose name goes before
                 // "!".
-                var definesNames1 = definedNames.AppendChild(new DefinedName
+                definedNames.AppendChild(new DefinedName
                 {
                     Name = "_xlnm.Print_Titles",
                     Text = "'" + sheet.Name.Value.Replace("'", "''") + "'!$4:$4",

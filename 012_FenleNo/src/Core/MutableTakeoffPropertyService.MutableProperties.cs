@@ -91,13 +91,11 @@ public partial class MutableTakeoffPropertyService : DataService<MutableTakeoffP
                 continue;
             }
 
-            var mutableValue = new MutableTakeoffValue(takeoffProperty)
+            var returnProp = new MutableTakeoffValue(takeoffProperty)
                                {
                                    Value = value,
                                    HasMultipleValues = value != null && (value is string && value == _takeoffRepository.MultipleValuesSignifierValue || (value is double || value is int) && value == _takeoffRepository.NumericMultipleValuesSignifierValue)
                                };
-
-            var returnProp = mutableValue;
 
             if (!ignore)
             {

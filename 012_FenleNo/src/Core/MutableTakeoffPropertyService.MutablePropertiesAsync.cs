@@ -117,8 +117,7 @@ namespace FenleNo.Core
                     }
                     else if (propertyMetadata.Unit != null && propertyMetadata.Source == PropertySource.Assemble)
                     {
-                        decimal? value2 = propertyInformation.Value == null ? (decimal?)null : Convert.ToDecimal(propertyInformation.Value);
-                        quantity = new TakeoffQuantity(column.Name, propertyMetadata.SourceUnit, propertyMetadata.Unit, value2);
+                        quantity = new TakeoffQuantity(column.Name, propertyMetadata.SourceUnit, propertyMetadata.Unit, propertyInformation.Value == null ? (decimal?)null : Convert.ToDecimal(propertyInformation.Value));
 
                         element.Value = quantity.Value;
                         element.Label = propertyMetadata.DisplayWithUnit;
