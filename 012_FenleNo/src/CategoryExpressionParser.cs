@@ -155,10 +155,10 @@ namespace FenleNo
                     // The scope is cut at the first underscore of the space-free name, e.g. "Duct
                     // Width_Instance" gives "DuctWidth", which is matched against customTypeDict.
                     var parameterScopeIndex = noSpaceParameter.IndexOf("_", StringComparison.Ordinal);
-                    var parameterName2 = parameterScopeIndex > 0
+                    var unscopedParameterName = parameterScopeIndex > 0
                         ? noSpaceParameter.Substring(0, parameterScopeIndex)
                         : noSpaceParameter;
-                    if (customTypeDict.TryGetValue(parameterName2, out string typeName) && typeName == "float" &&
+                    if (customTypeDict.TryGetValue(unscopedParameterName, out string typeName) && typeName == "float" &&
                         parameter.Type == ParameterType.String)
                     {
                         ParseStringParameter(parameter);
@@ -278,11 +278,11 @@ namespace FenleNo
                     // with invariant culture, so a comma decimal separator fails and the value
                     // stays a string.
                     if (!string.IsNullOrEmpty(valString) && !string.IsNullOrEmpty(unitString) && acceptableUnits.Contains(unitString) &&
-                        double.TryParse(valString, System.Globalization.NumberStyles.Float, CultureInfo.InvariantCulture, out double valown))
+                        double.TryParse(valString, System.Globalization.NumberStyles.Float, CultureInfo.InvariantCulture, out double parsedValue))
                     {
                         param.UnitType = acceptableUnitsNormalization[unitString];
                         param.Type = ParameterType.Double;
-                        param.Value = valown;
+                        param.Value = parsedValue;
                     }
                 }
             }

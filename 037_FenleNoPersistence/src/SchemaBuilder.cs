@@ -285,12 +285,12 @@ namespace FenleNo.Persistence
 			// copies, entry's ObjectInfos list. The source parameter group comes from prop2 only
 			// when entry has none.
 			var result = new SqlColumnInformation() { Name = entry.Name, PropertyName = entry.PropertyName, OriginalPropertyName = entry.OriginalPropertyName, IsQuantity = entry.IsQuantity, IsCustom = entry.IsCustom, IsAssemble = entry.IsAssemble, SqlDataType = entry.SqlDataType, DimensionType = entry.DimensionType, ObjectCount = entry.ObjectCount + 1, ObjectInfos = entry.ObjectInfos, SeparatedByDataType = entry.SeparatedByDataType, SourceStorageType = entry.SourceStorageType, SourceParameterGroup = string.IsNullOrWhiteSpace(entry.SourceParameterGroup) ? prop2.SourceParameterGroup : entry.SourceParameterGroup, SourceParameterType = entry.SourceParameterType, DisplaySuffix = entry.DisplaySuffix, ReferencedCategory = entry.ReferencedCategory, DisplayName = entry.DisplayName, DataTypeDefinition = entry.DataTypeDefinition, IsNotNull = entry.IsNotNull, IsUnique = entry.IsUnique, UseDisplaySuffix = entry.UseDisplaySuffix };
-			decimal result3 = 0;
+			decimal parsedValue = 0;
 			// A quantity column stays quantity if the new property has a dimension type, a null or
 			// decimal value, or a value that parses as an invariant-culture number. "12.5" and
 			// "1e3" keep it; "1,5" does not, since NumberStyles.Float allows no thousands
 			// separator; "abc" makes the column non-quantity.
-			if (entry.IsQuantity && (!string.IsNullOrWhiteSpace(prop2.DimensionType) || prop2.Value == null || prop2.Value is decimal || decimal.TryParse(string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0}", prop2.Value), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out result3)))
+			if (entry.IsQuantity && (!string.IsNullOrWhiteSpace(prop2.DimensionType) || prop2.Value == null || prop2.Value is decimal || decimal.TryParse(string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0}", prop2.Value), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out parsedValue)))
 			{
 				isQuantity = true;
 			}

@@ -136,18 +136,18 @@ public partial class ExcelExportService : IExcelExportService
 	{
 		// Only the "EA" unit is formatted as an integer; every other unit, including null or
 		// empty, uses a decimal style.
-		bool flag = unitAbbreviation == "EA";
+		bool isEachUnit = unitAbbreviation == "EA";
 		if (isGroup)
 		{
 			if (isTypeProperty)
 			{
-				if (!flag)
+				if (!isEachUnit)
 				{
 					return _cellStyleIndex[CellStyle.DecimalGreyFill];
 				}
 				return _cellStyleIndex[CellStyle.IntegerGreyFill];
 			}
-			if (!flag)
+			if (!isEachUnit)
 			{
 				return _cellStyleIndex[CellStyle.BoldDecimalGreyFill];
 			}
@@ -159,13 +159,13 @@ public partial class ExcelExportService : IExcelExportService
 		{
 			if (isTypeProperty)
 			{
-				if (!flag)
+				if (!isEachUnit)
 				{
 					return _cellStyleIndex[CellStyle.DecimalLocked];
 				}
 				return _cellStyleIndex[CellStyle.IntegerLocked];
 			}
-			if (!flag)
+			if (!isEachUnit)
 			{
 				return _cellStyleIndex[CellStyle.BoldDecimal];
 			}
@@ -175,13 +175,13 @@ public partial class ExcelExportService : IExcelExportService
 		// to the type rather than the instance.
 		if (isTypeProperty)
 		{
-			if (!flag)
+			if (!isEachUnit)
 			{
 				return _cellStyleIndex[CellStyle.GreyForegroundDecimal];
 			}
 			return _cellStyleIndex[CellStyle.GreyForegroundInteger];
 		}
-		if (!flag)
+		if (!isEachUnit)
 		{
 			return _cellStyleIndex[CellStyle.DecimalLocked];
 		}
@@ -194,18 +194,18 @@ public partial class ExcelExportService : IExcelExportService
 	/// </summary>
 	private int GetStyleIndexForTakeoffQuantity(string unitAbbreviation, bool isGroup, bool isTypeProperty, bool isInstance)
 	{
-		bool flag = unitAbbreviation == "EA";
+		bool isEachUnit = unitAbbreviation == "EA";
 		if (isGroup)
 		{
 			if (isTypeProperty)
 			{
-				if (!flag)
+				if (!isEachUnit)
 				{
 					return _cellStyleIndex[CellStyle.DecimalGreyFill];
 				}
 				return _cellStyleIndex[CellStyle.IntegerGreyFill];
 			}
-			if (!flag)
+			if (!isEachUnit)
 			{
 				return _cellStyleIndex[CellStyle.BoldDecimalGreyFill];
 			}
@@ -215,13 +215,13 @@ public partial class ExcelExportService : IExcelExportService
 		{
 			if (isTypeProperty)
 			{
-				if (!flag)
+				if (!isEachUnit)
 				{
 					return _cellStyleIndex[CellStyle.DecimalUnlocked];
 				}
 				return _cellStyleIndex[CellStyle.IntegerUnlocked];
 			}
-			if (!flag)
+			if (!isEachUnit)
 			{
 				return _cellStyleIndex[CellStyle.BoldDecimal];
 			}
@@ -229,13 +229,13 @@ public partial class ExcelExportService : IExcelExportService
 		}
 		if (isTypeProperty)
 		{
-			if (!flag)
+			if (!isEachUnit)
 			{
 				return _cellStyleIndex[CellStyle.GreyForegroundDecimal];
 			}
 			return _cellStyleIndex[CellStyle.GreyForegroundInteger];
 		}
-		if (!flag)
+		if (!isEachUnit)
 		{
 			return _cellStyleIndex[CellStyle.DecimalUnlocked];
 		}

@@ -127,9 +127,9 @@ namespace FenleNo.Core
 			]).ToList();
 
 			var federatedCatalog = _takeoffQueryService.GetFederatedColumnCatalog(modelVersions);
-			var selectedGrouping1 = selectedGrouping.HasValue? _takeoffGroupingService.FindById(selectedGrouping.Value) : null;
+			var grouping = selectedGrouping.HasValue? _takeoffGroupingService.FindById(selectedGrouping.Value) : null;
 
-			var query = QueryHelper.GetHierarchyQuery(modelVersions, _takeoffQueryService, _assemblyCodeService, _unitService, federatedCatalog, selectedGrouping1, includeInstances, filters, extraColumns, ruleSet, false);
+			var query = QueryHelper.GetHierarchyQuery(modelVersions, _takeoffQueryService, _assemblyCodeService, _unitService, federatedCatalog, grouping, includeInstances, filters, extraColumns, ruleSet, false);
 
 			// Each setting here switches how the hierarchy query runs; all default to false when
 			// the setting is absent.
