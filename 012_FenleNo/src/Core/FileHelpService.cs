@@ -30,8 +30,8 @@ namespace FenleNo.Core
                                  BaseApplicationUrl = baseApplicationUrl,
                                  BaseHelpUrl = rootElement.Element("BaseHelpUrl").Value,
                                  DefaultHelpUrl = rootElement.Element("DefaultHelpUrl").Value,
-                                 ADSKKnowledgeUrl = rootElement.Element("JALRANIXKnowledgeUrl").Value,
-                                 ADSKKnowledgeForumUrl = rootElement.Element("JALRANIXKnowledgeForumUrl").Value,
+                                 ADSKKnowledgeUrl = rootElement.Element("ADSKKnowledgeUrl").Value,
+                                 ADSKKnowledgeForumUrl = rootElement.Element("ADSKKnowledgeForumUrl").Value,
 
                                  HelpItems = rootElement.Element("HelpItems").Elements("HelpItem")
                                  .Select(
