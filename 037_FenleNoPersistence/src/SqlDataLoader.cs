@@ -431,7 +431,7 @@ namespace FenleNo.Persistence
 			var sourceColumnCatalogTableName = builder.PublishInOldFormat() ? SourceColumnCatalogTableName : SourceColumnCatalogLookupTableName;
 			var sourceColumnCatalogTable = $"[{schemaName}].[{sourceColumnCatalogTableName}]";
 
-			var dimensionTypes = await GetDimensionTypesAsync((AssembleSqlConnection)connection, cancellationToken).ConfigureAwait(false);
+			var dimensionTypes = await GetDimensionTypesAsync(connection, cancellationToken).ConfigureAwait(false);
 			var allModels = GetModelColumns(allModelColumnsIncluded, datasource, dimensionTypes);
 			// The catalogue must be filled before UpdateUnitsSql and the persisted units run,
 			// because those only update existing rows.
