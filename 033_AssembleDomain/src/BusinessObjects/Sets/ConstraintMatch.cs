@@ -88,7 +88,7 @@ namespace Assemble.Domain.BusinessObjects.Sets
         /// <summary>
         /// An inverted exclusion on either side means the conditions are added rather than removed.
         /// </summary>
-        public bool DoOtherThing()
+        public bool AddOrRemoveConditions()
         {
             if (IsFirstItemExclusivityInverted || IsSecondItemExclusivityInverted)
             {
