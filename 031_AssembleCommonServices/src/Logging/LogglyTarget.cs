@@ -221,19 +221,19 @@ public class LogglyTarget : TargetWithContext {
         var sequenceId = logEvent.SequenceID;
         // Reads the shared transport, so events built before initialization sets Https carry no
         // "Level" field.
-        var encoding = LogglyConfig.Instance.Transport.LogTransport == LogTransport.Https;
+        var isHttpsTransport = LogglyConfig.Instance.Transport.LogTransport == LogTransport.Https;
 
         //if suppress flag is set, return null
         if (logEvent.Properties.ContainsKey("syslog-suppress")) return null;
 
-        var exceptionMessage = logEvent.FormattedMessage;
+        var message = logEvent.FormattedMessage;
 
         // MessageId reuses NLog's SequenceID.
         var logglyEvent = new LogglyEvent() { Timestamp = logEvent.TimeStamp, Syslog = { MessageId = sequenceId, Level = ToSyslogLevel(logEvent.Level) } };
         if (logEvent.Exception != null) {
             logglyEvent.Data.Add("Exception", logEvent.Exception);
         }
-        if (encoding) {
+        if (isHttpsTransport) {
             //not sure why this is needed
             logglyEvent.Data.Add("Level", ((LogEventLevel)logEvent.Level.Ordinal).ToString());
         }
@@ -247,7 +247,7 @@ public class LogglyTarget : TargetWithContext {
         }
 
         // Fixed fields are added before the context properties.
-        logglyEvent.Data.Add("Message", exceptionMessage);
+        logglyEvent.Data.Add("Message", message);
 
         var context = GetAllProperties(logEvent);
         foreach (var key in context.Keys) {
