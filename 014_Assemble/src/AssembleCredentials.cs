@@ -36,12 +36,12 @@ namespace Assemble
             var loginUrl = new Uri(new Uri(siteUrl), "/publisher-sign-in").ToString();
             var browserOptions = new BrowserOptions(loginUrl, "http://localhost/winforms.client");
 
-            var bb = new WinFormsEmbeddedBrowser("Authenticating ...", 1024, 768);
+            var browser = new WinFormsEmbeddedBrowser("Authenticating ...", 1024, 768);
             // Blocks until the embedded browser window completes. The login result itself is not
             // used; only the cookies the browser gathered are returned.
-            var result = bb.InvokeAsync(browserOptions).Result;
+            var result = browser.InvokeAsync(browserOptions).Result;
 
-            return bb.GetAuthCookies();
+            return browser.GetAuthCookies();
         }
 
         protected static UserCredential Authorize(IAuthorize authHelper, string siteUrl, string emailAddress)
@@ -179,11 +179,11 @@ namespace Assemble
         {
             UserCredential credentials = null;
             var siteHost = new Uri(siteUrl).Host;
-            var credentialsations = Credential.Enumerate(siteUrl);
+            var savedCredentials = Credential.Enumerate(siteUrl);
             Logger.Info("Authenticator: " + authority + ", " + clientId + ", " + siteHost);
             var authenticator = new OxygenAuthenticator(authority, clientId, siteHost);
             //Check for saved Refresh Token
-            var current = credentialsations.SingleOrDefault(c => !string.IsNullOrEmpty(c.Username) && c.Username.Equals(emailAddress, StringComparison.InvariantCultureIgnoreCase));
+            var current = savedCredentials.SingleOrDefault(c => !string.IsNullOrEmpty(c.Username) && c.Username.Equals(emailAddress, StringComparison.InvariantCultureIgnoreCase));
             if (current != null && !string.IsNullOrWhiteSpace(current.Password))
             {
                 try
@@ -218,11 +218,11 @@ namespace Assemble
         {
             UserCredential credentials = null;
             var siteHost = new Uri(siteUrl).Host;
-            var credentialsations = Credential.Enumerate(siteUrl);
+            var savedCredentials = Credential.Enumerate(siteUrl);
             Logger.Info("Authenticator: " + authority + ", " + clientId + ", " + siteHost);
             var authenticator = new OxygenAuthenticator(authority, clientId, siteHost);
             //Check for saved Refresh Token
-            var current = credentialsations.SingleOrDefault(c => !string.IsNullOrEmpty(c.Username) && c.Username.Equals(emailAddress, StringComparison.InvariantCultureIgnoreCase));
+            var current = savedCredentials.SingleOrDefault(c => !string.IsNullOrEmpty(c.Username) && c.Username.Equals(emailAddress, StringComparison.InvariantCultureIgnoreCase));
             if (current != null && !string.IsNullOrWhiteSpace(current.Password))
             {
                 try

@@ -156,7 +156,7 @@ namespace Assemble
             // SiteUri is always https built from the organisation-domain claim, not from the URL
             // the caller used.
             var organizationDomain = result.User.GetClaim("http://ixvilin.com/AssembleClaimTypes/Organization/Domain");
-                var u = new UserCredential
+                var credential = new UserCredential
                 {
                     BearerToken = result.AccessToken,
                     RefreshToken = result.RefreshToken,
@@ -168,10 +168,10 @@ namespace Assemble
                 // OrganizationId keeps its default when the Id claim is missing or not an integer.
                 if (int.TryParse(result.User.FindFirst("http://ixvilin.com/AssembleClaimTypes/Organization/Id")?.Value, out var organizationId))
                 {
-                    u.OrganizationId = organizationId;
+                    credential.OrganizationId = organizationId;
                 }
 
-                return u;
+                return credential;
         }
     }
 }
