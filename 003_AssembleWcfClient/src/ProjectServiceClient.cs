@@ -145,12 +145,12 @@ namespace Assemble.Wcf.Client
 
         public IEnumerable<ModelVersion> GetVersionsForModel(DtoStream<int> modelId)
         {
-            IEnumerable<ModelVersion> views = null;
+            IEnumerable<ModelVersion> versions = null;
             Call(proxy =>
             {
-                views = proxy.GetVersionsForModel(modelId);
+                versions = proxy.GetVersionsForModel(modelId);
             });
-            return views;
+            return versions;
         }
 
         public IEnumerable<TakeoffView> GetViewsForModel(DtoStream<int> modelId)

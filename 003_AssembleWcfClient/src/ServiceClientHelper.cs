@@ -427,19 +427,19 @@ namespace Assemble.Wcf.Client
 			{
 				Logger.Warn("Could not locate configuration file at {0}.  Loading from executing program configuration.", configurationFile);
 
-				ChannelFactory<T> channelDelegate;
+				ChannelFactory<T> channelFactory;
 				if (String.IsNullOrWhiteSpace(uri))
 				{
 					// A new factory is built on every call even when a pooled one exists. Only the
 					// first is kept; later ones are discarded unopened.
-					channelDelegate = new ChannelFactory<T>(endpointConfigurationName);
-					_proxy = GetChannelFactory(endpointConfigurationName, () => channelDelegate).CreateChannel() as IClientChannel;
+					channelFactory = new ChannelFactory<T>(endpointConfigurationName);
+					_proxy = GetChannelFactory(endpointConfigurationName, () => channelFactory).CreateChannel() as IClientChannel;
 				}
 				else
 				{
-					channelDelegate = new ChannelFactory<T>(endpointConfigurationName, new EndpointAddress(new Uri(new Uri(uri), "/" + GetSvcName()).ToString()));
+					channelFactory = new ChannelFactory<T>(endpointConfigurationName, new EndpointAddress(new Uri(new Uri(uri), "/" + GetSvcName()).ToString()));
 					_proxy = GetChannelFactory(endpointConfigurationName,
-						() => channelDelegate,
+						() => channelFactory,
 						uri).CreateChannel() as IClientChannel;
 				}
 			}
