@@ -10,9 +10,9 @@ namespace Assemble.Public.Data.Geometry
         /// </summary>
         public static bool AlmostEqual(this Vector3 first, Vector3 second)
         {
-            return Math.Abs(first.X - second.X) < 1e-9
-                && Math.Abs(first.Y - second.Y) < 1e-9
-                && Math.Abs(first.Z - second.Z) < 1e-9;
+            return Math.Abs(first.X - second.X) < GeometryConstants.VERTEX_EPSILON
+                && Math.Abs(first.Y - second.Y) < GeometryConstants.VERTEX_EPSILON
+                && Math.Abs(first.Z - second.Z) < GeometryConstants.VERTEX_EPSILON;
         }
     }
 }
