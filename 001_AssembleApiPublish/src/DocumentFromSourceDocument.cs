@@ -132,13 +132,11 @@ namespace Assemble.Api.Publish
                     ((AsmObject) obj).TypeId = 0; //cannot have type Ids inside type objects, remove type ids from types.
                 }
 
-                var cat = new AsmCategory
+                yield return new AsmCategory
                 {
                     Name = categoryName,
                     Objects = asmObjects
                 };
-
-                yield return cat;
             }
         }
 

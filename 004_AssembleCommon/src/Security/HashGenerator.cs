@@ -112,9 +112,7 @@ namespace Assemble.Common.Security
             }
 
             var encrptedPasswordData = Encrypt(data, salt);
-            bool isEqual = FixedTimeEquals(hashValue, encrptedPasswordData);
-
-            return isEqual;
+            return FixedTimeEquals(hashValue, encrptedPasswordData);
         }
 
         private string ExtractSalt(string hashValue)

@@ -24,12 +24,10 @@ namespace Assemble.Public.Logging
             // Loggers created before the getter is set stay on NLog; they are not switched later.
             if (_getCoreLogger == null)
             {
-                var nLogLogger = new NLogLogger(NLog.LogManager.GetLogger(name));
-                return nLogLogger;
+                return new NLogLogger(NLog.LogManager.GetLogger(name));
             }
 
-            var coreLogger = new CoreLogger(name, _getCoreLogger);
-            return coreLogger;
+            return new CoreLogger(name, _getCoreLogger);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

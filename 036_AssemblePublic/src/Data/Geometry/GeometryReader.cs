@@ -26,9 +26,7 @@ namespace Assemble.Public.Data.Geometry
 			buffer[2] = (byte)stream.ReadByte();
 			buffer[3] = (byte)stream.ReadByte();
 
-			var bufferInt = BitConverter.ToInt32(buffer, 0);
-
-			return bufferInt;
+			return BitConverter.ToInt32(buffer, 0);
 		}
 
 		/// <summary>
