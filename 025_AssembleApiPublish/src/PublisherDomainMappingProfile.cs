@@ -36,7 +36,7 @@ public class PublisherDomainMappingProfile : Profile
             .ForMember(dest => dest.ProjectId, opt => opt.MapFrom(p => p.Project.Id))
             .ForMember(dest => dest.ProjectName, opt => opt.MapFrom(p => p.Project.Name))
             .ForMember(dest => dest.Datasource, opt => opt.MapFrom(p => p.Datasource.ToString()))
-            .ForMember(dest => dest.DatasourceTitle, opt => opt.MapFrom(p => (int)p.Datasource == (int)Datasource.AutoCad ? "AutoCAD" : p.Datasource.ToString()));
+            .ForMember(dest => dest.DatasourceTitle, opt => opt.MapFrom(p => p.Datasource == Datasource.AutoCad ? "AutoCAD" : p.Datasource.ToString()));
 
         CreateMap<Assemble.Public.Data.Projects.Model, Model>()
             .ForMember(dest => dest.ModelVersions, opt => opt.MapFrom(p => p.Versions))
