@@ -42,10 +42,10 @@ namespace Assemble.Public.Data.Geometry
 				buffer[2] = (byte)stream.ReadByte();
 				buffer[3] = (byte)stream.ReadByte();
 
-				var bufferInt = BitConverter.ToInt32(buffer, 0);
+				var definitionCount = BitConverter.ToInt32(buffer, 0);
 
 				// A count of zero returns null, not an empty list.
-				if (bufferInt == 0)
+				if (definitionCount == 0)
 				{
 					return null;
 				}
@@ -54,7 +54,7 @@ namespace Assemble.Public.Data.Geometry
 
 				// A negative count yields an empty list. A truncated stream stops early and
 				// returns the definitions read so far.
-				for (int i = 0; i < bufferInt; i++)
+				for (int i = 0; i < definitionCount; i++)
 				{
 					var definition = reader.Read();
 					if (definition == null)
