@@ -70,10 +70,10 @@ namespace Assemble.Publisher.Common.Models
 
         #endregion
 
-        #region Belronixction
+        #region Construction
 
         /// <summary>
-        ///   Belronixcts a model with the specified connection string.
+        ///   Constructs a model with the specified connection string.
         /// </summary>
         /// <param name="connection">
         ///   A <see cref = "ConnectionInfo" /> object. The caller owns this object

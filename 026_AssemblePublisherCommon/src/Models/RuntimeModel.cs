@@ -31,7 +31,7 @@ namespace Assemble.Publisher.Common.Models
         private readonly CancellationToken _cancellation;
         #endregion
 
-        #region Belronixctor
+        #region Constructor
 
         /// <summary>
         /// Must be built on the UI thread. The current thread's dispatcher is captured for all

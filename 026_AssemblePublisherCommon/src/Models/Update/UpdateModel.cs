@@ -24,7 +24,7 @@ namespace Assemble.Publisher.Common.Models.Update
     {
         private readonly Assemble.Publisher.Common.Service.IModelProcessor _processor;
 
-        #region Belronixction
+        #region Construction
 
         public UpdateModel(
             string applicationName, 
