@@ -77,7 +77,6 @@ namespace Assemble.Publisher.Revit
         }
         _cancelEvent.Reset();
         _batches = new List<List<UpdateQueryInfoItem>>();
-        var rtn = 0;
         //if this is the first update, or if it's a different model version than we're currently using, gather new update information from the server
         if (_updateBatches == null || _updateInfo.QueryInfo.ModelVersionId != modelVersion.Id)
         {
@@ -135,8 +134,7 @@ namespace Assemble.Publisher.Revit
         // Counts distinct category names across all items, and GetCategoryCount reports this
         // value.
         _categoryCount = _updateBatches.GroupBy(x => x.CategoryName).Count();
-        rtn = count;
-        return rtn;
+        return count;
       }
       catch (Exception e)
       {
@@ -238,10 +236,8 @@ namespace Assemble.Publisher.Revit
             {
               Logger.Debug("Transaction Group status: {0}", group.GetStatus());
               var categoryCount = 0;
-              foreach (var dataItemList in updates.DataItemLists)
+              foreach (var items in updates.DataItemLists)
               {
-                var items = dataItemList;
-
                 // Lists without a name take the category of the query item at the same position.
                 // The index only advances for unnamed lists.
                 if (string.IsNullOrEmpty(items.CategoryName))
