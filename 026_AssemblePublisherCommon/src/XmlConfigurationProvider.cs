@@ -378,8 +378,7 @@ namespace Assemble.Publisher.Common
 		static string GetDataDirectory()
 		{
 			var specialFolderPath = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-			var assemblyPath = Path.Combine(specialFolderPath, APPDATA_SUBDIRECTORY);
-			return assemblyPath;
+			return Path.Combine(specialFolderPath, APPDATA_SUBDIRECTORY);
 		}
 
 		private const string ENTROPY = "application";

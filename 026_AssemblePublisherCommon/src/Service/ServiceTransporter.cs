@@ -218,9 +218,7 @@ namespace Assemble.Publisher.Common.Service
         /// <returns></returns>
         public bool FinalizeModel()
         {           
-            var updateResult = CompleteInternal().Result;
-
-            return updateResult;
+            return CompleteInternal().Result;
         }
 
         private Task<bool> CompleteInternal()
