@@ -316,10 +316,9 @@ namespace Assemble.Publisher.Revit
 			var te = e as Autodesk.Revit.UI.Events.TaskDialogShowingEventArgs;
 			if (te != null)
 			{
-				var dlg = te;
 				// Answers the raster-printing and print-settings prompts automatically so exports
 				// do not block on a dialog.
-				if (dlg.Message.Contains("use raster printing") || dlg.Message.Contains("print settings will be used"))
+				if (te.Message.Contains("use raster printing") || te.Message.Contains("print settings will be used"))
 				{
 					int i = 1001; // 1001 - Yes
 					e.OverrideResult(i);

@@ -138,9 +138,7 @@ namespace Assemble.Publisher.Revit.Services
 
                 var modelPath = ModelPathUtils.ConvertUserVisiblePathToModelPath(model.Location);
 
-                var logger = Logger;
-                
-                logger.Info("Open Revit doc " + model.Location);
+                Logger.Info("Open Revit doc " + model.Location);
                 
                 // The model stays attached to central, and a local file saved by another user can
                 // still be opened.
@@ -161,7 +159,7 @@ namespace Assemble.Publisher.Revit.Services
                         SelectedSheetSet = batch.PublishAllSheets ? SheetSet.AllSheets : SheetSet.NoSheets
                     };
 
-                    logger.Info("Publishing " + sheetsSelection.SelectedSheetSet.Name);
+                    Logger.Info("Publishing " + sheetsSelection.SelectedSheetSet.Name);
                     var documents = RevitDocuments.GetAllDocuments(doc, sheetsSelection);
                     var publishModel = new PublishModel("Revit", documents, PublishingClient, true)
                     {
@@ -169,7 +167,7 @@ namespace Assemble.Publisher.Revit.Services
                         ApplyVisibilityOverrides = batch.ApplyVisibilityOverrides
                     };
 
-                    logger.Info($"Log in to site {batch.Site.Url}, {batch.Site.EmailAddress}");
+                    Logger.Info($"Log in to site {batch.Site.Url}, {batch.Site.EmailAddress}");
 
                     // Saved cookies are stored encrypted and are decrypted here; without them the
                     // connection keeps whatever it was already set to.
@@ -198,7 +196,7 @@ namespace Assemble.Publisher.Revit.Services
                         throw new InvalidOperationException("Error connecting");
                     }
 
-                    logger.Info($"Connected, processing {documents.Count} docs");
+                    Logger.Info($"Connected, processing {documents.Count} docs");
                     for (int i = 0; i < documents.Count; i++)
                     {
                         var d = documents[i];
@@ -230,18 +228,18 @@ namespace Assemble.Publisher.Revit.Services
                             HostExecute.Yield(); 
                         };
 
-                        logger.Info("Publishing " + d.Name + " into " + project.Name);
+                        Logger.Info("Publishing " + d.Name + " into " + project.Name);
                         adapter.Publish(d, project, modelInfo);
                     }
                 }
                 finally
                 {
-                    logger.Info("Close document " + doc.PathName);
+                    Logger.Info("Close document " + doc.PathName);
                     // Closed without saving, so publishing never changes the source file.
                     doc.Close(false);
                 }
 
-                logger.Info("Finished Publishing: Project: '{0}', Model: '{1}', Version: '{2}'", project.Name, model.Name, model.Version.Name);
+                Logger.Info("Finished Publishing: Project: '{0}', Model: '{1}', Version: '{2}'", project.Name, model.Name, model.Version.Name);
             }
             catch (Exception ex)
             {
