@@ -244,9 +244,9 @@ namespace Assemble.Publisher.Revit
 		public static int? GetMaterialId(this GeometryObject target)
 		{
 			if (target is Mesh)
-				return (int?)((Mesh)target).MaterialElementId?.IntegerValue;
+				return ((Mesh)target).MaterialElementId?.IntegerValue;
 			if (target is Face)
-				return (int?)((Face)target).MaterialElementId?.IntegerValue;
+				return ((Face)target).MaterialElementId?.IntegerValue;
 			return null;
 		}
 	}

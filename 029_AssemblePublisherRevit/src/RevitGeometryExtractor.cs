@@ -620,7 +620,7 @@ public class RevitGeometryExtractor
 
         foreach (var item in _mechanicalSystemTypeList)
         {
-            var updatedSystemType = (MEPSystemClassification)item.SystemClassification;
+            var updatedSystemType = item.SystemClassification;
 
             // A match requires both the same system classification, compared as integers, and an
             // exactly equal type name.

@@ -217,7 +217,7 @@ namespace Assemble.Publisher.Revit.Services
                             // to 90%, and the whole model is then placed in the batch. Example:
                             // document 1 of 4 at progress 0.5 gives (1+0.45)/4 = 0.3625. If this
                             // is the 2nd model of 5, the total is (1+0.3625)/5 = 0.2725.
-                            var completionPercent = ((double) processedDocuments + (progress * 0.9)) / documents.Count;
+                            var completionPercent = (processedDocuments + (progress * 0.9)) / documents.Count;
                             ProgressChanged?.Invoke(this, (published.Count - 1 + completionPercent) / batchModelCount);
                             HostExecute.Yield();
                         };
