@@ -323,21 +323,21 @@ namespace Assemble.Publishing
     {
       try
       {
-        using (var registryKey1 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
-        using (var registryKey2 = registryKey1.OpenSubKey($@"SOFTWARE\Autodesk\Revit\{year}"))
+        using (var localMachineKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
+        using (var revitKey = localMachineKey.OpenSubKey($@"SOFTWARE\Autodesk\Revit\{year}"))
         {
           // Product subkeys are filtered by prefix and suffix, and those starting with "REVIT-04"
           // are passed over.
-          foreach (var productKeyName in registryKey2?.GetSubKeyNames().Where(k => k.StartsWith("REVIT-") && k.EndsWith(":0409")) ?? Enumerable.Empty<string>())
+          foreach (var productKeyName in revitKey?.GetSubKeyNames().Where(k => k.StartsWith("REVIT-") && k.EndsWith(":0409")) ?? Enumerable.Empty<string>())
           {
             if (!productKeyName.StartsWith("REVIT-04"))
             {
-              using (var registryKey3 = registryKey2.OpenSubKey(productKeyName))
+              using (var productKey = revitKey.OpenSubKey(productKeyName))
               {
                 try
                 {
                   // A missing InstallationLocation or an unreadable path only skips this key.
-                  var fileInfo = new FileInfo(System.IO.Path.Combine((string) registryKey3.GetValue("InstallationLocation"), "revit.exe"));
+                  var fileInfo = new FileInfo(System.IO.Path.Combine((string) productKey.GetValue("InstallationLocation"), "revit.exe"));
                   if (fileInfo.Exists)
                     return fileInfo;
                 }
@@ -352,17 +352,17 @@ namespace Assemble.Publishing
         // If the registry gives no usable install, the default folders under Program Files are
         // probed.
         var directoryInfo = new DirectoryInfo(System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), @"Autodesk"));
-        var fileInfo1 = new FileInfo(System.IO.Path.Combine(directoryInfo.FullName, $"Revit {year}" + @"\revit.exe"));
-        if (fileInfo1.Exists)
-          return fileInfo1;
+        var revitExe = new FileInfo(System.IO.Path.Combine(directoryInfo.FullName, $"Revit {year}" + @"\revit.exe"));
+        if (revitExe.Exists)
+          return revitExe;
         foreach (ProductType productType in System.Enum.GetValues(typeof (ProductType)))
         {
           if (productType != ProductType.Unknown)
           {
             // Release 2013 keeps the executable in a "program" subfolder, unlike later releases.
-            var fileInfo2 = year != 2013 ? new FileInfo(System.IO.Path.Combine(directoryInfo.FullName, $"Revit {productType} {year}" + @"\revit.exe")) : new FileInfo(System.IO.Path.Combine(directoryInfo.FullName, $"Revit {productType} {year}" + @"\program\revit.exe"));
-            if (fileInfo2.Exists)
-              return fileInfo2;
+            var productRevitExe = year != 2013 ? new FileInfo(System.IO.Path.Combine(directoryInfo.FullName, $"Revit {productType} {year}" + @"\revit.exe")) : new FileInfo(System.IO.Path.Combine(directoryInfo.FullName, $"Revit {productType} {year}" + @"\program\revit.exe"));
+            if (productRevitExe.Exists)
+              return productRevitExe;
           }
         }
       }
