@@ -162,12 +162,12 @@ namespace Assemble.Publisher.Common
             parameterFileTarget.FileName = _parameterUpdatesLogFile;
             parameterFileTarget.Encoding = Encoding.UTF8;
             parameterFileTarget.Layout = "${longdate} ${message}";
-            var asyncFileTarget2 = WrapTarget(parameterFileTarget);
+            var asyncParameterFileTarget = WrapTarget(parameterFileTarget);
 
             var configuration = new LoggingConfiguration();
             configuration.AddTarget("file", asyncFileTarget);
             configuration.LoggingRules.Add(new LoggingRule("*", NLog.LogLevel.Trace, asyncFileTarget));
-            configuration.LoggingRules.Add(new LoggingRule("ParameterUpdates", NLog.LogLevel.Trace, asyncFileTarget2));
+            configuration.LoggingRules.Add(new LoggingRule("ParameterUpdates", NLog.LogLevel.Trace, asyncParameterFileTarget));
             LogManager.Configuration = configuration;
         }
     }

@@ -446,8 +446,8 @@ namespace Assemble.Publisher.Common.ViewModels.Transfer
                 }
                 // The friendly message goes on the field. The full exception is what gets logged
                 // and used as the auto-publish abort reason.
-                var ex2 = ex.ToFriendly();
-                this.AddValidationError(() => this.SelectedServer, ex2.Message);
+                var friendlyException = ex.ToFriendly();
+                this.AddValidationError(() => this.SelectedServer, friendlyException.Message);
                 AbortIfAutoPublish($"Error connecting to '{this.SelectedServer}: {ex}'");
                 return false;
             }
