@@ -281,7 +281,7 @@ public class RevitGeometryExtractor
                 }
                 GeometryInstance instance = elementGeo.First() as GeometryInstance;
                 GeometryElement symbolGeometry = instance.GetSymbolGeometry();
-                IEnumerable<GeometryObject> renderables1 = null;
+                IEnumerable<GeometryObject> symbolRenderables = null;
                 if (symbolGeometry != null)
                 {
                     try
@@ -292,7 +292,7 @@ public class RevitGeometryExtractor
 
                         if (translate.IsConformal && symbolGeometry.IsElementGeometry)
                         {
-                            renderables1 = symbolGeometry.GetTransformed(translate).GetRenderable(element.Document, visibilityOverride);
+                            symbolRenderables = symbolGeometry.GetTransformed(translate).GetRenderable(element.Document, visibilityOverride);
                         }
                     }
                     catch (Exception)
@@ -301,12 +301,12 @@ public class RevitGeometryExtractor
                     }
                 }
 
-                if (renderables1 != null)
+                if (symbolRenderables != null)
                 {
                     int key = GetSharedGeometryDefinitionKey(element, instance, visibilityOverride);
                     if (builder.AddInstance(key, k =>
                     {
-                        GeometryDefinition gdef = GetGeometryDefinition(element, renderables1, detailLevel);
+                        GeometryDefinition gdef = GetGeometryDefinition(element, symbolRenderables, detailLevel);
                         if (gdef == null || gdef.Renderables.Cast<Mesh>().Sum(m => m.Vertices.Count) == 0)
                         {
                             return null;
