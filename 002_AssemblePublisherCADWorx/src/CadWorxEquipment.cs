@@ -114,9 +114,9 @@ namespace Assemble.Publisher.CADWorx
             }
         }
 
-        public bool IsNozzle => ProgramCode == 110 || ProgramCode == 206;
-        public bool IsPlatform => ProgramCode == 111;
-        public bool IsBodyFlange => ProgramCode == 107;
+        public bool IsNozzle => ProgramCode == (int)EquipCode.Nozzle || ProgramCode == (int)EquipCode.PumpNozzle;
+        public bool IsPlatform => ProgramCode == (int)EquipCode.Platform;
+        public bool IsBodyFlange => ProgramCode == (int)EquipCode.BodyFlange;
 
         private static double LayoutAngle(Vector3d nozzleDir)
         {
