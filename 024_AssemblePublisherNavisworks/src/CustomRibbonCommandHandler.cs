@@ -119,7 +119,7 @@ namespace Assemble.Publisher.Navisworks
 
                     case ConstantParameters.AboutCommand:
                         {
-                            var cmd = (BaseCommand)new AboutCommand();
+                            var cmd = new AboutCommand();
                             cmd.Execute(null);
                             break;
                         }

@@ -118,7 +118,7 @@ namespace Assemble.Publisher.Navisworks.Extractors
                 {
                     var tmp = parent.GetPropertyValueString("lcldrevit_parameter_IFC Type_tab", "lcldrevit_parameter_-1019001");
                     if (!string.IsNullOrWhiteSpace(tmp))
-                        loc = (long)Math.Abs(tmp.GetHashCode());
+                        loc = Math.Abs(tmp.GetHashCode());
                     if (loc == null)
                     {
                         loc = parent.GetPropertyValueInt("LcRevitData_Type", "LcRevitPropertyElementId");
@@ -141,7 +141,7 @@ namespace Assemble.Publisher.Navisworks.Extractors
             {
                 string? fn = modelItem.IfcTypeName();
                 if (!string.IsNullOrWhiteSpace(fn))
-                    loc = (long)Math.Abs(fn.GetHashCode());
+                    loc = Math.Abs(fn.GetHashCode());
             }
             return loc;
         }

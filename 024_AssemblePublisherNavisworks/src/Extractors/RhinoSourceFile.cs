@@ -180,7 +180,7 @@ internal class RhinoCategory : NavisworksCategory
         {
             foreach (var modelItem in _categoryModelItems)
             {
-                var assembleType = (IObject)null;
+                IObject assembleType = null;
 
                 var itemName = modelItem.GetItemName();
                 // A type is created and yielded only the first time an item name is seen, so it

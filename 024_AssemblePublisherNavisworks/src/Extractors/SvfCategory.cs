@@ -115,7 +115,7 @@ namespace Assemble.Publisher.Navisworks.Extractors
                             // only once.
                             if (!elvirenTypes.ContainsValue(elvirenType))
                             {
-                                elvirenTypes[(long) revitTypeId] = elvirenType;
+                                elvirenTypes[revitTypeId] = elvirenType;
                                 yield return elvirenType;
                             }
                         }
