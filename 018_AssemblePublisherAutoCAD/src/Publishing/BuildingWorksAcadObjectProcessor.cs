@@ -67,10 +67,9 @@ namespace Assemble.Publisher.AutoCAD.Publishing
 
 					var acadObject = category.CreateAndStoreObject(dbObject, _buildingWorks.TypeBuilder,
 						owningDocument.SourceDocumentId, parameterProviders);
-					var scale = 1.0;
 					// Offsets are multiplied by the document scale, for example an offset of 10 at
 					// scale 0.5 becomes 5.
-					scale = owningDocument.Transform.GetScale();
+					var scale = owningDocument.Transform.GetScale();
 					acadObject.AcadGeometry =
 						owningDocument.TryExtractGeometry(dbObject, xOffset * scale, yOffset * scale);
 				}

@@ -70,13 +70,12 @@ public class Civil3DStructurePropertyFactory : Wrappers.ParameterCreation.IParam
             return false;
         }
 
-        var v = propertyDescriptor.Name == "Rotation" ||
-                propertyDescriptor.Name == "StartPoint" ||
-                propertyDescriptor.Name == "EndPoint" ||
-                propertyDescriptor.Name == "ControlSumpBy" ||
-                StringProperties.Contains(propertyDescriptor.Name) ||
-                LengthProperties.Contains(propertyDescriptor.Name);
-        return v;
+        return propertyDescriptor.Name == "Rotation" ||
+               propertyDescriptor.Name == "StartPoint" ||
+               propertyDescriptor.Name == "EndPoint" ||
+               propertyDescriptor.Name == "ControlSumpBy" ||
+               StringProperties.Contains(propertyDescriptor.Name) ||
+               LengthProperties.Contains(propertyDescriptor.Name);
     }
 
     public IEnumerable<Domain.Interfaces.IParameter> Create(

@@ -10,9 +10,8 @@ namespace Assemble.Publisher.AutoCAD.Wrappers.TypeCreation;
 /// </summary>
 public class CadMepPlusTypeFactory : ITypeCreator
 {
-  public bool CanCreate( DBObject o, ICategory category )
+  public bool CanCreate( DBObject dbObject, ICategory category )
   {
-    var dbObject = o;
     if ( dbObject == null ) return false;
 
     try

@@ -10,9 +10,8 @@ namespace Assemble.Publisher.AutoCAD.Wrappers.TypeCreation;
 /// </summary>
 public class IgnoreTypeFactory : ITypeCreator
 {
-  public bool CanCreate( DBObject o, ICategory category )
+  public bool CanCreate( DBObject dbObject, ICategory category )
   {
-    var dbObject = o;
     if ( dbObject == null ) return false;
     // Block references are left to other factories even when their DXF name is listed.
     if ( dbObject is BlockReference ) return false;
