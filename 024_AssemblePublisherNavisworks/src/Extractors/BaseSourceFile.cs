@@ -75,7 +75,6 @@ namespace Assemble.Publisher.Navisworks.Extractors
             // every ancestor of the root.
             DrawingTransform = rootNode.Transform.ToMatrix3D();
             ModelTransform = rootNode.Transform.ToMatrix3D();
-            var un  = units;
             var iMatrix = ModelTransform;
             foreach (ModelItem ancestor in rootNode.Ancestors)
             {
@@ -86,13 +85,13 @@ namespace Assemble.Publisher.Navisworks.Extractors
             // Factors convert to feet. For example, 1 m times 3.28084 is 3.28084 ft. Units not
             // listed here keep a factor of 1.
             Scale = 1; //Feet
-            if (un == Units.Inches) 
+            if (units == Units.Inches) 
                 Scale = 0.08333;
-            if (un == Units.Meters)
+            if (units == Units.Meters)
                 Scale = 3.28084;
-            if (un == Units.Centimeters)
+            if (units == Units.Centimeters)
                 Scale = 0.0328084;
-            if (un == Units.Millimeters)
+            if (units == Units.Millimeters)
                 Scale = 0.00328084;
 
                 GeometryExtractor = new NavisworksGeometryExtractor { DrawingTransform = DrawingTransform };

@@ -58,14 +58,11 @@ namespace Assemble.Publisher.Navisworks.Extractors
                 orderby name
                 select name;
 
-            // Never changed, so every category is created with NestedInstances false.
-            bool nestedInstances = false;
-
             foreach (string key in value)
             {
                 yield return new SmartPlantCategory(key, uniqueCategories[key], PropertyFactory, ObjectIdGenerator, _geometryIdGenerator)
                 {
-                    NestedInstances = nestedInstances,
+                    NestedInstances = false,
                     SourceDocumentId = SourceDocumentId,
                     SourceFileName = Path.GetFileName(Name),
                     GeometryExtractor = GeometryExtractor,
