@@ -267,8 +267,8 @@ namespace Assemble.Publisher.AutoCAD.Wrappers
                 dynamic pipe = dbObject;
                 // Members are resolved at runtime through dynamic. Any failure is logged and the
                 // length stays 0.0, so a bad object gives zero rather than an exception.
-                var midPoint = pipe.EndPoint.GetAsVector() - pipe.StartPoint.GetAsVector();
-                length = midPoint.Length;
+                var startToEnd = pipe.EndPoint.GetAsVector() - pipe.StartPoint.GetAsVector();
+                length = startToEnd.Length;
             }
             catch (Exception ex)
             {
@@ -284,10 +284,10 @@ namespace Assemble.Publisher.AutoCAD.Wrappers
             try
             {
                 dynamic pipe = dbObject;
-                var midPoint = pipe.EndPoint.GetAsVector() - pipe.StartPoint.GetAsVector();
+                var startToEnd = pipe.EndPoint.GetAsVector() - pipe.StartPoint.GetAsVector();
                 // Dropping Z gives the plan-view length.
-                var flattenedMidPoint = new Vector3d(midPoint.X, midPoint.Y, 0);
-                length = flattenedMidPoint.Length;
+                var flattenedStartToEnd = new Vector3d(startToEnd.X, startToEnd.Y, 0);
+                length = flattenedStartToEnd.Length;
             }
             catch (Exception ex)
             {

@@ -60,20 +60,20 @@ namespace Assemble.Publisher.AutoCAD.Wrappers.CategoryCreation
 
         public AcadCategory Create(DBObject dbObject, BuildingWorks buildingWorks)
         {
-            var category = GetFactory(dbObject);
-            if (category == null)
+            var factory = GetFactory(dbObject);
+            if (factory == null)
             {
                 throw new ArgumentException("Cannot find factory for type " + dbObject.GetType().Name);
             }
             try
             {
-                return category.Create(dbObject, buildingWorks);
+                return factory.Create(dbObject, buildingWorks);
             }
             catch (Exception e)
             {
                 Logger.Error("An error occured trying to create a category for {0} using {1}.  " +
                     "The exception was \n{2}\n{3}", WrapperUtilities.GetDbObjectDescription(dbObject), 
-                    category.GetType().Name, e.Message, e.StackTrace);
+                    factory.GetType().Name, e.Message, e.StackTrace);
                 // Rethrow keeps the original stack after logging which factory failed.
                 throw;
             }            
@@ -82,13 +82,13 @@ namespace Assemble.Publisher.AutoCAD.Wrappers.CategoryCreation
         public string GetCategoryName(DBObject dbObject)
         {
             // Throws, instead of returning null, when no factory matches.
-            var category = GetFactory(dbObject);
-            if (category == null)
+            var factory = GetFactory(dbObject);
+            if (factory == null)
             {
                 throw new ArgumentException("Cannot find factory for type " + dbObject.GetType().Name);
             }
 
-            return category.GetCategoryName(dbObject);
+            return factory.GetCategoryName(dbObject);
         }
     }
 }

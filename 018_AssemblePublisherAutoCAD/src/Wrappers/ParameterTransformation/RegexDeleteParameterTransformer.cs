@@ -20,8 +20,8 @@ namespace Assemble.Publisher.AutoCAD.Wrappers.ParameterTransformation
         {
             // The matches are copied into an array first, because removing items while enumerating
             // the same collection would throw.
-            var fragmentsToDelete = parameters.Where(p => _parameterRegularExpressions.Any(regex => regex.IsMatch(p.Name))).ToArray();
-            foreach(var param in fragmentsToDelete)
+            var parametersToDelete = parameters.Where(p => _parameterRegularExpressions.Any(regex => regex.IsMatch(p.Name))).ToArray();
+            foreach(var param in parametersToDelete)
             {
                 parameters.Remove(param);
             }

@@ -7,9 +7,9 @@ public class AreaAttributeUnitFactory : AutoCadAttributeUnitTypeFactory
 {
     private readonly string _unitsLabel;
 
-    public AreaAttributeUnitFactory(string unitsesLabel)
+    public AreaAttributeUnitFactory(string unitsLabel)
     {
-        _unitsLabel = unitsesLabel;
+        _unitsLabel = unitsLabel;
     }
 
     protected override UnitType GetUnitType()
