@@ -171,12 +171,12 @@ namespace Assemble.Publisher.Navisworks.Extractors
         {
             // Pipe length strings are rewritten before the identity properties are appended, so
             // those are never renamed.
-            List<IParameter> params1 = TransformProperties(PropertyFactory.GetAllProperties(
+            List<IParameter> parameters = TransformProperties(PropertyFactory.GetAllProperties(
                 modelItem, InstancePropertyFilters().ToList())).ToList();
             string layername = GetLayerName(modelItem);
-            params1.AddRange(PropertyFactory.GetIdentityProperties(
+            parameters.AddRange(PropertyFactory.GetIdentityProperties(
                 handle, layername, SourceDocumentId, SourceFileName, "PDS", string.Empty, assembleType));
-            return params1;
+            return parameters;
         }
 
         // work around -- piping lengths are strings like: "15.2534843645 \"", try to convert to numbers as placeholder...there may be other unit discrepancies

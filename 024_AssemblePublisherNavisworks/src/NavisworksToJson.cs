@@ -15,14 +15,14 @@ public class NavisworksToJson
     /// </summary>
     public static void ToJson(Model model, string pathName)
     {
-        var model1 = new JObject(
+        var modelJson = new JObject(
             new JProperty("FileName", model.FileName),
             new JProperty("SourceFileName", model.SourceFileName),
             new JProperty("Units", model.Units),
             new JProperty("RootItem", ToJson(null, model.RootItem))
         );
 
-        File.WriteAllText(pathName, model1.ToString());
+        File.WriteAllText(pathName, modelJson.ToString());
     }
 
     /// <summary>

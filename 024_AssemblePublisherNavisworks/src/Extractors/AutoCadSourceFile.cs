@@ -143,17 +143,17 @@ namespace Assemble.Publisher.Navisworks.Extractors
                 {
                     if (GeometryItemsToSkip.Contains(instance.ClassDisplayName.ToLowerInvariant()))
                     {
-                        var handle = instance.Parent;
-                        while (handle != null && !handle.ClassDisplayName.Equals("insert", System.StringComparison.OrdinalIgnoreCase))
+                        var insert = instance.Parent;
+                        while (insert != null && !insert.ClassDisplayName.Equals("insert", System.StringComparison.OrdinalIgnoreCase))
                         {
-                            handle = handle.Parent;
+                            insert = insert.Parent;
                         }
 
-                        if (handle != null)
+                        if (insert != null)
                         {
-                            if (!categoryModelItems.Contains(handle))
+                            if (!categoryModelItems.Contains(insert))
                             {
-                                categoryModelItems.Add(handle);
+                                categoryModelItems.Add(insert);
                             }
                         }
                         else

@@ -53,7 +53,7 @@ namespace Assemble.Publisher.Navisworks.Extractors
             forceOffset = false;
 
             //HashedIds get ID from hashed name
-            string temp = Path.GetFileName(name);
+            string fileNameOnly = Path.GetFileName(name);
               // Setting the environment variable AssembleNavisSourceDocZero to "true" forces a
               // document id of 0. Otherwise the id is a hash of the file name only, so same-named
               // files in different folders get the same id.
@@ -64,7 +64,7 @@ namespace Assemble.Publisher.Navisworks.Extractors
                 generateObjectId = false;
             }
             if (generateObjectId)
-                SourceDocumentId = HashedId.GetHash(temp);
+                SourceDocumentId = HashedId.GetHash(fileNameOnly);
             else
                 SourceDocumentId = 0;
 

@@ -193,11 +193,11 @@ namespace Assemble.Publisher.Navisworks.Extractors
                     geometryTransform.OffsetY -= OffsetY;
                     geometryTransform.OffsetZ -= OffsetZ;
                 }
-                // Matrix3D is a struct, so gT is a copy; scaling it leaves geometryTransform
+                // Matrix3D is a struct, so scaledTransform is a copy; scaling it leaves geometryTransform
                 // untouched.
-                var gT = geometryTransform;
+                var scaledTransform = geometryTransform;
                 // Converts model units to feet using the scale factor chosen in BaseSourceFile.
-                gT.Scale(new System.Windows.Media.Media3D.Vector3D(Scale, Scale, Scale));
+                scaledTransform.Scale(new System.Windows.Media.Media3D.Vector3D(Scale, Scale, Scale));
                 AssembleInstances.Add(new NavisworksObject
                 {
                     Id = objectId,
@@ -209,7 +209,7 @@ namespace Assemble.Publisher.Navisworks.Extractors
                     Parameters = parameters,
                     SourceDocumentId = SourceDocumentId,
                     GeometryId = geometryId,
-                    GeometryTransform = gT,
+                    GeometryTransform = scaledTransform,
                     Geometry = new Lazy<Mesh?>(() =>
                     {
                         // Mesh extraction is deferred until the object is published; the lambda
@@ -289,8 +289,8 @@ namespace Assemble.Publisher.Navisworks.Extractors
                         geometryTransform.OffsetY -= OffsetY;
                         geometryTransform.OffsetZ -= OffsetZ;
                     }
-                    var gT = geometryTransform;
-                    gT.Scale(new System.Windows.Media.Media3D.Vector3D(Scale, Scale, Scale));
+                    var scaledTransform = geometryTransform;
+                    scaledTransform.Scale(new System.Windows.Media.Media3D.Vector3D(Scale, Scale, Scale));
 
                     AssembleInstances.Add(new NavisworksObject
                     {
@@ -303,7 +303,7 @@ namespace Assemble.Publisher.Navisworks.Extractors
                         Parameters = parameters,
                         SourceDocumentId = SourceDocumentId,
                         GeometryId = geometryId,
-                        GeometryTransform = gT,
+                        GeometryTransform = scaledTransform,
                         Geometry = new Lazy<Mesh?>(() =>
                         {
                             return GeometryExtractor?.GetGeometry(childGeo.GetGeometry3D(), childGeo.Transform.ToMatrix3D(), offsetApplied, OffsetX, OffsetY, OffsetZ,false, 1, null);

@@ -170,7 +170,7 @@ namespace Assemble.Publisher.Navisworks.Extractors
                 }
 
                 var uniqueId = $"{instanceId:X}";
-                var instantName = _nameMapper.GetInstanceName(ifcProduct);
+                var instanceName = _nameMapper.GetInstanceName(ifcProduct);
 
                 long geometryId;
                 // Display names of the form "#123" supply the geometry id 123; otherwise an id is
@@ -234,7 +234,7 @@ namespace Assemble.Publisher.Navisworks.Extractors
                 var instanceParameters = _instanceParameters;
                 if (requireProps || !Equals(_instanceParametersProduct, ifcProduct))
                 {
-                    instanceParameters = GetInstanceProperties(ifcProduct, assembleType, uniqueId, instantName);
+                    instanceParameters = GetInstanceProperties(ifcProduct, assembleType, uniqueId, instanceName);
                 }
 
                 _instanceParameters = instanceParameters;
@@ -250,7 +250,7 @@ namespace Assemble.Publisher.Navisworks.Extractors
                     NestedInstances = true,
                     Id = instanceId,
                     UniqueId = uniqueId,
-                    Name = instantName,
+                    Name = instanceName,
                     IsType = false,
                     TypeId = (assembleType == null) ? 0 : assembleType.Id,
                     TypeParameterNames = (assembleType == null) ? new string[] { } : assembleType.Parameters.Select(p => p.Name),

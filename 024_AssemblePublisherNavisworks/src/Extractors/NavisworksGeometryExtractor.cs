@@ -232,15 +232,15 @@ namespace Assemble.Publisher.Navisworks.Extractors
         /// </summary>
         public void GetFragment(CallBackListener callbackListener, ModelItem geometryItem, int index)
         {
-            var geometryFragment = _geometryFragments.TryGetValue(geometryItem.InstanceHashCode, out var fragments);
-            if (!geometryFragment)
+            var foundFragments = _geometryFragments.TryGetValue(geometryItem.InstanceHashCode, out var fragments);
+            if (!foundFragments)
             {
                 Logger.Error($"Geometry fragments not found for InstanceHashCode: {geometryItem.InstanceHashCode}");
                 return;
             }
 
-            var geometryId = _geometryIds.TryGetValue(geometryItem.InstanceHashCode, out var ids);
-            if (!geometryId)
+            var foundIds = _geometryIds.TryGetValue(geometryItem.InstanceHashCode, out var ids);
+            if (!foundIds)
             {
                 Logger.Error($"Geometry Id not found for InstanceHashCode: {geometryItem.InstanceHashCode}");
                 return;
@@ -275,11 +275,11 @@ namespace Assemble.Publisher.Navisworks.Extractors
             // inverse of the element transform, so the vertices end up relative to the element
             // unless IgnoreElementTransform is set.
             var matrix3d = Matrix3D.Identity;
-            var fragmentIdentity = ((InwLTransform3f3)fragment.GetLocalToWorldMatrix()).ToMatrix3D();
-            fragmentIdentity.OffsetX -= offsetX;
-            fragmentIdentity.OffsetY -= offsetY;
-            fragmentIdentity.OffsetZ -= offsetZ;
-            matrix3d.Append(fragmentIdentity);
+            var fragmentTransform = ((InwLTransform3f3)fragment.GetLocalToWorldMatrix()).ToMatrix3D();
+            fragmentTransform.OffsetX -= offsetX;
+            fragmentTransform.OffsetY -= offsetY;
+            fragmentTransform.OffsetZ -= offsetZ;
+            matrix3d.Append(fragmentTransform);
 
             var t = Matrix3D.Identity;
             var instance = geometryItem.Instances.FirstOrDefault(s => s.InstanceHashCode == geometryItem.InstanceHashCode);

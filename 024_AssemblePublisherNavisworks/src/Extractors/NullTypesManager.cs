@@ -22,10 +22,10 @@ internal class NullTypesManager
     {
         // Type IDs count down from long.MaxValue, one per type already made, keeping them far from
         // instance IDs; if taken, a fresh generated ID is used.
-        var maxValue = long.MaxValue - _assembleTypes.Count;
-        if (!instanceIdGenerator.RegisterId(maxValue))
+        var typeId = long.MaxValue - _assembleTypes.Count;
+        if (!instanceIdGenerator.RegisterId(typeId))
         {
-            maxValue = instanceIdGenerator.GenerateId();
+            typeId = instanceIdGenerator.GenerateId();
         }
 
         var parameters = new List<IParameter>
@@ -36,10 +36,10 @@ internal class NullTypesManager
 
         var assembleType = new NavisworksObject
         {
-            Id = maxValue,
+            Id = typeId,
             Name = typeName,
-            UniqueId = maxValue.ToString(),
-            TypeId = maxValue,
+            UniqueId = typeId.ToString(),
+            TypeId = typeId,
             IsType = true,
             IsNullType = true,
             Parameters = parameters,

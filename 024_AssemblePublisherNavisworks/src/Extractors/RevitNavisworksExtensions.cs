@@ -116,9 +116,9 @@ namespace Assemble.Publisher.Navisworks.Extractors
                 loc = parent.GetPropertyValueInt("lcldrevit_tab_type", "LcRevitPropertyElementId");
                 if (loc == null)
                 {
-                    var tmp = parent.GetPropertyValueString("lcldrevit_parameter_IFC Type_tab", "lcldrevit_parameter_-1019001");
-                    if (!string.IsNullOrWhiteSpace(tmp))
-                        loc = Math.Abs(tmp.GetHashCode());
+                    var ifcTypeValue = parent.GetPropertyValueString("lcldrevit_parameter_IFC Type_tab", "lcldrevit_parameter_-1019001");
+                    if (!string.IsNullOrWhiteSpace(ifcTypeValue))
+                        loc = Math.Abs(ifcTypeValue.GetHashCode());
                     if (loc == null)
                     {
                         loc = parent.GetPropertyValueInt("LcRevitData_Type", "LcRevitPropertyElementId");
@@ -139,9 +139,9 @@ namespace Assemble.Publisher.Navisworks.Extractors
             // above, so every item whose type name matches shares one type id.
             if (isIFC && modelItem.IsIfcRevitItem())
             {
-                string? fn = modelItem.IfcTypeName();
-                if (!string.IsNullOrWhiteSpace(fn))
-                    loc = Math.Abs(fn.GetHashCode());
+                string? ifcTypeName = modelItem.IfcTypeName();
+                if (!string.IsNullOrWhiteSpace(ifcTypeName))
+                    loc = Math.Abs(ifcTypeName.GetHashCode());
             }
             return loc;
         }

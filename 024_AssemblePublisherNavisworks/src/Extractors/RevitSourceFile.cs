@@ -143,10 +143,10 @@ namespace Assemble.Publisher.Navisworks.Extractors
             }
 
             // read name of item
-            var mixName = layerNode.GetPropertyValueString("LcOaNode", "LcOaSceneBaseClassUserName");
-            if (!string.IsNullOrWhiteSpace(mixName))
+            var classUserName = layerNode.GetPropertyValueString("LcOaNode", "LcOaSceneBaseClassUserName");
+            if (!string.IsNullOrWhiteSpace(classUserName))
             {
-                if (mixName.ToLowerInvariant().Equals("ifcbuildingstorey") || mixName.ToLowerInvariant().Equals("ifcbuilding"))
+                if (classUserName.ToLowerInvariant().Equals("ifcbuildingstorey") || classUserName.ToLowerInvariant().Equals("ifcbuilding"))
                 {
                     return layerNode;
                 }

@@ -210,7 +210,7 @@ internal class RhinoCategory : NavisworksCategory
         var id = Math.Abs(modelItem.InstanceHashCode);
         // The geometry ID stays the item's own hash even when the object ID switches to the
         // parent's hash below.
-        var intId = id;
+        var geometryId = id;
         var name = modelItem.GetItemName();
         var layerName = GetLayerName(modelItem);
 
@@ -267,7 +267,7 @@ internal class RhinoCategory : NavisworksCategory
             TypeParameterNames = assembleType?.Parameters.Select(p => p.Name),
             Parameters = instanceProperties,
             SourceDocumentId = SourceDocumentId,
-            GeometryId = intId,
+            GeometryId = geometryId,
             GeometryTransform = geometryTransform,
             Geometry = new Lazy<Mesh>(() => GeometryExtractor?.GetGeometry(modelItem.GetGeometry3D(), modelItem.Transform.ToMatrix3D(), true, OffsetX, OffsetY, OffsetZ, false, 1))
         };

@@ -215,10 +215,10 @@ namespace Assemble.Publisher.Navisworks.Extractors
             {
                 // Splitting "Plant\Area\Unit" gives "Plant"; Split always returns at least one
                 // element, so the length check always passes.
-                var categoryName = origSystemPath.Split('\\');
-                if (categoryName.Length > 0)
+                var pathParts = origSystemPath.Split('\\');
+                if (pathParts.Length > 0)
                 {
-                    result = categoryName[0];
+                    result = pathParts[0];
                 }
             }
             else
@@ -226,10 +226,10 @@ namespace Assemble.Publisher.Navisworks.Extractors
                 var origFolderPath = modelItem.GetPropertyValueString("SP3D", "Folder Path");
                 if (!string.IsNullOrWhiteSpace(origFolderPath))
                 {
-                    var categoryName = origFolderPath.Split('\\');
-                    if (categoryName.Length > 0)
+                    var pathParts = origFolderPath.Split('\\');
+                    if (pathParts.Length > 0)
                     {
-                        result = categoryName[0];
+                        result = pathParts[0];
                     }
                 }
             }

@@ -208,17 +208,17 @@ namespace Assemble.Publisher.Navisworks.Extractors
         private Matrix3D GetElementTransform(ModelItem modelItem)
         {
             var transform = modelItem.Transform.ToMatrix3D();
-            foreach (var ancenstor in modelItem.Ancestors)
+            foreach (var ancestor in modelItem.Ancestors)
             {
                 // File nodes are skipped so the transform of the file container is not applied to
                 // its elements.
-                if (!ancenstor.ClassDisplayName.Equals("file", StringComparison.OrdinalIgnoreCase))
+                if (!ancestor.ClassDisplayName.Equals("file", StringComparison.OrdinalIgnoreCase))
                 {
-                    if ((NativeHandle) ancenstor.Transform != null)
+                    if ((NativeHandle) ancestor.Transform != null)
                     {
                         // Ancestor transforms are appended from the nearest parent outward, so the
                         // order of the Ancestors walk matters.
-                        transform.Append(ancenstor.Transform.ToMatrix3D());
+                        transform.Append(ancestor.Transform.ToMatrix3D());
                     }
                 }
             }
@@ -464,9 +464,9 @@ namespace Assemble.Publisher.Navisworks.Extractors
 
 
                 //look up by typename
-                if (_elvirenTypeNames.TryGetValue($"{familyName}:{typeName}", out Dto.Contracts.Interfaces.IObject aTypeName))
+                if (_elvirenTypeNames.TryGetValue($"{familyName}:{typeName}", out Dto.Contracts.Interfaces.IObject namedType))
                 {
-                    return aTypeName;
+                    return namedType;
                 }
             }
 
@@ -528,11 +528,11 @@ namespace Assemble.Publisher.Navisworks.Extractors
 
                     foreach (var categoryItem in levelType.Children.Where(c => !c.IsHidden))
                     {
-                        var geometry =
+                        var className =
                             categoryItem.GetPropertyValueString("LcOaNode", "LcOaSceneBaseClassName");
                         // A category node that is itself SVF geometry is taken as an instance, and
                         // its children are not walked.
-                        if (!string.IsNullOrWhiteSpace(geometry) && geometry.Equals("LcSvfGeometry"))
+                        if (!string.IsNullOrWhiteSpace(className) && className.Equals("LcSvfGeometry"))
                         {
                             instanceObjects.Add(categoryItem);
                         }

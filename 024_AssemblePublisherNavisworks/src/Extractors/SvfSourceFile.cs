@@ -249,14 +249,14 @@ namespace Assemble.Publisher.Navisworks.Extractors
         {
             var catItems = new List<ModelItem>();
 
-            var children = RootNode;
+            var parentNode = RootNode;
 
 
             // Native Revit: only direct, visible "lcsvfgroup" children of the root become category
             // items.
             if (isRevit)
             {
-                foreach (var child in children.Children.Where(c => !c.IsHidden))   // SvfCategories
+                foreach (var child in parentNode.Children.Where(c => !c.IsHidden))   // SvfCategories
                 {
 
                     if (SkipDetailItems && SkipByIgnoreString(child.DisplayName)) continue;
@@ -272,7 +272,7 @@ namespace Assemble.Publisher.Navisworks.Extractors
             }
             else if (isRevitIFCv1 || isRevitIFCv2)
             {
-                foreach (var child in children.Children.Where(c => !c.IsHidden))   // Svf Categories
+                foreach (var child in parentNode.Children.Where(c => !c.IsHidden))   // Svf Categories
                 {
                     var modelItems = GetCategoryModelItems(child);
                     catItems.AddRange(modelItems);
@@ -282,11 +282,11 @@ namespace Assemble.Publisher.Navisworks.Extractors
             {
                 // IFC v3: the categories are two levels below the node that holds the layer
                 // groups. With no such node, nothing is collected.
-                children = GetRevitLayerNode(RootNode);
+                parentNode = GetRevitLayerNode(RootNode);
 
-                if (children != null)
+                if (parentNode != null)
                 {
-                    foreach (var child in children.Children.Where(c => !c.IsHidden))   
+                    foreach (var child in parentNode.Children.Where(c => !c.IsHidden))   
                     {
                         foreach (var item in child.Children.Where(c=>!c.IsHidden))
                         {
@@ -302,7 +302,7 @@ namespace Assemble.Publisher.Navisworks.Extractors
 
             else if (isDwg)
             {
-                foreach (var child in children.Children.Where(c => !c.IsHidden))   // SvfCategories
+                foreach (var child in parentNode.Children.Where(c => !c.IsHidden))   // SvfCategories
                 {
 
                     // DWG: layer children are searched for insert groups. Any other child is
@@ -325,7 +325,7 @@ namespace Assemble.Publisher.Navisworks.Extractors
             else if (isAveva)
             {
 
-                foreach (var child in children.Children.Where(c => !c.IsHidden)) 
+                foreach (var child in parentNode.Children.Where(c => !c.IsHidden)) 
                 {
                     var modelItems = GetAveva3dGeometryModelItems(child);
                     catItems.AddRange(modelItems);
@@ -416,12 +416,12 @@ namespace Assemble.Publisher.Navisworks.Extractors
             var modelItems = new List<ModelItem>();
             foreach (var child in modelItem.Children.Where(c => !c.IsHidden))   
             {
-                var categoryName = child.GetPropertyValueNamedConstant("LcOaNode", "LcOaNodeIcon");
-                if ( categoryName.DisplayName.Equals("Insert Group") || categoryName.DisplayName.Equals("Composite Object"))
+                var nodeIcon = child.GetPropertyValueNamedConstant("LcOaNode", "LcOaNodeIcon");
+                if ( nodeIcon.DisplayName.Equals("Insert Group") || nodeIcon.DisplayName.Equals("Composite Object"))
                 {
                     modelItems.Add(child);
                 }
-                else if (categoryName.DisplayName.Equals("Geometry"))
+                else if (nodeIcon.DisplayName.Equals("Geometry"))
                 {
                     if (child.HasGeometry3D())
                     {
