@@ -24,8 +24,8 @@ namespace Assemble.Publisher.CADWorx
         {
             // The third record holds a unit flag string; "0" means inches and anything else
             // millimetres.
-            string units2 = (string)XData[2].Value;
-            string insulationUnits = units2 == "0" ? "Inch" : "Millimeter";
+            string unitFlag = (string)XData[2].Value;
+            string insulationUnits = unitFlag == "0" ? "Inch" : "Millimeter";
 
             // Values are read by absolute record position, so length at position thirteen comes
             // out of order with the rest.
