@@ -28,23 +28,22 @@ namespace Assemble.Publisher.AutoCAD.Wrappers.TypeCreation
             return GetFactory(dbObject, category) != null;
         }
 
-        public IObject Create(DBObject o, ICategory category, long sourceDocumentId)
+        public IObject Create(DBObject dbObject, ICategory category, long sourceDocumentId)
         {
-            var factory = GetFactory(o, category);
+            var factory = GetFactory(dbObject, category);
 
             if (factory == null)
             {
                 // No factory accepts this object, so callers should check CanCreate first.
-                throw new ArgumentException(string.Format("Cannot find factory for type {0}", o.GetType().Name));
+                throw new ArgumentException(string.Format("Cannot find factory for type {0}", dbObject.GetType().Name));
             }
             try
             {
-                return factory.Create(o, category, sourceDocumentId);
+                return factory.Create(dbObject, category, sourceDocumentId);
             }
             catch (Exception e)
             {
-                var dbObject = o as DBObject;
-                var objDescription = dbObject == null ? o.ToString() : dbObject.GetDbObjectDescription();
+                var objDescription = dbObject.GetDbObjectDescription();
                 Logger.Error(
                    "An error occured trying to create a Type for {0} using {1}.  The exception was \n{2}\n{3}",
                    objDescription, factory.GetType().Name, e.Message, e.StackTrace);
