@@ -219,9 +219,9 @@ namespace Assemble.Data.Repositories
                             modelVersionDictionary[modelEntry.Id].Add(v.Id);
 
                             // The published urn is taken from the active version's JSON data only
-                            // when the row already carries a non-empty PublishedUrn; otherwise the
-                            // value from CloudPublishModel stands.
-                            if (m.ActiveVersionId == v.Id && !string.IsNullOrEmpty(m.PublishedUrn) &&
+                            // when the row carries no PublishedUrn; otherwise the value from
+                            // CloudPublishModel stands.
+                            if (m.ActiveVersionId == v.Id && string.IsNullOrEmpty(m.PublishedUrn) &&
                                 !string.IsNullOrEmpty(v.Data))
                             {
                                 // A Data value that is not JSON or has no urn member leaves
