@@ -481,7 +481,7 @@ where sv.ShareToken = @token";
 
         /// <summary>
         /// Mutates the given view in place and returns that same instance. Legacy filters are
-        /// cleared and the generated rules are appended to VisibilityRules.
+        /// cleared and the generated rules are appended to VisibilityRules, which is created when missing.
         /// </summary>
         private FederatedView ConvertFiltersToRules(FederatedView view)
         {
@@ -556,6 +556,7 @@ where sv.ShareToken = @token";
             }
             // Merge-disabled rules are added before the per-model rules, which puts them first in
             // the rule list.
+            view.VisibilityRules ??= new RuleSet();
             view.VisibilityRules.Rules.AddRange(mergeDisabled.Rules);
             view.VisibilityRules.Rules.AddRange(rules.Rules);
             return view;

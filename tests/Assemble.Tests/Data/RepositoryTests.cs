@@ -128,6 +128,28 @@ public class RepositoryTests
         Assert.Equal(expected, model.PublishedUrn);
     }
 
+    [Fact]
+    public void A_stored_view_without_visibility_rules_has_its_legacy_filters_turned_into_rules()
+    {
+        // The view row (split on the grouping Id), then its selected models; read once by GetView and once by the save.
+        DataTable[] View()
+        {
+            var view = Table(("Id", typeof(int)), ("DisciplineId", typeof(int)), ("SerializedVisibilityRules", typeof(string)), ("SerializedAdditionalFilters", typeof(string)), ("ID", typeof(int)));
+            view.Rows.Add(5, 1, "null", "[{\"Property\":\"Level\",\"Operator\":\"is\",\"Value\":\"L1\",\"Type\":\"string\"}]", DBNull.Value);
+            var models = Table(("Id", typeof(int)), ("SerializedModelFilters", typeof(string)), ("ModelId", typeof(int)));
+            models.Rows.Add(8, "[]", 3);
+            return new[] { view, models };
+        }
+        // The save's update, then the lookup that finds model 3 already linked.
+        var connection = new FakeConnection().Returns(View()).Returns(View()).Returns(new DataTable()).Returns(View()[1]);
+
+        var result = new FederatedViewRepository(connection).GetView(5);
+
+        var rule = Assert.Single(result.VisibilityRules.Rules);
+        Assert.Equal(("Level", (int?)3), (rule.Property, rule.TargetId));
+        Assert.Contains(connection.Commands, command => command.Sql.Contains("update FederatedView"));
+    }
+
     private static DataTable Table(params (string Name, Type Type)[] columns)
     {
         var table = new DataTable();
