@@ -372,13 +372,13 @@ namespace Assemble.Data.Readers
             if (!properties.Contains(propName))
             {
               Property property = null;
-              if (quantityMetadata.TryGetValue(key, out var metadata) && metadata.SourceUnit != null)
+              if (quantityMetadata.TryGetValue(key, out var metadata) && metadata.SourceUnit != null && decimal.TryParse(Convert.ToString(pair.Value, CultureInfo.InvariantCulture), NumberStyles.Float, CultureInfo.InvariantCulture, out _))
               {
                 property = new TakeoffQuantity(propName, metadata.SourceUnit, metadata.Unit, Convert.ToDecimal(pair.Value));
 
               }
               else if (quantityMetadata.TryGetValue(key.Replace("Secondary", "Primary"), out metadata) &&
-                       (dataMetadata == null || !dataMetadata.ContainsKey(key)) && metadata.SourceUnit != null)
+                       (dataMetadata == null || !dataMetadata.ContainsKey(key)) && metadata.SourceUnit != null && decimal.TryParse(Convert.ToString(pair.Value, CultureInfo.InvariantCulture), NumberStyles.Float, CultureInfo.InvariantCulture, out _))
               {
                 property = new TakeoffQuantity(propName, metadata.SourceUnit, metadata.Unit, Convert.ToDecimal(pair.Value));
               }
@@ -437,13 +437,13 @@ namespace Assemble.Data.Readers
           if (!properties.Contains(propName))
           {
             Property property = null;
-            if (quantityMetadata.TryGetValue(key, out var metadata) && metadata.SourceUnit != null)
+            if (quantityMetadata.TryGetValue(key, out var metadata) && metadata.SourceUnit != null && decimal.TryParse(Convert.ToString(pair.Value, CultureInfo.InvariantCulture), NumberStyles.Float, CultureInfo.InvariantCulture, out _))
             {
               property = new TakeoffQuantity(propName, metadata.SourceUnit, metadata.Unit, Convert.ToDecimal(pair.Value));
 
             }
             else if (quantityMetadata.TryGetValue(key.Replace("Secondary", "Primary"), out metadata) && 
-                     (dataMetadata == null || !dataMetadata.ContainsKey(key)) && metadata.SourceUnit != null)
+                     (dataMetadata == null || !dataMetadata.ContainsKey(key)) && metadata.SourceUnit != null && decimal.TryParse(Convert.ToString(pair.Value, CultureInfo.InvariantCulture), NumberStyles.Float, CultureInfo.InvariantCulture, out _))
             {
               property = new TakeoffQuantity(propName, metadata.SourceUnit, metadata.Unit, Convert.ToDecimal(pair.Value));
             }

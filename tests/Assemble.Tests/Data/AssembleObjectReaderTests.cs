@@ -1,5 +1,7 @@
+using System.Reflection;
 using Assemble.Data.Readers;
 using Assemble.Domain.Entities;
+using Assemble.Domain.Entities.Takeoff;
 using Assemble.Domain.Entities.Visualization;
 using Assemble.Domain.Persistence;
 using AssembleObjectGeometryReader = FenleNo.Persistence.AssembleObjectGeometryReader;
@@ -38,6 +40,29 @@ public class AssembleObjectReaderTests
         Assert.Equal(new object[] { 5L, DBNull.Value, DBNull.Value }, new[] { reader[0], reader[1], reader[2] });
         Assert.False(reader.Read());
         Assert.Equal(new[] { "Memo" }, reader.SparseColumnsSkipped);
+    }
+
+    [Theory]
+    [InlineData("Read")]
+    [InlineData("ReadAsync")]
+    public async Task A_row_value_that_is_no_number_under_a_quantity_column_stays_a_plain_property(string method)
+    {
+        var meters = new Unit { Id = 1, DimensionType = new DimensionType { Id = 1 } };
+        var metadata = new Dictionary<string, PropertyMetadata>
+        {
+            ["Area"] = new() { PropertyName = "Area", DataType = "quantity", Unit = meters, SourceUnit = meters },
+            ["Length"] = new() { PropertyName = "Length", DataType = "quantity", Unit = meters, SourceUnit = meters }
+        };
+        var rows = new[] { new Dictionary<string, object> { ["SourceId"] = 4L, ["Area"] = "<MultipleValues>", ["Length"] = 2.5 } };
+        // The row-dictionary reader that GetTakeoffObject and GetEditInfo call.
+        var read = typeof(AssembleObjectReader).GetMethods(BindingFlags.NonPublic | BindingFlags.Static)
+            .Single(m => m.Name == method && m.GetParameters()[0].ParameterType == typeof(IEnumerable<IDictionary<string, object>>));
+        var result = read.Invoke(null, new object[] { rows, metadata, null! });
+        var items = result is Task<IEnumerable<AssembleObject>> task ? await task : (IEnumerable<AssembleObject>)result!;
+
+        var properties = Assert.Single(items).Properties;
+        Assert.Equal("<MultipleValues>", (object)Assert.IsType<Property>(properties["Area"]).Value);
+        Assert.Equal(2.5m, (object)Assert.IsType<TakeoffQuantity>(properties["Length"]).Value);
     }
 
     [Fact]
