@@ -267,8 +267,9 @@ namespace Assemble.Data.Readers
 
 			// grab just the quantities from the primary
 			var primaryQuantities = primaryColumnCatalog.ScopedQuantityData(additionalColumns).Where(x => x.Key != "Count");
-			// pivot the secondary quantities based on the display type names for easy lookup
-			var secondaryQuantityMetadataDictionary = secondaryColumnCatalog.QuantityMetadataWithCurrency.Values.ToDictionary(x => x.DisplayTypeCustomAssemble, x => x);
+			// pivot the secondary quantities based on the display type names for easy lookup; of
+			// several quantities sharing a display type, the first is matched
+			var secondaryQuantityMetadataDictionary = secondaryColumnCatalog.QuantityMetadataWithCurrency.Values.GroupBy(x => x.DisplayTypeCustomAssemble).ToDictionary(x => x.Key, x => x.First());
 
 			foreach (var primaryQuantity in primaryQuantities)
 			{

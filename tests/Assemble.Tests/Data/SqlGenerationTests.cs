@@ -50,6 +50,20 @@ public class SqlGenerationTests
     }
 
     [Fact]
+    public void Comparison_matches_a_quantity_when_the_other_version_shows_two_under_its_display_name()
+    {
+        var primary = Create(7, Text("Level"), Quantity("Length"));
+        var secondLength = Quantity("Length 2");
+        secondLength.Display = "Length";
+        var secondary = Create(8, Text("Level"), Quantity("Length"), secondLength);
+        var query = new Query { QueryType = QueryType.Items, IsComparison = true, GroupSpecification = GroupBy(("Level", null)) };
+
+        SqlQueryVisitor.Write(query, primary, secondary);
+
+        Assert.Equal("Length", query.SecondaryQuantityMap["Length"]);
+    }
+
+    [Fact]
     public void Edit_updates_the_chosen_instances_with_an_escaped_value()
     {
         var catalog = Create(7, Text("Mark"), Quantity("Length"));
