@@ -392,9 +392,8 @@ namespace Assemble.Data.Readers
 
 			//this will gather the columns we need to filter on
 			columns.AddRange(query.AdditionalColumns);
-			// GetInUseDataTreeLevels adds the additional columns into the SelectList object
-			// itself, so repeated calls keep growing that list; only the local copy is
-			// de-duplicated here.
+			// SelectList builds a new list on each read, so the additional columns go into this
+			// local copy only and the group specification is left as it was.
 			columns = columns.Distinct().ToList();
 			// Only the first catalog's DataTreeLevelDictionary is consulted, even when several
 			// catalogs are passed. If no catalog is passed, FirstOrDefault returns null and this
