@@ -265,9 +265,8 @@ namespace Assemble.Data.Repositories
 
             var modelDictionary = new System.Collections.Generic.Dictionary<int, Model>();
             var modelVersionDictionary = new System.Collections.Generic.Dictionary<int, HashSet<int>>();
-            // Unlike the synchronous version, this mapping does not fill PublishedUrn from version
-            // data nor copy LatestRemoteUrn and LineageUrn per row, so results can differ between
-            // the two.
+            // Unlike the synchronous version, this mapping does not copy LatestRemoteUrn and
+            // LineageUrn per row.
             var result = await _connection.QueryAsync<Model, ModelVersion, Project, Model>(
                     sql, (m, v, p) =>
                     {
@@ -291,6 +290,20 @@ namespace Assemble.Data.Repositories
                             modelEntry.ModelVersions.Add(v);
                             v.SetModel(modelEntry);
                             modelVersionDictionary[modelEntry.Id].Add(v.Id);
+
+                            // As in the synchronous version, the active version's JSON data gives
+                            // the published urn when the row carries none.
+                            if (m.ActiveVersionId == v.Id && string.IsNullOrEmpty(m.PublishedUrn) &&
+                                !string.IsNullOrEmpty(v.Data))
+                            {
+                                try
+                                {
+                                    modelEntry.PublishedUrn = ((dynamic)JsonConvert.DeserializeObject(v.Data)!).urn;
+                                }
+                                catch
+                                {
+                                }
+                            }
                         }
 
                         return modelEntry;

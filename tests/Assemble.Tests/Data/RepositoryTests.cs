@@ -114,16 +114,19 @@ public class RepositoryTests
     }
 
     [Theory]
-    [InlineData(null, "urn:from-version")]
-    [InlineData("urn:cloud", "urn:cloud")]
-    public void Model_urn_comes_from_the_active_version_data_only_without_a_cloud_publish_record(string? cloudUrn, string expected)
+    [InlineData(null, "urn:from-version", false)]
+    [InlineData("urn:cloud", "urn:cloud", false)]
+    [InlineData(null, "urn:from-version", true)]
+    [InlineData("urn:cloud", "urn:cloud", true)]
+    public async Task Model_urn_comes_from_the_active_version_data_only_without_a_cloud_publish_record(string? cloudUrn, string expected, bool async)
     {
         // Model (Id, ActiveVersionId, PublishedUrn), then the version (Id, Data), then the project (Id), split on each Id.
         var rows = Table(("Id", typeof(int)), ("ActiveVersionId", typeof(int)), ("PublishedUrn", typeof(string)), ("ID", typeof(int)), ("Data", typeof(string)), ("iD", typeof(int)));
         rows.Rows.Add(5, 9, (object?)cloudUrn ?? DBNull.Value, 9, "{\"urn\":\"urn:from-version\"}", 2);
         var connection = new FakeConnection().Returns(rows);
 
-        var model = new ModelRepository(connection, Mock.Of<IModelVersionRepository>()).FindById(5)!;
+        var repository = new ModelRepository(connection, Mock.Of<IModelVersionRepository>());
+        var model = async ? (await repository.FindByIdAsync(5))! : repository.FindById(5)!;
 
         Assert.Equal(expected, model.PublishedUrn);
     }
