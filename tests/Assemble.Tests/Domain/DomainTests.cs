@@ -156,6 +156,18 @@ namespace Assemble.Tests.Domain
         }
 
         [Fact]
+        public void Clone_KeepsExplicitAdditionalColumnsAndEditVersion()
+        {
+            var clone = (Query)new Query { AdditionalColumns = new List<string> { "Width" } }.Clone();
+            Assert.Equal(new[] { "Width" }, clone.AdditionalColumns);
+
+            var edit = new EditQuery { ModelVersionId = 42, ChildQueries = new List<Query> { new Query { QueryType = QueryType.Instance, Id = 5L } } };
+            var editClone = (EditQuery)edit.Clone();
+            Assert.Equal("tvp42SourceIds", editClone.SourceIdTableParameter);
+            Assert.Equal(edit.WhereClause, editClone.WhereClause);
+        }
+
+        [Fact]
         public void EnumerationMapper_SurvivesDataContractRoundTrip()
         {
             var mapper = new EnumerationMapper(new[]

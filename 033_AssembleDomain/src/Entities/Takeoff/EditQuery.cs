@@ -255,7 +255,8 @@ public class EditQuery : Query
             ChildQueries = this.ChildQueries,
             AssemblyCodeProjectId = this.AssemblyCodeProjectId,
             UniqueIdProvider = this.UniqueIdProvider,
-            ModelVersionColumnCatalog = this.ModelVersionColumnCatalog
+            ModelVersionColumnCatalog = this.ModelVersionColumnCatalog,
+            ModelVersionId = this.ModelVersionId
         };
     }
 }
