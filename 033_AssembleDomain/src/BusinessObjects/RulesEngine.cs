@@ -329,8 +329,7 @@ namespace Assemble.Domain.BusinessObjects
 
         private bool RuleAlreadyCovered(RuleSet set, Rule newRule)
         {
-            // Unlike the candidate search, this ignores TargetId.
-            return set.Rules.Any(rule => rule.Property == newRule.Property && rule.IsExcluded == newRule.IsExcluded && rule.GetRelationship(newRule) == SetRelationship.FullyContains);
+            return set.Rules.Any(rule => rule.TargetId == newRule.TargetId && rule.Property == newRule.Property && rule.IsExcluded == newRule.IsExcluded && rule.GetRelationship(newRule) == SetRelationship.FullyContains);
         }
 
         private bool RuleAlreadyExistsInSet(RuleSet set, Rule newRule)

@@ -37,6 +37,17 @@ namespace Assemble.Tests.Domain
             Assert.Equal("Doors", (string)rule.Conditions.Single().Value);
         }
 
+        [Fact]
+        public void HideAll_RuleCoveredOnlyOnAnotherTarget_IsAdded()
+        {
+            var otherTarget = Categories(true, "Walls", "Doors");
+            otherTarget.TargetId = 2;
+            var set = new RuleSet(otherTarget, Category("Doors", false));
+            new RulesEngine().Merge(set, new[] { Category("Walls", true) }, RuleAction.HideAll);
+
+            Assert.Contains(set.Rules, r => r.TargetId == 1 && r.IsExcluded && (string)r.Conditions.Single().Value == "Walls");
+        }
+
         private static Rule Categories(bool hide, params string[] names) =>
             new Rule("Category", PropertyType.String, names.Select(n => new Condition(Operator.Equals, n)).ToArray()) { IsExcluded = hide, TargetId = 1 };
 
