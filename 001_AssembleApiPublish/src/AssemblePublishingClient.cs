@@ -453,11 +453,6 @@ namespace Assemble.Api.Publish
 
             var typeIds = new IdGenerator();
 
-            // Shared across categories, so a mesh used in several categories becomes one
-            // definition. That definition keeps every instance seen so far and is sent again with
-            // each later category.
-            var geomDefMap = new Dictionary<long, GeometryDefinition>();
-
             var propertyMapper = new PropertyMapper();
 
             foreach (var group in from obj in sourceDocument.Objects group obj by obj.CategoryName)
@@ -471,6 +466,10 @@ namespace Assemble.Api.Publish
                 // Get the objects from the source document grouping
                 var objects = new Dictionary<long, ObjectDto>();
                 var geometryDefinitions = new List<GeometryDefinition>();
+
+                // Made anew for each category, so a category sends only the definitions its own
+                // objects use, each with only its own instances.
+                var geomDefMap = new Dictionary<long, GeometryDefinition>();
 
                 foreach (var obj in group)
                 {
@@ -534,8 +533,7 @@ namespace Assemble.Api.Publish
                     }
                 }
 
-                // Holds every definition collected so far in this document, not only those used by
-                // this category.
+                // Holds the definitions used by this category's objects.
                 foreach (var geomDef in geomDefMap.Values) geometryDefinitions.Add(geomDef);
 
                 yield return new CategoryDto

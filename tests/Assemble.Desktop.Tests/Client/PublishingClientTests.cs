@@ -95,6 +95,22 @@ namespace Assemble.Desktop.Tests.Client
         }
 
         [Fact]
+        public void PublishToAssemble_SendsWithEachCategoryOnlyTheGeometryOfItsOwnObjects()
+        {
+            var service = new FakePublishService();
+            var document = new AssembleDocument { Name = "Tower.rvt" };
+            var none = new AssembleProperty[0];
+            var meshId = document.AddObject(new AssembleObject { Id = 1, Name = "Wall 1", CategoryName = "Walls", Properties = none }, new Assemble.Public.Data.Geometry.Mesh());
+            document.AddObject(new AssembleObject { Id = 2, Name = "Door 1", CategoryName = "Doors", Properties = none }, meshId, System.Numerics.Matrix4x4.Identity);
+            document.AddObject(new AssembleObject { Id = 3, Name = "Door 2", CategoryName = "Doors", Properties = none }, new Assemble.Public.Data.Geometry.Mesh());
+
+            new TestClient(service).PublishToAssemble("Tower", "Arch", new PublishVersion { Name = "v1", SourceDocuments = new[] { document } }, Datasource.Revit);
+
+            Assert.Equal(new long[] { 1 }, service.Categories.Single(c => c.Name.Name == "Walls").Geometry.SelectMany(g => g.Instances).Select(i => i.SourceId));
+            Assert.Equal(new long[] { 2, 3 }, service.Categories.Single(c => c.Name.Name == "Doors").Geometry.SelectMany(g => g.Instances).Select(i => i.SourceId));
+        }
+
+        [Fact]
         public void Locators_TryCandidatesInOrderAndStopAtTheFirstAccepted()
         {
             var service = new FakePublishService();
