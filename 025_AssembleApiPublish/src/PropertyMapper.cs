@@ -194,7 +194,7 @@ namespace Assemble.Api.Publish
                         Value = prop.Value,
                         UnitType = prop.Unit.ToUnitString(),
                         IsCustom = prop.IsCustom,
-                        Type = valueType,
+                        Type = (ParameterType)valueType,
                         SourceStorageType = prop.SourceStorageType,
                         SourceParameterGroup = prop.Group,
                         SourceParameterType = prop.SourceParameterType,
