@@ -40,9 +40,9 @@ namespace Assemble.Publisher.AutoCAD.Wrappers
         {
             try
             {
-                using (Transaction transaction = new AcadTransactionWrapper(objectId).Transaction)
+                using (var transaction = new AcadTransactionWrapper(objectId))
                 {
-                    return transaction.GetObject(objectId, OpenMode.ForRead);
+                    return transaction.Transaction.GetObject(objectId, OpenMode.ForRead);
                 }
             }
             catch (Exception ex)

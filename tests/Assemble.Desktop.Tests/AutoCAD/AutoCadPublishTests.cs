@@ -192,6 +192,31 @@ namespace Assemble.Desktop.Tests.AutoCAD
             Assert.Equal(2f, vertices.Max(v => v.Z));
         }
 
+        // A host pipe: a box with a style that links to its piping system by id.
+        public sealed class Pipe : Solid3d
+        {
+            public ObjectId StyleId { get; set; }
+            public ObjectId SystemId { get; set; }
+        }
+
+        [Fact]
+        public void Publish_ObjectLinkedToAnother_ReadsTheLinkedParametersAndKeepsTheDrawingOpenForTheRest()
+        {
+            var federated = Open("pipes", UnitsValue.Inches, (db, ms) =>
+            {
+                var pipe = new Pipe { StyleId = db.LayerZero, SystemId = db.LayerZero };
+                pipe.CreateBox(1, 1, 1);
+                ms.AppendEntity(pipe);
+                ms.AppendEntity(Box(1));
+            });
+
+            var objects = federated.Documents.Single().Categories.SelectMany(c => c.Objects).Where(o => !o.IsType)
+                .Cast<Assemble.Publisher.AutoCAD.Publishing.AcadAssembleObject>().ToList();
+            Assert.Equal(2, objects.Count);
+            Assert.Contains(objects.SelectMany(o => o.Parameters), p => p.Name == "System_Name" && "0".Equals(p.Value));
+            Assert.All(objects, o => Assert.Equal(12, o.AcadGeometry?.TriangleCount));
+        }
+
         [Fact]
         public void Publish_DrawingInNanometers_ScalesItsGeometryToFeet()
         {
