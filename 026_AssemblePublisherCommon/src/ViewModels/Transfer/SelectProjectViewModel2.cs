@@ -1,6 +1,8 @@
 using System.Collections.ObjectModel;
 using System.ComponentModel.DataAnnotations;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using Assemble.Api.Publish;
 using Assemble.Api.Services;
 using Assemble.Public.Data.Projects;
@@ -21,14 +23,14 @@ namespace Assemble.Publisher.Common.ViewModels.Transfer
             _publisher       = publisher;
         }
 
-        protected override void OnActivate() {
+        protected override async Task OnActivateAsync(CancellationToken cancellationToken) {
             DisplayName = "Select a project";
 
             LoadProjects();
-            base.OnActivate();
+            await base.OnActivateAsync(cancellationToken);
         }
         /// <summary>
-        /// Runs as async void from OnActivate, so activation returns before projects arrive and
+        /// Runs as async void from OnActivateAsync, so activation returns before projects arrive and
         /// exceptions here are not observed by the caller.
         /// </summary>
         private async void LoadProjects() {
@@ -66,7 +68,7 @@ namespace Assemble.Publisher.Common.ViewModels.Transfer
         /// </summary>
         public void SelectProject(ProjectViewModel project) {
             SelectedProject = project;
-            TryClose(true);
+            TryCloseAsync(true);
         }
 
     }
