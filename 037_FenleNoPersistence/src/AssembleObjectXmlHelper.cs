@@ -1182,13 +1182,10 @@ namespace FenleNo.Persistence
             {
                 var newFilename = filename;
 
-                foreach (var file in GetSequentialFilenames(filename))
+                // Sheets.dwfx, then Sheets1.dwfx, Sheets2.dwfx, ... : the first name not yet taken.
+                for (var i = 1; File.Exists(newFilename); i++)
                 {
-                    if (!File.Exists(file))
-                    {
-                        newFilename = file;
-                        break;
-                    }
+                    newFilename = Path.Combine(dir.FullName, Path.GetFileNameWithoutExtension(filename) + i + Path.GetExtension(filename));
                 }
 
                 var fileInfo = new FileInfo(newFilename);

@@ -62,6 +62,22 @@ public class PersistenceTests
     }
 
     [Fact]
+    public void EverySheetAttachmentIsKept()
+    {
+        var id = Guid.NewGuid();
+        var sheets = new[] { new byte[] { 1, 2 }, new byte[] { 3 }, new byte[] { 4, 5, 6 } };
+        AssembleObjectXmlHelper.SaveAssembleSheets(id, sheets.Select(d => new Assemble.Dto.Contracts.AttachmentDto { Data = d }).ToList());
+        try
+        {
+            Assert.Equal(sheets, AssembleObjectXmlHelper.GetSheetFiles(id).Select(f => File.ReadAllBytes(f.FullName)));
+        }
+        finally
+        {
+            AssembleObjectXmlHelper.DeleteAssembleObjects(id);
+        }
+    }
+
+    [Fact]
     public async Task JobsFinalizeGeometryUploadsTheStagedGeometry()
     {
         var version = new ModelVersion { Guid = Guid.NewGuid() };
