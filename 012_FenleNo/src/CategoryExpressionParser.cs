@@ -357,28 +357,29 @@ namespace FenleNo
         private static HashSet<string> GetParameters(string expression)
         {
             var parameters = new HashSet<string>();
-            // Collects every identifier the formula reads by evaluating it once with throwaway
-            // random values. Each function's arguments are evaluated first, so identifiers nested
-            // inside calls are recorded too.
-            var rand = new Random();
+            // Collects every identifier the formula reads by walking its whole parsed tree, so both
+            // branches of ?: and both sides of && and || are recorded, as are identifiers nested
+            // inside calls. An unparsable formula gives an empty set.
             var exp = new NCalc.Expression(expression);
-            exp.EvaluateFunction += (name, args) =>
-            {
-                args.EvaluateParameters();
-                args.Result = rand.Next(0, 100);
-            };
-            exp.EvaluateParameter += (name, args) =>
-            {
-                parameters.Add(name);
-                args.Result = rand.Next(0, 100);
-            };
-
-            // A formula that fails part-way still returns the identifiers seen before the failure.
-            // An unparsable formula gives an empty set.
-            try { exp.Evaluate(); }
-            catch { }
+            if (!exp.HasErrors()) exp.ParsedExpression.Accept(new IdentifierCollector(parameters));
 
             return parameters;
+        }
+
+        /// <summary>
+        /// Adds the name of every identifier in a parsed formula to a set; function names are not added.
+        /// </summary>
+        private class IdentifierCollector : NCalc.Domain.LogicalExpressionVisitor
+        {
+            private readonly HashSet<string> _names;
+            public IdentifierCollector(HashSet<string> names) => _names = names;
+            public override void Visit(NCalc.Domain.LogicalExpression expression) { }
+            public override void Visit(NCalc.Domain.TernaryExpression expression) { expression.LeftExpression.Accept(this); expression.MiddleExpression.Accept(this); expression.RightExpression.Accept(this); }
+            public override void Visit(NCalc.Domain.BinaryExpression expression) { expression.LeftExpression.Accept(this); expression.RightExpression.Accept(this); }
+            public override void Visit(NCalc.Domain.UnaryExpression expression) => expression.Expression.Accept(this);
+            public override void Visit(NCalc.Domain.ValueExpression expression) { }
+            public override void Visit(NCalc.Domain.Function function) { foreach (var argument in function.Expressions) argument.Accept(this); }
+            public override void Visit(NCalc.Domain.Identifier identifier) => _names.Add(identifier.Name);
         }
 
 

@@ -44,6 +44,15 @@ public class CategoryExpressionParserTests
     }
 
     [Fact]
+    public void IdentifiersInEveryBranchAreRead()
+    {
+        var result = Evaluate(new Container().Add("Width_double", 2000.0, ParameterType.Double).Add("Height_double", 3.0, ParameterType.Double),
+            Def("Pick", "Width < 1000 ? Width : Height"), Def("Both", "Width > 1000 && Height > 1"), Def("Either", "Width < 1000 || Height > 1"));
+
+        Assert.Equal((3.0, true, true), (Convert.ToDouble(result["Pick_double"]), result["Both_double"], result["Either_double"]));
+    }
+
+    [Fact]
     public void TextWithUnitsIsReadAsNumber()
     {
         var result = Evaluate(new Container().Add("Width_string", "5' 6\"", ParameterType.String).Add("Height_double", 2.0, ParameterType.Double),
