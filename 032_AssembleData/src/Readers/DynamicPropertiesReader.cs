@@ -372,13 +372,13 @@ namespace Assemble.Data.Readers
             if (!properties.Contains(propName))
             {
               Property property = null;
-              if (quantityMetadata.TryGetValue(key, out var metadata) && metadata.SourceUnit != null && decimal.TryParse(Convert.ToString(pair.Value, CultureInfo.InvariantCulture), NumberStyles.Float, CultureInfo.InvariantCulture, out _))
+              if (quantityMetadata.TryGetValue(key, out var metadata) && metadata.SourceUnit != null && IsNumber(pair.Value))
               {
                 property = new TakeoffQuantity(propName, metadata.SourceUnit, metadata.Unit, Convert.ToDecimal(pair.Value));
 
               }
               else if (quantityMetadata.TryGetValue(key.Replace("Secondary", "Primary"), out metadata) &&
-                       (dataMetadata == null || !dataMetadata.ContainsKey(key)) && metadata.SourceUnit != null && decimal.TryParse(Convert.ToString(pair.Value, CultureInfo.InvariantCulture), NumberStyles.Float, CultureInfo.InvariantCulture, out _))
+                       (dataMetadata == null || !dataMetadata.ContainsKey(key)) && metadata.SourceUnit != null && IsNumber(pair.Value))
               {
                 property = new TakeoffQuantity(propName, metadata.SourceUnit, metadata.Unit, Convert.ToDecimal(pair.Value));
               }
@@ -437,13 +437,13 @@ namespace Assemble.Data.Readers
           if (!properties.Contains(propName))
           {
             Property property = null;
-            if (quantityMetadata.TryGetValue(key, out var metadata) && metadata.SourceUnit != null && decimal.TryParse(Convert.ToString(pair.Value, CultureInfo.InvariantCulture), NumberStyles.Float, CultureInfo.InvariantCulture, out _))
+            if (quantityMetadata.TryGetValue(key, out var metadata) && metadata.SourceUnit != null && IsNumber(pair.Value))
             {
               property = new TakeoffQuantity(propName, metadata.SourceUnit, metadata.Unit, Convert.ToDecimal(pair.Value));
 
             }
             else if (quantityMetadata.TryGetValue(key.Replace("Secondary", "Primary"), out metadata) && 
-                     (dataMetadata == null || !dataMetadata.ContainsKey(key)) && metadata.SourceUnit != null && decimal.TryParse(Convert.ToString(pair.Value, CultureInfo.InvariantCulture), NumberStyles.Float, CultureInfo.InvariantCulture, out _))
+                     (dataMetadata == null || !dataMetadata.ContainsKey(key)) && metadata.SourceUnit != null && IsNumber(pair.Value))
             {
               property = new TakeoffQuantity(propName, metadata.SourceUnit, metadata.Unit, Convert.ToDecimal(pair.Value));
             }
@@ -465,6 +465,12 @@ namespace Assemble.Data.Readers
       }
       return await Task.FromResult(properties);
     }
+
+    /// <summary>
+    /// A row value becomes a quantity only when it reads as a number; other text stays a plain property.
+    /// </summary>
+    private static bool IsNumber(object value) =>
+      decimal.TryParse(Convert.ToString(value, CultureInfo.InvariantCulture), NumberStyles.Float, CultureInfo.InvariantCulture, out _);
 
   }
 }
